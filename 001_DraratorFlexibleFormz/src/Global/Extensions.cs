@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using Drarator.FlexibleFormz.WebToolzServices;
+
+namespace Drarator.FlexibleFormz.Global
+{
+	public static class Extensions
+	{
+		/// <summary>
+		/// Output a csv from any <T>
+		/// Set the delimiter for the following functions
+		/// Use csv.ToCsv<T>(objectList); within your function
+		/// </summary>
+		/// <typeparam name="T"></typeparam>
+		/// <param name="separator"></param>
+		/// <param name="objectlist"></param>
+		/// <returns></returns>
+		public static string ToCsv<T>(string separator, IEnumerable<T> objectlist)
+		{
+			Type t = typeof(T);
+			FieldInfo[] fields = t.GetFields();
+
+			string header = String.Join(separator, fields.Select(f => f.Name).ToArray());
+
+			StringBuilder csvdata = new StringBuilder();
+			csvdata.AppendLine(header);
+
+			foreach (var o in objectlist)
+				csvdata.AppendLine(ToCsvFields(separator, fields, o));
+
+			return csvdata.ToString();
+		}
+
+		/// <summary>
+		/// Support function to get the return values in the correct format when there is no single List object without variable types
+		/// </summary>
+		/// <param name="separator"></param>
+		/// <param name="fields"></param>
+		/// <param name="o"></param>
+		/// <returns></returns>
+		public static string ToCsvFields(string separator, FieldInfo[] fields, object o)
+		{
+			StringBuilder linie = new StringBuilder();
+
+			foreach (var f in fields)
+			{
+				if (linie.Length > 0)
+					linie.Append(separator);
+
+				var x = f.GetValue(o);
+
+				if (x != null)
+					linie.Append(x.ToString());
+			}
+
+			return linie.ToString();
+		}
+
+		/// <summary>
+		/// This takes a C# name value pair and returns an array of key value pairs
+		/// </summary>
+		/// <param name="nvc"></param>
+		/// <returns></returns>
+		public static ZenKeyValuePair[] ToZenKeyValuePair(this NameValueCollection nvc)
+		{
+			var list = new ZenKeyValuePair[nvc.Count + 1];
+			int i = 0;
+			foreach (var k in nvc.AllKeys.SelectMany(nvc.GetValues, (k, v) => new { key = k, value = v }))
+			{
+				list[i] = new ZenKeyValuePair()
+				{
+					Key = k.key,
+					Value = k.value
+				};
+				i++;
+			}
+			return list;
+		}
+
+		/// <summary>
+		/// This takes a C# dictionary and returns an array of key value pairs
+		/// </summary>
+		/// <param name="dic"></param>
+		/// <returns></returns>
+		public static ZenKeyValuePair[] ToZenKeyValuePair(this Dictionary<string, string> dic)
+		{
+			var list = new ZenKeyValuePair[dic.Count + 1];
+			int i = 0;
+			foreach (var d in dic)
+			{
+				list[i] = new ZenKeyValuePair()
+				{
+					Key = d.Key,
+					Value = d.Value
+				};
+				i++;
+			}
+			return list;
+		}
+	}
+}
