@@ -12,7 +12,7 @@ using Asi.iBO;
 using System.Data;
 using System.Data.SqlClient;
 using Asi.Business.ContentManagement;
-using Zentso.Newtonsoft.Json;
+using Newtonsoft.Json;
 using RestSharp;
 namespace Drarator.FlexibleFormz
 {

@@ -13,7 +13,7 @@ using MetadataExtractor.Formats.Exif;
 using Microsoft.Web.Administration;
 using RestSharp;
 using Telerik.Web.UI;
-using Beltalia.Newtonsoft.Json;
+using Newtonsoft.Json;
 using Drarator.FlexibleFormz.Global;
 using Drarator.FlexibleFormz.WebToolzServices;
 using Drarator.Library;

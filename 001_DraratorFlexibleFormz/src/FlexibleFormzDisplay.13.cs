@@ -20,7 +20,7 @@ using Drarator.Library;
 using Asi.Web.iParts.Events;
 using Asi.Web.UI.WebControls;
 using Asi.Web.UI;
-using Zentso.Newtonsoft.Json;
+using Newtonsoft.Json;
 
 namespace Drarator.FlexibleFormz
 {

@@ -32,7 +32,7 @@ using Asi.Soa.Membership.DataContracts;
 using MetadataExtractor;
 using Select.HtmlToPdf;
 using QRCoder;
-using Beltalia.Newtonsoft.Json;
+using Newtonsoft.Json;
 using System.Web.UI.WebControls;
 
 namespace Drarator.FlexibleFormz

@@ -22,7 +22,7 @@ using ContentManagerNet;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Asi.iBO;
-using Zentso.Newtonsoft.Json;
+using Newtonsoft.Json;
 using iBO;
 using Opayo.IntegrationKit.Standard;
 

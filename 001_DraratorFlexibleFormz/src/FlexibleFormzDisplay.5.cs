@@ -21,7 +21,7 @@ using System.Web;
 using System.Xml.Linq;
 using Drarator.FlexibleFormz.Integrations.MailChimp.JsonClasses;
 using Drarator.Library;
-using Beltalia.Newtonsoft.Json;
+using Newtonsoft.Json;
 
 namespace Drarator.FlexibleFormz
 {

@@ -11,7 +11,7 @@ using Asi.Soa.Core.DataContracts;
 using Asi.Soa.Membership.DataContracts;
 using Asi.Web.UI.WebControls;
 using RestSharp;
-using Beltalia.Newtonsoft.Json;
+using Newtonsoft.Json;
 using Drarator.FlexibleFormz.Integrations.MailChimp.JsonClasses;
 
 

@@ -31,7 +31,7 @@ using HostedPage=Drarator.FlexibleFormz.Integrations.Sage.MerchantServices.Hoste
 using HostedPageCoDefinition=Drarator.FlexibleFormz.Integrations.Sage.MerchantServices.HostedPageCoDefinition;
 using Net.Authentication;
 using Net.Requests;
-using Zentso.Newtonsoft.Json;
+using Newtonsoft.Json;
 using Select.HtmlToPdf;
 using Drarator.FlexibleFormz.Global;
 using Drarator.FlexibleFormz.Global.LeaseProviders;

@@ -10,7 +10,7 @@ using System.Net;
 using System.Threading;
 using System.Web;
 using System.Xml.Linq;
-using Beltalia.Newtonsoft.Json;
+using Newtonsoft.Json;
 
 namespace Drarator.FlexibleFormz.Integrations.Bolt
 {

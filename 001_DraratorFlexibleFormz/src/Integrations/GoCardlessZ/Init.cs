@@ -5,7 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Web;
-using Zentso.Newtonsoft.Json;
+using Newtonsoft.Json;
 using Asi;
 using Asi.Soa.Core.DataContracts;
 using Asi.Soa.Membership.DataContracts;
