@@ -7,7 +7,6 @@ using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using Telerik;
 using Telerik.Web.UI;
-using Telerik.Web.UI.FileExplorer;
 using Asi.iBO;
 using System.Data;
 using System.Data.SqlClient;

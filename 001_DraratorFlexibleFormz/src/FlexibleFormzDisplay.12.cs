@@ -65,7 +65,7 @@ namespace Drarator.FlexibleFormz
 
                         DraratorLicense cs = CheckDraratorLicense("Beltalia.WebToolz.Plus");
                         CCrypto crypto = new CCrypto();
-                        using (var enumer = ListControlCollectionDeSerialized.Where(p => p.Config.Equals("IN")).GetEnumerator())
+                        using (var enumer = ListControlCollectionDeSerialized.AsEnumerable().GetEnumerator())
                         {
                             while (enumer.MoveNext())
                             {
@@ -162,7 +162,7 @@ namespace Drarator.FlexibleFormz
                                                 control.ShowHide,
                                                 Request.QueryString.ToZenKeyValuePair(),
                                                 ControlsValueDictionary.ToZenKeyValuePair(),
-                                                Global.WebToolzServiceSecurity.GetRequiredSharedSecret(),
+                                                WebToolzServiceSecurity.GetRequiredSharedSecret(),
                                                 Asi.Security.Utility.SecurityHelper.LoggedInImisId,
                                                 Asi.Security.Utility.SecurityHelper.GetSelectedImisId()
                                             );
@@ -963,7 +963,7 @@ namespace Drarator.FlexibleFormz
                         command.ExecuteNonQuery();
 
                         UploadFileSequence = 0;
-                        using (var enumer = ListControlCollectionDeSerialized.Where(p => p.Config.Equals("OUT")).GetEnumerator())
+                        using (var enumer = ListControlCollectionDeSerialized.AsEnumerable().GetEnumerator())
                         {
                             while (enumer.MoveNext())
                             {

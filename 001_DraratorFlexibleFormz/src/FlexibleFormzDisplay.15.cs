@@ -1,4 +1,3 @@
-using CoDefinition;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -11,7 +10,6 @@ using System.Web.UI.WebControls;
 using System.Xml.Linq;
 using Asi.Business.ContentManagement;
 using Asi.Web.UI.WebControls;
-using Select.HtmlToPdf;
 using Telerik.Web.UI;
 using Drarator.Library;
 using Asi.Web.Extensions;
@@ -20,12 +18,10 @@ using Image = Asi.Web.UI.WebControls.Image;
 using Label = Asi.Web.UI.WebControls.Label;
 using ListBox = System.Web.UI.WebControls.ListBox;
 using TextBox = System.Web.UI.WebControls.TextBox;
-using Drarator.FlexibleFormz.Classes;
 using Control = System.Web.UI.Control;
-using ControlCollection = CoDefinition.ControlCollection;
+using ControlCollection = Drarator.FlexibleFormz.CoDefinition.ControlCollection;
 using Page = System.Web.UI.Page;
 using Panel = System.Web.UI.WebControls.Panel;
-using Constants = Drarator.Library.Constants;
 
 namespace Drarator.FlexibleFormz
 {
@@ -318,7 +314,7 @@ namespace Drarator.FlexibleFormz
             if (!_exception && _errorOutputs.Count > 0)
             {
                 //create an Event Log for the errors that were not reported, there aren't many, but this might be useful.
-                var logId = WebToolzErrorLog(errors: new XElement("Errors", _errorOutputs.Select(err => new XElement("Error", err))).ToString());
+                var logId = WebToolzErrorLog(null, null, null, null, new XElement("Errors", _errorOutputs.Select(err => new XElement("Error", err))).ToString());
                 // When HideErrorMessage is set, the full warning text is shown; otherwise users
                 // see only the log id to quote. The flag's name reads the opposite way from what
                 // it does.

@@ -1,7 +1,4 @@
 using Asi.Business.Security;
-using Asi.DynamicTypeSystem;
-using Asi.Query;
-using Asi.Soa.ClientServices;
 using Asi.Web;
 using Asi.Web.UI.WebControls;
 using Asi.Web.UI.WebControls.Data;
@@ -26,20 +23,6 @@ using System.Web.UI.WebControls;
 using System.Xml;
 using System.Xml.Serialization;
 using Telerik.Web.UI;
-using Beltalia.Library;
-using Beltalia.WebToolz;
-using Beltalia.WebToolz.Payments;
-using Beltalia.WebToolz.Payments.Bam;
-using Beltalia.WebToolz.Payments.Elavon;
-using Beltalia.WebToolz.Payments.IntelliPay;
-using Beltalia.WebToolz.Payments.Nab;
-using Beltalia.WebToolz.Payments.OpayoPayment;
-using Beltalia.WebToolz.Payments.PayFast;
-using Beltalia.WebToolz.Payments.SevenSeas;
-using Beltalia.WebToolz.Payments.Square;
-using Beltalia.WebToolz.Payments.Vantiv.Hps;
-using Openpay = Beltalia.WebToolz.Payments.Openpay;
-using Stripe = Beltalia.WebToolz.Payments.Stripe;
 
 namespace Drarator.FlexibleFormz
 {

@@ -10,12 +10,10 @@ using System.Xml.XPath;
 using Asi;
 using Asi.Business.ContentManagement;
 using Asi.Content;
-using Asi.Membership;
 using Asi.Security.Utility;
 using Asi.Soa.ClientServices;
 using Asi.Soa.Commerce.DataContracts;
 using Asi.Soa.Core.DataContracts;
-using Asi.Soa.Membership.DataContracts;
 using Asi.Web;
 using Asi.Web.Controls;
 using Asi.Web.iCatLogic;
@@ -26,14 +24,8 @@ using Asi.Web.Search.EntityDefinitions;
 using Asi.Web.UI.WebControls;
 using Asi.Web.UI.WebControls.CmsUserControl;
 using Asi.Web.UI.WebControls.CmsUserControl.InputControls;
-using Display2020;
 using log4net;
 using Telerik.Web.UI;
-using Telerik.Web.UI.Upload;
-using Drarator.FlexibleFormz.iParts;
-using Drarator.ZenCdn.Connect;
-using Asi.Soa.Membership.ServiceInterfaces;
-using CommunicationTypes = Asi.Soa.Membership.DataContracts.CommunicationTypes;
 using Asi.Web.SessionState;
 using Asi.Content.Orm;
 
@@ -88,7 +80,7 @@ namespace Drarator.FlexibleFormz
                         if (response.StatusCode == System.Net.HttpStatusCode.OK)
                         {
                             var json =
-                                Beltalia.Newtonsoft.Json.JsonConvert
+                                Newtonsoft.Json.JsonConvert
                                     .DeserializeObject<
                                         Drarator.FlexibleFormz.Integrations.Canvas.JsonClasses.Enrollments.
                                         EnrollmentResponse>(response.Content.ToString());
@@ -281,7 +273,7 @@ namespace Drarator.FlexibleFormz
                     var links = Drarator.Library.LinkHeader.LinksFromHeader(linkString);
                     next = links.NextLink;
                     var json =
-                        Beltalia.Newtonsoft.Json.JsonConvert
+                        Newtonsoft.Json.JsonConvert
                         .DeserializeObject<
                             Drarator.FlexibleFormz.Integrations.Canvas.JsonClasses.QuizJsonClasses.QuizzSubmissions>(
                             response.Content.ToString());

@@ -1709,7 +1709,7 @@ namespace Drarator.FlexibleFormz
 
                                 ScriptManager.RegisterStartupScript(FormToolzUpPanel, Page.GetType(), "JsInsert1" + mapControl.ControlId.ToString("N"),
                                     @"
-                                    //_controlsValueDictionary" + base.ContentItemKey.ToString("N") + @" = '" + Zentso.Newtonsoft.Json.JsonConvert.SerializeObject(ControlsValueDictionary) +@"';
+                                    //_controlsValueDictionary" + base.ContentItemKey.ToString("N") + @" = '" + Newtonsoft.Json.JsonConvert.SerializeObject(ControlsValueDictionary) +@"';
                                     var _acInitialLoad" + base.ContentItemKey.ToString("N") + @" = true;
                                     function AutoCompleteBoxOnClientRequesting" + base.ContentItemKey.ToString("N") + mapControl.ControlId.ToString("N") + @"(sender, eventArgs) { 
                                         if (eventArgs) context = eventArgs.get_context();

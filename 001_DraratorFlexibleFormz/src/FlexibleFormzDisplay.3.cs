@@ -26,11 +26,8 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Web.UI;
 using log4net;
-using Telerik.Web.UI.Grid.Export;
-using Asi.Soa.Finance.DataContracts;
 using Asi.Soa.Membership.DataContracts;
 using MetadataExtractor;
-using Select.HtmlToPdf;
 using QRCoder;
 using Newtonsoft.Json;
 using System.Web.UI.WebControls;
@@ -644,7 +641,7 @@ namespace Drarator.FlexibleFormz
 
         /// <summary>
         /// Requires the settings tags, then calls D2LGetGrade once per Grade element, passing that
-        /// element's XML.
+        /// element's XML with the settings tags beside it.
         /// </summary>
         private void D2LGetGrades(string d2lXmlString)
         {
@@ -672,7 +669,7 @@ namespace Drarator.FlexibleFormz
             {
                 foreach (var grade in d2lXml.Descendants("Grade"))
                 {
-                    D2LGetGrade(grade.ToString());
+                    D2LGetGrade(new XElement(d2lXml.Root.Name, grade, d2lXml.Descendants("Url").First(), d2lXml.Descendants("Username").First(), d2lXml.Descendants("Password").First()).ToString());
                 }
             }
         }

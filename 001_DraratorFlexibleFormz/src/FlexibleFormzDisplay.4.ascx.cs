@@ -13,17 +13,13 @@ using Asi.Web.UI.WebControls;
 using System.Data.SqlClient;
 using System.IO;
 using Asi;
-using EasyEvent.ClassDefinition;
-using iMISAPI;
 using Asi.Soa.Core.DataContracts;
 using Asi.Soa.Membership.DataContracts;
 using Asi.Business.Common;
-using ContentManagerNet;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Asi.iBO;
 using Newtonsoft.Json;
-using iBO;
 using Opayo.IntegrationKit.Standard;
 
 namespace Drarator.FlexibleFormz
@@ -57,7 +53,7 @@ namespace Drarator.FlexibleFormz
             try
             {
                 var storedProc = ListControlCollectionDeSerialized
-                .Where(x => x.Control == FormToolzControls.DownloadFile)
+                .Where(x => x.Type == CoDefinition.DownloadFile)
                 .Select(x => x.SpParameter)
                 .First()
                 .ToString();
@@ -73,7 +69,7 @@ namespace Drarator.FlexibleFormz
                             CommandType = CommandType.StoredProcedure
                         };
 
-                        foreach (var control in ListControlCollectionDeSerialized.Where(x => x.Control != FormToolzControls.DownloadFile))
+                        foreach (var control in ListControlCollectionDeSerialized.Where(x => x.Type != CoDefinition.DownloadFile))
                         {
                             switch (control.Type)
                             {
@@ -104,7 +100,7 @@ namespace Drarator.FlexibleFormz
                                     break;
                                 case "TextBox":
                                     {
-                                        var txt = ControlUtilities.FindDescendants<BusinessTextBox>(LicScreen).Where(x => x.ID == control.ControlName.Replace("%20", string.Empty)).First();
+                                        var txt = ControlUtilities.FindDescendants<BusinessTextBox>(LicScreen).Where(x => x.ID == control.ControlId.ToString("N")).First();
                                         command.Parameters.AddWithValue($"{control.SpParameter}", txt.Text);
                                         txt.Dispose();
                                         break;
@@ -112,14 +108,14 @@ namespace Drarator.FlexibleFormz
 
                                 case "TextBoxPassword":
                                     {
-                                        var txt = ControlUtilities.FindDescendants<BusinessTextBox>(LicScreen).Where(x => x.ID == control.ControlName.Replace("%20", string.Empty)).First();
+                                        var txt = ControlUtilities.FindDescendants<BusinessTextBox>(LicScreen).Where(x => x.ID == control.ControlId.ToString("N")).First();
                                         command.Parameters.AddWithValue($"{control.SpParameter}", txt.Text);
                                         txt.Dispose();
                                         break;
                                     }
                                 case "MultilineTextBox":
                                     {
-                                        var txt = ControlUtilities.FindDescendants<BusinessTextBox>(LicScreen).Where(x => x.ID == control.ControlName.Replace("%20", string.Empty)).First();
+                                        var txt = ControlUtilities.FindDescendants<BusinessTextBox>(LicScreen).Where(x => x.ID == control.ControlId.ToString("N")).First();
                                         command.Parameters.AddWithValue($"{control.SpParameter}", txt.Text);
                                         txt.Dispose();
                                         break;
@@ -127,14 +123,14 @@ namespace Drarator.FlexibleFormz
 
                                 case "Date":
                                     {
-                                        var calendar = ControlUtilities.FindDescendants<BusinessCalendar2>(LicScreen).Where(x => x.ID == control.ControlName.Replace("%20", string.Empty)).First();
+                                        var calendar = ControlUtilities.FindDescendants<BusinessCalendar2>(LicScreen).Where(x => x.ID == control.ControlId.ToString("N")).First();
                                         command.Parameters.AddWithValue($"{control.SpParameter}", calendar.Text);
                                         calendar.Dispose();
                                         break;
                                     }
                                 case "WysiwigEditor":
                                     {
-                                        var editor = ControlUtilities.FindDescendants<BusinessHtmlEditor>(LicScreen).Where(x => x.ID == control.ControlName.Replace("%20", string.Empty)).First();
+                                        var editor = ControlUtilities.FindDescendants<BusinessHtmlEditor>(LicScreen).Where(x => x.ID == control.ControlId.ToString("N")).First();
                                         command.Parameters.AddWithValue($"{control.SpParameter}", editor.Content);
                                         editor.Dispose();
                                         break;
@@ -142,7 +138,7 @@ namespace Drarator.FlexibleFormz
 
                                 case "RadioButtonList":
                                     {
-                                        var controls = ControlUtilities.FindDescendants<HiddenField>(LicScreen).Where(x => x.ID == control.ControlName.Replace("%20", string.Empty)).First().Value.ToString().Split('|');
+                                        var controls = ControlUtilities.FindDescendants<HiddenField>(LicScreen).Where(x => x.ID == control.ControlId.ToString("N")).First().Value.ToString().Split('|');
                                         var groupValues = new List<string>();
                                         foreach (var item in controls)
                                         {
@@ -155,7 +151,7 @@ namespace Drarator.FlexibleFormz
                                     }
                                 case "CheckBoxList":
                                     {
-                                        var chkBoxList = ControlUtilities.FindDescendants<BusinessCheckBoxList>(LicScreen).Where(x => x.ID == control.ControlName.Replace("%20", string.Empty)).First();
+                                        var chkBoxList = ControlUtilities.FindDescendants<BusinessCheckBoxList>(LicScreen).Where(x => x.ID == control.ControlId.ToString("N")).First();
                                         command.Parameters.AddWithValue($"{control.SpParameter}", string.Join(",", chkBoxList.Items.Cast<ListItem>()
                                        .Where(item => item.Selected)
                                        .Select(item => item.Value)
@@ -166,7 +162,7 @@ namespace Drarator.FlexibleFormz
 
                                 case "SelectList":
                                     {
-                                        var lstBox = ControlUtilities.FindDescendants<ListBox>(LicScreen).Where(x => x.ID == control.ControlName.Replace("%20", string.Empty)).First();
+                                        var lstBox = ControlUtilities.FindDescendants<ListBox>(LicScreen).Where(x => x.ID == control.ControlId.ToString("N")).First();
                                         command.Parameters.AddWithValue($"{control.SpParameter}", string.Join(",", lstBox.Items.Cast<ListItem>()
                                         .Where(item => item.Selected)
                                         .Select(item => item.Value)
@@ -177,14 +173,14 @@ namespace Drarator.FlexibleFormz
 
                                 case "DropDown":
                                     {
-                                        var ddl = ControlUtilities.FindDescendants<BusinessDropDownList>(LicScreen).Where(x => x.ID == control.ControlName.Replace("%20", string.Empty)).First();
+                                        var ddl = ControlUtilities.FindDescendants<BusinessDropDownList>(LicScreen).Where(x => x.ID == control.ControlId.ToString("N")).First();
                                         command.Parameters.AddWithValue($"{control.SpParameter}", ddl.SelectedValue);
                                         ddl.Dispose();
                                         break;
                                     }
                                 case "CheckBox":
                                     {
-                                        var chk = ControlUtilities.FindDescendants<BusinessCheckBox>(LicScreen).Where(x => x.ID == control.ControlName.Replace("%20", string.Empty)).First();
+                                        var chk = ControlUtilities.FindDescendants<BusinessCheckBox>(LicScreen).Where(x => x.ID == control.ControlId.ToString("N")).First();
                                         command.Parameters.AddWithValue($"{control.SpParameter}", chk.Checked);
                                         chk.Dispose();
                                         break;
@@ -207,7 +203,7 @@ namespace Drarator.FlexibleFormz
 
                                 case "NumberBox":
                                     {
-                                        var txt = ControlUtilities.FindDescendants<NumberBox>(LicScreen).Where(x => x.ID == control.ControlName.Replace("%20", string.Empty)).First();
+                                        var txt = ControlUtilities.FindDescendants<NumberBox>(LicScreen).Where(x => x.ID == control.ControlId.ToString("N")).First();
                                         command.Parameters.AddWithValue($"{control.SpParameter}", txt.Text);
                                         txt.Dispose();
                                         break;
@@ -233,7 +229,7 @@ namespace Drarator.FlexibleFormz
                                     break;
                                 case "ComboBox":
                                     {
-                                        var cbo = ControlUtilities.FindDescendants<BusinessComboBox>(LicScreen).Where(x => x.ID == control.ControlName.Replace("%20", string.Empty)).First();
+                                        var cbo = ControlUtilities.FindDescendants<BusinessComboBox>(LicScreen).Where(x => x.ID == control.ControlId.ToString("N")).First();
                                         command.Parameters.AddWithValue($"{control.SpParameter}", cbo.SelectedValue);
                                         cbo.Dispose();
                                         break;
@@ -517,7 +513,7 @@ namespace Drarator.FlexibleFormz
             public string FailureUrl { get; set; }
         }
 
-        private class SendEmailLogLine
+        private partial class SendEmailLogLine
         {
             public int? Batch { get; set; }
             public string Token { get; set; }
@@ -600,7 +596,7 @@ namespace Drarator.FlexibleFormz
 
             try
             {
-                type = Assembly.Load(AssemblyName + ".dll").GetType(AssemblyName + "." + className);
+                type = Assembly.Load(AssemblyName).GetType(AssemblyName + "." + className);
                 parameterTypes = new Type[parameterForTheMethod.GetUpperBound(0) + 1];
                 foreach (object obj1 in parameterForTheMethod)
                 {

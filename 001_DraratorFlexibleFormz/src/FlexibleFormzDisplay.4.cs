@@ -5,7 +5,7 @@ using System.Xml;
 using System.Xml.Linq;
 using Asi.Soa.Core.DataContracts;
 using Asi.Web.UI.WebControls;
-using Drarator.FlexibleFormz.Integrations;
+using GoCardlessZ = Drarator.FlexibleFormz.Integrations.GoCardlessZ;
 using Drarator.Library;
 
 namespace Drarator.FlexibleFormz
@@ -275,7 +275,7 @@ namespace Drarator.FlexibleFormz
                             prefilled_customer = customerInfo
                         }
                     };
-                var content = new System.Net.Http.StringContent(Beltalia.Newtonsoft.Json.JsonConvert.SerializeObject(payload), System.Text.Encoding.UTF8, "application/json");
+                var content = new System.Net.Http.StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(payload), System.Text.Encoding.UTF8, "application/json");
 
                 using (var req = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, "redirect_flows")
                 {
@@ -287,7 +287,7 @@ namespace Drarator.FlexibleFormz
                         if (response.IsSuccessStatusCode)
                         {
                             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-                            var email = Beltalia.Newtonsoft.Json.JsonConvert.DeserializeObject<GoCardlessZ.JsonClasses.RedirectFlow.CreateResponse.Rootobject>(body);
+                            var email = Newtonsoft.Json.JsonConvert.DeserializeObject<GoCardlessZ.JsonClasses.RedirectFlow.CreateResponse.Rootobject>(body);
 
                             if (party.AlternateIds.Any(aid => aid.IdType.Equals("GoCardlessRE", StringComparison.OrdinalIgnoreCase)))
                             {

@@ -1,10 +1,7 @@
 using Asi.iBO;
-using Asi.iBO.Commerce;
 using Asi.iBO.ContactManagement;
-using Asi.iBO.Errors;
 using Asi.iBO.Financials;
 using Asi.iBO.SystemConfig;
-using Asi.Soa.ClientServices;
 using Asi.Soa.Core.DataContracts;
 using Asi.Soa.Membership.DataContracts;
 using Asi.Web;
@@ -56,7 +53,7 @@ namespace Drarator.FlexibleFormz
             }
             else
             {
-                CReferenceData referenceData = Extensions.CreateInstance<CReferenceData>(iboAdmin.ConnectionString);
+                CReferenceData referenceData = Library.Extensions.CreateInstance<CReferenceData>(iboAdmin.ConnectionString);
 
                 CContactUser user = CContactUser.LoginByWebLogin("Manager");
 

@@ -9,40 +9,24 @@ using Asi.iBO.ContactManagement;
 using Asi.Business.ContentManagement.ContentControl;
 using Asi.Business.ContentManagement.ContentItem;
 using Asi.Soa.ClientServices;
-using Asi.Soa.Contracts;
 using Asi.Soa.Core.DataContracts;
 using Asi.Soa.Membership.DataContracts;
-using Asi.Soa.Security.DataContracts;
 using Asi.Web.UI.WebControls;
 using Asi.Business;
-using Asi.Business.BusinessTask.Delegates;
-using Asi.Membership;
 using Asi.Web;
 
-using iBoAdminWebService;
 using Asi.Security;
 using Asi.Shared.Security;
 using System.Web.Security;
 using FrameworkMembership = Asi.Security;
 using ComponentSpace.SAML2;
-using Asi.Contracts.Security;
 using Asi.Security.Utility;
-using Asi.Business.CommerceManagement;
-using Asi.Contracts.Services;
 using System.Net.Http;
-using Drarator.Library.KnowledgeBase;
-using Asi.iBO.BusinessEnterpriseManagement;
 using Asi.Business.ContentManagement;
 using Asi.Security.Designer;
 using log4net;
 using SecurityHelper = Asi.Security.Utility.SecurityHelper;
 using Asi.Providers;
-using Asi.Soa.MarketingEmails.DataContracts;
-using Asi.Business.KnowledgeManagement.ContentAssociation;
-using Asi.Membership.Services;
-using iBo = Asi.iBO.iBo;
-using Asi.Business.Common.Parties;
-using Asi.Tasking;
 
 namespace Drarator.FlexibleFormz
 {

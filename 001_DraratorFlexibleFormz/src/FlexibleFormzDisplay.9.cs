@@ -10,6 +10,7 @@ using Asi.Soa.ClientServices;
 using Asi.Soa.Core.DataContracts;
 using Asi.Soa.Membership.DataContracts;
 using Asi.Web.UI.WebControls;
+using Drarator.FlexibleFormz.iPartDisplay.Controls.OnExecution.SagePay;
 
 namespace Drarator.FlexibleFormz
 {

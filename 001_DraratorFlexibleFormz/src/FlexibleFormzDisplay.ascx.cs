@@ -2,32 +2,23 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Asi.Business.BOLE;
 using Asi.Business.ContentManagement;
 using Asi.Configuration;
-using Asi.DataDefinitions.ComplexProperties.LookupExtensions;
 using Asi.iBO;
 using Asi.Security.Utility;
-using Asi.Soa.Communications.DataContracts;
 using Asi.Web.UI.WebControls;
-using Asi.Contracts.iBO;
-using iBO.Standard.Domain.Messaging;
 using Telerik.Web.UI;
 using System.Data;
 using Asi;
 using System.Net;
-using Asi.Business;
-using Asi.Data.Nhibernate.SearchBase;
 using Asi.Web;
 using System.Web;
 using System.Web.Configuration;
 using System.Web.UI.HtmlControls;
-using Asi.DataDefinitions;
-using Asi.iBO.Data;
 using Asi.Security.Authentication.iMIS;
-using Select.HtmlToPdf;
 using QRCoder;
 using Drarator.FlexibleFormz.Global;
+using WebToolzServiceSecurity = Drarator.FlexibleFormz.WebToolzServices.WebToolzServiceSecurity;
 
 namespace Drarator.FlexibleFormz
 {

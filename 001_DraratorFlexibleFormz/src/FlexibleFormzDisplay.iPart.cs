@@ -27,7 +27,7 @@ namespace Drarator.FlexibleFormz
         {
             #region Get Post Data
             var postDropData = control.Values.ExtractFromString("[[", "]]");
-            foreach (var controlData in ListControlCollectionDeSerialized.Where(i => i.ControlType != (byte)CoDefinition.ControlTypes.HtmlEditor))
+            foreach (var controlData in ListControlCollectionDeSerialized.Where(i => i.Type != CoDefinition.WysiwigEditor))
             {
                 var key = "ctl_" + controlData.ControlId.ToString("N");
                 if (control.Values.Contains(key))
@@ -295,7 +295,7 @@ namespace Drarator.FlexibleFormz
         {
             request.AccountType = accountType;
 
-            request.VpsProtocol = ProtocolVersion.VPSProtocol_400;
+            request.VpsProtocol = ProtocolVersion.V400;
             request.TransactionType = TransactionType.Payment;
 
             request.Vendor = sppDetails.Vendor;
@@ -394,7 +394,7 @@ namespace Drarator.FlexibleFormz
 
                 IBasicResult response = integration.DoVoid(request, url);
 
-                if (response.Status == Opayo.IntegrationKit.Standard.ResponseStatus.OK)
+                if (response.Status == Opayo.IntegrationKit.Standard.ResponseStatus.Ok)
                 {
                     // Charge code to void sage pay transaction in our tables
                     SagePayVoidTransactionInImis(xml.Descendants("VendorTxCode").FirstOrDefault()?.Value.ToString());

@@ -9,14 +9,11 @@ using System.Web;
 using System.Web.Configuration;
 using System.Web.Script.Serialization;
 using System.Web.Services;
-using Asi.Contracts.Messaging;
 using Asi.iBO;
-using Asi.iBO.Commerce;
 using Asi.iBO.ContactManagement;
 using Asi.iBO.Financials;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Drarator.FlexibleFormz.Helper;
 using Drarator.Library; 
 
 namespace Drarator.FlexibleFormz.WebServices

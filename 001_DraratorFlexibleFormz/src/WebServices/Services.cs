@@ -13,6 +13,7 @@ using Asi.iBO.ContactManagement;
 using Asi.QueryBuilder;
 using Asi.Security.Utility;
 using Drarator.FlexibleFormz.Global;
+using WebToolzServiceSecurity = Drarator.FlexibleFormz.WebToolzServices.WebToolzServiceSecurity;
 using Drarator.Library;
 
 namespace Drarator.FlexibleFormz.WebServices

@@ -41,34 +41,12 @@ namespace Drarator.FlexibleFormz.WebToolzServices {
     [System.SerializableAttribute()]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="https://ws.drarator.com/Services")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://webtoolz.example/")]
     public partial class SqlStatementResult {
         
-        private string[] columnField;
+        public string Sql;
         
-        private string[][] rowField;
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlArrayItemAttribute("string", IsNullable=false)]
-        public string[] Column {
-            get {
-                return this.columnField;
-            }
-            set {
-                this.columnField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlArrayItemAttribute("ArrayOfString", IsNullable=false)]
-        public string[][] Row {
-            get {
-                return this.rowField;
-            }
-            set {
-                this.rowField = value;
-            }
-        }
+        public string ErrorMessage;
     }
     
     /// <remarks/>
@@ -76,118 +54,60 @@ namespace Drarator.FlexibleFormz.WebToolzServices {
     [System.SerializableAttribute()]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="https://ws.drarator.com/Services")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://webtoolz.example/")]
     public partial class IqaResultValuePair {
         
-        private string[] keysField;
+        public ZenKeyValuePair[] ValuePairs;
         
-        private string[] valueField;
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlArrayItemAttribute(IsNullable=false)]
-        public string[] Keys {
-            get {
-                return this.keysField;
-            }
-            set {
-                this.keysField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlArrayItemAttribute(IsNullable=false)]
-        public string[] Value {
-            get {
-                return this.valueField;
-            }
-            set {
-                this.valueField = value;
-            }
-        }
+        public string ErrorMessage;
     }
+    
     
     /// <remarks/>
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.8.4084.0")]
     [System.SerializableAttribute()]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true)]
-    public partial class DataTable {
-        
-        private string[] columnsField;
-        
-        private string[][] rowsField;
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlArrayItemAttribute("string", IsNullable=false)]
-        public string[] Columns {
-            get {
-                return this.columnsField;
-            }
-            set {
-                this.columnsField = value;
-            }
-        }
-        
-        /// <remarks/>
-        [System.Xml.Serialization.XmlArrayItemAttribute("ArrayOfString", IsNullable=false)]
-        public string[][] Rows {
-            get {
-                return this.rowsField;
-            }
-            set {
-                this.rowsField = value;
-            }
-        }
-    }
-    
-    /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.8.4084.0")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="https://ws.drarator.com/Services")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://webtoolz.example/")]
     public partial class IqaResultDataTable {
         
-        private DataTable dataTableField;
+        public System.Data.DataTable Data;
         
-        /// <remarks/>
-        public DataTable DataTable {
-            get {
-                return this.dataTableField;
-            }
-            set {
-                this.dataTableField = value;
-            }
-        }
+        public string ErrorMessage;
     }
     
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
-    [System.ServiceModel.ServiceContractAttribute(Namespace="https://ws.drarator.com/Services", ConfigurationName="WebToolzServices.ServicesSoap")]
+    [System.ServiceModel.ServiceContractAttribute(Namespace="http://webtoolz.example/", ConfigurationName="WebToolzServices.ServicesSoap")]
     public interface ServicesSoap {
         
         // CODEGEN: Generating message contract since element name LoggedInUserId is not marked nillable
-        [System.ServiceModel.OperationContractAttribute(Action="https://ws.drarator.com/Services/GetSqlStatement", ReplyAction="*")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://webtoolz.example/GetSqlStatement", ReplyAction="*")]
+        [System.ServiceModel.XmlSerializerFormatAttribute()]
         Drarator.FlexibleFormz.WebToolzServices.GetSqlStatementResponse GetSqlStatement(Drarator.FlexibleFormz.WebToolzServices.GetSqlStatementRequest request);
         
         // CODEGEN: Generating message contract since element name LoggedInUserId is not marked nillable
-        [System.ServiceModel.OperationContractAttribute(Action="https://ws.drarator.com/Services/GetSqlStatement", ReplyAction="*")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://webtoolz.example/GetSqlStatement", ReplyAction="*")]
+        [System.ServiceModel.XmlSerializerFormatAttribute()]
         System.Threading.Tasks.Task<Drarator.FlexibleFormz.WebToolzServices.GetSqlStatementResponse> GetSqlStatementAsync(Drarator.FlexibleFormz.WebToolzServices.GetSqlStatementRequest request);
         
         // CODEGEN: Generating message contract since element name LoggedInUserId is not marked nillable
-        [System.ServiceModel.OperationContractAttribute(Action="https://ws.drarator.com/Services/ValuePairsFromIqaQuery", ReplyAction="*")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://webtoolz.example/ValuePairsFromIqaQuery", ReplyAction="*")]
+        [System.ServiceModel.XmlSerializerFormatAttribute()]
         Drarator.FlexibleFormz.WebToolzServices.ValuePairsFromIqaQueryResponse ValuePairsFromIqaQuery(Drarator.FlexibleFormz.WebToolzServices.ValuePairsFromIqaQueryRequest request);
         
         // CODEGEN: Generating message contract since element name LoggedInUserId is not marked nillable
-        [System.ServiceModel.OperationContractAttribute(Action="https://ws.drarator.com/Services/ValuePairsFromIqaQuery", ReplyAction="*")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://webtoolz.example/ValuePairsFromIqaQuery", ReplyAction="*")]
+        [System.ServiceModel.XmlSerializerFormatAttribute()]
         System.Threading.Tasks.Task<Drarator.FlexibleFormz.WebToolzServices.ValuePairsFromIqaQueryResponse> ValuePairsFromIqaQueryAsync(Drarator.FlexibleFormz.WebToolzServices.ValuePairsFromIqaQueryRequest request);
         
         // CODEGEN: Generating message contract since element name LoggedInUserId is not marked nillable
-        [System.ServiceModel.OperationContractAttribute(Action="https://ws.drarator.com/Services/DataTableFromIqaQuery", ReplyAction="*")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://webtoolz.example/DataTableFromIqaQuery", ReplyAction="*")]
+        [System.ServiceModel.XmlSerializerFormatAttribute()]
         Drarator.FlexibleFormz.WebToolzServices.DataTableFromIqaQueryResponse DataTableFromIqaQuery(Drarator.FlexibleFormz.WebToolzServices.DataTableFromIqaQueryRequest request);
         
         // CODEGEN: Generating message contract since element name LoggedInUserId is not marked nillable
-        [System.ServiceModel.OperationContractAttribute(Action="https://ws.drarator.com/Services/DataTableFromIqaQuery", ReplyAction="*")]
+        [System.ServiceModel.OperationContractAttribute(Action="http://webtoolz.example/DataTableFromIqaQuery", ReplyAction="*")]
+        [System.ServiceModel.XmlSerializerFormatAttribute()]
         System.Threading.Tasks.Task<Drarator.FlexibleFormz.WebToolzServices.DataTableFromIqaQueryResponse> DataTableFromIqaQueryAsync(Drarator.FlexibleFormz.WebToolzServices.DataTableFromIqaQueryRequest request);
     }
     
@@ -196,27 +116,27 @@ namespace Drarator.FlexibleFormz.WebToolzServices {
     [System.SerializableAttribute()]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.ServiceModel.MessageContractAttribute(WrapperName="GetSqlStatement", WrapperNamespace="https://ws.drarator.com/Services", IsWrapped=true)]
+    [System.ServiceModel.MessageContractAttribute(WrapperName="GetSqlStatement", WrapperNamespace="http://webtoolz.example/", IsWrapped=true)]
     public partial class GetSqlStatementRequest {
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=0)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=0)]
         public string IqaQuery;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=1)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=1)]
         [System.Xml.Serialization.XmlArrayItemAttribute(IsNullable=false)]
         public Drarator.FlexibleFormz.WebToolzServices.ZenKeyValuePair[] QueryString;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=2)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=2)]
         [System.Xml.Serialization.XmlArrayItemAttribute(IsNullable=false)]
         public Drarator.FlexibleFormz.WebToolzServices.ZenKeyValuePair[] ControlsValueDictionary;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=3)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=3)]
         public string Secret;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=4)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=4)]
         public string LoggedInUserId;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=5)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=5)]
         public string OboUserId;
         
         public GetSqlStatementRequest() {
@@ -237,10 +157,10 @@ namespace Drarator.FlexibleFormz.WebToolzServices {
     [System.SerializableAttribute()]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.ServiceModel.MessageContractAttribute(WrapperName="GetSqlStatementResponse", WrapperNamespace="https://ws.drarator.com/Services", IsWrapped=true)]
+    [System.ServiceModel.MessageContractAttribute(WrapperName="GetSqlStatementResponse", WrapperNamespace="http://webtoolz.example/", IsWrapped=true)]
     public partial class GetSqlStatementResponse {
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=0)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=0)]
         public Drarator.FlexibleFormz.WebToolzServices.SqlStatementResult GetSqlStatementResult;
         
         public GetSqlStatementResponse() {
@@ -256,30 +176,30 @@ namespace Drarator.FlexibleFormz.WebToolzServices {
     [System.SerializableAttribute()]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.ServiceModel.MessageContractAttribute(WrapperName="ValuePairsFromIqaQuery", WrapperNamespace="https://ws.drarator.com/Services", IsWrapped=true)]
+    [System.ServiceModel.MessageContractAttribute(WrapperName="ValuePairsFromIqaQuery", WrapperNamespace="http://webtoolz.example/", IsWrapped=true)]
     public partial class ValuePairsFromIqaQueryRequest {
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=0)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=0)]
         public string IqaQuery;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=1)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=1)]
         [System.Xml.Serialization.XmlArrayItemAttribute(IsNullable=false)]
         public Drarator.FlexibleFormz.WebToolzServices.ZenKeyValuePair[] QueryString;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=2)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=2)]
         [System.Xml.Serialization.XmlArrayItemAttribute(IsNullable=false)]
         public Drarator.FlexibleFormz.WebToolzServices.ZenKeyValuePair[] ControlsValueDictionary;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=3)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=3)]
         public string Secret;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=4)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=4)]
         public string LoggedInUserId;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=5)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=5)]
         public string OboUserId;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=6)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=6)]
         public bool CountryRef;
         
         public ValuePairsFromIqaQueryRequest() {
@@ -301,10 +221,10 @@ namespace Drarator.FlexibleFormz.WebToolzServices {
     [System.SerializableAttribute()]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.ServiceModel.MessageContractAttribute(WrapperName="ValuePairsFromIqaQueryResponse", WrapperNamespace="https://ws.drarator.com/Services", IsWrapped=true)]
+    [System.ServiceModel.MessageContractAttribute(WrapperName="ValuePairsFromIqaQueryResponse", WrapperNamespace="http://webtoolz.example/", IsWrapped=true)]
     public partial class ValuePairsFromIqaQueryResponse {
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=0)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=0)]
         public Drarator.FlexibleFormz.WebToolzServices.IqaResultValuePair ValuePairsFromIqaQueryResult;
         
         public ValuePairsFromIqaQueryResponse() {
@@ -320,30 +240,30 @@ namespace Drarator.FlexibleFormz.WebToolzServices {
     [System.SerializableAttribute()]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.ServiceModel.MessageContractAttribute(WrapperName="DataTableFromIqaQuery", WrapperNamespace="https://ws.drarator.com/Services", IsWrapped=true)]
+    [System.ServiceModel.MessageContractAttribute(WrapperName="DataTableFromIqaQuery", WrapperNamespace="http://webtoolz.example/", IsWrapped=true)]
     public partial class DataTableFromIqaQueryRequest {
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=0)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=0)]
         public string iqaQuery;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=1)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=1)]
         [System.Xml.Serialization.XmlArrayItemAttribute(IsNullable=false)]
         public Drarator.FlexibleFormz.WebToolzServices.ZenKeyValuePair[] QueryString;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=2)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=2)]
         [System.Xml.Serialization.XmlArrayItemAttribute(IsNullable=false)]
         public Drarator.FlexibleFormz.WebToolzServices.ZenKeyValuePair[] ControlsValueDictionary;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=3)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=3)]
         public string secret;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=4)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=4)]
         public string LoggedInUserId;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=5)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=5)]
         public string OboUserId;
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=6)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=6)]
         public string text;
         
         public DataTableFromIqaQueryRequest() {
@@ -365,10 +285,10 @@ namespace Drarator.FlexibleFormz.WebToolzServices {
     [System.SerializableAttribute()]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.ServiceModel.MessageContractAttribute(WrapperName="DataTableFromIqaQueryResponse", WrapperNamespace="https://ws.drarator.com/Services", IsWrapped=true)]
+    [System.ServiceModel.MessageContractAttribute(WrapperName="DataTableFromIqaQueryResponse", WrapperNamespace="http://webtoolz.example/", IsWrapped=true)]
     public partial class DataTableFromIqaQueryResponse {
         
-        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="https://ws.drarator.com/Services", Order=0)]
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://webtoolz.example/", Order=0)]
         public Drarator.FlexibleFormz.WebToolzServices.IqaResultDataTable DataTableFromIqaQueryResult;
         
         public DataTableFromIqaQueryResponse() {

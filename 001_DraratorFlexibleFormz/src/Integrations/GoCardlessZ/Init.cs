@@ -20,7 +20,6 @@ using System.Data;
 using System.Threading.Tasks;
 using GoCardless;
 using GoCardless.Services;
-using GoCardless.Errors;
 using GoCardless.Exceptions;
 using System.Xml.Linq;
 using ConfirmRequestJson = Drarator.FlexibleFormz.Integrations.GoCardlessZ.JsonClasses.RedirectFlow.ConfirmRequest;

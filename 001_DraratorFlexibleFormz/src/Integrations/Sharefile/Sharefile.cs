@@ -1,11 +1,5 @@
 using ShareFile.Api.Client;
-using ShareFile.Api.Client.Entities;
 using ShareFile.Api.Client.Models;
-using ShareFile.Api.Client.Requests;
-using ShareFile.Api.Client.Security.Authentication.OAuth2;
-using ShareFile.Api.Client.Transfers;
-using ShareFile.Api.Client.Transfers.Downloaders;
-using ShareFile.Api.Client.Transfers.Uploaders;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;

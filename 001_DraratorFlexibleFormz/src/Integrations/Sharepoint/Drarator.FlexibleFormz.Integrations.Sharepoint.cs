@@ -92,7 +92,7 @@ namespace Drarator.FlexibleFormz.Integrations.Sharepoint
                         var response = client.PostAsync("/" + oauthBaseUrl + "/tokens/OAuth/2", formData);
                         response.Wait();
                         var responseString = response.Result.Content.ReadAsStringAsync().Result;
-                        var json = Beltalia.Newtonsoft.Json.JsonConvert.DeserializeObject<JsonClasses.OAuthResponse>(responseString);
+                        var json = Newtonsoft.Json.JsonConvert.DeserializeObject<JsonClasses.OAuthResponse>(responseString);
                         _accessToken = json.access_token;
 
                         //save accesstoken
@@ -163,7 +163,7 @@ namespace Drarator.FlexibleFormz.Integrations.Sharepoint
                 {
                     ul.Wait();
                     var ulr = ul.Result.Content.ReadAsStringAsync().Result;
-                    var json = Beltalia.Newtonsoft.Json.JsonConvert.DeserializeObject<JsonClasses.FileUploadResponse>(ulr);
+                    var json = Newtonsoft.Json.JsonConvert.DeserializeObject<JsonClasses.FileUploadResponse>(ulr);
 
                     // A success response is wrapped in "d"; an error response has "error" instead,
                     // and that case is handled in the else branch.
@@ -230,7 +230,7 @@ namespace Drarator.FlexibleFormz.Integrations.Sharepoint
                         // The session value is cleared on failure so a later form submit does not
                         // pick up the id of an earlier upload.
                         System.Web.HttpContext.Current.Session["Zen.WT.Sharepoint.FileId"] = string.Empty;
-                        var jsonError = Beltalia.Newtonsoft.Json.JsonConvert.DeserializeObject<JsonClasses.FileUploadResponseError>(ulr);
+                        var jsonError = Newtonsoft.Json.JsonConvert.DeserializeObject<JsonClasses.FileUploadResponseError>(ulr);
                         return jsonError.error.message.value;
                     }
 

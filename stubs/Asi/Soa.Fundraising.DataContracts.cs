@@ -1,0 +1,9 @@
+// Stand-in for the host program's fundraising data contracts (Asi.Soa.Fundraising.DataContracts).
+using Asi.Soa.Commerce.DataContracts;
+
+namespace Asi.Soa.Fundraising.DataContracts
+{
+    public class GiftOrderLineData : OrderLineData { }
+
+    public class GiftItemData : ItemSummaryData { }
+}
