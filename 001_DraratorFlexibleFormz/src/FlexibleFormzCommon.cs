@@ -1,10 +1,8 @@
-using Asi;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.Serialization;
 using Asi.Business.ContentManagement;
-using Asi.Business.ContentManagement.ContentType;
 using Asi.Atom;
 
 

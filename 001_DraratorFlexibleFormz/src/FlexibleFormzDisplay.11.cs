@@ -1,5 +1,4 @@
 using Asi.iBO;
-using Asi.Web.UI;
 using Asi.Web.UI.WebControls;
 using Braintree;
 using System;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Web.UI;
 using Asi.Web.UI.WebControls;
-using Asi.Web.UI.WebControls.Browser;
 using Telerik.Web.UI;
 using System.Linq;
 using System.Net;

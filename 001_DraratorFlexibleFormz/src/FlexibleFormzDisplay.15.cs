@@ -12,7 +12,6 @@ using Asi.Business.ContentManagement;
 using Asi.Web.UI.WebControls;
 using Telerik.Web.UI;
 using Drarator.Library;
-using Asi.Web.Extensions;
 using DetailsView = Asi.Web.UI.WebControls.DetailsView;
 using Image = Asi.Web.UI.WebControls.Image;
 using Label = Asi.Web.UI.WebControls.Label;

@@ -1,7 +1,4 @@
-using Asi.Business.Security;
-using Asi.Web;
 using Asi.Web.UI.WebControls;
-using Asi.Web.UI.WebControls.Data;
 using Braintree;
 using QRCoder;
 using RestSharp;

@@ -8,26 +8,11 @@ using System.Web.UI;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using Asi;
-using Asi.Business.ContentManagement;
-using Asi.Content;
-using Asi.Security.Utility;
 using Asi.Soa.ClientServices;
 using Asi.Soa.Commerce.DataContracts;
 using Asi.Soa.Core.DataContracts;
-using Asi.Web;
-using Asi.Web.Controls;
-using Asi.Web.iCatLogic;
-using Asi.Web.iPart.ContentManagement;
-using Asi.Web.iParts;
-using Asi.Web.Search;
-using Asi.Web.Search.EntityDefinitions;
-using Asi.Web.UI.WebControls;
-using Asi.Web.UI.WebControls.CmsUserControl;
-using Asi.Web.UI.WebControls.CmsUserControl.InputControls;
 using log4net;
 using Telerik.Web.UI;
-using Asi.Web.SessionState;
-using Asi.Content.Orm;
 
 
 namespace Drarator.FlexibleFormz

@@ -9,9 +9,8 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Xml.Linq;
 using AjaxControlToolkit;
-using Asi;
 using Asi.Web.UI.WebControls;
-using Asi.Web.UI.WebControls.SmartControl;
+using static Asi.Web.UI.WebControls.SmartControl;
 using Telerik.Web.UI;
 
 namespace Drarator.FlexibleFormz

@@ -11,7 +11,6 @@ using System.Xml;
 using System.Xml.Serialization;
 using Asi.Soa.Core.DataContracts;
 using Telerik.Web.UI;
-using Asi.Web.UI.WebControls;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.IO.Compression;

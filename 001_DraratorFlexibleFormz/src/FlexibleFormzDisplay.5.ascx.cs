@@ -1,14 +1,6 @@
 namespace Drarator.FlexibleFormz
 {
-    using Asi;
     using log4net;
-    using Asi.Business.ContentManagement;
-    using Asi.Web;
-    using Asi.Web.Caching;
-    using Asi.Web.Content;
-    using Asi.Web.UI.ClientScriptServices;
-    using Asi.Web.UI.WebControls;
-    using Asi.Web.UI.WebControls.ListSource;
     using Microsoft.Web.Administration;
     using Newtonsoft.Json;
     using RestSharp;
@@ -25,7 +17,6 @@ namespace Drarator.FlexibleFormz
     using System.Web.UI;
     using QRCoder;
     using System.Drawing.Imaging;
-    using Asi.Security.Utility;
     using Opayo.IntegrationKit.Standard;
     using StackExchange.Redis;
     using System.ServiceModel.Channels;
@@ -33,7 +24,6 @@ namespace Drarator.FlexibleFormz
     using System.Security.Policy;
     using System.Web.UI.WebControls.WebParts;
     using System.Security.AccessControl;
-    using Asi.Security.System;
     using System.Security.Cryptography;
     using Microsoft.IdentityModel.Tokens;
     using System.ComponentModel.Design;

@@ -4,7 +4,6 @@ using Asi.iBO.Financials;
 using Asi.iBO.SystemConfig;
 using Asi.Soa.Core.DataContracts;
 using Asi.Soa.Membership.DataContracts;
-using Asi.Web;
 using Asi.Web.UI.WebControls;
 using IntelliSoftware;
 using System;

@@ -1,5 +1,5 @@
 // Stand-in for the host program's application context (namespace Asi): the current principal and
-// identity of the request, and the session state of the signed-in web user.
+// identity of the request, the session state of the signed-in web user, the events' registrant context.
 using System.Security.Principal;
 using System.Threading;
 using System.Web;
@@ -30,5 +30,11 @@ namespace Asi
 
             public static bool IsLoggedIn { set => HttpContext.Current.Session["Asi.ContentManagerNet.IsLoggedIn"] = value; }
         }
+    }
+
+    public static class EventRegistrantContext
+    {
+        /// <summary>Drops what is cached of the party's event registrations: nothing is cached here.</summary>
+        public static void RefreshRegistrantContextCache(string partyId) { }
     }
 }

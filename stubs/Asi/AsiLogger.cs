@@ -1,4 +1,4 @@
-// Stand-in for the host program's logger (Asi.AsiLogger): hands on to log4net.
+// Stand-in for the host program's logger (namespace Asi, AsiLogger): hands on to log4net.
 using log4net;
 
 namespace Asi

@@ -1,4 +1,4 @@
-// Stand-in for the host program's common business objects (Asi.Business.Common): documents, groups,
+// Stand-in for the host program's common business objects (namespace Asi.Business.Common): documents, groups,
 // users' roles. Documents are kept in memory for the life of the process and found by path; group
 // members and users' roles likewise.
 using System;
@@ -13,8 +13,6 @@ namespace Asi.Business.Common
     {
         public Guid DocumentKey { get; set; } = Guid.NewGuid();
         public Guid DocumentVersionKey { get; set; } = Guid.NewGuid();
-        /// <summary>The document's own key in the folder hierarchy (a folder's is where copies go).</summary>
-        public Guid HierarchyKey { get; set; } = Guid.NewGuid();
         /// <summary>Where the document is found; a copy has none until it is placed in a folder.</summary>
         public string Path { get; set; }
         public string Name { get; set; }
@@ -31,7 +29,6 @@ namespace Asi.Business.Common
             var copy = (Document)MemberwiseClone();
             copy.DocumentKey = Guid.NewGuid();
             copy.DocumentVersionKey = Guid.NewGuid();
-            copy.HierarchyKey = Guid.NewGuid();
             copy.Path = null;
             return copy;
         }
@@ -66,11 +63,11 @@ namespace Asi.Business.Common
 
     public static class DocumentSystem
     {
-        /// <summary>Stores a copy of the document, named <paramref name="name"/>, in the folder whose hierarchy key is given.</summary>
-        public static void CopyDocument(Guid documentKey, Guid folderHierarchyKey, DataServer dataServer, string name)
+        /// <summary>Stores a copy of the document, named <paramref name="name"/>, in the folder (a document) whose key is given.</summary>
+        public static void CopyDocument(Guid documentKey, Guid folderKey, DataServer dataServer, string name)
         {
             var document = DocumentController.Document(d => d.DocumentKey == documentKey) ?? throw new ArgumentException("Document not found: " + documentKey);
-            var folder = DocumentController.Document(d => d.HierarchyKey == folderHierarchyKey) ?? throw new ArgumentException("Folder not found: " + folderHierarchyKey);
+            var folder = DocumentController.Document(d => d.DocumentKey == folderKey) ?? throw new ArgumentException("Folder not found: " + folderKey);
             var copy = document.GetCopy();
             copy.Name = name;
             copy.Path = folder.Path + "/" + name;

@@ -1,4 +1,4 @@
-// Stand-in for the host program's data layer (Asi.Data).
+// Stand-in for the host program's data layer (namespace Asi.Data).
 using System;
 
 namespace Asi.Data

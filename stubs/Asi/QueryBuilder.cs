@@ -1,4 +1,4 @@
-// Stand-in for the host program's query builder (Asi.QueryBuilder): a query ("IQA") is read from
+// Stand-in for the host program's query builder (namespace Asi.QueryBuilder): a query ("IQA") is read from
 // its document's XML (<Query Source=".."><Column Property=".." Alias=".." Subtotal="true" Link=".." />
 // <Filter Property=".." Value=".." /></Query>) and turned into SQL text from its source, columns
 // and filters.

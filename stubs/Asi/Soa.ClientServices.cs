@@ -1,4 +1,4 @@
-// Stand-in for the host program's client services (Asi.Soa.ClientServices): the entity manager keeps
+// Stand-in for the host program's client services (namespace Asi.Soa.ClientServices): the entity manager keeps
 // the entities it is given in memory for the life of the process and answers finds from them; the
 // cart, event and communication managers work on the entities it holds. Submitting a cart (payment)
 // is declined.

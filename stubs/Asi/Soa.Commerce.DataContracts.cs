@@ -1,4 +1,4 @@
-// Stand-in for the host program's commerce data contracts (Asi.Soa.Commerce.DataContracts):
+// Stand-in for the host program's commerce data contracts (namespace Asi.Soa.Commerce.DataContracts):
 // carts, orders and their lines, invoices, payments and promotions.
 using System.Collections.ObjectModel;
 using Asi.Soa.Core.DataContracts;

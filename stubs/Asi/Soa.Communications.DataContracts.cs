@@ -1,4 +1,4 @@
-// Stand-in for the host program's communication data contracts (Asi.Soa.Communications.DataContracts):
+// Stand-in for the host program's communication data contracts (namespace Asi.Soa.Communications.DataContracts):
 // a communication is a list of output steps, each with its output method and message template.
 using System;
 using System.Collections.ObjectModel;

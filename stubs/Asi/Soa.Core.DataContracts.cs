@@ -1,4 +1,4 @@
-// Stand-in for the host program's core data contracts (Asi.Soa.Core.DataContracts).
+// Stand-in for the host program's core data contracts (namespace Asi.Soa.Core.DataContracts).
 using System;
 using System.Collections;
 using System.Collections.ObjectModel;

@@ -1,4 +1,4 @@
-// Stand-in for the host program's event data contracts (Asi.Soa.Events.DataContracts).
+// Stand-in for the host program's event data contracts (namespace Asi.Soa.Events.DataContracts).
 using System.Collections.ObjectModel;
 using Asi.Soa.Commerce.DataContracts;
 

@@ -1,4 +1,4 @@
-// Stand-in for the host program's fundraising data contracts (Asi.Soa.Fundraising.DataContracts).
+// Stand-in for the host program's fundraising data contracts (namespace Asi.Soa.Fundraising.DataContracts).
 using Asi.Soa.Commerce.DataContracts;
 
 namespace Asi.Soa.Fundraising.DataContracts

@@ -1,4 +1,4 @@
-// Stand-in for the host program's membership data contracts (Asi.Soa.Membership.DataContracts):
+// Stand-in for the host program's membership data contracts (namespace Asi.Soa.Membership.DataContracts):
 // parties (people, organisations) and their ids, names, e-mails, addresses and phones.
 using System;
 using System.Collections.ObjectModel;

@@ -1,5 +1,5 @@
 // Stand-in for the host program's contact business objects (namespace Asi.iBO.ContactManagement).
-// Signing in by web login never lets anyone in here; paying dues is declined.
+// Logging in by web login gives the host's server-side user context; paying dues is declined.
 using System;
 
 namespace Asi.iBO.ContactManagement
@@ -9,8 +9,8 @@ namespace Asi.iBO.ContactManagement
     {
         private CContactUser() { }
 
-        public static CContactUser LoginByWebLogin(string webLogin) =>
-            throw new UnauthorizedAccessException("Login refused for web login '" + webLogin + "'.");
+        /// <summary>The host's server-side user context for a web login (the host asks no password here).</summary>
+        public static CContactUser LoginByWebLogin(string webLogin) => new CContactUser();
     }
 
     public class CContact

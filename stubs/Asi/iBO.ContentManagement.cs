@@ -1,5 +1,4 @@
 // Stand-in for the host program's content management business objects (namespace Asi.iBO.ContentManagement).
-// Signing a principal in as a web user never lets anyone in here.
 using System;
 using System.Security.Principal;
 
@@ -9,7 +8,7 @@ namespace Asi.iBO.ContentManagement
     {
         private CWebUser() { }
 
-        public static CWebUser LoginByPrincipal(IPrincipal principal) =>
-            throw new UnauthorizedAccessException("Login refused for " + principal?.Identity?.Name + ".");
+        /// <summary>The host's server-side user context for the current principal.</summary>
+        public static CWebUser LoginByPrincipal(IPrincipal principal) => new CWebUser();
     }
 }
