@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Web;
+using System.Web.Hosting;
+using Xunit;
+
+namespace Drarator.Tests
+{
+    /// <summary>
+    /// The example site, assembled by example/assemble-site (as ./run-example does) into a temporary
+    /// folder and hosted in this process: one ASP.NET application for the whole test run.
+    /// </summary>
+    public static class SiteHost
+    {
+        /// <summary>Tests that use the site share one application (and its cache): put them in this collection.</summary>
+        public const string Collection = "Example site";
+
+        private static readonly Lazy<TestHost> host = new Lazy<TestHost>(Start);
+
+        public static TestHost Host => host.Value;
+
+        private static TestHost Start()
+        {
+            // CodeBase, not Location: the test runner may run a shadow copy.
+            var assembly = new Uri(typeof(SiteHost).Assembly.CodeBase).LocalPath;
+            var binDir = Path.GetDirectoryName(assembly);
+            var root = binDir;
+            while (!File.Exists(Path.Combine(root, "Drarator.slnx"))) root = Path.GetDirectoryName(root);
+            var site = Path.Combine(Path.GetTempPath(), "drarator-site-" + Guid.NewGuid().ToString("N"));
+
+            // The build configuration of this test assembly (bin/<config>/net48) picks the same build of the part.
+            var assemble = new ProcessStartInfo("bash", $"\"{root}/example/assemble-site\" \"{site}\"") { UseShellExecute = false, RedirectStandardError = true };
+            assemble.EnvironmentVariables["CONFIG"] = Directory.GetParent(binDir).Name;
+            using (var process = Process.Start(assemble))
+            {
+                var error = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                if (process.ExitCode != 0) throw new InvalidOperationException("assemble-site failed: " + error);
+            }
+
+            File.Copy(assembly, Path.Combine(site, "bin", Path.GetFileName(assembly)), true);
+            return (TestHost)ApplicationHost.CreateApplicationHost(typeof(TestHost), "/", site);
+        }
+    }
+
+    [CollectionDefinition(SiteHost.Collection, DisableParallelization = true)]
+    public class SiteCollection { }
+
+    /// <summary>Runs requests inside the site's application domain; keeps the cookies it is given (the session).</summary>
+    public class TestHost : MarshalByRefObject
+    {
+        private readonly Dictionary<string, string> cookies = new Dictionary<string, string>();
+
+        public int Status { get; private set; }
+
+        public override object InitializeLifetimeService() => null;
+
+        /// <summary>Sets (or removes) the licence check's own short-cut: the application cache entry named after the module.</summary>
+        public void SetLicence(string module, bool set)
+        {
+            if (set) HttpRuntime.Cache[module] = true;
+            else HttpRuntime.Cache.Remove(module);
+        }
+
+        public string Get(string page, string query = "") => Send(page, query, null, null);
+
+        /// <summary>Runs one request; a body makes it a POST. Headers are "Name: value".</summary>
+        public string Send(string page, string query, string body, string contentType = "application/x-www-form-urlencoded", params string[] headers)
+        {
+            var output = new StringWriter();
+            var request = new Request(page, query ?? string.Empty, output, body == null ? null : Encoding.UTF8.GetBytes(body), contentType,
+                string.Join("; ", cookies.Select(c => c.Key + "=" + c.Value)), headers);
+            HttpRuntime.ProcessRequest(request);
+            if (!request.Done.WaitOne(TimeSpan.FromMinutes(2))) throw new TimeoutException(page);
+            Status = request.Status;
+            foreach (var cookie in request.SetCookies)
+            {
+                var pair = cookie.Split(';')[0].Split(new[] { '=' }, 2);
+                cookies[pair[0].Trim()] = pair.Length > 1 ? pair[1] : string.Empty;
+            }
+            return output.ToString();
+        }
+
+        private class Request : SimpleWorkerRequest
+        {
+            private readonly byte[] body;
+            private readonly string page, contentType, cookie;
+            private readonly string[][] headers;
+            public readonly ManualResetEvent Done = new ManualResetEvent(false);
+            public readonly List<string> SetCookies = new List<string>();
+            public int Status = 200;
+
+            public Request(string page, string query, TextWriter output, byte[] body, string contentType, string cookie, string[] headers)
+                : base(page, query, output)
+            {
+                this.page = page;
+                this.body = body;
+                this.contentType = contentType;
+                this.cookie = cookie;
+                this.headers = headers.Select(h => h.Split(new[] { ':' }, 2).Select(p => p.Trim()).ToArray()).ToArray();
+            }
+
+            // The base class takes everything after the first '/' of the page for path info: pages in folders need these.
+            public override string GetUriPath() => "/" + page;
+
+            public override string GetFilePath() => "/" + page;
+
+            public override string GetPathInfo() => string.Empty;
+
+            public override string GetFilePathTranslated() => Path.Combine(GetAppPathTranslated(), page.Replace('/', Path.DirectorySeparatorChar));
+
+            public override string GetHttpVerbName() => body == null ? "GET" : "POST";
+
+            public override string GetKnownRequestHeader(int index)
+            {
+                if (index == HeaderCookie && cookie.Length > 0) return cookie;
+                if (body == null) return base.GetKnownRequestHeader(index);
+                if (index == HeaderContentType) return contentType;
+                if (index == HeaderContentLength) return body.Length.ToString();
+                return base.GetKnownRequestHeader(index);
+            }
+
+            public override string GetUnknownRequestHeader(string name) =>
+                headers.FirstOrDefault(h => string.Equals(h[0], name, StringComparison.OrdinalIgnoreCase))?[1];
+
+            public override string[][] GetUnknownRequestHeaders() => headers;
+
+            public override byte[] GetPreloadedEntityBody() => body;
+
+            public override int GetPreloadedEntityBodyLength() => body?.Length ?? 0;
+
+            public override bool IsEntireEntityBodyIsPreloaded() => true;
+
+            public override int ReadEntityBody(byte[] buffer, int size) => 0;
+
+            public override void SendStatus(int statusCode, string statusDescription) => Status = statusCode;
+
+            public override void SendUnknownResponseHeader(string name, string value)
+            {
+                if (string.Equals(name, "Set-Cookie", StringComparison.OrdinalIgnoreCase)) SetCookies.Add(value);
+            }
+
+            public override void SendKnownResponseHeader(int index, string value)
+            {
+                if (index == HeaderSetCookie) SetCookies.Add(value);
+            }
+
+            public override void EndOfRequest()
+            {
+                base.EndOfRequest();
+                Done.Set();
+            }
+        }
+    }
+}
