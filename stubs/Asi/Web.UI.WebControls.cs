@@ -26,26 +26,8 @@ namespace Asi.Web.UI.WebControls
         public Asi.Business.BusinessContainer Container { get; } = new Asi.Business.BusinessContainer();
         protected ResourceManager ResourceManager { get; } = new ResourceManager();
 
-        /// <summary>The part's settings; the host hands each setting to the property of this part of the same name.</summary>
-        public ContentItem ContentItem
-        {
-            get { return _contentItem ?? (_contentItem = CreateContentItem()); }
-            set
-            {
-                _contentItem = value;
-                var common = value as iPartCommonBase;
-                if (common == null) return;
-                foreach (var parameter in common.GetCurrentParameterValues())
-                {
-                    var property = GetType().GetProperty(parameter.Name);
-                    if (property == null || !property.CanWrite) continue;
-                    var current = parameter.CurrentValue;
-                    if (property.PropertyType == typeof(string) && current is IEnumerable && !(current is string))
-                        current = string.Join(",", ((IEnumerable)current).Cast<object>());
-                    property.SetValue(this, current == null || property.PropertyType.IsInstanceOfType(current) ? current : Convert.ChangeType(current, property.PropertyType, CultureInfo.InvariantCulture));
-                }
-            }
-        }
+        /// <summary>The part's settings, made by the part when first asked for.</summary>
+        public ContentItem ContentItem => _contentItem ?? (_contentItem = CreateContentItem());
 
         public virtual void PreCommit(PreCommitArgs e) { }
         protected virtual void OnCommandButtonClick(object sender, CommandButtonEventArgs e) { }

@@ -15,6 +15,7 @@ namespace Drarator.Tests
         [Fact]
         public void ThePageShowsTheLicenceMessage()
         {
+            SiteHost.ExampleSettings();
             var host = SiteHost.Host;
             host.SetLicence("FlexiFormz", false);
 
@@ -28,6 +29,7 @@ namespace Drarator.Tests
         [Fact]
         public void BehindTheLicenceTheFormsControlsAreRendered()
         {
+            SiteHost.ExampleSettings();
             var host = SiteHost.Host;
             host.SetLicence("FlexiFormz", true);
             try

@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
+using Drarator.FlexibleFormz;
 using Xunit;
 
 namespace Drarator.Tests
@@ -24,6 +25,31 @@ namespace Drarator.Tests
 
         public static TestHost Host => host.Value;
 
+        /// <summary>The assembled site's folder.</summary>
+        public static string SiteDir { get; private set; }
+
+        /// <summary>The repository's root.</summary>
+        public static string Root { get; private set; }
+
+        /// <summary>Writes the part's settings (a FlexibleFormzCommon, as the example page reads them) for the next requests.</summary>
+        public static void Settings(FlexibleFormzCommon settings)
+        {
+            var _ = Host;
+            using (var file = File.Create(Path.Combine(SiteDir, "App_Data", "FlexibleFormz.xml")))
+                new System.Runtime.Serialization.DataContractSerializer(typeof(FlexibleFormzCommon)).WriteObject(file, settings);
+        }
+
+        /// <summary>Puts back the example's own settings.</summary>
+        public static void ExampleSettings()
+        {
+            var _ = Host;
+            File.Copy(Path.Combine(Root, "example", "App_Data", "FlexibleFormz.xml"), Path.Combine(SiteDir, "App_Data", "FlexibleFormz.xml"), true);
+        }
+
+        /// <summary>Settings holding just these controls (and the detailed error log on).</summary>
+        public static void Settings(params CoDefinition.ControlCollection[] controls) =>
+            Settings(new FlexibleFormzCommon { HideErrorMessage = true, ListControlCollection = controls.ToList() });
+
         private static TestHost Start()
         {
             // CodeBase, not Location: the test runner may run a shadow copy.
@@ -31,7 +57,8 @@ namespace Drarator.Tests
             var binDir = Path.GetDirectoryName(assembly);
             var root = binDir;
             while (!File.Exists(Path.Combine(root, "Drarator.slnx"))) root = Path.GetDirectoryName(root);
-            var site = Path.Combine(Path.GetTempPath(), "drarator-site-" + Guid.NewGuid().ToString("N"));
+            Root = root;
+            var site = SiteDir = Path.Combine(Path.GetTempPath(), "drarator-site-" + Guid.NewGuid().ToString("N"));
 
             // The build configuration of this test assembly (bin/<config>/net48) picks the same build of the part.
             var assemble = new ProcessStartInfo("bash", $"\"{root}/example/assemble-site\" \"{site}\"") { UseShellExecute = false, RedirectStandardError = true };
@@ -68,6 +95,55 @@ namespace Drarator.Tests
         }
 
         public string Get(string page, string query = "") => Send(page, query, null, null);
+
+        /// <summary>Runs code in the site's application domain, where the host stand-in keeps its data (a lambda that captures nothing; values go in args).</summary>
+        private bool warm;
+
+        public object Run(Func<object[], object> code, params object[] args) => code(args);
+
+        /// <summary>
+        /// Runs the example page (Default.aspx) with the query, and once it has loaded calls code on its form part;
+        /// gives back code's result and the page's output.
+        /// </summary>
+        public object[] RunOnPart(string query, Func<Drarator.FlexibleFormz.FlexibleFormzDisplay, object[], object> code, params object[] args)
+        {
+            // A first request through the whole pipeline compiles the site's pages.
+            if (!warm) warm = Get("Default.aspx") != null;
+            var output = new StringWriter();
+            var context = new HttpContext(new Request("Default.aspx", query ?? string.Empty, output, null, null, string.Empty, new string[0]));
+            System.Web.SessionState.SessionStateUtility.AddHttpSessionStateToContext(context, new System.Web.SessionState.HttpSessionStateContainer(
+                "test", new System.Web.SessionState.SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true,
+                HttpCookieMode.UseCookies, System.Web.SessionState.SessionStateMode.InProc, false));
+            HttpContext.Current = context;
+            var page = (System.Web.UI.Page)System.Web.Compilation.BuildManager.CreateInstanceFromVirtualPath("~/Default.aspx", typeof(System.Web.UI.Page));
+            object result = null;
+            page.LoadComplete += (sender, e) =>
+                result = code(Drarator.FlexibleFormz.ControlUtilities.FindDescendants<Drarator.FlexibleFormz.FlexibleFormzDisplay>(page).First(), args);
+            try
+            {
+                page.ProcessRequest(context);
+            }
+            catch (ThreadAbortException)
+            {
+                Thread.ResetAbort();
+            }
+            catch (HttpUnhandledException e)
+            {
+                throw new InvalidOperationException(e.InnerException.ToString());
+            }
+            finally
+            {
+                context.Response.Flush();
+                HttpContext.Current = null;
+            }
+            Status = context.Response.StatusCode;
+            return new[] { result, output.ToString() };
+        }
+
+        /// <summary>Calls a private method of the form part.</summary>
+        public static object Call(Drarator.FlexibleFormz.FlexibleFormzDisplay part, string method, params object[] args) =>
+            typeof(Drarator.FlexibleFormz.FlexibleFormzDisplay).GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public,
+                null, args.Select(a => a.GetType()).ToArray(), null).Invoke(part, args);
 
         /// <summary>Runs one request; a body makes it a POST. Headers are "Name: value".</summary>
         public string Send(string page, string query, string body, string contentType = "application/x-www-form-urlencoded", params string[] headers)
