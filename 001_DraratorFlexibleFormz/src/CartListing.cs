@@ -74,6 +74,7 @@ namespace Drarator.FlexibleFormz
                 // InvalidOperationException. Currency is taken from the unit price.
                 cartListing.UnitPrice = line.UnitPrice.Value.Amount;
                 cartListing.QuantityOrdered = line.QuantityOrdered.Value.Amount;
+                cartListing.Amount = line.UnitPrice.Value.Amount;
                 cartListing.Currency = line.UnitPrice.Value.Currency;
 
                 cartListing.Cart.Add(cartListing);

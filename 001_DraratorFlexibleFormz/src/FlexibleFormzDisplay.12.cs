@@ -154,6 +154,10 @@ namespace Drarator.FlexibleFormz
                                         command.Parameters.AddWithValue(control.SpParameter, GoCardlessCompleteMandateRedirectFlow());
                                         break;
                                     case "GoCardlessChangeSubscription":
+                                        using (Drarator.FlexibleFormz.Integrations.GoCardlessZ.Init init = new Drarator.FlexibleFormz.Integrations.GoCardlessZ.Init())
+                                        {
+                                            command.Parameters.AddWithValue(control.SpParameter, init.ChangeSubscriptionInGoCardless());
+                                        }
                                         break;
                                     case "IqaGetSqlCommandText":
                                         using (Drarator.FlexibleFormz.WebToolzServices.ServicesSoapClient client = WebToolzServicesClient())
@@ -368,7 +372,7 @@ namespace Drarator.FlexibleFormz
                                         }
                                         break;
                                     case "HiddenField":
-                                        HiddenField hField = LicScreen.FindDescendants<HiddenField>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        HiddenField hField = LicScreen.FindDescendants<HiddenField>().First(p => p.ID == control.Label);
                                         command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(hField.Value) : hField.Value));
                                         hField.Dispose();
                                         break;
@@ -593,7 +597,7 @@ namespace Drarator.FlexibleFormz
                                         List<String> rbYeses = new List<string>();
                                         for (var iCount = 0; iCount < rbCount.Count(); iCount++)
                                         {
-                                            BusinessRadioButtonList rb = LicScreen.FindDescendants<BusinessRadioButtonList>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N") + "_rb" + iCount));
+                                            BusinessRadioButtonList rb = LicScreen.FindDescendants<BusinessRadioButtonList>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N") + "_" + iCount));
                                             rbYeses.Add(control.EncryptData ? crypto.Encrypt(rb.SelectedValue) : rb.SelectedValue);
                                         }
                                         command.Parameters.AddWithValue(control.SpParameter, string.Join(",", rbYeses.ToList()));
@@ -1027,6 +1031,7 @@ namespace Drarator.FlexibleFormz
                                         IboCreateGiftTransaction(command.Parameters[control.SpParameter].Value.ToString());
                                         break;
                                     case "iBoCreateBatch":
+                                        IboCreateBatch(command.Parameters[control.SpParameter].Value.ToString());
                                         break;
                                     case "GetPassword":
                                         Session["WebToolzPassword"] = GetPasswordByUsername(command.Parameters[control.SpParameter].Value.ToString());

@@ -70,7 +70,10 @@ namespace Drarator.FlexibleFormz
                     SingleLogoutServiceUrl = cc.ShowHide,
                     PartnerCertificateFile = cc.AllowedFileExtensions,
                     LocalCertificateFile = cc.DataAttributes,
-                    LocalCertificatePassword = cc.Dll
+                    LocalCertificatePassword = cc.Dll,
+                    IdpEntityId = cc.Class,
+                    UserName = Asi.AppContext.CurrentIdentity.LoginIdentity,
+                    Attributes = new Dictionary<string, string>()
                 };
                 HttpContext.Current.Session["CanvasSettings" + btn.ID] = cs;
                 Response.Redirect(WtBaseUrl() + "iParts/Drarator/Flexible%20Formz/SAML/PassThroughLogin.aspx" + "?guid=" + btn.ID, false);

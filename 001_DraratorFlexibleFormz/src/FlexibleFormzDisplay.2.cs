@@ -405,7 +405,7 @@ namespace Drarator.FlexibleFormz
                     Criteria = new CriteriaDataCollection
                     {
                         CriteriaData.Equal("UserId", xDoc.Descendants("UserId").FirstOrDefault().Value),
-                        CriteriaData.Equal("UpdatedBy", xDoc.Descendants("UserId").FirstOrDefault().Value)
+                        CriteriaData.Equal("UpdatedBy", xDoc.Descendants("UpdatedById").FirstOrDefault().Value)
                     }
                 };
                 var cart = entityManager.Find(query);
@@ -434,7 +434,7 @@ namespace Drarator.FlexibleFormz
                     {
                         cartResult = (CartData)results.Entity;
 
-                        var resultIdsString = "<InvoiceIds>" + string.Join("</InvoiceId><InvoiceId>", cartResult.ComboOrder.Invoices.Select(i => i.InvoiceId).ToList()) + "<InvoiceIds>";
+                        var resultIdsString = "<InvoiceIds><InvoiceId>" + string.Join("</InvoiceId><InvoiceId>", cartResult.ComboOrder.Invoices.Select(i => i.InvoiceId).ToList()) + "</InvoiceId></InvoiceIds>";
                         var orderNumberString = "<OrderNumber>" + (cartResult.ComboOrder.Order.OrderNumber ?? string.Empty) + "</OrderNumber>";
                         Session["Beltalia.WebToolz.Cart.ResultsId"] = "<CartResults>" + resultIdsString + orderNumberString + "</CartResults>";
                         Session["Asi.Web.iParts.Commerce.OrderConfirmationDisplay.ComboOrder"] = Asi.Utilities.DataHelpers.SerializeToJsonString(cartResult.ComboOrder);
@@ -477,8 +477,8 @@ namespace Drarator.FlexibleFormz
                     Session["Asi.Web.iParts.Commerce.OrderConfirmationDisplay.ComboOrder"] =
                         Asi.Utilities.DataHelpers.SerializeToJsonString(results.Entity.ComboOrder);
                     Session["Asi.Web.iParts.Commerce.OrderConfirmationDisplay.EmailTo"] = "SoldToEmailAddress";
-                    var resultIdsString = "<InvoiceIds>" + string.Join("</InvoiceId><InvoiceId>", comboOrder.Invoices.Select(i => i.InvoiceId).ToList()) + "<InvoiceIds>";
-                    var orderNumberString = "<OrderNumber>" + (comboOrder.Order.OrderNumber ?? string.Empty) + "</OrderNumber>";
+                    var resultIdsString = "<InvoiceIds><InvoiceId>" + string.Join("</InvoiceId><InvoiceId>", results.Entity.ComboOrder.Invoices.Select(i => i.InvoiceId).ToList()) + "</InvoiceId></InvoiceIds>";
+                    var orderNumberString = "<OrderNumber>" + (results.Entity.ComboOrder.Order.OrderNumber ?? string.Empty) + "</OrderNumber>";
 
                     Session["Beltalia.WebToolz.Cart.ResultsId"] = "<CartResults>" + resultIdsString + orderNumberString + "</CartResults>";
                 }

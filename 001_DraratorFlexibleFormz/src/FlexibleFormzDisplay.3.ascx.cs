@@ -589,7 +589,7 @@ namespace Drarator.FlexibleFormz
                                 if (!createRightColumn)
                                     leftColumn.Controls.Add(new StyledLabel { RenderPanelField = true, Text = lic.ErrorMessage });
                                 else
-                                    leftColumn.Controls.Add(new StyledLabel { RenderPanelField = true, Text = lic.ErrorMessage });
+                                    rightColumn.Controls.Add(new StyledLabel { RenderPanelField = true, Text = lic.ErrorMessage });
                             }
                             else
                             {
@@ -1502,7 +1502,7 @@ namespace Drarator.FlexibleFormz
                             // field so that the first postback carries it.
                             myGridViewComboBox.OnClientLoad = "function (sender, args){sender.updateClientState();}";
                             var myComboBox = myGridViewComboBox;
-                            myComboBox.CssClass = mapControl.CssClass;
+                            myComboBox.CssClass += mapControl.CssClass;
 
                             if (!string.IsNullOrEmpty(mapControl.DataAttributes))
                             {

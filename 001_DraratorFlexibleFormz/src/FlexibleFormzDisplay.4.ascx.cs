@@ -137,11 +137,11 @@ namespace Drarator.FlexibleFormz
 
                                 case "RadioButtonList":
                                     {
-                                        var controls = ControlUtilities.FindDescendants<HiddenField>(LicScreen).Where(x => x.ID == control.ControlId.ToString("N")).First().Value.ToString().Split('|');
+                                        var controls = ControlUtilities.FindDescendants<HiddenField>(LicScreen).Where(x => x.ID == "rblHiddenList" + control.ControlId.ToString("N")).First().Value.ToString().Split('|');
                                         var groupValues = new List<string>();
                                         foreach (var item in controls)
                                         {
-                                            BusinessRadioButtonList rblist = ControlUtilities.FindDescendants<BusinessRadioButtonList>(LicScreen).Where(rbl => rbl.GroupName == item).First();
+                                            BusinessRadioButtonList rblist = ControlUtilities.FindDescendants<BusinessRadioButtonList>(LicScreen).Where(rbl => rbl.ID == control.ControlId.ToString("N") + "_" + groupValues.Count).First();
                                             groupValues.Add(rblist.SelectedValue);
                                         }
 

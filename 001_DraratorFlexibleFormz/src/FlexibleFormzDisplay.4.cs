@@ -394,10 +394,6 @@ namespace Drarator.FlexibleFormz
                     batch = b;
                     batchExists = true;
                 }
-                else
-                {
-                    batch.Save();
-                }
             }
 
             if (!batchExists)

@@ -261,7 +261,7 @@ namespace Drarator.FlexibleFormz
                 EntityManager entityManager = new EntityManager("manager");
                 QueryData query = new QueryData("Party") { Criteria = new CriteriaDataCollection { CriteriaData.Equal("PartyId", id) } };
                 PartyData partyData = entityManager.Find(query).Result[0] as PartyData;
-                string email = partyData.Emails.Any() ? partyData.Emails.FirstOrDefault(e => e.IsPrimary || !e.IsPrimary).Address : Guid.NewGuid().ToString("N") + "@placeholder.email";
+                string email = partyData.Emails.Any() ? (partyData.Emails.FirstOrDefault(e => e.IsPrimary) ?? partyData.Emails.First()).Address : Guid.NewGuid().ToString("N") + "@placeholder.email";
                 MembershipCreateStatus membershipCreateStatus;
                 MembershipUser membershipUser = Membership.Provider.CreateUser(username, password, email, string.Empty, string.Empty, true, SecurityHelper.GetContactKeyForSelectedImisId(id).ToString(), out membershipCreateStatus);
                 if (membershipUser == null || !membershipUser.IsApproved)

@@ -34,14 +34,14 @@ namespace Drarator.FlexibleFormz
                 {
                     if (LicScreen.FindDescendants<BusinessTextBox>().Any())
                     {
-                        var get = LicScreen.FindDescendants<BusinessTextBox>().FirstOrDefault(i => i.ID == key);
+                        var get = LicScreen.FindDescendants<BusinessTextBox>().FirstOrDefault(i => i.ID == controlData.ControlId.ToString("N"));
                         if (get != null)
                             control.Values = control.Values.Replace("[[" + key + "]]", ToScriptStringContent(get.Text));
                     }
 
                     if (LicScreen.FindDescendants<BusinessDropDownList>().Any())
                     {
-                        var get = LicScreen.FindDescendants<BusinessDropDownList>().FirstOrDefault(i => i.ID == key);
+                        var get = LicScreen.FindDescendants<BusinessDropDownList>().FirstOrDefault(i => i.ID == controlData.ControlId.ToString("N"));
                         if (get != null)
                             control.Values = control.Values.Replace("[[" + key + "]]", ToScriptStringContent(get.SelectedValue));
                     }

@@ -1,7 +1,7 @@
 // Stand-in for the host program's client services (namespace Asi.Soa.ClientServices): the entity manager keeps
 // the entities it is given in memory for the life of the process and answers finds from them; the
 // cart, event and communication managers work on the entities it holds. Submitting a cart (payment)
-// is declined.
+// is declined unless a test makes it paid.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -110,8 +110,20 @@ namespace Asi.Soa.ClientServices
             lock (Entities) Entities.RemoveAll(e => SameEntity(e, entity));
         }
 
-        /// <summary>Submitting a cart takes its payments: declined here.</summary>
-        public ValidateResultsData Execute(CartSubmissionRequest request) => Result(request.Cart, "Payment declined.");
+        /// <summary>Only a test's own call sets this: carts submitted meanwhile are paid.</summary>
+        public static bool PaymentsPaid;
+
+        /// <summary>Submitting a cart takes its payments: declined here, unless a test made them paid; a paid one gives the
+        /// submitted order (numbered, one invoice), the cart itself left as it was.</summary>
+        public ValidateResultsData Execute(CartSubmissionRequest request)
+        {
+            if (!PaymentsPaid) return Result(request.Cart, "Payment declined.");
+            var id = Interlocked.Increment(ref _lastId).ToString(CultureInfo.InvariantCulture);
+            var combo = request.Cart.ComboOrder;
+            return Result(new CartData { CartId = request.Cart.CartId, UserId = request.Cart.UserId, ComboOrder = new ComboOrderData { Currency = combo.Currency,
+                Order = new OrderData { OrderNumber = id, Currency = combo.Order.Currency, Lines = combo.Order.Lines, SoldToCustomerParty = combo.Order.SoldToCustomerParty },
+                Invoices = { new InvoiceSummaryData { InvoiceId = id, InvoiceNumber = id, Balance = new MonetaryAmountData(0, combo.Currency) } }, Payments = combo.Payments } }, null);
+        }
     }
 
     /// <summary>The cart of one party, kept by the entity manager (a new empty one is stored on first use).</summary>

@@ -220,7 +220,6 @@ namespace Asi.Web.UI.WebControls
         public bool DisplayCaption { get; set; }
         public SmartControl.ControlPosition PositionCaption { get; set; }
         public bool RenderPanelField { get; set; }
-        public string GroupName { get; set; }
         protected override void Render(HtmlTextWriter writer) { SmartField.Render(writer, this, Caption, DisplayCaption, PositionCaption, RenderPanelField, base.Render); }
     }
 

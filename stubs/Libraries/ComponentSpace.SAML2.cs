@@ -1,5 +1,5 @@
 // Stand-in for ComponentSpace.SAML2 (SAML single sign-on): takes the configuration and signs
-// nobody in; InitiateSSO sends no assertion.
+// nobody in; InitiateSSO sends no assertion, it writes whom and where it was asked for.
 using System.Collections.Generic;
 using System.Web;
 using ComponentSpace.SAML2.Configuration;
@@ -13,7 +13,8 @@ namespace ComponentSpace.SAML2
 
     public static class SAMLIdentityProvider
     {
-        public static void InitiateSSO(HttpResponse httpResponse, string userName, IDictionary<string, string> attributes, string relayState, string partnerServiceProvider) { }
+        public static void InitiateSSO(HttpResponse httpResponse, string userName, IDictionary<string, string> attributes, string relayState, string partnerServiceProvider) =>
+            httpResponse.Write(HttpUtility.HtmlEncode("SAML sign-on of " + userName + " to " + partnerServiceProvider + " not sent: no identity provider here."));
     }
 }
 

@@ -15,6 +15,7 @@ namespace Drarator.FlexibleFormz.AsyncPages
 		protected HtmlForm form1;
 
 		private readonly BackgroundWorker groupUpdater = new BackgroundWorker();
+		private readonly System.Threading.ManualResetEvent groupsUpdated = new System.Threading.ManualResetEvent(false);
 
 		protected void Page_Load(object sender, EventArgs e)
 		{
@@ -23,6 +24,8 @@ namespace Drarator.FlexibleFormz.AsyncPages
 			{
 				groupUpdater.DoWork += GroupUpdater_DoWork;
 				groupUpdater.RunWorkerAsync(iqaDefinition);
+				// Mono does not hold an async page for the worker: wait, so its writes come before the page's markup.
+				groupsUpdated.WaitOne();
 			}
 		}
 
@@ -46,7 +49,7 @@ namespace Drarator.FlexibleFormz.AsyncPages
 					Response.Write(HttpUtility.HtmlEncode(string.Format("{0}, InnerMessage: {1}", publishEx.Message, publishEx.InnerException)));
 				}
 			}
-
+			groupsUpdated.Set();
 		}
 	}
 }

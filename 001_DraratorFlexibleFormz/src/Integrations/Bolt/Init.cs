@@ -80,7 +80,7 @@ namespace Drarator.FlexibleFormz.Integrations.Bolt
                 Requests++;
                 var spanSince = currentTime.Subtract(LastRequest);
 
-                if(Requests == _numberOfRequests && spanSince.Seconds <= _span)
+                if(Requests == _numberOfRequests && spanSince.TotalSeconds <= _span)
                 {
                     // Sleeps until the current window ends, plus one second. If 40 seconds have
                     // passed since LastRequest, this is (60 - 40 + 1) * 1000 = 21000 ms. The int
@@ -95,8 +95,9 @@ namespace Drarator.FlexibleFormz.Integrations.Bolt
                     LastRequest = currentTime;
                     Requests = 0;
                 }
-                else if(spanSince.Seconds > _span)
+                else if(spanSince.TotalSeconds > _span)
                 {
+                    LastRequest = currentTime;
                     Requests = 0;
                 }
             }
