@@ -17,20 +17,8 @@ namespace Drarator.Tests
     public class CommerceActionTests
     {
         /// <summary>Runs code on the form part behind the licence check's short-cut.</summary>
-        internal static object[] OnPart(Func<FlexibleFormzDisplay, object[], object> code, params object[] args)
-        {
-            SiteHost.Settings(new CoDefinition.ControlCollection("Name", CoDefinition.TextBox));
-            var host = SiteHost.Host;
-            host.SetLicence("FlexiFormz", true);
-            try
-            {
-                return host.RunOnPart("", code, args);
-            }
-            finally
-            {
-                host.SetLicence("FlexiFormz", false);
-            }
-        }
+        internal static object[] OnPart(Func<FlexibleFormzDisplay, object[], object> code, params object[] args) =>
+            SiteHost.OnPart(null, code, args);
 
         internal static List<string> Errors(FlexibleFormzDisplay part) =>
             (List<string>)typeof(FlexibleFormzDisplay).GetField("_errorOutputs", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(part);

@@ -17,20 +17,8 @@ namespace Drarator.Tests
     public class ContactActionTests
     {
         // Runs the example page behind the licence and calls code on the part; gives back its result.
-        private static object OnPart(Func<FlexibleFormzDisplay, object[], object> code, params object[] args)
-        {
-            SiteHost.Settings(new CoDefinition.ControlCollection("Name", CoDefinition.TextBox));
-            var host = SiteHost.Host;
-            host.SetLicence("FlexiFormz", true);
-            try
-            {
-                return host.RunOnPart("", code, args)[0];
-            }
-            finally
-            {
-                host.SetLicence("FlexiFormz", false);
-            }
-        }
+        private static object OnPart(Func<FlexibleFormzDisplay, object[], object> code, params object[] args) =>
+            SiteHost.OnPart(null, code, args)[0];
 
         private static string Errors(FlexibleFormzDisplay part) =>
             string.Join("|", (List<string>)typeof(FlexibleFormzDisplay).GetField("_errorOutputs", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(part));

@@ -74,20 +74,8 @@ namespace Drarator.Tests
             }
         }
 
-        public static object[] Part(Func<FlexibleFormzDisplay, object[], object> code, params object[] args)
-        {
-            SiteHost.Settings(new CoDefinition.ControlCollection("Name", CoDefinition.TextBox));
-            var host = SiteHost.Host;
-            host.SetLicence("FlexiFormz", true);
-            try
-            {
-                return host.RunOnPart("", code, args);
-            }
-            finally
-            {
-                host.SetLicence("FlexiFormz", false);
-            }
-        }
+        public static object[] Part(Func<FlexibleFormzDisplay, object[], object> code, params object[] args) =>
+            SiteHost.OnPart(null, code, args);
     }
 
     [Collection(SiteHost.Collection)]

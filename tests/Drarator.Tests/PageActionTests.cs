@@ -15,22 +15,10 @@ namespace Drarator.Tests
         private const string First = "5a1e0c2b7d4f4e6a9b3c1d2e3f4a5b61", Second = "5a1e0c2b7d4f4e6a9b3c1d2e3f4a5b62";
 
         // Runs the example page behind the licence with the form's controls and calls code on the part; gives back its result and the page.
-        private static object[] OnPart(Func<FlexibleFormzDisplay, object[], object> code, params object[] args)
-        {
-            SiteHost.Settings(new CoDefinition.ControlCollection(Guid.Parse(First), "First", CoDefinition.TextBox),
+        private static object[] OnPart(Func<FlexibleFormzDisplay, object[], object> code, params object[] args) =>
+            SiteHost.OnPart(new[] { new CoDefinition.ControlCollection(Guid.Parse(First), "First", CoDefinition.TextBox),
                 new CoDefinition.ControlCollection(Guid.Parse(Second), "Second", CoDefinition.TextBox),
-                new CoDefinition.ControlCollection("Map", CoDefinition.GoogleMaps) { Length = 7, Values = "51.5", DataAttributes = "-0.12" });
-            var host = SiteHost.Host;
-            host.SetLicence("FlexiFormz", true);
-            try
-            {
-                return host.RunOnPart("", code, args);
-            }
-            finally
-            {
-                host.SetLicence("FlexiFormz", false);
-            }
-        }
+                new CoDefinition.ControlCollection("Map", CoDefinition.GoogleMaps) { Length = 7, Values = "51.5", DataAttributes = "-0.12" } }, code, args);
 
         [Fact]
         public void InsertSomethingIntoHeadPutsTheTagsIntoThePagesHead()

@@ -13,20 +13,8 @@ namespace Drarator.Tests
     public class PaymentTests
     {
         /// <summary>Runs code on the form part (settings: the given controls, else one text box) behind the licence check's short-cut.</summary>
-        internal static object[] OnPart(CoDefinition.ControlCollection[] controls, Func<FlexibleFormzDisplay, object[], object> code, params object[] args)
-        {
-            SiteHost.Settings(controls ?? new[] { new CoDefinition.ControlCollection("Name", CoDefinition.TextBox) });
-            var host = SiteHost.Host;
-            host.SetLicence("FlexiFormz", true);
-            try
-            {
-                return host.RunOnPart("", code, args);
-            }
-            finally
-            {
-                host.SetLicence("FlexiFormz", false);
-            }
-        }
+        internal static object[] OnPart(CoDefinition.ControlCollection[] controls, Func<FlexibleFormzDisplay, object[], object> code, params object[] args) =>
+            SiteHost.OnPart(controls, code, args);
 
         internal static string Errors(FlexibleFormzDisplay part) =>
             string.Join("|", (List<string>)typeof(FlexibleFormzDisplay).GetField("_errorOutputs", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(part));

@@ -39,6 +39,21 @@ namespace Drarator.Tests
                 new System.Runtime.Serialization.DataContractSerializer(typeof(FlexibleFormzCommon)).WriteObject(file, settings);
         }
 
+        /// <summary>Runs code on the form part (settings: these controls, else one text box) behind the licence check's own short-cut.</summary>
+        public static object[] OnPart(CoDefinition.ControlCollection[] controls, Func<FlexibleFormzDisplay, object[], object> code, params object[] args)
+        {
+            Settings(controls ?? new[] { new CoDefinition.ControlCollection("Name", CoDefinition.TextBox) });
+            host.Value.SetLicence("FlexiFormz", true);
+            try
+            {
+                return host.Value.RunOnPart("", code, args);
+            }
+            finally
+            {
+                host.Value.SetLicence("FlexiFormz", false);
+            }
+        }
+
         /// <summary>Puts back the example's own settings.</summary>
         public static void ExampleSettings()
         {
