@@ -42,50 +42,16 @@ namespace Drarator.FlexibleFormz
         private void D2LGetGrade(string d2lXmlString)
         {
             if (!_d2lLicenseValid) return;
-            if (string.IsNullOrEmpty(d2lXmlString)) return;
+            XDocument d2lXml = D2LXml(d2lXmlString, "D2L Grade");
+            if (d2lXml == null) return;
 
-            XDocument d2lXml = new XDocument();
+            string userId = d2lXml.Descendants("UserId").FirstOrDefault()?.Value;
+            string courseId = d2lXml.Descendants("CourseId").FirstOrDefault()?.Value;
 
-            try
-            {
-                d2lXml = XDocument.Parse(d2lXmlString);
-            }
-            catch (Exception e)
-            {
-                _errorOutputs.Add(string.Format("D2L Grade XML: {0}<br>{1}", e.Message, e.InnerException));
-                return;
-            }
+            RestSharp.IRestResponse response = D2LGet(d2lXml, "/GetGradesByUser?user_id=" + userId + "&orgUnitId=" + courseId);
 
-            if (!d2lXml.Descendants("Username").Any() || !d2lXml.Descendants("Password").Any() ||
-                !d2lXml.Descendants("Url").Any())
-            {
-                _errorOutputs.Add("D2L Grade XML: Definition is not correct. Important tags are missing.");
-            }
-            else
-            {
-                string usernamepassword =
-                    Convert.ToBase64String(
-                        Encoding.GetEncoding("ISO-8859-1")
-                            .GetBytes(d2lXml.Descendants("Username").FirstOrDefault().Value + ":" +
-                                      new CCrypto()
-                                          .Decrypt(d2lXml.Descendants("Password").FirstOrDefault().Value)));
-
-                string userId = d2lXml.Descendants("UserId").FirstOrDefault()?.Value;
-                string courseId = d2lXml.Descendants("CourseId").FirstOrDefault()?.Value;
-
-                var client = new RestSharp.RestClient(d2lXml.Descendants("Url").First().Value +
-                                                      "/GetGradesByUser?user_id=" + userId +
-                                                      "&orgUnitId=" + courseId);
-
-                var request = new RestSharp.RestRequest(RestSharp.Method.GET);
-                request.AddHeader("cache-control", "no-cache");
-                request.AddHeader("authorization", "Basic " + usernamepassword);
-
-                RestSharp.IRestResponse response = client.Execute(request);
-
-                if (response.StatusCode == HttpStatusCode.OK)
-                    D2LStoreGrade(response.Content.ToString(), courseId, userId);
-            }
+            if (response.StatusCode == HttpStatusCode.OK)
+                D2LStoreGrade(response.Content.ToString(), courseId, userId);
         }
 
         /// <summary>
@@ -95,9 +61,30 @@ namespace Drarator.FlexibleFormz
         private void D2LSingleSignOn(string d2lXmlString)
         {
             if (!_d2lLicenseValid) return;
-            if (string.IsNullOrEmpty(d2lXmlString)) return;
+            XDocument d2lXml = D2LXml(d2lXmlString, "D2L Single Sign On");
+            if (d2lXml == null) return;
 
-            XDocument d2lXml = new XDocument();
+            RestSharp.IRestResponse response = D2LGet(d2lXml, "/GetSingleSignOnUrl?user_id=" +
+                                                              d2lXml.Descendants("UserId").FirstOrDefault()?.Value +
+                                                              "&orgUnitId=" +
+                                                              d2lXml.Descendants("CourseId").FirstOrDefault()?.Value);
+
+            // The address may come back as plain text or as a JSON string in quotes.
+            if (response.StatusCode == HttpStatusCode.OK)
+                Response.Redirect(response.Content.Trim().Trim('"'), false);
+            else
+                _errorOutputs.Add("D2L Single Sign On: " + (int)response.StatusCode + " " + response.ErrorMessage);
+        }
+
+        /// <summary>
+        /// The XML the procedure handed back, when it parses and holds Username, Password and Url;
+        /// otherwise null, with the error added under the action's name.
+        /// </summary>
+        private XDocument D2LXml(string d2lXmlString, string name)
+        {
+            if (string.IsNullOrEmpty(d2lXmlString)) return null;
+
+            XDocument d2lXml;
 
             try
             {
@@ -105,42 +92,40 @@ namespace Drarator.FlexibleFormz
             }
             catch (Exception e)
             {
-                _errorOutputs.Add(string.Format("D2L Single Sign On XML: {0}<br>{1}", e.Message, e.InnerException));
-                return;
+                _errorOutputs.Add(string.Format("{0} XML: {1}<br>{2}", name, e.Message, e.InnerException));
+                return null;
             }
 
             if (!d2lXml.Descendants("Username").Any() || !d2lXml.Descendants("Password").Any() ||
                 !d2lXml.Descendants("Url").Any())
             {
-                _errorOutputs.Add("D2L Single Sign On XML: Definition is not correct. Important tags are missing.");
+                _errorOutputs.Add(name + " XML: Definition is not correct. Important tags are missing.");
+                return null;
             }
-            else
-            {
-                string usernamepassword =
-                    Convert.ToBase64String(
-                        Encoding.GetEncoding("ISO-8859-1")
-                            .GetBytes(d2lXml.Descendants("Username").FirstOrDefault().Value + ":" +
-                                      new CCrypto()
-                                          .Decrypt(d2lXml.Descendants("Password").FirstOrDefault().Value)));
 
-                var client = new RestSharp.RestClient(d2lXml.Descendants("Url").First().Value +
-                                                      "/GetSingleSignOnUrl?user_id=" +
-                                                      d2lXml.Descendants("UserId").FirstOrDefault()?.Value +
-                                                      "&orgUnitId=" +
-                                                      d2lXml.Descendants("CourseId").FirstOrDefault()?.Value);
+            return d2lXml;
+        }
 
-                var request = new RestSharp.RestRequest(RestSharp.Method.GET);
-                request.AddHeader("cache-control", "no-cache");
-                request.AddHeader("authorization", "Basic " + usernamepassword);
+        /// <summary>
+        /// A GET of Url + pathAndQuery, signed in with the Username and decrypted Password the way
+        /// the sibling D2L methods sign in.
+        /// </summary>
+        private RestSharp.IRestResponse D2LGet(XDocument d2lXml, string pathAndQuery)
+        {
+            string usernamepassword =
+                Convert.ToBase64String(
+                    Encoding.GetEncoding("ISO-8859-1")
+                        .GetBytes(d2lXml.Descendants("Username").FirstOrDefault().Value + ":" +
+                                  new CCrypto()
+                                      .Decrypt(d2lXml.Descendants("Password").FirstOrDefault().Value)));
 
-                RestSharp.IRestResponse response = client.Execute(request);
+            var client = new RestSharp.RestClient(d2lXml.Descendants("Url").First().Value + pathAndQuery);
 
-                // The address may come back as plain text or as a JSON string in quotes.
-                if (response.StatusCode == HttpStatusCode.OK)
-                    Response.Redirect(response.Content.Trim().Trim('"'), false);
-                else
-                    _errorOutputs.Add("D2L Single Sign On: " + (int)response.StatusCode + " " + response.ErrorMessage);
-            }
+            var request = new RestSharp.RestRequest(RestSharp.Method.GET);
+            request.AddHeader("cache-control", "no-cache");
+            request.AddHeader("authorization", "Basic " + usernamepassword);
+
+            return client.Execute(request);
         }
 
         #endregion
