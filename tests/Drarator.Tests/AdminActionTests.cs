@@ -25,7 +25,7 @@ namespace Drarator.Tests
             var errors = (string)CommerceActionTests.OnPart((part, args) =>
             {
                 part.FlushCache();
-                return string.Join("|", CommerceActionTests.Errors(part));
+                return string.Join("|", SiteHost.Errors(part));
             })[0];
 
             Assert.Equal("", errors);

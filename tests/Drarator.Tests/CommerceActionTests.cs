@@ -20,9 +20,6 @@ namespace Drarator.Tests
         internal static object[] OnPart(Func<FlexibleFormzDisplay, object[], object> code, params object[] args) =>
             SiteHost.OnPart(null, code, args);
 
-        internal static List<string> Errors(FlexibleFormzDisplay part) =>
-            (List<string>)typeof(FlexibleFormzDisplay).GetField("_errorOutputs", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(part);
-
         /// <summary>Stores a cart with one line for the user, last updated by updatedBy.</summary>
         private static void SeedCart(string user, string updatedBy)
         {
@@ -49,7 +46,7 @@ namespace Drarator.Tests
                 {
                     EntityManager.PaymentsPaid = false;
                 }
-                return string.Join("|", Errors(part)) + HttpContext.Current.Session["Beltalia.WebToolz.Cart.ResultsId"];
+                return string.Join("|", SiteHost.Errors(part)) + HttpContext.Current.Session["Beltalia.WebToolz.Cart.ResultsId"];
             }, xml, user, updatedBy)[0];
         }
 
@@ -83,7 +80,7 @@ namespace Drarator.Tests
                 Asi.Security.Utility.SecurityHelper.SetOnBehalfOfUser((string)args[0]);
                 TestHost.Call(part, "CartPayOff", "<CartPayOff><UserId>x</UserId><CashAccount>C</CashAccount><PaymentReference>R</PaymentReference></CartPayOff>");
                 TestHost.Call(part, "CartPayOff", "<CartPayOff><UserId>x</UserId><UpdatedById>x</UpdatedById><CartId>1</CartId><CashAccount>C</CashAccount><PaymentReference>R</PaymentReference></CartPayOff>");
-                return string.Join("|", Errors(part)) + "|" + HttpContext.Current.Session["Beltalia.WebToolz.Cart.Error"];
+                return string.Join("|", SiteHost.Errors(part)) + "|" + HttpContext.Current.Session["Beltalia.WebToolz.Cart.Error"];
             }, Guid.NewGuid().ToString("N"))[0];
 
             Assert.Equal("Pay-off Cart XML not valid.|Payment declined.|Payment declined.", result);
@@ -146,7 +143,7 @@ namespace Drarator.Tests
                 TestHost.Call(part, "RegisterForAnEvent", new CoDefinition.ControlCollection(), string.Format(xml, ev, "NONE"));
                 var lines = new CartManager(new EntityManager(), ev + "P").Cart.ComboOrder.Order.Lines.Cast<EventOrderLineData>()
                     .Select(l => (l as EventFunctionOrderLineData)?.EventFunctionId + ":" + l.RegistrantPartyId + ":" + l.UnitPrice.Value.Amount);
-                return string.Join(" ", lines) + "|" + HttpContext.Current.Session["Beltalia.WebToolz.EventOrderId"] + "|" + Errors(part).Single().Split('.')[0];
+                return string.Join(" ", lines) + "|" + HttpContext.Current.Session["Beltalia.WebToolz.EventOrderId"] + "|" + SiteHost.Errors(part).Single().Split('.')[0];
             }, Guid.NewGuid().ToString("N"))[0];
 
             Assert.Equal(":R:0 MAIN:R:25 DINNER:R:10.5|Payment declined.|NONE not found", result);
@@ -164,7 +161,7 @@ namespace Drarator.Tests
                 var added = find();
                 TestHost.Call(part, "RemoveDiscountCode", xml);
                 TestHost.Call(part, "AddDiscountCodePercentAmount", "<DiscountCodes><DiscountCode><Code>X</Code></DiscountCode></DiscountCodes>");
-                return added + "|" + find() + "|" + string.Join(",", Errors(part));
+                return added + "|" + find() + "|" + string.Join(",", SiteHost.Errors(part));
             }, Guid.NewGuid().ToString("N"))[0];
 
             Assert.Equal("Spring:15||Discount Code XML not valid.", result);
@@ -180,7 +177,7 @@ namespace Drarator.Tests
                     "<PaymentReference>{1}</PaymentReference><PaymentType>{2}</PaymentType><MemorialContactFirstName>Ada</MemorialContactFirstName><MemorialContactLastName>{0}</MemorialContactLastName></Gift>";
                 TestHost.Call(part, "IboCreateGiftTransaction", "<Gifts>" + string.Format(gift, args[0], "REF1", "Cash") + string.Format(gift, args[0], "REF2", "CreditCard") + "</Gifts>");
                 var memorial = new EntityManager().Find(new QueryData("Party").AddCriteria(CriteriaData.Equal("LastName", (string)args[0]))).Result.Count;
-                return CBatch.GetBatches(null, BatchPostingStatus.Open, (string)args[0]).First().Description + "|" + memorial + "|" + string.Join(",", Errors(part));
+                return CBatch.GetBatches(null, BatchPostingStatus.Open, (string)args[0]).First().Description + "|" + memorial + "|" + string.Join(",", SiteHost.Errors(part));
             }, Guid.NewGuid().ToString("N"))[0];
 
             Assert.Equal("Gifts|1|REF2||Payment declined.", result);

@@ -20,8 +20,7 @@ namespace Drarator.Tests
         private static object OnPart(Func<FlexibleFormzDisplay, object[], object> code, params object[] args) =>
             SiteHost.OnPart(null, code, args)[0];
 
-        private static string Errors(FlexibleFormzDisplay part) =>
-            string.Join("|", (List<string>)typeof(FlexibleFormzDisplay).GetField("_errorOutputs", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(part));
+        private static string Errors(FlexibleFormzDisplay part) => string.Join("|", SiteHost.Errors(part));
 
         private static PersonData Party(string id) =>
             new EntityManager().Find(new QueryData("Party").AddCriteria(CriteriaData.Equal("PartyId", id))).Result.Cast<PersonData>().SingleOrDefault();

@@ -23,7 +23,7 @@ namespace Drarator.Tests
             {
                 TestHost.Call(part, "PdfFromHtml", $"<Pdfs><Pdf><Html>&lt;p&gt;Hello&lt;/p&gt;</Html><PageSize>A4</PageSize><PageOrientation>Landscape</PageOrientation><FileName>{args[0]}</FileName></Pdf></Pdfs>");
                 TestHost.Call(part, "PdfFromHtml", "<Pdfs>");
-                return string.Join("|", CommerceActionTests.Errors(part));
+                return string.Join("|", SiteHost.Errors(part));
             }, file)[0];
 
             var pdf = File.ReadAllText(file);
@@ -42,7 +42,7 @@ namespace Drarator.Tests
             {
                 TestHost.Call(part, "QrCoder", $"<QrCodes><QrCode><Content>https://example.org/</Content><FileType>png</FileType><FilePath>{args[0]}</FilePath></QrCode>" +
                     "<QrCode><FilePath>none.png</FilePath></QrCode><QrCode><Content>x</Content></QrCode></QrCodes>");
-                return string.Join("|", CommerceActionTests.Errors(part));
+                return string.Join("|", SiteHost.Errors(part));
             }, file)[0];
 
             var png = File.ReadAllBytes(file);
@@ -57,7 +57,7 @@ namespace Drarator.Tests
             var errors = (string)CommerceActionTests.OnPart((part, args) =>
             {
                 TestHost.Call(part, "IqaQueryToCsv", "<Csv><Delimiter>;</Delimiter></Csv>");
-                return string.Join("|", CommerceActionTests.Errors(part));
+                return string.Join("|", SiteHost.Errors(part));
             })[0];
 
             Assert.Equal("CSV Settings XML: Definition is not correct. Important tags are missing.", errors);
@@ -98,7 +98,7 @@ namespace Drarator.Tests
                         To = { new EmailAddressData { Address = "a@example.org" }, new EmailAddressData { Address = "b@example.org" } } },
                     MessageTemplate = new CommunicationMessageTemplateTextData { TemplateText = "Hello {#party.FirstName}" } } } });
                 return part.GetCommunicationsTemplateDefinition(new CoDefinition.ControlCollection { AllowedFileExtensions = key.ToString() }) +
-                    part.GetCommunicationsTemplateDefinition(new CoDefinition.ControlCollection()) + string.Join("|", CommerceActionTests.Errors(part)).Split(':')[0];
+                    part.GetCommunicationsTemplateDefinition(new CoDefinition.ControlCollection()) + string.Join("|", SiteHost.Errors(part)).Split(':')[0];
             })[0];
 
             Assert.Equal("<?xml version=\"1.0\" encoding=\"UTF-16\"?><CommunicationsTemplate><Sender>from@example.org</Sender><To>a@example.org,b@example.org</To>" +

@@ -57,8 +57,7 @@ namespace Drarator.Tests
     {
         public static string Encrypted(object xml) => ((string)xml).Replace("SECRET", new Asi.iBO.CCrypto().Encrypt("pw"));
 
-        public static string[] Errors(FlexibleFormzDisplay part) =>
-            ((List<string>)typeof(FlexibleFormzDisplay).GetField("_errorOutputs", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(part)).ToArray();
+        public static string[] Errors(FlexibleFormzDisplay part) => SiteHost.Errors(part).ToArray();
 
         /// <summary>Calls the method; gives the name of the exception it throws, else its warnings.</summary>
         public static string[] Run(FlexibleFormzDisplay part, string method, params object[] args)

@@ -16,8 +16,7 @@ namespace Drarator.Tests
         internal static object[] OnPart(CoDefinition.ControlCollection[] controls, Func<FlexibleFormzDisplay, object[], object> code, params object[] args) =>
             SiteHost.OnPart(controls, code, args);
 
-        internal static string Errors(FlexibleFormzDisplay part) =>
-            string.Join("|", (List<string>)typeof(FlexibleFormzDisplay).GetField("_errorOutputs", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(part));
+        internal static string Errors(FlexibleFormzDisplay part) => string.Join("|", SiteHost.Errors(part));
 
         /// <summary>The inner exception's message of a call that throws, else the part's errors.</summary>
         internal static string CallOrThrown(FlexibleFormzDisplay part, string method, params object[] args)

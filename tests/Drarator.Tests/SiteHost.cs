@@ -54,6 +54,10 @@ namespace Drarator.Tests
             }
         }
 
+        /// <summary>The warnings and errors the form part has gathered (its _errorOutputs).</summary>
+        public static List<string> Errors(FlexibleFormzDisplay part) =>
+            (List<string>)typeof(FlexibleFormzDisplay).GetField("_errorOutputs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(part);
+
         /// <summary>Puts back the example's own settings.</summary>
         public static void ExampleSettings()
         {
