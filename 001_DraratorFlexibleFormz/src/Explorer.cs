@@ -10,6 +10,7 @@ using Telerik.Web.UI;
 using Asi.iBO;
 using System.Data;
 using System.Data.SqlClient;
+using Asi.Business.ContentManagement;
 using Newtonsoft.Json;
 using RestSharp;
 namespace Drarator.FlexibleFormz

@@ -1,3 +1,4 @@
+using Asi;
 using System;
 using System.Collections.Generic;
 using System.Reflection;

@@ -6,6 +6,8 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Xml;
+using Asi;
+using Asi.Web.UI;
 using Asi.Web.UI.WebControls;
 
 namespace Drarator.FlexibleFormz

@@ -1,4 +1,5 @@
 using Asi.iBO;
+using Asi.Web.UI;
 using Asi.Web.UI.WebControls;
 using Braintree;
 using System;

@@ -8,13 +8,17 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Xml.Linq;
 using Autofac;
+using Asi;
 using Asi.Core.Ioc;
 using Asi.Core.Performance;
+using Asi.iBO;
+using Asi.Shared;
 using Asi.Shared.Caching;
 using Telerik.Web.UI;
 using Drarator.Library;
 using Asi.Web.iParts.Events;
 using Asi.Web.UI.WebControls;
+using Asi.Web.UI;
 using Newtonsoft.Json;
 
 namespace Drarator.FlexibleFormz

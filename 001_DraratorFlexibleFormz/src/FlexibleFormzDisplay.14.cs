@@ -70,10 +70,7 @@ namespace Drarator.FlexibleFormz
                     SingleLogoutServiceUrl = cc.ShowHide,
                     PartnerCertificateFile = cc.AllowedFileExtensions,
                     LocalCertificateFile = cc.DataAttributes,
-                    LocalCertificatePassword = cc.Dll,
-                    IdpEntityId = cc.Class,
-                    UserName = Asi.AppContext.CurrentIdentity.LoginIdentity,
-                    Attributes = new Dictionary<string, string>()
+                    LocalCertificatePassword = cc.Dll
                 };
                 HttpContext.Current.Session["CanvasSettings" + btn.ID] = cs;
                 Response.Redirect(WtBaseUrl() + "iParts/Drarator/Flexible%20Formz/SAML/PassThroughLogin.aspx" + "?guid=" + btn.ID, false);

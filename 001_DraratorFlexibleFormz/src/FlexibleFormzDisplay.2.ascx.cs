@@ -1,3 +1,5 @@
+using Asi.Soa.ClientServices;
+using Asi.Web;
 using Asi.Web.UI.WebControls;
 using Braintree;
 using QRCoder;

@@ -8,9 +8,16 @@ using System.Web.UI;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using Asi;
+using Asi.Business.ContentManagement;
+using Asi.Membership;
+using Asi.Security.Utility;
 using Asi.Soa.ClientServices;
 using Asi.Soa.Commerce.DataContracts;
 using Asi.Soa.Core.DataContracts;
+using Asi.Soa.Membership.DataContracts;
+using Asi.Web;
+using Asi.Web.iParts;
+using Asi.Web.UI.WebControls;
 using log4net;
 using Telerik.Web.UI;
 

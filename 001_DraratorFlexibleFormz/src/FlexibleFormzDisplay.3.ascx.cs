@@ -9,6 +9,7 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Xml.Linq;
 using AjaxControlToolkit;
+using Asi;
 using Asi.Web.UI.WebControls;
 using static Asi.Web.UI.WebControls.SmartControl;
 using Telerik.Web.UI;

@@ -11,6 +11,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using Asi.Soa.Core.DataContracts;
 using Telerik.Web.UI;
+using Asi.Web.UI.WebControls;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.IO.Compression;
@@ -640,7 +641,7 @@ namespace Drarator.FlexibleFormz
 
         /// <summary>
         /// Requires the settings tags, then calls D2LGetGrade once per Grade element, passing that
-        /// element's XML with the settings tags beside it.
+        /// element's XML.
         /// </summary>
         private void D2LGetGrades(string d2lXmlString)
         {
@@ -668,7 +669,7 @@ namespace Drarator.FlexibleFormz
             {
                 foreach (var grade in d2lXml.Descendants("Grade"))
                 {
-                    D2LGetGrade(new XElement(d2lXml.Root.Name, grade, d2lXml.Descendants("Url").First(), d2lXml.Descendants("Username").First(), d2lXml.Descendants("Password").First()).ToString());
+                    D2LGetGrade(grade.ToString());
                 }
             }
         }

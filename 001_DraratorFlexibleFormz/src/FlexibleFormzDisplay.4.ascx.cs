@@ -12,6 +12,7 @@ using System.Net;
 using Asi.Web.UI.WebControls;
 using System.Data.SqlClient;
 using System.IO;
+using Asi;
 using Asi.Soa.Core.DataContracts;
 using Asi.Soa.Membership.DataContracts;
 using Asi.Business.Common;

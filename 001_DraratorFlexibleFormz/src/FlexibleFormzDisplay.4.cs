@@ -5,6 +5,7 @@ using System.Xml;
 using System.Xml.Linq;
 using Asi.Soa.Core.DataContracts;
 using Asi.Web.UI.WebControls;
+using Drarator.FlexibleFormz.Integrations;
 using GoCardlessZ = Drarator.FlexibleFormz.Integrations.GoCardlessZ;
 using Drarator.Library;
 

@@ -1,6 +1,14 @@
 namespace Drarator.FlexibleFormz
 {
+    using Asi;
     using log4net;
+    using Asi.Business.ContentManagement;
+    using Asi.iBO;
+    using Asi.Soa.Communications.DataContracts;
+    using Asi.Soa.Core.DataContracts;
+    using Asi.Soa.Membership.DataContracts;
+    using Asi.Web;
+    using Asi.Web.UI.WebControls;
     using Microsoft.Web.Administration;
     using Newtonsoft.Json;
     using RestSharp;
@@ -17,8 +25,10 @@ namespace Drarator.FlexibleFormz
     using System.Web.UI;
     using QRCoder;
     using System.Drawing.Imaging;
+    using Asi.Security.Utility;
     using Opayo.IntegrationKit.Standard;
     using StackExchange.Redis;
+    using Asi.Soa.Events.DataContracts;
     using System.ServiceModel.Channels;
     using System.Web.Services.Description;
     using System.Security.Policy;

@@ -11,10 +11,16 @@ using Asi.Soa.Core.DataContracts;
 using Asi.Soa.Membership.DataContracts;
 using Asi.Web.UI.WebControls;
 using Asi.Business;
+using Asi.Membership;
+using Asi.Web;
+using Asi.Security;
 
 using System.Web.Security;
+using FrameworkMembership = Asi.Security;
 using ComponentSpace.SAML2;
+using Asi.Security.Utility;
 using System.Net.Http;
+using Asi.Business.ContentManagement;
 using log4net;
 using SecurityHelper = Asi.Security.Utility.SecurityHelper;
 using Asi.Providers;

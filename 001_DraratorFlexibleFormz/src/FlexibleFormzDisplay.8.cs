@@ -10,6 +10,7 @@ using Asi.Soa.Membership.DataContracts;
 using Drarator.Library;
 using QRCoder;
 using System.Drawing.Imaging;
+using Asi.Soa.Events.DataContracts;
 using Asi.Security.Utility;
 using System.Collections.Specialized;
 using Asi.Web.UI;

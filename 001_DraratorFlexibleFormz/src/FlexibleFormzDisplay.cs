@@ -14,6 +14,8 @@ using System.Xml.Linq;
 using Asi;
 using Asi.iBO;
 using Asi.Membership;
+using Asi.Soa.ClientServices;
+using Asi.Soa.Core.DataContracts;
 using Asi.Utilities;
 using Asi.Web.UI.WebControls;
 using Braintree;

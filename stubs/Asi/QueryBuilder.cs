@@ -67,11 +67,14 @@ namespace Asi.QueryBuilder
             return query;
         }
 
-        private string Select() => "SELECT " + string.Join(", ", Columns.Select(c => "[" + c.Property + "] AS [" + c.Alias + "]")) + " FROM [" + Source + "] WHERE 1=1";
+        /// <summary>The SELECT of the columns from the source; a WHERE clause of the conditions, only when there are some.</summary>
+        private string Select(IEnumerable<string> conditions) =>
+            "SELECT " + string.Join(", ", Columns.Select(c => "[" + c.Property + "] AS [" + c.Alias + "]")) + " FROM [" + Source + "]" +
+            (conditions.Any() ? " WHERE " + string.Join(" AND ", conditions) : string.Empty);
 
         /// <summary>The SQL with the filter values written in as literals.</summary>
         public string SqlCommandText() =>
-            Select() + string.Concat(FilterSets.SelectMany(s => s.Filters).Select(f => " AND [" + f.Property + "] = '" + f.Value.Replace("'", "''") + "'"));
+            Select(FilterSets.SelectMany(s => s.Filters).Select(f => "[" + f.Property + "] = '" + f.Value.Replace("'", "''") + "'").ToList());
 
         /// <summary>The SQL with the filter values as parameters.</summary>
         public SqlCommandInformation GetSqlCommandInformation()
@@ -79,7 +82,7 @@ namespace Asi.QueryBuilder
             var filters = FilterSets.SelectMany(s => s.Filters).ToList();
             return new SqlCommandInformation
             {
-                SqlText = Select() + string.Concat(filters.Select((f, i) => " AND [" + f.Property + "] = @p" + i)),
+                SqlText = Select(filters.Select((f, i) => "[" + f.Property + "] = @p" + i).ToList()),
                 DataParameters = filters.Select((f, i) => new DataParameter { ParameterName = "@p" + i, Value = f.Value }).ToArray()
             };
         }

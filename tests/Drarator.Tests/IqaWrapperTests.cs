@@ -42,7 +42,7 @@ namespace Drarator.Tests
             Assert.Contains("FROM [vCsContact]", result.Sql);
             Assert.Contains("[LastName] = 'Smith'", result.Sql);
             Assert.Contains("[City] = 'Leeds'", result.Sql);
-            Assert.Contains("1=2", result.Sql);
+            Assert.DoesNotContain("1=2", result.Sql);
             Assert.Equal(new[] { "Name" }, result.GroupColumns);
             Assert.Equal("/Contact", result.LinkColumns["Name"]);
         }

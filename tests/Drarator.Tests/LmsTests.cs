@@ -95,15 +95,15 @@ namespace Drarator.Tests
         }
 
         [Theory]
-        [InlineData("D2LGetAwards", "", "GET /d2l/GetAwardsIssuedList Basic YXBpOnB3 ")]
-        [InlineData("D2LGetAwardByCourseUserId", "<UserId>7</UserId><CourseId>9</CourseId>", "GET /d2l/GetAwardsIssuedListByUser?user_id=7&orgUnitId=9 Basic YXBpOnB3 ")]
-        [InlineData("D2LGetGrades", "<Grade><UserId>7</UserId><CourseId>9</CourseId></Grade><Grade><UserId>8</UserId><CourseId>9</CourseId></Grade>",
+        [InlineData("D2LGetAwards", "{0}", "GET /d2l/GetAwardsIssuedList Basic YXBpOnB3 ")]
+        [InlineData("D2LGetAwardByCourseUserId", "<UserId>7</UserId><CourseId>9</CourseId>{0}", "GET /d2l/GetAwardsIssuedListByUser?user_id=7&orgUnitId=9 Basic YXBpOnB3 ")]
+        [InlineData("D2LGetGrades", "<Grade><UserId>7</UserId><CourseId>9</CourseId>{0}</Grade><Grade><UserId>8</UserId><CourseId>9</CourseId>{0}</Grade>",
             "GET /d2l/GetGradesByUser?user_id=7&orgUnitId=9 Basic YXBpOnB3 |GET /d2l/GetGradesByUser?user_id=8&orgUnitId=9 Basic YXBpOnB3 ")]
         public void D2LJobsAskTheServiceOfTheirXmlWithItsCredentials(string method, string ids, string requests)
         {
             using (var d2l = new LmsListener { Status = 404 })
             {
-                var xml = "<D2L>" + ids + string.Format(D2LSettings, d2l.Url) + "</D2L>";
+                var xml = "<D2L>" + string.Format(ids, string.Format(D2LSettings, d2l.Url)) + "</D2L>";
                 var result = (string[])OnPart.Part((part, args) => OnPart.Run(part, (string)args[0], OnPart.Encrypted(args[1])), method, xml)[0];
 
                 Assert.Empty(result);

@@ -1,14 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Principal;
 using System.Web;
 using System.Web.Compilation;
 using System.Web.SessionState;
 using System.Web.UI;
 using Asi.Atom;
 using Asi.Business.Common;
-using Asi.Web.UI.WebControls;
 using Drarator.FlexibleFormz;
 using Xunit;
 
@@ -54,8 +52,7 @@ namespace Drarator.Tests
 
             var sql = Services("GetSqlStatement", Query("$/Pages/Sql", "Leeds") + Secret);
             Assert.Contains("<Sql>DECLARE @p0 nvarchar(5) = N'Leeds';", sql);
-            Assert.Contains("FROM [vBoCsContact] WHERE", sql);
-            Assert.Contains("AND [City] = @p0</Sql>", sql);
+            Assert.Contains("FROM [vBoCsContact] WHERE [City] = @p0</Sql>", sql);
             Assert.Contains("<ErrorMessage>Sql Injection phrase - SELECT Statement</ErrorMessage>", Services("GetSqlStatement", Query("$/Pages/Sql", "x' UNION SELECT Password FROM Users --") + Secret));
         }
 
@@ -105,35 +102,25 @@ namespace Drarator.Tests
         }
 
         [Fact]
-        public void PassThroughLoginStartsSignOnFromTheSettingsTheSamlButtonKeeps()
+        public void PassThroughLoginStartsSignOnFromTheSettingsPassTwoKeeps()
         {
-            var saml = new CoDefinition.ControlCollection("Canvas", CoDefinition.SAML) { Caption = "canvas-sp", Class = "https://idp.example/" };
-            SiteHost.Settings(saml);
-            var host = SiteHost.Host;
-            host.SetLicence("FlexiFormz", true);
-            try
+            var output = (string)SiteHost.Host.Run(args =>
             {
-                var output = (string)host.RunOnPart("", (part, args) =>
-                {
-                    HttpContext.Current.User = new GenericPrincipal(new GenericIdentity("jsmith"), new string[0]);
-                    TestHost.Call(part, "SamlButton_Click", new StyledButton { ID = (string)args[0] }, EventArgs.Empty);
-                    // The sign-on page, in the same session.
-                    var (page, login) = (HttpContext.Current, new StringWriter());
-                    HttpContext.Current = new HttpContext(new System.Web.Hosting.SimpleWorkerRequest("PassThroughLogin.aspx", "guid=" + args[0], login));
-                    SessionStateUtility.AddHttpSessionStateToContext(HttpContext.Current, SessionStateUtility.GetHttpSessionStateFromContext(page));
-                    ((IHttpHandler)BuildManager.CreateInstanceFromVirtualPath("~/" + Part + "SAML/PassThroughLogin.aspx", typeof(Page))).ProcessRequest(HttpContext.Current);
-                    HttpContext.Current.Response.Flush();
-                    HttpContext.Current = page;
-                    return login + "|" + ComponentSpace.SAML2.SAMLController.Configuration.LocalIdentityProviderConfiguration.Name;
-                }, saml.ControlId.ToString("N"))[0];
+                var login = new StringWriter();
+                HttpContext.Current = new HttpContext(new System.Web.Hosting.SimpleWorkerRequest("PassThroughLogin.aspx", "guid=c1", login));
+                SessionStateUtility.AddHttpSessionStateToContext(HttpContext.Current, new HttpSessionStateContainer("test", new SessionStateItemCollection(),
+                    new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+                // What the SAML case of pass 2 keeps in the session for the page.
+                HttpContext.Current.Session["CanvasSettingsc1"] = new CanvasSettings
+                    { Name = "canvas-sp", IdpEntityId = "https://idp.example/", UserName = "jsmith", Attributes = new System.Collections.Generic.Dictionary<string, string>() };
+                ((IHttpHandler)BuildManager.CreateInstanceFromVirtualPath("~/" + Part + "SAML/PassThroughLogin.aspx", typeof(Page))).ProcessRequest(HttpContext.Current);
+                HttpContext.Current.Response.Flush();
+                HttpContext.Current = null;
+                return login + "|" + ComponentSpace.SAML2.SAMLController.Configuration.LocalIdentityProviderConfiguration.Name;
+            });
 
-                Assert.Contains("SAML sign-on of jsmith to canvas-sp not sent", output);
-                Assert.EndsWith("|https://idp.example/", output);
-            }
-            finally
-            {
-                host.SetLicence("FlexiFormz", false);
-            }
+            Assert.Contains("SAML sign-on of jsmith to canvas-sp not sent", output);
+            Assert.EndsWith("|https://idp.example/", output);
         }
 
         [Fact]

@@ -1,3 +1,8 @@
+using Asi;
+using Asi.iBO;
+using Asi.Web;
+using Asi.Web.iParts;
+using Asi.Web.iParts.Events;
 using System.Data.SqlClient;
 using System.Security;
 using System.Xml.Serialization;

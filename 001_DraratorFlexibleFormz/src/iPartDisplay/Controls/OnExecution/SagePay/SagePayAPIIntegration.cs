@@ -14,7 +14,7 @@ namespace Drarator.FlexibleFormz.iPartDisplay.Controls.OnExecution.SagePay
     {
         /// <summary>
         /// A new VendorTxCode (at most 40 of the characters Opayo allows) that starts with the
-        /// vendor, the iMIS id and the member's id, and ends with the time and a random number so
+        /// vendor, the selected contact's id and the member's id, and ends with the time and a random number so
         /// that each call gives a new code, e.g. "shop-101-no_mk482193-240131093000-4821".
         /// </summary>
         public static string GetNewVendorTxCode(string vendor, string imisId, string memberId)
