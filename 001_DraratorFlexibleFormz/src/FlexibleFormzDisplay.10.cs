@@ -407,9 +407,7 @@ namespace Drarator.FlexibleFormz
                 countryDropDown.SelectedValue = Request.Params["AfdCountry"].ToString();
 
             var valueFromIqaParameters = currentControl.ValueFromIqa.Split(';');
-            // This checks for 10 parts, but AfdAddressControl only uses the string when it has 11.
-            // With the same string, at most one of the two branches can run.
-            if (valueFromIqaParameters.Length == 10)
+            if (valueFromIqaParameters.Length == 11)
             {
                 var iqa = valueFromIqaParameters[0];
                 var pCountry = valueFromIqaParameters[6];

@@ -63,7 +63,7 @@ namespace Drarator.FlexibleFormz
 
                         int UploadFileSequence = 0;
 
-                        DraratorLicense cs = CheckDraratorLicense("Beltalia.WebToolz.Plus");
+                        DraratorLicense cs = CheckDraratorLicense("Zentso.WebToolz.Plus");
                         CCrypto crypto = new CCrypto();
                         using (var enumer = ListControlCollectionDeSerialized.AsEnumerable().GetEnumerator())
                         {
@@ -245,6 +245,7 @@ namespace Drarator.FlexibleFormz
                                     case "CartPayOff":
                                     case "LoginByUsername":
                                     case "iBoCreateBatch":
+                                    case "PostBatch":
                                     case "iBoGiftTransaction":
                                     case "BulkSendEmails":
                                     case "HeaderAddContent":

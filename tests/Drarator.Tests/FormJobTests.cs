@@ -86,7 +86,7 @@ namespace Drarator.Tests
         public void SubmitHandsTheFormsControlsToTheProcedure()
         {
             SiteHost.Settings(Ctl(1, CoDefinition.TextBox), Ctl(2, CoDefinition.DropDown, "M;Member,S;Student"), Ctl(3, CoDefinition.RadioButtonList, "a;A,b;B"),
-                Ctl(4, CoDefinition.CheckBox), Ctl(5, CoDefinition.Date), Ctl(6, "HiddenField", "hidden value"), Ctl(7, CoDefinition.Button));
+                Ctl(4, CoDefinition.CheckBox), Ctl(5, CoDefinition.Date), Ctl(6, "HiddenField", "hidden value"), Ctl(7, CoDefinition.Button), Ctl(8, CoDefinition.PostBatch));
             Licensed(host =>
             {
                 var page = host.Get("Default.aspx");
@@ -94,6 +94,8 @@ namespace Drarator.Tests
 
                 foreach (var value in new[] { "@P1 Value: Ann", "@P2 Value: S", "@P3 Value: b", "@P4 Value: True", "@P5 Value: 2020-01-02", "@P6 Value: hidden value" })
                     Assert.Contains("Parameter: " + value + " ", output);
+                // An action's output parameter, declared in pass 1 for pass 2 to read.
+                Assert.Contains("Parameter: @P8 Value:  DataType: String Direction: Output", output);
             });
         }
 
@@ -216,14 +218,14 @@ namespace Drarator.Tests
             {
                 var output = Post(host, host.Get("Default.aspx"), N(1) + "=Ann", N(3) + "=C3");
                 Assert.Contains("Parameter: @P2 Value: Ann ", output);
-            }, "Beltalia.WebToolz.Plus");
+            }, "Zentso.WebToolz.Plus");
         }
 
         [Fact]
         public void TheAddressFinderBuildsItsFieldsAndLogsASearchBeforeTheLookup()
         {
             SiteHost.Settings(new C(new Guid(N(1)), "acc", "AfdSettings") { UrlParameter = "http://127.0.0.1:9", Required = true },
-                new C(new Guid(N(2)), "Address", "AfdAddressControl") { ValueFromIqa = "" }, new C(new Guid(N(3)), "Find", "AfdFindYourAddress") { Values = N(2) },
+                new C(new Guid(N(2)), "Address", "AfdAddressControl") { ValueFromIqa = "$/Q;A1;A2;PC;City;State;Country;Phone;Fax;Email;Key" }, new C(new Guid(N(3)), "Find", "AfdFindYourAddress") { Values = N(2) },
                 new C(new Guid(N(4)), "Results", "AfdResultsBox") { Values = N(2) });
             Licensed(host =>
             {
@@ -235,6 +237,21 @@ namespace Drarator.Tests
                 var output = Post(host, page, "AfdAddressFinder" + N(2) + "=High St", "AfdAddressFinderButton" + N(2) + "=Search");
                 Assert.Equal(500, host.Status);
                 Assert.Contains("at Drarator.FlexibleFormz.FlexibleFormzDisplay.AfdLog", output);
+
+                // The country is preset from the query's Country column (index 6 of ValueFromIqa) once the list is bound.
+                var country = host.RunOnPart("", (part, args) =>
+                {
+                    var table = new System.Data.DataTable();
+                    table.Columns.Add("Country");
+                    table.Rows.Add("FR");
+                    ((System.Collections.Generic.Dictionary<string, System.Data.DataTable>)typeof(FlexibleFormzDisplay).GetField("_valuesFromIqaQuery",
+                        System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(part))["$/Q"] = table;
+                    var list = ControlUtilities.FindDescendants<BusinessDropDownList>(part).First(c => c.ID == "AfdCountry" + args[0]);
+                    list.DataSource = new[] { new System.Collections.Generic.KeyValuePair<string, string>("GB", "United Kingdom"), new System.Collections.Generic.KeyValuePair<string, string>("FR", "France") };
+                    list.DataBind();
+                    return list.SelectedValue;
+                }, N(2))[0];
+                Assert.Equal("FR", country);
             }, "Beltalia.WebToolz.Afd");
         }
     }

@@ -131,8 +131,15 @@ namespace Drarator.Tests
 
             Assert.Equal("Status=OK\nRedirectURL=", host.Send(page, "", "Status=OK&VPSProtocol=4.00&VPSTxId=V1"));
             // An error goes to the error page, with what updating the order (SQL) answered.
-            Assert.Matches("^Status=INVALID\nRedirectURL=http://[^/]+/BELTALIA/ZenPay/SagePay_Traditional/Error_Page.aspx\\?Status=Error&VendorTxCode=T1&VpsTxId=V1&Error=.+\\.\\.\\.$",
-                host.Send(page, "", "Status=Error&VPSProtocol=4.00&VPSTxId=V1&VendorTxCode=T1"));
+            var answer = host.Send(page, "", "Status=Error&VPSProtocol=4.00&VPSTxId=V1&VendorTxCode=T1");
+            Assert.Matches("^Status=INVALID\nRedirectURL=http://[^/]+/BELTALIA/ZenPay/SagePay_Traditional/Error_Page.aspx\\?Status=Error&VendorTxCode=T1&VpsTxId=V1&Error=.+\\.\\.\\.$", answer);
+            var sqlError = (string)host.Run(args =>
+            {
+                try { new System.Data.SqlClient.SqlConnection(Asi.iBO.iboAdmin.ConnectionString).Open(); return null; }
+                catch (Exception e) { return e.Message; }
+            });
+            // The error as updating the order (SQL) gave it, from its first letter.
+            Assert.Contains("&Error=" + HttpUtility.UrlEncode(sqlError.Split('\n')[0]), answer);
         }
 
         [Fact]

@@ -301,7 +301,7 @@ namespace Drarator.FlexibleFormz.Integrations.GoCardlessZ
                 // The contact is saved even when the tokens do not match.
                 var results = _entityManager.Update<PartyData>(ContactByImisId);
 
-                if (!results.IsValid) ErrorReporting("Error saving contact: {results.ValidationResults.Summary}");
+                if (!results.IsValid) ErrorReporting($"Error saving contact: {results.ValidationResults.Summary}");
             }
             else
             {
@@ -671,7 +671,7 @@ namespace Drarator.FlexibleFormz.Integrations.GoCardlessZ
                 // This goes through the typed client instead of _client. The amount is whole units
                 // multiplied by 100, so "12" becomes 1200, and a non-integer value makes int.Parse
                 // throw, which is not caught here.
-                var gcClient = GoCardlessClient.Create(_accessToken,
+                var gcClient = GoCardlessClient.Create(new CCrypto().Decrypt(_accessToken),
                                                 _demo ? "https://api-sandbox.gocardless.com/" : "https://api.gocardless.com/",
                                                 null);
 

@@ -114,7 +114,7 @@ namespace Drarator.FlexibleFormz.iPartDisplay.Controls.OnExecution.SagePay
                                           ((IBasicResult)data).Status,
                                           (data == null ? null : ((IPaymentStatusResult)data).VendorTxCode) ?? string.Empty,
                                           (data == null ? null : ((IPaymentStatusResult)data).VpsTxId) ?? string.Empty,
-                                          error.Length > 0 ? HttpUtility.UrlEncode($"{error.Substring(1, error.Length > 200 ? 199 : error.Length - 1)}...") : string.Empty);
+                                          error.Length > 0 ? HttpUtility.UrlEncode($"{error.Substring(0, error.Length > 200 ? 200 : error.Length)}...") : string.Empty);
 
         }
         else
