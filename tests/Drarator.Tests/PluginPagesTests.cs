@@ -143,6 +143,17 @@ namespace Drarator.Tests
         }
 
         [Fact]
+        public void EmailReadAnswersAnEmptyImageWhenItCannotRecordTheRead()
+        {
+            var host = SiteHost.Host;
+            var answer = host.Send(Part + "WebServices/EmailRead.aspx", "token=" + Guid.NewGuid().ToString("N"), null);
+
+            Assert.Equal(200, host.Status);
+            Assert.StartsWith("image/gif", host.ContentType);
+            Assert.StartsWith("GIF89a", answer);
+        }
+
+        [Fact]
         public void ExplorerStopsAtItsFirstSqlCall()
         {
             var output = SiteHost.Host.Get(Part + "Explorer.aspx");

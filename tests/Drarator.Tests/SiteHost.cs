@@ -104,6 +104,9 @@ namespace Drarator.Tests
 
         public int Status { get; private set; }
 
+        /// <summary>The Content-Type of the last answer of Send.</summary>
+        public string ContentType { get; private set; }
+
         public override object InitializeLifetimeService() => null;
 
         /// <summary>Sets (or removes) the licence check's own short-cut: the application cache entry named after the module.</summary>
@@ -173,6 +176,7 @@ namespace Drarator.Tests
             HttpRuntime.ProcessRequest(request);
             if (!request.Done.WaitOne(TimeSpan.FromMinutes(2))) throw new TimeoutException(page);
             Status = request.Status;
+            ContentType = request.ContentType;
             foreach (var cookie in request.SetCookies)
             {
                 var pair = cookie.Split(';')[0].Split(new[] { '=' }, 2);
@@ -189,6 +193,7 @@ namespace Drarator.Tests
             public readonly ManualResetEvent Done = new ManualResetEvent(false);
             public readonly List<string> SetCookies = new List<string>();
             public int Status = 200;
+            public string ContentType;
 
             public Request(string page, string query, TextWriter output, byte[] body, string contentType, string cookie, string[] headers)
                 : base(page, query, output)
@@ -243,6 +248,7 @@ namespace Drarator.Tests
             public override void SendKnownResponseHeader(int index, string value)
             {
                 if (index == HeaderSetCookie) SetCookies.Add(value);
+                if (index == HeaderContentType) ContentType = value;
             }
 
             public override void EndOfRequest()
