@@ -136,5 +136,27 @@ namespace Drarator.Tests
                 host.SetLicence("FlexiFormz", false);
             }
         }
+
+        [Fact]
+        public void BraintreeTransactionAnswersTheSaleAsTheButtonReadsIt()
+        {
+            var host = SiteHost.Host;
+            const string page = "iParts/Drarator/Flexible Formz/WebServices/BraintreeTransaction.aspx", fields = "nonce=nonce-1&amount=10.00&emailDescription=Dues";
+            Assert.Equal("{\"Error\":true,\"Result\":\"BrainTree: AccessToken is not set\",\"TransactionID\":\"\"}", host.Send(page, "", fields));
+            host.Run(args => System.Web.HttpRuntime.Cache["Zentso.WebToolz.BrainTreeGatway.AccessToken"] = "token");
+            try
+            {
+                Assert.Equal("{\"Error\":true,\"Result\":\"Processor Declined: the sale of 10.00 was not made\",\"TransactionID\":\"\"}", host.Send(page, "", fields));
+                Assert.StartsWith("application/json", host.ContentType);
+
+                host.Run(args => Braintree.TransactionGateway.AnswerPaid = true);
+                Assert.Matches("^\\{\"Error\":false,\"Result\":\"\",\"TransactionID\":\"\\w+\"\\}$", host.Send(page, "", fields));
+            }
+            finally
+            {
+                host.Run(args => Braintree.TransactionGateway.AnswerPaid = false);
+                host.Run(args => System.Web.HttpRuntime.Cache.Remove("Zentso.WebToolz.BrainTreeGatway.AccessToken"));
+            }
+        }
     }
 }
