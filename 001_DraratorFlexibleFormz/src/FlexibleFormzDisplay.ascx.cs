@@ -208,7 +208,7 @@ namespace Drarator.FlexibleFormz
 
             return resultValue;
         }
-        private Drarator.FlexibleFormz.WebToolzServices.ServicesSoapClient WebToolzServicesClient()
+        internal static Drarator.FlexibleFormz.WebToolzServices.ServicesSoapClient WebToolzServicesClient()
         {
 
             var url = WebConfigurationManager.AppSettings["ImisWebServerUrl"];

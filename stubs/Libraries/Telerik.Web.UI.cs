@@ -36,6 +36,21 @@ namespace Telerik.Web.UI
         public string Value { get => _item.Value; set => _item.Value = value; }
     }
 
+    /// <summary>An item that a combo box loading on demand gets from its web service.</summary>
+    public class RadComboBoxItemData
+    {
+        public string Text { get; set; }
+        public string Value { get; set; }
+    }
+
+    /// <summary>What a combo box's web service answers: a page of items, whether they are the last, and the message of the "more results" box.</summary>
+    public class RadComboBoxData
+    {
+        public RadComboBoxItemData[] Items { get; set; }
+        public bool EndOfItems { get; set; }
+        public string Message { get; set; }
+    }
+
     public class RadComboBoxSelectedIndexChangedEventArgs : EventArgs { }
 
     public delegate void RadComboBoxSelectedIndexChangedEventHandler(object sender, RadComboBoxSelectedIndexChangedEventArgs e);
@@ -142,6 +157,19 @@ namespace Telerik.Web.UI
     {
         public string Text { get; set; }
         public string Value { get; set; }
+    }
+
+    /// <summary>An item that an auto-complete box gets from its web service.</summary>
+    public class AutoCompleteBoxItemData
+    {
+        public string Text { get; set; }
+        public string Value { get; set; }
+    }
+
+    /// <summary>What an auto-complete box's web service answers.</summary>
+    public class AutoCompleteBoxData
+    {
+        public AutoCompleteBoxItemData[] Items { get; set; }
     }
 
     /// <summary>The entries typed in the box; clearing it clears the box.</summary>

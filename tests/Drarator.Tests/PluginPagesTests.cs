@@ -143,6 +143,24 @@ namespace Drarator.Tests
         }
 
         [Fact]
+        public void WebToolzServiceAnswersTheBoxesWithTheFailureOfTheirQuery()
+        {
+            // The context as the boxes' client script makes it (the typed text, the query, the form's values as JSON).
+            const string context = "\"Text\":\"Smi\",\"NumberOfItems\":0,\"IqaQuery\":\"$/Q\",\"ControlsValue\":\"{\\\"a\\\":\\\"1\\\"}\"";
+            var host = SiteHost.Host;
+            var service = Part + "WebServices/WebToolz.asmx/";
+            var failure = "Data from Iqa Query $/Q<br>Message: ";
+
+            var comboBox = host.Send(service + "BusinessComboBoxResults", "", "{\"context\":{" + context + ",\"FilterString\":\"Smi|$/Q\",\"ItemsPerRequest\":\"10\",\"InitialLoad\":false}}", "application/json; charset=utf-8");
+            Assert.Equal(200, host.Status);
+            Assert.Contains("\"Items\":[],\"EndOfItems\":true,\"Message\":\"" + failure.Replace("<", "\\u003c").Replace(">", "\\u003e"), comboBox);
+
+            var autoComplete = host.Send(service + "AutoCompleteBoxResults", "", "{\"context\":{" + context + ",\"Entries\":\"\"}}", "application/json; charset=utf-8");
+            Assert.Equal(500, host.Status);
+            Assert.Contains(failure.Replace("<", "\\u003c").Replace(">", "\\u003e"), autoComplete);
+        }
+
+        [Fact]
         public void EmailReadAnswersAnEmptyImageWhenItCannotRecordTheRead()
         {
             var host = SiteHost.Host;

@@ -188,7 +188,7 @@ namespace Drarator.Tests
         private class Request : SimpleWorkerRequest
         {
             private readonly byte[] body;
-            private readonly string page, contentType, cookie;
+            private readonly string page, pathInfo, contentType, cookie;
             private readonly string[][] headers;
             public readonly ManualResetEvent Done = new ManualResetEvent(false);
             public readonly List<string> SetCookies = new List<string>();
@@ -198,7 +198,10 @@ namespace Drarator.Tests
             public Request(string page, string query, TextWriter output, byte[] body, string contentType, string cookie, string[] headers)
                 : base(page, query, output)
             {
-                this.page = page;
+                // A script service's method follows its .asmx as path info.
+                var method = page.IndexOf(".asmx/", StringComparison.Ordinal) + 5;
+                this.page = method > 4 ? page.Substring(0, method) : page;
+                pathInfo = method > 4 ? page.Substring(method) : string.Empty;
                 this.body = body;
                 this.contentType = contentType;
                 this.cookie = cookie;
@@ -206,11 +209,11 @@ namespace Drarator.Tests
             }
 
             // The base class takes everything after the first '/' of the page for path info: pages in folders need these.
-            public override string GetUriPath() => "/" + page;
+            public override string GetUriPath() => "/" + page + pathInfo;
 
             public override string GetFilePath() => "/" + page;
 
-            public override string GetPathInfo() => string.Empty;
+            public override string GetPathInfo() => pathInfo;
 
             public override string GetFilePathTranslated() => Path.Combine(GetAppPathTranslated(), page.Replace('/', Path.DirectorySeparatorChar));
 
