@@ -1,5 +1,5 @@
 // Stand-in for the host program's business objects (namespace Asi.iBO): the connection string of
-// the host's database (connection string "DataSource.iMIS.Connection" of web.config) and CCrypto,
+// the host's database (connection string "DataSource.Host.Connection" of web.config) and CCrypto,
 // a reversible encryption (AES) whose key is derived from the appSetting "Asi.iBO.CCrypto.Key".
 using System;
 using System.Configuration;
@@ -12,7 +12,7 @@ namespace Asi.iBO
 {
     public class iboAdmin
     {
-        public static string ConnectionString => ConfigurationManager.ConnectionStrings["DataSource.iMIS.Connection"]?.ConnectionString;
+        public static string ConnectionString => ConfigurationManager.ConnectionStrings["DataSource.Host.Connection"]?.ConnectionString;
     }
 
     public class CCrypto
