@@ -200,11 +200,7 @@ namespace Drarator.Tests
             Licensed(host =>
             {
                 var output = Post(host, host.Get("Default.aspx"), N(1) + "_0=b", N(2) + "=C2");
-                var sqlError = (string)host.Run(args =>
-                {
-                    try { new System.Data.SqlClient.SqlConnection(Asi.iBO.iboAdmin.ConnectionString).Open(); return null; }
-                    catch (Exception e) { return e.Message; }
-                });
+                var sqlError = SiteHost.SqlError();
                 Assert.Contains("_Output\">" + sqlError + "<", output);
             });
         }

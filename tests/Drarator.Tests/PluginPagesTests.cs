@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Web;
 using System.Web.Compilation;
-using System.Web.SessionState;
 using System.Web.UI;
 using Asi.Atom;
 using Asi.Business.Common;
@@ -108,8 +107,7 @@ namespace Drarator.Tests
             {
                 var login = new StringWriter();
                 HttpContext.Current = new HttpContext(new System.Web.Hosting.SimpleWorkerRequest("PassThroughLogin.aspx", "guid=c1", login));
-                SessionStateUtility.AddHttpSessionStateToContext(HttpContext.Current, new HttpSessionStateContainer("test", new SessionStateItemCollection(),
-                    new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+                TestHost.AddSession(HttpContext.Current);
                 // What the SAML case of pass 2 keeps in the session for the page.
                 HttpContext.Current.Session["CanvasSettingsc1"] = new CanvasSettings
                     { Name = "canvas-sp", IdpEntityId = "https://idp.example/", UserName = "jsmith", Attributes = new System.Collections.Generic.Dictionary<string, string>() };
@@ -133,11 +131,7 @@ namespace Drarator.Tests
             // An error goes to the error page, with what updating the order (SQL) answered.
             var answer = host.Send(page, "", "Status=Error&VPSProtocol=4.00&VPSTxId=V1&VendorTxCode=T1");
             Assert.Matches("^Status=INVALID\nRedirectURL=http://[^/]+/BELTALIA/ZenPay/SagePay_Traditional/Error_Page.aspx\\?Status=Error&VendorTxCode=T1&VpsTxId=V1&Error=.+\\.\\.\\.$", answer);
-            var sqlError = (string)host.Run(args =>
-            {
-                try { new System.Data.SqlClient.SqlConnection(Asi.iBO.iboAdmin.ConnectionString).Open(); return null; }
-                catch (Exception e) { return e.Message; }
-            });
+            var sqlError = SiteHost.SqlError();
             // The error as updating the order (SQL) gave it, from its first letter.
             Assert.Contains("&Error=" + HttpUtility.UrlEncode(sqlError.Split('\n')[0]), answer);
         }

@@ -58,6 +58,13 @@ namespace Drarator.Tests
         public static List<string> Errors(FlexibleFormzDisplay part) =>
             (List<string>)typeof(FlexibleFormzDisplay).GetField("_errorOutputs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(part);
 
+        /// <summary>What opening the host's database (SQL Server, not here) fails with, in the site's domain.</summary>
+        public static string SqlError() => (string)Host.Run(args =>
+        {
+            try { new System.Data.SqlClient.SqlConnection(Asi.iBO.iboAdmin.ConnectionString).Open(); return null; }
+            catch (Exception e) { return e.Message; }
+        });
+
         /// <summary>Puts back the example's own settings.</summary>
         public static void ExampleSettings()
         {
@@ -133,9 +140,7 @@ namespace Drarator.Tests
             if (!warm) warm = Get("Default.aspx") != null;
             var output = new StringWriter();
             var context = new HttpContext(new Request("Default.aspx", query ?? string.Empty, output, null, null, string.Empty, new string[0]));
-            System.Web.SessionState.SessionStateUtility.AddHttpSessionStateToContext(context, new System.Web.SessionState.HttpSessionStateContainer(
-                "test", new System.Web.SessionState.SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true,
-                HttpCookieMode.UseCookies, System.Web.SessionState.SessionStateMode.InProc, false));
+            AddSession(context);
             HttpContext.Current = context;
             var page = (System.Web.UI.Page)System.Web.Compilation.BuildManager.CreateInstanceFromVirtualPath("~/Default.aspx", typeof(System.Web.UI.Page));
             object result = null;
@@ -161,6 +166,12 @@ namespace Drarator.Tests
             Status = context.Response.StatusCode;
             return new[] { result, output.ToString() };
         }
+
+        /// <summary>Gives the request an empty session of its own.</summary>
+        public static void AddSession(HttpContext context) =>
+            System.Web.SessionState.SessionStateUtility.AddHttpSessionStateToContext(context, new System.Web.SessionState.HttpSessionStateContainer(
+                "test", new System.Web.SessionState.SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true,
+                HttpCookieMode.UseCookies, System.Web.SessionState.SessionStateMode.InProc, false));
 
         /// <summary>Calls a private method of the form part.</summary>
         public static object Call(Drarator.FlexibleFormz.FlexibleFormzDisplay part, string method, params object[] args) =>

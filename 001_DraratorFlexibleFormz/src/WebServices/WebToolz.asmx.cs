@@ -31,7 +31,7 @@ namespace Drarator.FlexibleFormz.WebServices
         {
             var values = (IDictionary<string, object>)context;
             var text = true.Equals(values["InitialLoad"]) ? string.Empty : values["FilterString"].ToString().Split('|')[0];
-            var items = ValuePairs(values, out var error).Where(p => p.Value.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+            var items = ValuePairs(values, text, out var error);
             if (error != null)
                 return new RadComboBoxData { Items = new RadComboBoxItemData[0], EndOfItems = true, Message = error };
 
@@ -51,19 +51,14 @@ namespace Drarator.FlexibleFormz.WebServices
         public AutoCompleteBoxData AutoCompleteBoxResults(object context)
         {
             var values = (IDictionary<string, object>)context;
-            var text = values["Text"].ToString();
-            var items = ValuePairs(values, out var error);
+            var items = ValuePairs(values, values["Text"].ToString(), out var error);
             if (error != null) throw new InvalidOperationException(error);
 
-            return new AutoCompleteBoxData
-            {
-                Items = items.Where(p => p.Value.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
-                    .Select(p => new AutoCompleteBoxItemData { Text = p.Value, Value = p.Key }).ToArray()
-            };
+            return new AutoCompleteBoxData { Items = items.Select(p => new AutoCompleteBoxItemData { Text = p.Value, Value = p.Key }).ToArray() };
         }
 
-        /// <summary>The value pairs of the context's IqaQuery as the part's lists get them, or the error that route reports.</summary>
-        private List<ZenKeyValuePair> ValuePairs(IDictionary<string, object> context, out string error)
+        /// <summary>The value pairs of the context's IqaQuery, as the part's lists get them, whose text holds the typed text; or the error that route reports.</summary>
+        private List<ZenKeyValuePair> ValuePairs(IDictionary<string, object> context, string text, out string error)
         {
             var iqaQuery = context["IqaQuery"].ToString();
             error = null;
@@ -81,7 +76,8 @@ namespace Drarator.FlexibleFormz.WebServices
                         false
                         );
 
-                    if (string.IsNullOrWhiteSpace(result.ErrorMessage)) return result.ValuePairs.ToList();
+                    if (string.IsNullOrWhiteSpace(result.ErrorMessage))
+                        return result.ValuePairs.Where(p => p.Value.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
                     error = result.ErrorMessage;
                 }
             }
