@@ -1,5 +1,3 @@
-using System.Web;
-
 namespace Drarator.Library
 {
     public static class FormzFunctions
@@ -10,7 +8,7 @@ namespace Drarator.Library
         /// </summary>
         public static string GetMimeType(string extension)
         {
-            return MimeMapping.GetMimeMapping("file" + (extension.StartsWith(".") ? extension : "." + extension));
+            return MimeTypes.MimeTypeMap.GetMimeType(extension);
         }
     }
 }
