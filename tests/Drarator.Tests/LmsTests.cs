@@ -145,6 +145,26 @@ namespace Drarator.Tests
         }
 
         [Fact]
+        public void BoltPersonalAllocationsStatusStopsAtARefusedPage()
+        {
+            using (var bolt = new LmsListener { Status = 401, Body = "denied" })
+            {
+                var errors = (string[])SiteHost.Host.Run(args =>
+                {
+                    HttpRuntime.Cache["Beltalia.BoltLms.Requests"] = 0;
+                    var init = new Drarator.FlexibleFormz.Integrations.Bolt.Init();
+                    typeof(Drarator.FlexibleFormz.Integrations.Bolt.Init).GetField("<EnvironmentUrl>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(init, args[0]);
+                    var pull = new Thread(() => init.GetPersonalAllocationsStatus(null, "completed")) { IsBackground = true };
+                    pull.Start();
+                    return pull.Join(10000) ? init.ErrorMessage.ToArray() : new[] { "still pulling" };
+                }, bolt.Url);
+
+                Assert.Equal("BoltLMS Personal Allocations GET API: denied", errors.Last());
+                Assert.StartsWith("GET /personal_allocations/?last_modified_on__gte=", bolt.Requests.Single());
+            }
+        }
+
+        [Fact]
         public void BoltRateLimitStartsANewWindowOnceAMinuteHasPassed()
         {
             using (var bolt = new LmsListener { Status = 400 })

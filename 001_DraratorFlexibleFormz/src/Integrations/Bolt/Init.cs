@@ -72,6 +72,7 @@ namespace Drarator.FlexibleFormz.Integrations.Bolt
             /// Call this immediately before every API request. It blocks the calling thread when
             /// the budget for the current window is used up.
             /// </summary>
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             public static void Check()
             {
                 var currentTime = DateTime.Now;
@@ -254,9 +255,10 @@ namespace Drarator.FlexibleFormz.Integrations.Bolt
                 }
                 else
                 {
-                    // On a non-OK response, next is left unchanged.
+                    // On a non-OK response the pull stops at this page.
                     ErrorMessage.Add("BoltLMS Personal Allocations GET API: " + response.Content.ToString());
                     Error = true;
+                    next = null;
                 }
             }
         }
@@ -350,9 +352,9 @@ namespace Drarator.FlexibleFormz.Integrations.Bolt
                     cmd.ExecuteNonQuery();
                 }
                 // A non-null padId with an identifier updates the existing detail row. Otherwise a
-                // new detail row is inserted. Both callers in CreateUpdatePersonalAllocations pass
-                // null, so those calls always insert. The status pull passes 0, so it always
-                // updates.
+                // new detail row is inserted. The POST in CreateUpdatePersonalAllocations passes
+                // null, so it inserts; the PATCH passes the existing detail id, so it updates. The
+                // status pull passes 0, so it always updates.
                 if (padId != null && !String.IsNullOrEmpty(identifier))
                 {
                     using (SqlCommand cmd = new SqlCommand() { Connection = conn })
@@ -587,7 +589,7 @@ namespace Drarator.FlexibleFormz.Integrations.Bolt
                             //Update WebToolz database
                             UpdatePersonalAllocation(
                                 pa.PaId
-                                , null
+                                , pa.PaDId
                                 , pa.TrainingItemId
                                 , personalAllocation.identifier
                                 , personalAllocation.created_on
