@@ -141,9 +141,10 @@ namespace Drarator.FlexibleFormz.Integrations.GoCardlessZ
                         _environmentUrl = "https://api-sandbox.gocardless.com/";
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     // Parameter does not exist or could be empty
+                    ErrorReporting(ex.Message);
                 }
             }
 
@@ -683,7 +684,7 @@ namespace Drarator.FlexibleFormz.Integrations.GoCardlessZ
                 var newSubscripionRequest = gcClient.Subscriptions.UpdateAsync(subscriptionId, updatedSubscripton);
 
                 // Only the HTTP status code name is returned, for example "OK".
-                var result = newSubscripionRequest.Result.ResponseMessage.StatusCode;
+                var result = newSubscripionRequest.GetAwaiter().GetResult().ResponseMessage.StatusCode;
                 return result.ToString();
             }
             catch (ApiException ae)

@@ -26,12 +26,12 @@ namespace Drarator.FlexibleFormz.Integrations.GoCardlessZ.JsonClasses
             /// </summary>
             public object end_date { get; set; }
             /// <summary>
-            /// interval and day_of_month are ints here, so a JSON null in either would make
-            /// deserialization throw.
+            /// interval is an int here, so a JSON null in it would make deserialization throw;
+            /// day_of_month is null for subscriptions without one, such as weekly ones.
             /// </summary>
             public int interval { get; set; }
             public string interval_unit { get; set; }
-            public int day_of_month { get; set; }
+            public int? day_of_month { get; set; }
             public object month { get; set; }
             public object payment_reference { get; set; }
             /// <summary>
