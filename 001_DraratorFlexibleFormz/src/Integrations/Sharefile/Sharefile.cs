@@ -119,8 +119,9 @@ namespace Drarator.FlexibleFormz.Integrations.Sharefile
                     var folder = (ShareFile.Api.Client.Models.Folder)_sfClient.Items.ByPath(parentSemanticPath).Expand("Creator").Expand("Parent").Execute();
                     url = folder.url.AbsoluteUri.ToString();
                     // The root is stored as Name "/" with an empty parent path, the form
-                    // GetFolderUrl's first CASE branch matches.
-                    error = StoreFolderInImis(folder.Id, parentSemanticPath == "/" ? "/" : folder.Name, folder.Parent.Id, parentSemanticPath == "/" ? "" : parentSemanticPath, folder.url.AbsoluteUri, folder.Creator.Id, folder.CreationDate, iMisId);
+                    // GetFolderUrl's first CASE branch matches; any other folder takes the path
+                    // above it as its parent path, so "/A/B" is stored as ("/A", "B").
+                    error = StoreFolderInImis(folder.Id, parentSemanticPath == "/" ? "/" : folder.Name, folder.Parent.Id, parentSemanticPath == "/" ? "" : parentSemanticPath.Substring(0, Math.Max(parentSemanticPath.LastIndexOf('/'), 1)), folder.url.AbsoluteUri, folder.Creator.Id, folder.CreationDate, iMisId);
                     if (!string.IsNullOrEmpty(error))
                         return error;
                 }
@@ -185,10 +186,9 @@ namespace Drarator.FlexibleFormz.Integrations.Sharefile
                         cmd.Parameters.AddWithValue("@ParentSemanticPath", parentSemanticPath);
                         cmd.Parameters.AddWithValue("@UrlPath", urlPath);
                         cmd.Parameters.AddWithValue("@CreatorId", creatorId);
-                        // A null creation date goes in as a CLR null; AddWithValue does not turn
-                        // null into DBNull.
-                        cmd.Parameters.AddWithValue("@CreationDate", creationDate);
-                        cmd.Parameters.AddWithValue("@imisid", iMisId);
+                        // A missing creation date or iMIS id is stored as NULL.
+                        cmd.Parameters.AddWithValue("@CreationDate", creationDate ?? (object)DBNull.Value);
+                        cmd.Parameters.AddWithValue("@imisid", iMisId ?? (object)DBNull.Value);
                         cmd.ExecuteNonQuery();
                     }
                 };
@@ -266,7 +266,7 @@ namespace Drarator.FlexibleFormz.Integrations.Sharefile
             {
                 // The folder id is tried first; the semantic path is used only when the id is
                 // blank.
-                string url = GetFolderUrlByFolderId(folderId);
+                string url = string.IsNullOrWhiteSpace(folderId) ? string.Empty : GetFolderUrlByFolderId(folderId);
                 if(string.IsNullOrWhiteSpace(folderId))
                     url = GetFolderUrl(semanticFolderPath);
                 // One timestamp is taken for the whole call so every edit written by it shares the
