@@ -1223,9 +1223,9 @@ namespace Drarator.FlexibleFormz
                                                 cMgrDiscount.Cart.ComboOrder.Order.Pricing = new OrderPricingInformationData();
                                             }
 
-                                            if (control.Type.Equals("CartRemoveDiscountCoupon") && cMgrDiscount.Cart.ComboOrder.Order.Pricing.DiscountCodes.Equals(couponCode, StringComparison.InvariantCultureIgnoreCase))
+                                            if (control.Type.Equals("CartRemoveDiscountCoupon") && couponCode.Equals(cMgrDiscount.Cart.ComboOrder.Order.Pricing.DiscountCodes, StringComparison.InvariantCultureIgnoreCase))
                                                 cMgrDiscount.Cart.ComboOrder.Order.Pricing.DiscountCodes = string.Empty;
-                                            else
+                                            else if (control.Type.Equals("CartAddDiscountCoupon"))
                                                 cMgrDiscount.Cart.ComboOrder.Order.Pricing.DiscountCodes = couponCode;
                                             cMgrDiscount.SaveCart();
                                         }
@@ -1469,7 +1469,7 @@ namespace Drarator.FlexibleFormz
                                         System.Net.CookieContainer adobeConnectAddUsersHttpCookies = new System.Net.CookieContainer();
 
                                         //Login as manager
-                                        var adobeConnectAddUsersClient = new RestClient(addUsersAdobeConnectUrl + "api/xml?action=login&login=" + HttpUtility.UrlEncode(addUsersAdobeConnectUser) + "&password=" + addUsersAdobeConnectPassword);
+                                        var adobeConnectAddUsersClient = new RestClient(addUsersAdobeConnectUrl + "api/xml?action=login&login=" + HttpUtility.UrlEncode(addUsersAdobeConnectUser) + "&password=" + HttpUtility.UrlEncode(addUsersAdobeConnectPassword));
                                         adobeConnectAddUsersClient.CookieContainer = adobeConnectAddUsersHttpCookies;
                                         var adobeConnectAddUsersRequest = new RestRequest(Method.GET);
                                         adobeConnectAddUsersRequest.AddHeader("cache-control", "no-cache");
@@ -1550,7 +1550,7 @@ namespace Drarator.FlexibleFormz
                                         System.Net.CookieContainer adobeConnectAddUsersSeminarHttpCookies = new System.Net.CookieContainer();
 
                                         //Login as manager
-                                        var login = new RestClient(addUsersSeminarAdobeConnectUrl + "api/xml?action=login&login=" + HttpUtility.UrlEncode(addUsersSeminarAdobeConnectUser) + "&password=" + addUsersSeminarAdobeConnectPassword);
+                                        var login = new RestClient(addUsersSeminarAdobeConnectUrl + "api/xml?action=login&login=" + HttpUtility.UrlEncode(addUsersSeminarAdobeConnectUser) + "&password=" + HttpUtility.UrlEncode(addUsersSeminarAdobeConnectPassword));
                                         login.CookieContainer = adobeConnectAddUsersSeminarHttpCookies;
                                         var restRequest = new RestRequest(Method.GET);
                                         restRequest.AddHeader("cache-control", "no-cache");
@@ -1884,11 +1884,11 @@ namespace Drarator.FlexibleFormz
                                         }
 
                                         CContactUser apiUser_Login = CContactUser.LoginByWebLogin(login_WebLogin);
-                                        Asi.iBO.ContentManagement.CWebUser currentUser = Asi.iBO.ContentManagement.CWebUser.LoginByPrincipal(Asi.AppContext.CurrentPrincipal);
+                                        Asi.iBO.ContentManagement.CWebUser currentUser = Asi.iBO.ContentManagement.CWebUser.LoginByPrincipal(new System.Security.Principal.GenericPrincipal(new System.Security.Principal.GenericIdentity(login_WebLogin), null));
                                         Asi.Web.Security.SaveUserCookies(false, false);
                                         Asi.ContentManagerNet.SessionState.User = currentUser;
                                         Asi.ContentManagerNet.SessionState.IsLoggedIn = true;
-                                        this.Response.Redirect(this.Request.RawUrl);
+                                        this.Response.Redirect(this.Request.RawUrl, false);
                                         break;
                                     case "SAML":
                                         string savedValue = command.Parameters[control.SpParameter].Value.ToString();
