@@ -50,7 +50,7 @@ namespace Drarator.FlexibleFormz.WebServices
         {
             try
             {
-                using (var conn = new SqlConnection(iboAdmin.ConnectionString))
+                using (var conn = new SqlConnection(new SqlConnectionStringBuilder(iboAdmin.ConnectionString) { MultipleActiveResultSets = true }.ConnectionString))
                 {
                     conn.Open();
                     using (SqlCommand cmd = new SqlCommand("SELECT * " +
@@ -63,8 +63,17 @@ namespace Drarator.FlexibleFormz.WebServices
                             {
                                 PayFlowProResponse payFlowProResult = CreateReferenceTransaction(dr["GatewayCode"].ToString(), dr["ReferenceTransactionId"].ToString(), Double.Parse(dr["PPAmount"].ToString()), dr["BillToId"].ToString());
                                 DuesResponse dueResponse = new DuesResponse();
-                                if(payFlowProResult.Result == 0)
-                                    dueResponse = PayOfDues(dr["ID"].ToString(), dr["BillToId"].ToString(), dr["Product_Code"].ToString(), dr["CashAccount"].ToString(), Double.Parse(dr["PPAmount"].ToString()), dr["ReferenceTransactionId"].ToString().Substring(1, 10), DateTime.Parse(dr["PaidThroughDate"].ToString()));
+                                try
+                                {
+                                    if(payFlowProResult.Result == 0)
+                                        dueResponse = PayOfDues(dr["ID"].ToString(), dr["BillToId"].ToString(), dr["Product_Code"].ToString(), dr["CashAccount"].ToString(), Double.Parse(dr["PPAmount"].ToString()), dr["ReferenceTransactionId"].ToString().Substring(1, 10), DateTime.Parse(dr["PaidThroughDate"].ToString()));
+                                }
+                                catch (Exception ex)
+                                {
+                                    // Charged, but its dues not paid off: the row is still marked below
+                                    dueResponse.Error = true;
+                                    Log.Error(ex);
+                                }
 
                                 using (SqlCommand cmdupdateSQL = new SqlCommand(@"UPDATE ZenGc_PayPlan
                                                                             SET
@@ -87,7 +96,14 @@ namespace Drarator.FlexibleFormz.WebServices
 
                                     cmdupdateSQL.Parameters.AddWithValue("@Status", status);
 
-                                    cmdupdateSQL.ExecuteNonQuery();
+                                    try
+                                    {
+                                        cmdupdateSQL.ExecuteNonQuery();
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        Log.Error(ex);
+                                    }
                                 }
 
                             }
@@ -128,8 +144,6 @@ namespace Drarator.FlexibleFormz.WebServices
                         batchSave = b;
                         matchFound = true;
                     }
-                    else
-                        batchSave.Save();
 
                 }
                 if (!matchFound)
