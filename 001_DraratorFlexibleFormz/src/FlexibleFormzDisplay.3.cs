@@ -190,7 +190,7 @@ namespace Drarator.FlexibleFormz
                         cSQL.CommandText = "SELECT 1 FROM [tblZen_D2L_Grades] WHERE UserId = @UserId AND CourseId = @CourseId And GradeObjectIdentifier = @GradeObjectIdentifier";
                         cSQL.Parameters.AddWithValue("@UserId", userId);
                         cSQL.Parameters.AddWithValue("@CourseId", courseId);
-                        cSQL.Parameters.AddWithValue("@GradeObjectIdentifier",grade.GradeObjectIdentifier);
+                        cSQL.Parameters.AddWithValue("@GradeObjectIdentifier",grade.GradeObjectIdentifier ?? string.Empty);
 
                         string tHRow = cSQL.ExecuteScalar()?.ToString() ?? string.Empty;
 
@@ -237,10 +237,9 @@ namespace Drarator.FlexibleFormz
                                 cSQLhig.Parameters.AddWithValue("@DisplayedGrade", grade.DisplayedGrade ?? string.Empty);
                                 cSQLhig.Parameters.AddWithValue("@Comments", String.Empty);
                                 cSQLhig.Parameters.AddWithValue("@PrivateComments", String.Empty);
-                                // The existence check above binds the raw identifier, but this
-                                // insert binds an empty string in place of null. A grade without
-                                // an identifier is stored under "" and is matched again only if
-                                // the check sees the same value.
+                                // The existence check above and this insert both bind an empty
+                                // string in place of null. A grade without an identifier is stored
+                                // under "" and is matched again by the check.
                                 cSQLhig.Parameters.AddWithValue("@GradeObjectIdentifier", grade.GradeObjectIdentifier ?? string.Empty);
                                 cSQLhig.Parameters.AddWithValue("@GradeObjectName", grade.GradeObjectName ?? string.Empty);
                                 cSQLhig.Parameters.AddWithValue("@GradeObjectTypeName", grade.GradeObjectTypeName ?? string.Empty);
@@ -359,7 +358,7 @@ namespace Drarator.FlexibleFormz
                                 cSQLhig.Parameters.AddWithValue("@IssuedOn", award.IssueDate);
                                 cSQLhig.Parameters.AddWithValue("@IsRevoked", award.IsRevoked);
                                 cSQLhig.Parameters.AddWithValue("@IssuedId", award.IssuedId);
-                                cSQLhig.Parameters.AddWithValue("@ExpiredOn", award.ExpiryDate);
+                                cSQLhig.Parameters.AddWithValue("@ExpiredOn", award.ExpiryDate ?? (object)DBNull.Value);
                                 cSQLhig.ExecuteNonQuery();
                             }
                         }
