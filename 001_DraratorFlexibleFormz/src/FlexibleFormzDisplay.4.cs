@@ -211,7 +211,7 @@ namespace Drarator.FlexibleFormz
                     }
                 };
                 var party =
-                    entityManager.Find(queryData).Result[0] as Asi.Soa.Membership.DataContracts.PartyData;
+                    entityManager.Find(queryData).Result.OfType<Asi.Soa.Membership.DataContracts.PartyData>().FirstOrDefault();
                 if (party != null)
                 {
                     if (party.AlternateIds.Any(aid => aid.IdType.Equals("GoCardlessToken", StringComparison.OrdinalIgnoreCase)))
