@@ -319,7 +319,7 @@ namespace Drarator.FlexibleFormz
             var query = new QueryData(entityType)
                 .AddCriteria(new CriteriaData("PartyId", OperationData.Equal, arguments));
             var persons = entityManager.Find(query).Result;
-            if (!(persons[0] is PartyData person)) return;
+            if (persons.Count == 0 || !(persons[0] is PartyData person)) return;
             var deleteManager = new EntityManager("manager");
             deleteManager.Delete(person);
         }

@@ -48,8 +48,8 @@ namespace Drarator.FlexibleFormz
                 if (person.Descendants("FunctionalTitle").Any()) personSummaryData.FunctionalTitle = person.Element("FunctionalTitle").Value;
                 if (person.Descendants("Gender").Any()) personSummaryData.Gender = person.Element("Gender").Value.Equals("F", StringComparison.CurrentCultureIgnoreCase) ? GenderData.Female : GenderData.Male;
                 if (person.Descendants("WebsiteUrl").Any()) personSummaryData.WebsiteUrl = person.Element("WebsiteUrl").Value;
-                if (person.Descendants("OrgId").Any()) personSummaryData.PrimaryOrganization.OrganizationPartyId = person.Element("OrgId").Value;
-                if (person.Descendants("OrgName").Any()) personSummaryData.PrimaryOrganization.Name = person.Element("OrgName").Value;
+                if (person.Descendants("OrgId").Any()) (personSummaryData.PrimaryOrganization ??= new PrimaryOrganizationInformationData()).OrganizationPartyId = person.Element("OrgId").Value;
+                if (person.Descendants("OrgName").Any()) (personSummaryData.PrimaryOrganization ??= new PrimaryOrganizationInformationData()).Name = person.Element("OrgName").Value;
                 string customerType = person.Descendants("CustomerTypeCode")?.FirstOrDefault()?.Value;
                 if (!string.IsNullOrEmpty(customerType)) personSummaryData.AdditionalAttributes =
                     new GenericPropertyDataCollection() {
@@ -141,10 +141,16 @@ namespace Drarator.FlexibleFormz
                 converter.Options.MarginRight = pdfXml.Element("MarginRight") == null ? 0 : int.Parse(pdfXml.Element("MarginRight").Value);
                 // create a new pdf document converting an html string
                 var doc = converter.ConvertHtmlString(pdfXml.Element("Html").Value);
-                if (pdfXml.Element("RemoveSecondPage") != null) doc.Pages.RemoveAt(1);
-                //Save
-                doc.Save(pdfXml.Element("FileName").Value);
-                doc.Close();
+                try
+                {
+                    if (pdfXml.Element("RemoveSecondPage") != null && doc.Pages.Count > 1) doc.Pages.RemoveAt(1);
+                    //Save
+                    doc.Save(pdfXml.Element("FileName").Value);
+                }
+                finally
+                {
+                    doc.Close();
+                }
             }
         }
 
@@ -277,8 +283,8 @@ namespace Drarator.FlexibleFormz
                                 string darkModulesColor = qrCodeItem.Element("DarkModulesColor") == null ? "#000000" : qrCodeItem.Element("DarkModulesColor").Value;
                                 string lightModulesColor = qrCodeItem.Element("LightModulesColor") == null ? "#ffffff" : qrCodeItem.Element("LightModulesColor").Value;
                                 bool drawQuietZones = qrCodeItem.Element("DrawQuietZones") == null ? false : (qrCodeItem.Element("DrawQuietZones").Value.Equals("1") ? true : false);
-                                QRCode qrCode = new QRCode(qrCodeData);
-                                System.Drawing.Bitmap qrCodeImage = qrCode.GetGraphic(pixels, darkModulesColor, lightModulesColor, drawQuietZones);
+                                using QRCode qrCode = new QRCode(qrCodeData);
+                                using System.Drawing.Bitmap qrCodeImage = qrCode.GetGraphic(pixels, darkModulesColor, lightModulesColor, drawQuietZones);
                                 //Convert FileType into ImageFormat
                                 ImageFormat fileType = ImageFormat.Jpeg;
                                 if (qrCodeItem.Element("FileType") != null)
