@@ -88,7 +88,7 @@ namespace Drarator.Iqa.Wrapper
 
                         if ((index != -1 && index == 6 && queryFilter.Value.Length > 7) || (index == 5 && queryFilter.Value.Length > 5))
                         {
-                            valueToReplaceCharCode = valueList.FirstOrDefault(v => v.Key.Equals(queryFilter.Value.Substring(index, index == 6 ? queryFilter.Value.Length - 7 : queryFilter.Value.Length - 5))).Value;
+                            valueToReplaceCharCode = valueList?.FirstOrDefault(v => v.Key.Equals(queryFilter.Value.Substring(index, index == 6 ? queryFilter.Value.Length - 7 : queryFilter.Value.Length - 5))).Value;
 
                             valueToReplaceCharCode = string.IsNullOrEmpty(valueToReplaceCharCode) ? "zenDummy" : valueToReplaceCharCode;
 
@@ -132,7 +132,7 @@ namespace Drarator.Iqa.Wrapper
                     }
                 }
 
-                if (int.Parse(AsiAssemblyVersion.Replace(".", string.Empty)) < 202400000)
+                if (new Version(AsiAssemblyVersion) < new Version(20, 2, 40))
                 {
                     iqaDefinition.Sql = iqaQueryDefinition.GetType().GetMethods().Where(method => method.Name == "SqlCommandText" && method.GetParameters().Count() == 0).FirstOrDefault().Invoke(iqaQueryDefinition, null).ToString();
                 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
 using Asi.Business.Common;
 using Drarator.Iqa.Wrapper;
 using Xunit;
@@ -40,11 +41,17 @@ namespace Drarator.Tests
 
             Assert.False(result.Error, result.ErrorMessage);
             Assert.Contains("FROM [vCsContact]", result.Sql);
-            Assert.Contains("[LastName] = 'Smith'", result.Sql);
-            Assert.Contains("[City] = 'Leeds'", result.Sql);
+            // The host's Asi.dll (2024.1) gives the SQL with the filter values as parameters.
+            Assert.Contains("[LastName] = @p0 AND [City] = @p1", result.Sql);
+            Assert.Equal(new object[] { "Smith", "Leeds" }, result.SqlParameters.Select(p => p.Value));
             Assert.DoesNotContain("1=2", result.Sql);
             Assert.Equal(new[] { "Name" }, result.GroupColumns);
             Assert.Equal("/Contact", result.LinkColumns["Name"]);
+
+            // Without selected values, the placeholder takes the dummy value.
+            var withoutValues = Subs.GetSqlCommandText(query, new NameValueCollection { { "name", "Smith" } }, AppPathWithAsiDll());
+            Assert.False(withoutValues.Error, withoutValues.ErrorMessage);
+            Assert.Equal("zenDummy", withoutValues.SqlParameters[1].Value);
         }
 
         [Fact]
