@@ -346,7 +346,7 @@ namespace Drarator.FlexibleFormz.WebServices
                 var countryNameNo = reader.GetOrdinal("CountryName");
                 while (reader.Read())
                 {
-                    valuePairs.Add(new ZenKeyValuePair() { Key = (string)reader.GetValue(countryCodeNo), Value = (string)reader.GetValue(countryNameNo) });
+                    valuePairs.Add(new ZenKeyValuePair() { Key = reader.GetValue(countryCodeNo).ToString(), Value = reader.GetValue(countryNameNo).ToString() });
                 }
             }
             else
@@ -371,17 +371,17 @@ namespace Drarator.FlexibleFormz.WebServices
                 }
                 while (reader.Read())
                 {
-                    var text = (string)reader.GetValue(nTextNo);
+                    var text = reader.GetValue(nTextNo).ToString();
                     var strReturnText = text;
                     if (bText)
                     {
-                        var strTemp = nColumnNo < 0 ? strText : strText.Replace("[" + strColumnName + "]", (string)reader.GetValue(nColumnNo));
-                        strReturnText = "<a title='" + text +
+                        var strTemp = nColumnNo < 0 ? strText : strText.Replace("[" + strColumnName + "]", System.Net.WebUtility.HtmlEncode(System.Web.HttpUtility.JavaScriptStringEncode(reader.GetValue(nColumnNo).ToString()).Replace("%", "%25")));
+                        strReturnText = "<a title='" + System.Net.WebUtility.HtmlEncode(text) +
                                         "' href=\"javascript:ShowDialog_NoReturnValue('" + strTemp + "', null, '90%25', '90%25', '', null, 'E', null, false, false, null, null);\">" +
                                         System.Net.WebUtility.HtmlEncode(text) + "</a>";
                     }
-                    if (nGroupNo >= 0) strReturnText += "||" + (string)reader.GetValue(nGroupNo);
-                    valuePairs.Add(new ZenKeyValuePair() { Key = (string)reader.GetValue(nValueNo), Value = strReturnText });
+                    if (nGroupNo >= 0) strReturnText += "||" + reader.GetValue(nGroupNo).ToString();
+                    valuePairs.Add(new ZenKeyValuePair() { Key = reader.GetValue(nValueNo).ToString(), Value = strReturnText });
                 }
             }
         }
