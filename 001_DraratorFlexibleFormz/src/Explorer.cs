@@ -71,7 +71,7 @@ namespace Drarator.FlexibleFormz
                     }
                 }
             }
-            using (SqlConnection connection1 = new SqlConnection(iboAdmin.ConnectionString))
+            using (SqlConnection connection1 = new SqlConnection(new SqlConnectionStringBuilder(iboAdmin.ConnectionString) { MultipleActiveResultSets = true }.ConnectionString))
             {
                 connection1.Open();
                 SqlCommand cmdur = new SqlCommand();
@@ -92,6 +92,7 @@ namespace Drarator.FlexibleFormz
                             requesttwo.AddHeader("authorization", "Bearer " + thetoken); //Get token from database
 
                             IRestResponse response = client.Execute(requesttwo);
+                        if (!response.IsSuccessful) continue;
                         SqlCommand cmd = new SqlCommand();
                         //insertion to database
                         cmd.Connection = connection1;
