@@ -17,6 +17,7 @@ namespace Drarator.FlexibleFormz.iPartDisplay.Controls.OnExecution.SagePay
   {
     private const string OK = "OK";
     private const string INVALID = "INVALID";
+    private const string ERROR = "ERROR";
 
     private static readonly IReadOnlyDictionary<string, string> MapColumns = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
     {
@@ -136,6 +137,13 @@ namespace Drarator.FlexibleFormz.iPartDisplay.Controls.OnExecution.SagePay
         ILog logger = AsiLogger.GetLogger("Beltalia.WebToolz.SagePay");
 
         logger.Error("WebToolz SagePay Server Integration: " + ex.Message);
+
+        if (!(ex is System.Threading.ThreadAbortException))
+        {
+          Response.Clear();
+          Response.ContentType = "text/plain";
+          Response.Write($"Status={ERROR}\nRedirectURL={BaseUrl}BELTALIA/ZenPay/SagePay_Traditional/Error_Page.aspx");
+        }
       }
     }
 
