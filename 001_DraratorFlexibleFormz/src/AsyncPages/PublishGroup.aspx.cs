@@ -47,6 +47,7 @@ namespace Drarator.FlexibleFormz.AsyncPages
 				catch (Exception publishEx)
 				{
 					Response.Write(HttpUtility.HtmlEncode(string.Format("{0}, InnerMessage: {1}", publishEx.Message, publishEx.InnerException)));
+					_log.Error("IQA Group Updater " + definition, publishEx);
 				}
 			}
 			groupsUpdated.Set();
