@@ -59,11 +59,20 @@ namespace Drarator.Tests
         [Fact]
         public void KeyValueConversionCarriesEveryPair()
         {
-            var pairs = new NameValueCollection { { "a", "1" }, { "b", "2" } }.ToZenKeyValuePair();
+            var pairs = new NameValueCollection { { "a", "1" }, { "b", "2" }, { "b", "3" }, { "b", "4" } }.ToZenKeyValuePair();
             var fromDictionary = new Dictionary<string, string> { { "c", "3" } }.ToZenKeyValuePair();
 
-            Assert.Equal(new[] { "a=1", "b=2" }, pairs.Where(p => p != null).Select(p => p.Key + "=" + p.Value));
+            Assert.Equal(new[] { "a=1", "b=2", "b=3", "b=4" }, pairs.Where(p => p != null).Select(p => p.Key + "=" + p.Value));
             Assert.Equal(new[] { "c=3" }, fromDictionary.Where(p => p != null).Select(p => p.Key + "=" + p.Value));
+        }
+
+        [Fact]
+        public void CsvQuotesFieldsHoldingTheSeparatorAQuoteOrALineBreak()
+        {
+            var csv = Extensions.ToCsv(";", new[] { ("a;b", "say \"hi\""), ("two\nlines", "plain") });
+
+            var nl = System.Environment.NewLine;
+            Assert.Equal("Item1;Item2" + nl + "\"a;b\";\"say \"\"hi\"\"\"" + nl + "\"two\nlines\";plain" + nl, csv);
         }
 
         [Fact]

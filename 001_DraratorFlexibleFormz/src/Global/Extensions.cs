@@ -54,7 +54,12 @@ namespace Drarator.FlexibleFormz.Global
 				var x = f.GetValue(o);
 
 				if (x != null)
-					linie.Append(x.ToString());
+				{
+					var value = x.ToString();
+					if (value.Contains(separator) || value.IndexOfAny(new[] { '"', '\r', '\n' }) >= 0)
+						value = "\"" + value.Replace("\"", "\"\"") + "\"";
+					linie.Append(value);
+				}
 			}
 
 			return linie.ToString();
@@ -67,7 +72,7 @@ namespace Drarator.FlexibleFormz.Global
 		/// <returns></returns>
 		public static ZenKeyValuePair[] ToZenKeyValuePair(this NameValueCollection nvc)
 		{
-			var list = new ZenKeyValuePair[nvc.Count + 1];
+			var list = new ZenKeyValuePair[nvc.AllKeys.Sum(k => nvc.GetValues(k).Length)];
 			int i = 0;
 			foreach (var k in nvc.AllKeys.SelectMany(nvc.GetValues, (k, v) => new { key = k, value = v }))
 			{
@@ -88,7 +93,7 @@ namespace Drarator.FlexibleFormz.Global
 		/// <returns></returns>
 		public static ZenKeyValuePair[] ToZenKeyValuePair(this Dictionary<string, string> dic)
 		{
-			var list = new ZenKeyValuePair[dic.Count + 1];
+			var list = new ZenKeyValuePair[dic.Count];
 			int i = 0;
 			foreach (var d in dic)
 			{
