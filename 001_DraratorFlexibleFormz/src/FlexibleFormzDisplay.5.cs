@@ -61,33 +61,36 @@ namespace Drarator.FlexibleFormz
                 foreach (XElement design in iboCreateGiftTransactionSettings.Descendants("Gift"))
                 {
                     //Check if all mandatory valid fields data is available
-                    if (string.IsNullOrEmpty(design.Element("CashAccountCode").Value) ||
-                        string.IsNullOrEmpty(design.Element("Amount").Value) ||
-                        string.IsNullOrEmpty(design.Element("DonorContactId").Value) ||
-                        string.IsNullOrEmpty(design.Element("DonationReceivedOn").Value) ||
-                        string.IsNullOrEmpty(design.Element("DistributionCode").Value))
+                    if (string.IsNullOrEmpty(design.Element("CashAccountCode")?.Value) ||
+                        string.IsNullOrEmpty(design.Element("Amount")?.Value) ||
+                        string.IsNullOrEmpty(design.Element("DonorContactId")?.Value) ||
+                        string.IsNullOrEmpty(design.Element("DonationReceivedOn")?.Value) ||
+                        string.IsNullOrEmpty(design.Element("DistributionCode")?.Value))
                     {
-                        _errorOutputs.Add(string.Concat("Payment Ref: ", design.Element("PaymentReference").Value,
-                            ", CashAccountCode: ", design.Element("CashAccountCode").Value, ", ", "Amount: ",
-                            design.Element("Amount").Value, ", iMIS ID: ", design.Element("DonorContactId").Value,
-                            ", DistributionCode: ", design.Element("DistributionCode").Value, ", "));
+                        _errorOutputs.Add(string.Concat("Payment Ref: ", design.Element("PaymentReference")?.Value,
+                            ", CashAccountCode: ", design.Element("CashAccountCode")?.Value, ", ", "Amount: ",
+                            design.Element("Amount")?.Value, ", iMIS ID: ", design.Element("DonorContactId")?.Value,
+                            ", DistributionCode: ", design.Element("DistributionCode")?.Value, ", "));
                         continue;
                     }
 
                     string cashAccountCode = design.Element("CashAccountCode").Value;
+                    //Batch description and creator may be given once for the whole document
+                    string batchDescription = (design.Element("BatchDescription") ?? iboCreateGiftTransactionSettings.Descendants("BatchDescription").First()).Value;
+                    string batchCreatedBy = (design.Element("BatchCreatedBy") ?? iboCreateGiftTransactionSettings.Descendants("BatchCreatedBy").First()).Value;
 
                     CBatch batch = new CBatch(user)
                     {
                         CashAccountCode = cashAccountCode,
-                        Description = design.Element("BatchDescription").Value,
-                        CreatedBy = design.Element("BatchCreatedBy").Value
+                        Description = batchDescription,
+                        CreatedBy = batchCreatedBy
                     };
 
                     bool batchExit = false;
-                    foreach (CBatch batch1 in CBatch.GetBatches(user, BatchPostingStatus.Unposted, design.Element("BatchCreatedBy").Value))
+                    foreach (CBatch batch1 in CBatch.GetBatches(user, BatchPostingStatus.Unposted, batchCreatedBy))
                     {
                         if (batch1.DateCreated.Date.Equals(DateTime.Today.Date) &&
-                            batch1.Description.Equals(design.Element("BatchDescription").Value))
+                            batch1.Description.Equals(batchDescription))
                         {
                             batch = batch1;
                             batchExit = true;
@@ -134,7 +137,7 @@ namespace Drarator.FlexibleFormz
                         
                     };
 
-                    gift.Note = design.Element("PaymentReference").Value;
+                    gift.Note = design.Element("PaymentReference")?.Value;
 
                     //Check memorial contact and query or create contact.
                     string memorialContactId = design.Element("MemorialContactId")?.Value;
@@ -184,7 +187,7 @@ namespace Drarator.FlexibleFormz
                     gift.Save();
 
                     if (gift.ErrorsCount > 0)
-                        _errorOutputs.Add(string.Concat(design.Element("PaymentReference").Value, "||",
+                        _errorOutputs.Add(string.Concat(design.Element("PaymentReference")?.Value, "||",
                             string.Join(
                                 ". ", gift.Errors.Select(e => e.Message))));
                 }
@@ -545,7 +548,7 @@ namespace Drarator.FlexibleFormz
                         path = operation.Descendants("Path").First().Value.ToString(),
                         operation_id = operation.Descendants("OperationId").First().Value.ToString(),
                         //We are removing Tab and New line character
-                        body = System.Text.RegularExpressions.Regex.Replace(operation.Descendants("Body").First().Value.ToString(), @"\t|\n|\r|\\",string.Empty)
+                        body = System.Text.RegularExpressions.Regex.Replace(operation.Descendants("Body").First().Value.ToString(), @"\t|\n|\r",string.Empty)
                     };
 
                     batchProcessingRequest.operations[i] = implOperation;
@@ -610,6 +613,10 @@ namespace Drarator.FlexibleFormz
                             implFlexiFormzDefinition.ExecuteNonQuery();
                         }
                     }
+                }
+                else
+                {
+                    _errorOutputs.Add("MailChimp Batch Processing: " + (int)response.StatusCode + " " + (response.ErrorMessage ?? response.Content));
                 }
             }
         }

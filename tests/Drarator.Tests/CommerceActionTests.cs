@@ -177,10 +177,16 @@ namespace Drarator.Tests
                     "<PaymentReference>{1}</PaymentReference><PaymentType>{2}</PaymentType><MemorialContactFirstName>Ada</MemorialContactFirstName><MemorialContactLastName>{0}</MemorialContactLastName></Gift>";
                 TestHost.Call(part, "IboCreateGiftTransaction", "<Gifts>" + string.Format(gift, args[0], "REF1", "Cash") + string.Format(gift, args[0], "REF2", "CreditCard") + "</Gifts>");
                 var memorial = new EntityManager().Find(new QueryData("Party").AddCriteria(CriteriaData.Equal("LastName", (string)args[0]))).Result.Count;
-                return CBatch.GetBatches(null, BatchPostingStatus.Open, (string)args[0]).First().Description + "|" + memorial + "|" + string.Join(",", SiteHost.Errors(part));
+
+                // The batch given once for the document; a gift with no payment reference, and one with no donor either.
+                var bare = "<Gift><CashAccountCode>CA</CashAccountCode><Amount>5</Amount><DistributionCode>GEN</DistributionCode><DonationReceivedOn>2024-05-01</DonationReceivedOn>{0}</Gift>";
+                TestHost.Call(part, "IboCreateGiftTransaction", "<Gifts><BatchDescription>Later</BatchDescription><BatchCreatedBy>" + args[0] + "b</BatchCreatedBy>" +
+                    string.Format(bare, "") + string.Format(bare, "<DonorContactId>101</DonorContactId>") + "</Gifts>");
+                return CBatch.GetBatches(null, BatchPostingStatus.Open, (string)args[0]).First().Description + "|" + memorial + "|" +
+                    CBatch.GetBatches(null, BatchPostingStatus.Open, args[0] + "b").First().Description + "|" + string.Join(",", SiteHost.Errors(part));
             }, Guid.NewGuid().ToString("N"))[0];
 
-            Assert.Equal("Gifts|1|REF2||Payment declined.", result);
+            Assert.Equal("Gifts|1|Later|REF2||Payment declined.,Payment Ref: , CashAccountCode: CA, Amount: 5, iMIS ID: , DistributionCode: GEN, ", result);
         }
     }
 }
