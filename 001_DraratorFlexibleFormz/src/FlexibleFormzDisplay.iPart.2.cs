@@ -99,7 +99,7 @@ namespace Drarator.FlexibleFormz
                 }
                 else
                 {
-                    var separateEmails = to.Split(',').Distinct().ToList();
+                    var separateEmails = to.Split(',').Select(e => e.Trim()).Distinct().ToList();
                     foreach (var singleTo in separateEmails)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
@@ -173,7 +173,7 @@ namespace Drarator.FlexibleFormz
                         var mxExceptionUrls = MxUrlExceptions();
 
                         var emailAddressValidation = new System.ComponentModel.DataAnnotations.EmailAddressAttribute();
-                        var separateTos = to.Split(',').Distinct().ToList();
+                        var separateTos = to.Split(',').Select(e => e.Trim()).Distinct().ToList();
                         foreach (var emailAddress in separateTos)
                         {
                             cancellationToken.ThrowIfCancellationRequested();
@@ -228,7 +228,7 @@ namespace Drarator.FlexibleFormz
 
                         if (!cc.Equals(string.Empty))
                         {
-                            var ccs = cc.Split(',').Distinct().ToList();
+                            var ccs = cc.Split(',').Select(e => e.Trim()).Distinct().ToList();
                             foreach (var emailAddress in ccs)
                             {
                                 if (emailAddressValidation.IsValid(emailAddress))
@@ -242,7 +242,7 @@ namespace Drarator.FlexibleFormz
 
                         if (!bcc.Equals(string.Empty))
                         {
-                            var bccs = bcc.Split(',').Distinct().ToList();
+                            var bccs = bcc.Split(',').Select(e => e.Trim()).Distinct().ToList();
                             foreach (var emailAddress in bccs)
                             {
                                 if (emailAddressValidation.IsValid(emailAddress))
@@ -256,7 +256,7 @@ namespace Drarator.FlexibleFormz
 
                         if (!replyTo.Equals(string.Empty))
                         {
-                            var replyTos = replyTo.Split(',').Distinct().ToList();
+                            var replyTos = replyTo.Split(',').Select(e => e.Trim()).Distinct().ToList();
                             foreach (var emailAddress in replyTos)
                             {
                                 if (emailAddressValidation.IsValid(emailAddress))
@@ -558,7 +558,7 @@ namespace Drarator.FlexibleFormz
                             command.Parameters.AddWithValue("@MessageCreatedOn", line.MessageCreatedOn);
                             command.Parameters.AddWithValue("@Sent", line.MessageSentOn == null ? (object)DBNull.Value : line.MessageSentOn);
                             command.Parameters.AddWithValue("@Exception", line.Exception);
-                            command.Parameters.AddWithValue("@ExceptionMessage", line.ExceptionMessage + "\n" ?? (object)DBNull.Value);
+                            command.Parameters.AddWithValue("@ExceptionMessage", line.ExceptionMessage == null ? (object)DBNull.Value : line.ExceptionMessage + "\n");
                             command.Parameters.AddWithValue("@ExceptionOn", line.ExceptionOn == null ? (object)DBNull.Value : line.ExceptionOn);
 
                             command.ExecuteNonQuery();
@@ -636,7 +636,7 @@ namespace Drarator.FlexibleFormz
                             email.Element("Attachments")?.Value ?? string.Empty,
                             email.Element("Subject").Value,
                             email.Element("Body").Value,
-                            email.Element("IsBodyHtml").Value == "1",
+                            email.Element("IsBodyHtml")?.Value == "1",
                             !string.IsNullOrEmpty(email.Element("Attachments")?.Value),
                             !string.IsNullOrEmpty(email.Element("ReplyTo")?.Value),
                             false);

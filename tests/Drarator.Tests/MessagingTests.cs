@@ -22,12 +22,14 @@ namespace Drarator.Tests
             const string email = "<Email><To>to@example.org</To><From>from@example.org</From><Subject>S</Subject><Body>B</Body><IsBodyHtml>0</IsBodyHtml></Email>";
             var result = (string)PaymentTests.OnPart(null, (part, args) =>
                 PaymentTests.CallOrThrown(part, "SendEmailInBulk", args[0]) + "#" + PaymentTests.CallOrThrown(part, "SendEmailInBulk", args[1]) + "#" +
-                PaymentTests.CallOrThrown(part, "SendEmailInBulk", args[2]),
+                PaymentTests.CallOrThrown(part, "SendEmailInBulk", args[2]) + "#" + PaymentTests.CallOrThrown(part, "SendEmailInBulk", args[3]),
                 "<Emails>" + email.Replace("<From>from@example.org</From>", "") + "</Emails>",
                 "<Emails>" + email.Replace("<Subject>S</Subject>", "") + email + "</Emails>",
-                "<Emails>" + email + "</Emails>")[0];
+                "<Emails>" + email + "</Emails>",
+                "<Emails>" + email.Replace("<IsBodyHtml>0</IsBodyHtml>", "") + "</Emails>")[0];
 
-            Assert.StartsWith("Send Email XML not valid..#Send Email XML not valid..|Send Email XML not valid.#SqlException: ", result);
+            var sqlError = "SqlException: " + SiteHost.SqlError();
+            Assert.Equal("Send Email XML not valid..#Send Email XML not valid..|Send Email XML not valid.#" + sqlError + "#" + sqlError, result);
         }
 
         [Fact]
