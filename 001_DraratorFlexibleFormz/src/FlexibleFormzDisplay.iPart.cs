@@ -23,6 +23,9 @@ namespace Drarator.FlexibleFormz
 {
     public partial class FlexibleFormzDisplay : Asi.Web.UI.WebControls.iPartDisplayBase
     {
+        // compiled REST wrapper code by its source text, as a loaded assembly stays for the life of the application
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, Assembly> _restfulApiAssemblies = new System.Collections.Concurrent.ConcurrentDictionary<string, Assembly>();
+
         private IRestResponse RestfulApiWrapper(CoDefinition.ControlCollection control, string storedProc)
         {
             #region Get Post Data
@@ -108,7 +111,6 @@ namespace Drarator.FlexibleFormz
 
             var providerOptions = new Dictionary<string, string> { { "CompilerVersion", "v4.0" } };
 
-            var csProvider = new CSharpCodeProvider(providerOptions);
             CompilerParameters compilerParameters = new CompilerParameters
             {
                 GenerateInMemory = true,
@@ -123,15 +125,24 @@ namespace Drarator.FlexibleFormz
             compilerParameters.ReferencedAssemblies.Add(typeof(Asi.AppContext).Assembly.ManifestModule.FullyQualifiedName);
             compilerParameters.ReferencedAssemblies.Add(typeof(Enumerable).Assembly.ManifestModule.FullyQualifiedName);
 
-            var compilerResults = csProvider.CompileAssemblyFromSource(compilerParameters, code);
-        
-            string errors = String.Empty;
-            foreach(CompilerError error in compilerResults.Errors) {
-                errors += error.ErrorText + "<br>";
-            }
-            if (compilerResults.Errors.Count != 0) throw new Exception(errors);
+            Assembly compiledAssembly;
+            if (!_restfulApiAssemblies.TryGetValue(code, out compiledAssembly))
+            {
+                using (var csProvider = new CSharpCodeProvider(providerOptions))
+                {
+                    var compilerResults = csProvider.CompileAssemblyFromSource(compilerParameters, code);
 
-            object tempObj = compilerResults.CompiledAssembly.CreateInstance("WebToolz.RestApi");
+                    string errors = String.Empty;
+                    foreach(CompilerError error in compilerResults.Errors) {
+                        errors += error.ErrorText + "<br>";
+                    }
+                    if (compilerResults.Errors.HasErrors) throw new Exception(errors);
+
+                    compiledAssembly = _restfulApiAssemblies.GetOrAdd(code, compilerResults.CompiledAssembly);
+                }
+            }
+
+            object tempObj = compiledAssembly.CreateInstance("WebToolz.RestApi");
 
 
             MethodInfo methodInfo = tempObj.GetType().GetMethod("Execute");

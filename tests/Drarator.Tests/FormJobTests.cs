@@ -208,12 +208,20 @@ namespace Drarator.Tests
         [Fact]
         public void TheRestWrapperFillsItsPlaceholdersFromTheFormsControls()
         {
-            var rest = Ctl(2, "RestfulApiWrapper", "var response = new RestResponse { Content = \"[[ctl_" + N(1) + "]]\" };");
+            // The unused variable only draws a compiler warning.
+            var rest = Ctl(2, "RestfulApiWrapper", "int unused = 0; var response = new RestResponse { Content = \"[[ctl_" + N(1) + "]]\" };");
             SiteHost.Settings(Ctl(1, CoDefinition.TextBox), rest, Ctl(3, CoDefinition.Button));
             Licensed(host =>
             {
-                var output = Post(host, host.Get("Default.aspx"), N(1) + "=Ann", N(3) + "=C3");
+                var page = host.Get("Default.aspx");
+                var output = Post(host, page, N(1) + "=Ann", N(3) + "=C3");
                 Assert.Contains("Parameter: @P2 Value: Ann ", output);
+
+                // The same code again runs the assembly compiled the first time.
+                Func<object> loaded = () => host.Run(args => AppDomain.CurrentDomain.GetAssemblies().Length);
+                var before = loaded();
+                Assert.Contains("Parameter: @P2 Value: Ann ", Post(host, page, N(1) + "=Ann", N(3) + "=C3"));
+                Assert.Equal(before, loaded());
             }, "Zentso.WebToolz.Plus");
         }
 
