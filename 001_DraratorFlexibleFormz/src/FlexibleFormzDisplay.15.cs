@@ -117,13 +117,13 @@ namespace Drarator.FlexibleFormz
         {
             get
             {
-                // The flag is kept in the application-wide cache under the content item key, so it
-                // is shared by every user viewing this form, not held per request or per session.
-                var variable = HttpContext.Current.Cache["ReCaptchaInvalid" + ContentItemKey.ToString()];
+                // The flag is kept in the current request's items under the content item key, so
+                // it holds for this request only and no other user sees it.
+                var variable = HttpContext.Current.Items["ReCaptchaInvalid" + ContentItemKey.ToString()];
                 if (variable == null) { return false; }
                 else { return (bool)variable; }
             }
-            set { HttpContext.Current.Cache["ReCaptchaInvalid" + ContentItemKey.ToString()] = value; }
+            set { HttpContext.Current.Items["ReCaptchaInvalid" + ContentItemKey.ToString()] = value; }
         }
 
 

@@ -131,6 +131,17 @@ namespace Drarator.Tests
         }
 
         [Fact]
+        public void OneVisitorsFailedCaptchaIsNotShownToTheNext()
+        {
+            SiteHost.Settings(Ctl(1, CoDefinition.TextBox));
+            Licensed(host =>
+            {
+                host.RunOnPart("", (part, args) => part.ReCaptchaInvalid = true);
+                Assert.DoesNotContain("ReCaptcha was not valid", host.Get("Default.aspx"));
+            });
+        }
+
+        [Fact]
         public void AutoExecuteAfterPostbackWaitsForThePostback()
         {
             SiteHost.Settings(Ctl(1, CoDefinition.TextBox), Ctl(2, "AutoExecuteAfterPostback"));
