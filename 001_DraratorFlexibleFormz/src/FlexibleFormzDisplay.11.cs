@@ -64,12 +64,13 @@ namespace Drarator.FlexibleFormz
                 catch (Exception exception)
                 {
                     _errorOutputs.Add("BrainTree: " + exception.Message);
+                    return;
                 }
             }
             else
             {
                 accessToken = Cache["Zentso.WebToolz.BrainTreeGatway.AccessToken"].ToString();
-                isSandbox = bool.Parse(Cache["Zentso.WebToolz.BrainTreeGatway.AccessToken.Sandbox"]?.ToString());
+                isSandbox = Cache["Zentso.WebToolz.BrainTreeGatway.AccessToken.Sandbox"] as bool? ?? isSandbox;
             }
             BraintreeGateway gateway = new BraintreeGateway(accessToken);
 

@@ -122,6 +122,8 @@ namespace Drarator.Tests
             var host = SiteHost.Host;
             host.SetLicence("FlexiFormz", true);
             host.SetLicence("Zentso.WebToolz.BrainTree", true);
+            // A token cached by an earlier request whose sandbox entry has gone since (evicted on its own): the sandbox default holds.
+            host.Run(args => System.Web.HttpRuntime.Cache["Zentso.WebToolz.BrainTreeGatway.AccessToken"] = "token");
             try
             {
                 var output = host.Get("Default.aspx");
@@ -132,6 +134,7 @@ namespace Drarator.Tests
             }
             finally
             {
+                host.Run(args => System.Web.HttpRuntime.Cache.Remove("Zentso.WebToolz.BrainTreeGatway.AccessToken"));
                 host.SetLicence("Zentso.WebToolz.BrainTree", false);
                 host.SetLicence("FlexiFormz", false);
             }
