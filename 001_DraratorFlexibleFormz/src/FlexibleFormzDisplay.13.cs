@@ -256,9 +256,9 @@ namespace Drarator.FlexibleFormz
                             values.Add(temp.Split(';')[0], temp.Split(';')[1]);
                         comboBox.DataSource = values;
                         comboBox.DataBind();
-                        // The "||" restores the old value whenever anything was selected before,
-                        // even when the new items no longer contain it.
-                        if (selectedIndex != -1 || comboBox.Items.Any(i => i.Value == selectedValue))
+                        // The old value is restored only if something was selected and the new
+                        // items still contain it.
+                        if (selectedIndex != -1 && comboBox.Items.Any(i => i.Value == selectedValue))
                             comboBox.SelectedValue = selectedValue;
                         else ControlsValueDictionary.Remove(comboBox.ID);
                     }
