@@ -49,11 +49,11 @@ namespace Drarator.FlexibleFormz
                     var dAttributes = control.DataAttributes.Split(';');
                     foreach(var sAttr in dAttributes)
                     {
-                        // Only the first two '='-separated pieces are used, so a value containing
-                        // '=' is cut short. Entries with no '=' are ignored. Adding the same key
+                        // Only the first '=' separates name and value, so a value containing '='
+                        // is kept whole. Entries with no '=' are ignored. Adding the same key
                         // twice throws.
                         if (sAttr.Contains('='))
-                            stylabel.Attributes.Add(sAttr.Split('=')[0], sAttr.Split('=')[1].Replace("\"", String.Empty));
+                            stylabel.Attributes.Add(sAttr.Split('=')[0], sAttr.Split(new[] { '=' }, 2)[1].Replace("\"", String.Empty));
                     }
                 }
                 // A space goes before the control's class only when StyledLabel already has a

@@ -93,7 +93,7 @@ namespace Drarator.FlexibleFormz
                 string[] atts = control.DataAttributes.Split(';');
                 foreach (string att in atts)
                 {
-                    if (att.Contains("=")) panel.Attributes.Add(att.Split('=')[0], att.Split('=')[1].Replace("\"", string.Empty));
+                    if (att.Contains("=")) panel.Attributes.Add(att.Split('=')[0], att.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                 }
             }
             if (designMode) panel.Enabled = false;

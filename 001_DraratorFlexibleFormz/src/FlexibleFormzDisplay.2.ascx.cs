@@ -320,10 +320,10 @@ namespace Drarator.FlexibleFormz
       if (!string.IsNullOrEmpty(control.DataAttributes))
       {
         // Data attributes are "name=value" pairs separated by semicolons; quotes are stripped from
-        // values and entries without "=" are skipped. A value that itself contains "=" keeps only
-        // the part before the second "=".
+        // values and entries without "=" are skipped. A value that itself contains "=" is kept
+        // whole: only the first "=" separates name and value.
         foreach (var att in control.DataAttributes.Split(';'))
-          if (att.Contains("=")) btn.Attributes.Add(att.Split('=')[0], att.Split('=')[1].Replace("\"", string.Empty));
+          if (att.Contains("=")) btn.Attributes.Add(att.Split('=')[0], att.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
       }
       // Required hides the button with CSS but keeps it rendered, so client script can still
       // trigger it; ReadOnly removes it from the page entirely.
@@ -397,7 +397,7 @@ namespace Drarator.FlexibleFormz
       if (!string.IsNullOrEmpty(control.DataAttributes))
       {
         foreach (var att in control.DataAttributes.Split(';'))
-          if (att.Contains("=")) columnDiv.Attributes.Add(att.Split('=')[0], att.Split('=')[1].Replace("\"", string.Empty));
+          if (att.Contains("=")) columnDiv.Attributes.Add(att.Split('=')[0], att.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
       }
 
       rowDiv.Controls.Add(columnDiv);
@@ -424,7 +424,7 @@ namespace Drarator.FlexibleFormz
       if (!string.IsNullOrEmpty(control.DataAttributes))
       {
         foreach (var att in control.DataAttributes.Split(';'))
-          if (att.Contains("=")) lblControl.Attributes.Add(att.Split('=')[0], att.Split('=')[1].Replace("\"", string.Empty));
+          if (att.Contains("=")) lblControl.Attributes.Add(att.Split('=')[0], att.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
       }
       lblControl.CssClass += (lblControl.CssClass.Length > 0 ? " " : string.Empty) + control.CssClass;
       if (!columnAdded) rowDiv.Controls.Add(lblControl);
@@ -445,7 +445,7 @@ namespace Drarator.FlexibleFormz
         if (!string.IsNullOrEmpty(control.DataAttributes))
         {
           foreach (var att in control.DataAttributes.Split(';'))
-            if (att.Contains("=")) docuSignWrapper.Attributes.Add(att.Split('=')[0], att.Split('=')[1].Replace("\"", string.Empty));
+            if (att.Contains("=")) docuSignWrapper.Attributes.Add(att.Split('=')[0], att.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
         }
 
         if (columnAdded) columnDiv.Controls.Add(docuSignWrapper);
@@ -482,7 +482,7 @@ namespace Drarator.FlexibleFormz
       if (!string.IsNullOrEmpty(control.DataAttributes))
       {
         foreach (var att in control.DataAttributes.Split(';'))
-          if (att.Contains("=")) hfControl.Attributes.Add(att.Split('=')[0], att.Split('=')[1].Replace("\"", string.Empty));
+          if (att.Contains("=")) hfControl.Attributes.Add(att.Split('=')[0], att.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
       }
       if (!columnAdded) rowDiv.Controls.Add(hfControl);
       else columnDiv.Controls.Add(hfControl);

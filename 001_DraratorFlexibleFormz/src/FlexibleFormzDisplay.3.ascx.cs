@@ -364,16 +364,16 @@ namespace Drarator.FlexibleFormz
                             };
 
                             // DataAttributes has the form name=value;name2="value2". Each pair is
-                            // split on '=', only the first two pieces are used, and all double
-                            // quotes are removed from the value. For example, data-x="a=b" becomes
-                            // data-x with the value a. A pair without '=' is skipped.
+                            // split at its first '=', and all double quotes are removed from the
+                            // value. For example, data-x="a=b" becomes data-x with the value a=b.
+                            // A pair without '=' is skipped.
                             if (!string.IsNullOrEmpty(mapControl.DataAttributes))
                             {
                                 var attributes = mapControl.DataAttributes.Split(';');
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        label.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        label.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -411,7 +411,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        returnMessage.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        returnMessage.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -446,7 +446,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        map.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        map.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -470,7 +470,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        downloadFileButton.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        downloadFileButton.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
                             downloadFileButton.Click += downloadFileButton_Click;
@@ -501,7 +501,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        uploadControlPdf.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        uploadControlPdf.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -606,7 +606,7 @@ namespace Drarator.FlexibleFormz
                                     foreach (var attr in attributes)
                                     {
                                         if (attr.Contains("="))
-                                            uploadControlCertificates.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                            uploadControlCertificates.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                     }
                                 }
 
@@ -754,7 +754,7 @@ namespace Drarator.FlexibleFormz
                                     foreach (var attr in attributes)
                                     {
                                         if (attr.Contains("="))
-                                            myBusinessTextBox.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                            myBusinessTextBox.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                     }
                                 }
 
@@ -845,7 +845,7 @@ namespace Drarator.FlexibleFormz
                                     foreach (var attr in attributes)
                                     {
                                         if (attr.Contains("="))
-                                            myBusinessTextBoxPassword.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                            myBusinessTextBoxPassword.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                     }
                                 }
 
@@ -882,7 +882,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        multilineTextBox.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        multilineTextBox.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -948,7 +948,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        wordCountText.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        wordCountText.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -1025,7 +1025,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        myCalendarDate.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        myCalendarDate.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -1079,7 +1079,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        myBusinessTime.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        myBusinessTime.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -1124,7 +1124,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        myNumberBox.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        myNumberBox.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -1218,7 +1218,7 @@ namespace Drarator.FlexibleFormz
                                         var attributes = mapControl.DataAttributes.Split(';');
                                         foreach (var attr in attributes)
                                             if (attr.Contains("="))
-                                                radioButtonList.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                                radioButtonList.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                     }
 
                                     // For IQA data, only the first, ungrouped list gets the
@@ -1298,7 +1298,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        myCheckBoxList.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        myCheckBoxList.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -1347,7 +1347,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        mySelectList.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        mySelectList.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -1429,7 +1429,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        mySearchBox.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        mySearchBox.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -1511,7 +1511,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        myGridViewComboBox.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        myGridViewComboBox.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -1679,7 +1679,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        myGridViewAutoCompleteBox.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        myGridViewAutoCompleteBox.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -1819,7 +1819,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        myDropDown.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        myDropDown.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -1900,7 +1900,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        myMultiSelectListbox.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        myMultiSelectListbox.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -1948,7 +1948,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        myGridViewCheckBox.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        myGridViewCheckBox.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -2004,7 +2004,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        myGridViewCheckBoxReadOnly.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        myGridViewCheckBoxReadOnly.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -2052,7 +2052,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        wysiwygEditor.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        wysiwygEditor.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -2101,7 +2101,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        iqaQuery.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        iqaQuery.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -2152,7 +2152,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        myImage.Attributes.Add(attr.Split('=')[0], attr.Split('=')[1].Replace("\"", string.Empty));
+                                        myImage.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
                             // AllowedFileExtensions holds the height and UrlParameter the width.
