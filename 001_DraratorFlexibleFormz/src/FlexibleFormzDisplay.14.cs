@@ -166,7 +166,7 @@ namespace Drarator.FlexibleFormz
         private void DropDown_SelectedIndexChanged(object sender, EventArgs e)
         {
             Dictionary<string, string> cvd = ControlsValueDictionary;
-            using (BusinessDropDownList ddl = (BusinessDropDownList)sender)
+            BusinessDropDownList ddl = (BusinessDropDownList)sender;
             {
                 string id = new Guid(ddl.ID.ToString()).ToString("N");
                 if (cvd.Any(v => v.Key.Equals(id)))

@@ -341,7 +341,7 @@ namespace Drarator.FlexibleFormz
 
     private void Button_Click(object sender, EventArgs e)
     {
-      using (var btn = sender as StyledButton)
+      var btn = sender as StyledButton;
       {
         // Matches the clicked button by its GUID ID; First throws if no definition has that ID.
         var storedProcedure = ListControlCollectionDeSerialized.Where(c => c.ControlId.ToString("N").Equals(btn.ID)).Select(c => c.StoredProcedure).First().ToString();

@@ -1266,7 +1266,8 @@ namespace Drarator.FlexibleFormz
                                 }
                                 finally
                                 {
-                                    if (radioButtonList != null)
+                                    // Once added to the page, the list is the page's to dispose.
+                                    if (radioButtonList != null && radioButtonList.Parent == null)
                                         radioButtonList.Dispose();
                                 }
                                 iRBList += 1;
