@@ -65,6 +65,10 @@ namespace Drarator.FlexibleFormz
                 {
                     return ex;
                 }
+                finally
+                {
+                    service.Dispose();
+                }
             }
             // A null return means the restart completed without any exception.
             return null;
