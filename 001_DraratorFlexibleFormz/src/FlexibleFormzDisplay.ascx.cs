@@ -61,11 +61,12 @@ namespace Drarator.FlexibleFormz
             else
             {
                 _showHideControlIqaQueries.Remove(iqaQuery);
+                var errorCount = _errorOutputs.Count;
                 using (var iqaQueryDataTable = DataTableFromIqaQuery(iqaQuery))
                 {
                     resultBool = false;
-                    // cant continue with error, return false
-                    if (_errorOutputs.Any())
+                    // cant continue with an error of this query, return false
+                    if (_errorOutputs.Count > errorCount)
                     {
                         return resultBool;
                     }
@@ -116,10 +117,10 @@ namespace Drarator.FlexibleFormz
                     _valuesFromIqaQuery.Add(iqaQuery, DataTableFromIqaQuery(iqaQuery));
                 }
 
-                // Returns empty when the query has no rows, or when any row, not only the first,
-                // holds null in the field.
+                // Returns empty when the query has no rows, or when the first row holds null in
+                // the field.
                 if (!_valuesFromIqaQuery.FirstOrDefault(v => v.Key == iqaQuery).Value.AsEnumerable().Any() ||
-                    _valuesFromIqaQuery.FirstOrDefault(v => v.Key == iqaQuery).Value.AsEnumerable().Any(v => v.Field<object>(field) == null))
+                    _valuesFromIqaQuery.FirstOrDefault(v => v.Key == iqaQuery).Value.AsEnumerable().First().Field<object>(field) == null)
 
                 {
                     return string.Empty;
