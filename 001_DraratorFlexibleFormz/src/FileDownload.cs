@@ -85,7 +85,7 @@ namespace Drarator.FlexibleFormz
                 context.Response.Charset = "";
                 context.Response.Cache.SetCacheability(HttpCacheability.NoCache);
                 context.Response.ContentType = contentType;
-                context.Response.AppendHeader("Content-Disposition", "attachment; filename=" + filename);
+                context.Response.AppendHeader("Content-Disposition", "attachment; filename=\"" + filename + "\"");
                 context.Response.BinaryWrite(byteData);
             }
         }

@@ -256,7 +256,7 @@ namespace Drarator.FlexibleFormz
                         Response.Charset = "";
                         Response.Cache.SetCacheability(HttpCacheability.NoCache);
                         Response.ContentType = command.Parameters["@ContentType"].Value.ToString();
-                        Response.AppendHeader("Content-Disposition", "attachment; filename=" + command.Parameters["@Name"].Value.ToString());
+                        Response.AppendHeader("Content-Disposition", "attachment; filename=\"" + command.Parameters["@Name"].Value.ToString() + "\"");
                         Response.BinaryWrite((byte[])command.Parameters["@Bytes"].Value);
                         Response.Flush();
                         Response.End();
