@@ -464,7 +464,7 @@ namespace Drarator.FlexibleFormz
 
                 HttpContext.Current.Response.Buffer = true;
                 HttpContext.Current.Response.Clear();
-                HttpContext.Current.Response.AddHeader("content-disposition", "attachment; filename=" + (csvSettingsDefinition.Descendants("FileName").FirstOrDefault()?.Value ?? Guid.NewGuid().ToString("D") + ".csv"));
+                HttpContext.Current.Response.AddHeader("content-disposition", "attachment; filename=\"" + (csvSettingsDefinition.Descendants("FileName").FirstOrDefault()?.Value ?? Guid.NewGuid().ToString("D") + ".csv") + "\"");
                 HttpContext.Current.Response.ContentType = "text/csv";
                 HttpContext.Current.Response.BinaryWrite(bytes);
                 HttpContext.Current.Response.Flush();

@@ -687,7 +687,7 @@ namespace Drarator.FlexibleFormz
             if (!string.IsNullOrEmpty(control.DataAttributes)) {
                 foreach (string attribute in control.DataAttributes.Split(';')) {
                     if (attribute.Contains("="))
-                        myControl.Attributes.Add(attribute.Split('=')[0], attribute.Split('=')[1].Replace("\"", string.Empty));
+                        myControl.Attributes.Add(attribute.Split('=')[0], attribute.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                 }
             }
             myControl.CssClass = myControl.CssClass + (myControl.CssClass.Length > 0 ? " " : string.Empty) + control.CssClass;
