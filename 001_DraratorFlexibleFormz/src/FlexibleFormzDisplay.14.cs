@@ -33,9 +33,9 @@ namespace Drarator.FlexibleFormz
 
         private void DataGrid2SelectAll_Click(object sender, EventArgs e)
         {
-            using (Button btn = sender as Button)
+            Button btn = sender as Button;
             {
-                using (Lister2 lister2 = ControlUtilities.FindDescendants<Lister2>(ControlWrapper).FirstOrDefault(l => l.ID.Equals(btn.ID.Substring("Lister2SelectAll".Length))))
+                Lister2 lister2 = ControlUtilities.FindDescendants<Lister2>(ControlWrapper).FirstOrDefault(l => l.ID.Equals(btn.ID.Substring("Lister2SelectAll".Length)));
                 {
                     CoDefinition.ControlCollection cc = ListControlCollectionDeSerialized.FirstOrDefault(c => c.ControlId.ToString("N").Equals(lister2.ID));
                     if (lister2.SelectAllItemsByDefault)
@@ -59,7 +59,7 @@ namespace Drarator.FlexibleFormz
 
         private void SamlButton_Click(object sender, EventArgs e)
         {
-            using (StyledButton btn = sender as StyledButton)
+            StyledButton btn = sender as StyledButton;
             {
                 CoDefinition.ControlCollection cc = ListControlCollectionDeSerialized.FirstOrDefault(c => c.ControlId.ToString("N").Equals(btn.ID));
 
@@ -142,7 +142,7 @@ namespace Drarator.FlexibleFormz
         private void ComboBox_SelectedIndexChanged(object sender, RadComboBoxSelectedIndexChangedEventArgs e)
         {
             Dictionary<string, string> cvd = ControlsValueDictionary;
-            using (BusinessComboBox comboBox = (BusinessComboBox)sender)
+            BusinessComboBox comboBox = (BusinessComboBox)sender;
             {
                 string id = new Guid(comboBox.ID.ToString()).ToString("N");
                 if (cvd.Any(v => v.Key.Equals(id)))
@@ -320,7 +320,7 @@ namespace Drarator.FlexibleFormz
 
         private void radioButtonList_DataBound(object sender, EventArgs e)
         {
-            using (BusinessRadioButtonList radioButtonList = (BusinessRadioButtonList)sender)
+            BusinessRadioButtonList radioButtonList = (BusinessRadioButtonList)sender;
             {
                 CoDefinition.ControlCollection cc = ListControlCollectionDeSerialized.First(c => c.ControlId.Equals(new Guid(radioButtonList.ID.Replace("_0", string.Empty))));
                 if (!string.IsNullOrEmpty(cc.UrlParameter))
