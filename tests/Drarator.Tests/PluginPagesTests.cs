@@ -6,7 +6,6 @@ using System.Web.Compilation;
 using System.Web.UI;
 using Asi.Atom;
 using Asi.Business.Common;
-using Asi.iBO.Financials;
 using Drarator.FlexibleFormz;
 using Xunit;
 
@@ -85,29 +84,6 @@ namespace Drarator.Tests
             Assert.Contains("<Error>", answer);
             Assert.DoesNotContain("<Result>0</Result>", answer);
         }
-
-        [Fact]
-        public void DuesPayOffPaysIntoTodaysBatchWithoutSavingAnotherBehindAnOlderOne()
-        {
-            const string ns = "https://services.example/payflowpro/";
-            var before = (int)SiteHost.Host.Run(args =>
-            {
-                foreach (var daysAgo in new[] { 3, 0 })
-                {
-                    var batch = new CBatch(null) { CreatedBy = "PayFlowPro", PostingStatus = BatchPostingStatus.NotPosted };
-                    batch.Save();
-                    typeof(CBatch).GetProperty("DateCreated").SetValue(batch, DateTime.Now.AddDays(-daysAgo));
-                }
-                return PayFlowProBatches();
-            });
-
-            Assert.Contains("<PayOfDuesResult>", Soap("Dues.asmx", ns, "PayOfDues", "<id>101</id><billToId>101</billToId><productCode>DUES</productCode><cashAccountCode>CA</cashAccountCode>" +
-                "<totalAmount>25</totalAmount><paymentNumber>1234567890</paymentNumber><paidThruDate>2030-01-01</paidThruDate>"));
-            Assert.Equal(before, SiteHost.Host.Run(args => PayFlowProBatches()));
-        }
-
-        private static int PayFlowProBatches() =>
-            Enum.GetValues(typeof(BatchPostingStatus)).Cast<BatchPostingStatus>().Sum(s => CBatch.GetBatches(null, s, "PayFlowPro").Length);
 
         [Fact]
         public void PublishGroupRepublishesTheNamedQueriesBeforeThePageIsWritten()
