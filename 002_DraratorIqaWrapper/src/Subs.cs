@@ -20,7 +20,7 @@ namespace Drarator.Iqa.Wrapper
         /// </summary>
         public static IqaQueryDefinition GetSqlCommandText(string iqaQuery, NameValueCollection queryString, string appPath, Dictionary<string, string> valueList = null,string text="")
         {
-            var AsiAssemblyVersion = FileVersionInfo.GetVersionInfo(appPath + @"\bin\Asi.dll").FileVersion;
+            var asiAssemblyVersion = FileVersionInfo.GetVersionInfo(appPath + @"\bin\Asi.dll").FileVersion;
 
             IqaQueryDefinition iqaDefinition = new IqaQueryDefinition() { SqlParameters = new DataParameter[0] };
 
@@ -33,13 +33,13 @@ namespace Drarator.Iqa.Wrapper
                     return new IqaQueryDefinition();
                 }
 
-                Query iqaQueryDefinition = Query.NewQuery(document);
+                Query query = Query.NewQuery(document);
 
-                foreach (QueryFilterSet queryFilterSet in iqaQueryDefinition.FilterSets)
+                foreach (QueryFilterSet queryFilterSet in query.FilterSets)
                 {
                     foreach (QueryFilter queryFilter in queryFilterSet.Filters)
                     {
-                        string valueToReplaceCharCode = string.Empty;
+                        string replacementValue = string.Empty;
                         int index = -1;
 
                         #region CheckForPersonKeyReplacment
@@ -54,11 +54,11 @@ namespace Drarator.Iqa.Wrapper
                         }
                         if ((index != -1 && index == 6 && queryFilter.Value.Length > 7) || (index == 5 && queryFilter.Value.Length > 5))
                         {
-                            valueToReplaceCharCode = queryString.Get(queryFilter.Value.Substring(index, index == 6 ? queryFilter.Value.Length - 7 : queryFilter.Value.Length - 5));
+                            replacementValue = queryString.Get(queryFilter.Value.Substring(index, index == 6 ? queryFilter.Value.Length - 7 : queryFilter.Value.Length - 5));
 
-                            if (!string.IsNullOrEmpty(valueToReplaceCharCode))
+                            if (!string.IsNullOrEmpty(replacementValue))
                             {
-                                string containsSqlInjection = CheckForSQLInjection(valueToReplaceCharCode);
+                                string containsSqlInjection = CheckForSQLInjection(replacementValue);
 
                                 if (!string.IsNullOrEmpty(containsSqlInjection))
                                 {
@@ -67,7 +67,7 @@ namespace Drarator.Iqa.Wrapper
                                 }
                                 else
                                 {
-                                    queryFilter.Value = valueToReplaceCharCode ?? string.Empty;
+                                    queryFilter.Value = replacementValue ?? string.Empty;
                                 }
                             }
                         }
@@ -88,13 +88,13 @@ namespace Drarator.Iqa.Wrapper
 
                         if ((index != -1 && index == 6 && queryFilter.Value.Length > 7) || (index == 5 && queryFilter.Value.Length > 5))
                         {
-                            valueToReplaceCharCode = valueList?.FirstOrDefault(v => v.Key.Equals(queryFilter.Value.Substring(index, index == 6 ? queryFilter.Value.Length - 7 : queryFilter.Value.Length - 5))).Value;
+                            replacementValue = valueList?.FirstOrDefault(v => v.Key.Equals(queryFilter.Value.Substring(index, index == 6 ? queryFilter.Value.Length - 7 : queryFilter.Value.Length - 5))).Value;
 
-                            valueToReplaceCharCode = string.IsNullOrEmpty(valueToReplaceCharCode) ? "zenDummy" : valueToReplaceCharCode;
+                            replacementValue = string.IsNullOrEmpty(replacementValue) ? "zenDummy" : replacementValue;
 
                             #region Check For Sql Injection
 
-                            string containsSqlInjection = CheckForSQLInjection(valueToReplaceCharCode);
+                            string containsSqlInjection = CheckForSQLInjection(replacementValue);
 
                             if (!string.IsNullOrEmpty(containsSqlInjection))
                             {
@@ -103,7 +103,7 @@ namespace Drarator.Iqa.Wrapper
                             }
                             else
                             {
-                                queryFilter.Value = valueToReplaceCharCode;
+                                queryFilter.Value = replacementValue;
                             }
 
                             #endregion
@@ -132,13 +132,13 @@ namespace Drarator.Iqa.Wrapper
                     }
                 }
 
-                if (new Version(AsiAssemblyVersion) < new Version(20, 2, 40))
+                if (new Version(asiAssemblyVersion) < new Version(20, 2, 40))
                 {
-                    iqaDefinition.Sql = iqaQueryDefinition.GetType().GetMethods().Where(method => method.Name == "SqlCommandText" && method.GetParameters().Count() == 0).FirstOrDefault().Invoke(iqaQueryDefinition, null).ToString();
+                    iqaDefinition.Sql = query.GetType().GetMethods().Where(method => method.Name == "SqlCommandText" && method.GetParameters().Count() == 0).FirstOrDefault().Invoke(query, null).ToString();
                 }
                 else
                 {
-                    object sqlCommand = iqaQueryDefinition.GetType().GetMethods().Where(method => method.Name == "GetSqlCommandInformation" && method.GetParameters().Count() == 0).FirstOrDefault().Invoke(iqaQueryDefinition, null);
+                    object sqlCommand = query.GetType().GetMethods().Where(method => method.Name == "GetSqlCommandInformation" && method.GetParameters().Count() == 0).FirstOrDefault().Invoke(query, null);
                     iqaDefinition.Sql = (sqlCommand.GetType().GetProperty("SqlText").GetValue(sqlCommand, null)).ToString();
                     iqaDefinition.SqlParameters = (DataParameter[])sqlCommand.GetType().GetProperty("DataParameters").GetValue(sqlCommand, null);
                 }
@@ -150,7 +150,7 @@ namespace Drarator.Iqa.Wrapper
 
                 #region Add GroupBy and linkcolumns
 
-                foreach (QueryColumn queryColumn in iqaQueryDefinition.Columns)
+                foreach (QueryColumn queryColumn in query.Columns)
                 {
                     if (queryColumn.Subtotal)
                     {
