@@ -206,7 +206,7 @@ namespace Drarator.FlexibleFormz
                 EnvelopeSummary summary = envelopesApi.CreateEnvelope(accountId, envelope);
                 Session["Beltalia.WebToolz.DocuSign.EnvelopeId"] = summary.EnvelopeId;
 
-                // The panel is there only when the control is ReadOnly (see DocuSign in .2.ascx.cs).
+                // The panel is there only when the control is ReadOnly (see DocuSign in FlexibleFormzDisplay.ControlBuilders.cs).
                 Panel docuSignWrapper = LicScreen.FindDescendants<Panel>().FirstOrDefault(p => p.ID == "DocuSignWrapper" + control.ControlId.ToString("N"));
                 if (docuSignWrapper == null) return;
 
