@@ -55,8 +55,8 @@ namespace Drarator.FlexibleFormz.Integrations.Bolt
                         return now;
                     }
                     // A cached value that does not parse reads as DateTime.MinValue.
-                    DateTime.TryParse(HttpRuntime.Cache.Get("Beltalia.BoltLms.LastRequest")?.ToString(), out DateTime lr);
-                    return lr;
+                    DateTime.TryParse(HttpRuntime.Cache.Get("Beltalia.BoltLms.LastRequest")?.ToString(), out DateTime lastRequest);
+                    return lastRequest;
                 }
                 set => HttpRuntime.Cache["Beltalia.BoltLms.LastRequest"] = value;
             }
@@ -89,7 +89,7 @@ namespace Drarator.FlexibleFormz.Integrations.Bolt
                     // not 21600.
                     int sleep = (int)(_span - ((currentTime - LastRequest).TotalSeconds) + 1) * 1000;
                     // Falls back to a full window if the computed pause is zero or negative.
-                    if (sleep <= 0) sleep = 60 * 1000;
+                    if (sleep <= 0) sleep = _span * 1000;
                     Thread.Sleep(sleep);
                     // Starts a new window after the pause, so the next 29 calls are counted from
                     // here.
@@ -151,8 +151,8 @@ namespace Drarator.FlexibleFormz.Integrations.Bolt
 
         /// <summary>
         /// Loads the access token and base URL from System_Params. If either lookup fails, the
-        /// error is recorded and both values stay empty. Callers should check Error before making
-        /// API calls.
+        /// error is recorded and the values not yet read stay empty. Callers should check Error
+        /// before making API calls.
         /// </summary>
         public Init()
         {
@@ -179,8 +179,9 @@ namespace Drarator.FlexibleFormz.Integrations.Bolt
                 }
                 catch (Exception ex)
                 {
-                    // The instance is still built after a failure, so later calls go out with an
-                    // empty token and base URL.
+                    // The instance is still built after a failure, so later calls go out with the
+                    // values not yet read left empty: the base URL, and the token too if its lookup
+                    // failed.
                     Error = true;
                     ErrorMessage.Add(ex.Message);
                     _logger.Error(ex.Message);
@@ -204,6 +205,7 @@ namespace Drarator.FlexibleFormz.Integrations.Bolt
         public void GetPersonalAllocationsStatus(string lastModifiedOnGte, string status)
         {
             var next = EnvironmentUrl + "/personal_allocations/";
+            // due to the BoltLMS max of 100 records per request, we need to keep track of this API request for pagination
             while (!string.IsNullOrEmpty(next))
             {
                 // Each page's "next" value is a complete URL, so the client is rebuilt for every
@@ -212,7 +214,6 @@ namespace Drarator.FlexibleFormz.Integrations.Bolt
                 BoltRateLimit.Check();
                 request = new RestRequest(Method.GET);
                 request.AddHeader("Authorization", "token " + AccessToken);
-                // due to the BoltLMS max of 100 records per request, we need to keep track of this API request for pagination 
                 request.AddHeader("Content-Type", "application/json");
 
                 // A null or unparsable date falls back to the current time. In that case only
@@ -293,7 +294,6 @@ namespace Drarator.FlexibleFormz.Integrations.Bolt
                     {
                         while (reader.Read())
                         {
-                            int.TryParse(reader["PADId"]?.ToString(), out int padId);
                             personalAllocations.Add(new PersonalAllocation()
                             {
                                 PaId = (int)reader["PAId"],
@@ -333,8 +333,8 @@ namespace Drarator.FlexibleFormz.Integrations.Bolt
         /// <param name="dueOn">Bolt training item validated due on date time</param>
         /// <param name="expiresOn">Bolt training item validated expires on date time</param>
         /// <param name="completedOn">Bolt training item validated completed on date time</param>
-        /// <param name="supressTraineedNotification">Bolt validated flag if trainee notifications suppressed within Bolt notification workflows</param>
-        private void UpdatePersonalAllocation(int paId, int? padId, int trainingItemId, string identifier, DateTime createdOn, DateTime lastModifiedOn, string trainingItemType, string status, DateTime? dueOn, DateTime? expiresOn, DateTime? completedOn, bool? supressTraineedNotification, string eventEnrolment = null)
+        /// <param name="suppressTraineeNotification">Bolt validated flag if trainee notifications suppressed within Bolt notification workflows</param>
+        private void UpdatePersonalAllocation(int paId, int? padId, int trainingItemId, string identifier, DateTime createdOn, DateTime lastModifiedOn, string trainingItemType, string status, DateTime? dueOn, DateTime? expiresOn, DateTime? completedOn, bool? suppressTraineeNotification, string eventEnrolment = null)
         {
             using (SqlConnection conn = new SqlConnection(iboAdmin.ConnectionString))
             {
@@ -384,7 +384,7 @@ namespace Drarator.FlexibleFormz.Integrations.Bolt
                         cmd.Parameters.AddWithValue("@ExpiresOn", expiresOn ?? (object)DBNull.Value);
                         cmd.Parameters.AddWithValue("@CompletedOn", completedOn ?? (object)DBNull.Value);
                         // A missing suppression flag is stored as false.
-                        cmd.Parameters.AddWithValue("@SupressTraineeNotification", supressTraineedNotification ?? false);
+                        cmd.Parameters.AddWithValue("@SupressTraineeNotification", suppressTraineeNotification ?? false);
                         cmd.Parameters.AddWithValue("@EventEnrolmentId", eventEnrolment ?? (object)DBNull.Value);
 
                         cmd.ExecuteNonQuery();
@@ -432,7 +432,7 @@ namespace Drarator.FlexibleFormz.Integrations.Bolt
                         cmd.Parameters.AddWithValue("@DueOn", dueOn ?? (object)DBNull.Value);
                         cmd.Parameters.AddWithValue("@ExpiresOn", expiresOn ?? (object)DBNull.Value);
                         cmd.Parameters.AddWithValue("@CompletedOn", completedOn ?? (object)DBNull.Value);
-                        cmd.Parameters.AddWithValue("@SupressTraineeNotification", supressTraineedNotification ?? false);
+                        cmd.Parameters.AddWithValue("@SupressTraineeNotification", suppressTraineeNotification ?? false);
                         cmd.Parameters.AddWithValue("@EventEnrolmentId", eventEnrolment ?? (object)DBNull.Value);
 
                         cmd.ExecuteNonQuery();
@@ -1198,7 +1198,7 @@ namespace Drarator.FlexibleFormz.Integrations.Bolt
             if (response.StatusCode == HttpStatusCode.OK)
             {
                 var trainingItems = JsonConvert.DeserializeObject<JsonClasses.TrainingItems.Items>(response.Content.ToString());
-                StoreTraingingItems(trainingItems, trainingItemType);
+                StoreTrainingItems(trainingItems, trainingItemType);
                 // Recurses once per page, so the call depth equals the number of pages for the
                 // type.
                 if (trainingItems.next != null) PullTrainingItemsFromBoltRecursive(trainingItemType, trainingItems.next);
@@ -1212,7 +1212,7 @@ namespace Drarator.FlexibleFormz.Integrations.Bolt
         /// </summary>
         /// <param name="trainingItems">Valid training item list from Bolt</param>
         /// <param name="trainingItemType">Type of single training item</param>
-        private void StoreTraingingItems(JsonClasses.TrainingItems.Items trainingItems, string trainingItemType)
+        private void StoreTrainingItems(JsonClasses.TrainingItems.Items trainingItems, string trainingItemType)
         {
             using (SqlConnection conn = new SqlConnection(iboAdmin.ConnectionString))
             {

@@ -117,7 +117,7 @@ namespace Drarator.FlexibleFormz.Integrations.Sharefile
                 if (string.IsNullOrEmpty(url))
                 {
                     var folder = (ShareFile.Api.Client.Models.Folder)_sfClient.Items.ByPath(parentSemanticPath).Expand("Creator").Expand("Parent").Execute();
-                    url = folder.url.AbsoluteUri.ToString();
+                    url = folder.url.AbsoluteUri;
                     // The root is stored as Name "/" with an empty parent path, the form
                     // GetFolderUrl's first CASE branch matches; any other folder takes the path
                     // above it as its parent path, so "/A/B" is stored as ("/A", "B").

@@ -13,14 +13,14 @@ namespace Drarator.FlexibleFormz.Integrations.Sharepoint
     {
         private readonly string _url;
         private readonly string _accessToken;
-        private readonly bool _spInititated;
+        private readonly bool _spInitiated;
         private readonly DateTime _expiresOn;
 
         public Sharepoint()
         {
             // A new instance always starts with this flag false, so the check never returns early;
             // the flag is only set once the constructor has finished.
-            if (_spInititated)
+            if (_spInitiated)
             {
                 return;
             }
@@ -30,12 +30,12 @@ namespace Drarator.FlexibleFormz.Integrations.Sharepoint
                 cn.Open();
 
                 _url = new System.Data.SqlClient.SqlCommand("SELECT ShortValue FROM System_Params WHERE ParameterName LIKE 'Beltalia.WebToolz.Sharepoint.Settings.Url'", cn).ExecuteScalar()?.ToString();
-                var expiresOnO = new System.Data.SqlClient.SqlCommand("SELECT ShortValue FROM System_Params WHERE ParameterName LIKE 'Beltalia.WebToolz.Sharepoint.Settings.ExpiresOn'", cn).ExecuteScalar();
-                if (expiresOnO != null)
+                var storedExpiresOn = new System.Data.SqlClient.SqlCommand("SELECT ShortValue FROM System_Params WHERE ParameterName LIKE 'Beltalia.WebToolz.Sharepoint.Settings.ExpiresOn'", cn).ExecuteScalar();
+                if (storedExpiresOn != null)
                 {
                     // An unparsable stored value leaves _expiresOn at DateTime.MinValue, which
                     // counts as expired and forces a new token.
-                    DateTime.TryParse(expiresOnO.ToString(), out _expiresOn);
+                    DateTime.TryParse(storedExpiresOn.ToString(), out _expiresOn);
                 }
                 else
                 {
@@ -53,7 +53,7 @@ namespace Drarator.FlexibleFormz.Integrations.Sharepoint
                     var clientId = new System.Data.SqlClient.SqlCommand("SELECT LongValue FROM System_Params WHERE ParameterName LIKE 'Beltalia.WebToolz.Sharepoint.Settings.ClientId'", cn).ExecuteScalar()?.ToString();
                     var clientSecret = new Asi.iBO.CCrypto().Decrypt(new System.Data.SqlClient.SqlCommand("SELECT LongValue FROM System_Params WHERE ParameterName LIKE 'Beltalia.WebToolz.Sharepoint.Settings.ClientSecret'", cn).ExecuteScalar()?.ToString());
 
-                    string oauthBaseUrl;
+                    string realm;
                     string clientIdOAuthHost;
                     using (var c = new HttpClient())
                     {
@@ -70,7 +70,7 @@ namespace Drarator.FlexibleFormz.Integrations.Sharepoint
                             // First throws if the header lacks a part starting with "Bearer
                             // realm", so the conditional operators here never guard against a
                             // missing part.
-                            oauthBaseUrl = wwwAuthenticateParts.First(p => p.StartsWith("Bearer realm"))?.Split('=')?[1].Replace("\"", string.Empty);
+                            realm = wwwAuthenticateParts.First(p => p.StartsWith("Bearer realm"))?.Split('=')?[1].Replace("\"", string.Empty);
                             clientIdOAuthHost = wwwAuthenticateParts.First(p => p.StartsWith("client_id"))?.Split('=')?[1].Replace("\"", string.Empty);
                         }
                     }
@@ -84,16 +84,16 @@ namespace Drarator.FlexibleFormz.Integrations.Sharepoint
                             new KeyValuePair<string, string>("grant_type", "client_credentials"),
                             new KeyValuePair<string, string>("client_id", clientId),
                             new KeyValuePair<string, string>("client_secret", clientSecret),
-                            new KeyValuePair<string, string>("resource", clientIdOAuthHost +"/" + _url + "@" + oauthBaseUrl),
+                            new KeyValuePair<string, string>("resource", clientIdOAuthHost +"/" + _url + "@" + realm),
                         });
 
                         // The token endpoint is scoped to the realm, e.g.
                         // "/<realm>/tokens/OAuth/2".
-                        var response = client.PostAsync("/" + oauthBaseUrl + "/tokens/OAuth/2", formData);
+                        var response = client.PostAsync("/" + realm + "/tokens/OAuth/2", formData);
                         response.Wait();
                         var responseString = response.Result.Content.ReadAsStringAsync().Result;
-                        var json = Newtonsoft.Json.JsonConvert.DeserializeObject<JsonClasses.OAuthResponse>(responseString);
-                        _accessToken = json.access_token;
+                        var tokenResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<JsonClasses.OAuthResponse>(responseString);
+                        _accessToken = tokenResponse.access_token;
 
                         //save accesstoken
                         using (var cmd = new System.Data.SqlClient.SqlCommand("INSERT INTO [dbo].[System_Params]\n" +
@@ -106,7 +106,7 @@ namespace Drarator.FlexibleFormz.Integrations.Sharepoint
                         {
                             // The token is stored encrypted with CCrypto and decrypted again on
                             // reuse in the else branch.
-                            cmd.Parameters.AddWithValue("@AccessToken", new Asi.iBO.CCrypto().Encrypt(json.access_token));
+                            cmd.Parameters.AddWithValue("@AccessToken", new Asi.iBO.CCrypto().Encrypt(tokenResponse.access_token));
                             cmd.ExecuteNonQuery();
                         }
 
@@ -121,7 +121,7 @@ namespace Drarator.FlexibleFormz.Integrations.Sharepoint
                         {
                             // expires_on is Unix epoch seconds; it is saved as a DateTime so the
                             // TryParse above can read it back on the next construction.
-                            cmd.Parameters.AddWithValue("@ExpiresOn", Library.EpochTimeExtensions.ToDateTimeFromEpoch(json.expires_on));
+                            cmd.Parameters.AddWithValue("@ExpiresOn", Library.EpochTimeExtensions.ToDateTimeFromEpoch(tokenResponse.expires_on));
                             cmd.ExecuteNonQuery();
                         }
                     }
@@ -133,7 +133,7 @@ namespace Drarator.FlexibleFormz.Integrations.Sharepoint
                     _accessToken = new Asi.iBO.CCrypto().Decrypt(new System.Data.SqlClient.SqlCommand("SELECT LongValue FROM System_Params WHERE ParameterName = 'Beltalia.WebToolz.Sharepoint.Settings.AccessToken'", cn).ExecuteScalar()?.ToString());
                 }
 
-                _spInititated = true;
+                _spInitiated = true;
             }
         }
 
@@ -159,15 +159,15 @@ namespace Drarator.FlexibleFormz.Integrations.Sharepoint
 
                 var url = $"{c.BaseAddress}/_api/web/GetFolderByServerRelativeUrl('{folderPath}')/Files/add(url='{fileNameLiteral}',overwrite={overwrite})";
 
-                using (var ul = c.PostAsync(url, file))
+                using (var uploadTask = c.PostAsync(url, file))
                 {
-                    ul.Wait();
-                    var ulr = ul.Result.Content.ReadAsStringAsync().Result;
-                    var json = Newtonsoft.Json.JsonConvert.DeserializeObject<JsonClasses.FileUploadResponse>(ulr);
+                    uploadTask.Wait();
+                    var uploadResponseText = uploadTask.Result.Content.ReadAsStringAsync().Result;
+                    var uploadResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<JsonClasses.FileUploadResponse>(uploadResponseText);
 
                     // A success response is wrapped in "d"; an error response has "error" instead,
                     // and that case is handled in the else branch.
-                    if (json.d != null)
+                    if (uploadResponse.d != null)
                     {
                         using (var cn = new System.Data.SqlClient.SqlConnection(Asi.iBO.iboAdmin.ConnectionString))
                         {
@@ -200,18 +200,18 @@ namespace Drarator.FlexibleFormz.Integrations.Sharepoint
                                 // The row is tied to the member who is logged in when the upload
                                 // is made.
                                 cmd.Parameters.AddWithValue("@iMISID", Asi.Security.Utility.SecurityHelper.GetLoggedInUser());
-                                cmd.Parameters.AddWithValue("@SpID", json.d.UniqueId);
+                                cmd.Parameters.AddWithValue("@SpID", uploadResponse.d.UniqueId);
                                 cmd.Parameters.AddWithValue("@Subsite", subsite);
                                 cmd.Parameters.AddWithValue("@FileName", fileName);
                                 cmd.Parameters.AddWithValue("@FolderName", folder);
-                                cmd.Parameters.AddWithValue("@CreatedOn", json.d.TimeCreated);
-                                cmd.Parameters.AddWithValue("@ModifiedOn", json.d.TimeLastModified);
+                                cmd.Parameters.AddWithValue("@CreatedOn", uploadResponse.d.TimeCreated);
+                                cmd.Parameters.AddWithValue("@ModifiedOn", uploadResponse.d.TimeLastModified);
                                 cmd.ExecuteNonQuery();
                             }
                         }
 
                         //store this in session for use on form submit
-                        System.Web.HttpContext.Current.Session["Zen.WT.Sharepoint.FileId"] = json.d.UniqueId;
+                        System.Web.HttpContext.Current.Session["Zen.WT.Sharepoint.FileId"] = uploadResponse.d.UniqueId;
 
                         //check the uploaded file out and back in
                         using (var chout = c.PostAsync($"{c.BaseAddress}/_api/web/GetFileByServerRelativeUrl('{folderPath}/{fileNameLiteral}')/CheckOut()", null))
@@ -230,7 +230,7 @@ namespace Drarator.FlexibleFormz.Integrations.Sharepoint
                         // The session value is cleared on failure so a later form submit does not
                         // pick up the id of an earlier upload.
                         System.Web.HttpContext.Current.Session["Zen.WT.Sharepoint.FileId"] = string.Empty;
-                        var jsonError = Newtonsoft.Json.JsonConvert.DeserializeObject<JsonClasses.FileUploadResponseError>(ulr);
+                        var jsonError = Newtonsoft.Json.JsonConvert.DeserializeObject<JsonClasses.FileUploadResponseError>(uploadResponseText);
                         return jsonError.error.message.value;
                     }
 
