@@ -112,7 +112,7 @@ namespace Drarator.FlexibleFormz
         /// </summary>
         private RestSharp.IRestResponse D2LGet(XDocument d2lXml, string pathAndQuery)
         {
-            string usernamepassword =
+            string basicCredentials =
                 Convert.ToBase64String(
                     Encoding.GetEncoding("ISO-8859-1")
                         .GetBytes(d2lXml.Descendants("Username").FirstOrDefault().Value + ":" +
@@ -123,7 +123,7 @@ namespace Drarator.FlexibleFormz
 
             var request = new RestSharp.RestRequest(RestSharp.Method.GET);
             request.AddHeader("cache-control", "no-cache");
-            request.AddHeader("authorization", "Basic " + usernamepassword);
+            request.AddHeader("authorization", "Basic " + basicCredentials);
 
             return client.Execute(request);
         }

@@ -13,7 +13,7 @@ using Asi.Web.UI.WebControls;
 namespace Drarator.FlexibleFormz
 {
     /// <summary>
-    /// A build designer for dynamic forms, including address fields and an address lookup.
+    /// The address fields and the address lookup (AFD) of the form.
     /// </summary>
     public partial class FlexibleFormzDisplay : Asi.Web.UI.WebControls.iPartDisplayBase
     {
@@ -36,7 +36,7 @@ namespace Drarator.FlexibleFormz
             }
             else
             {
-                var stylabel = new StyledLabel()
+                var styledLabel = new StyledLabel()
                 {
                     ID = control.ControlId.ToString("N"),
                     Caption = control.Label,
@@ -46,22 +46,22 @@ namespace Drarator.FlexibleFormz
                 };
                 if(!String.IsNullOrEmpty(control.DataAttributes))
                 {
-                    var dAttributes = control.DataAttributes.Split(';');
-                    foreach(var sAttr in dAttributes)
+                    var attributes = control.DataAttributes.Split(';');
+                    foreach(var attribute in attributes)
                     {
                         // Only the first '=' separates name and value, so a value containing '='
                         // is kept whole. Entries with no '=' are ignored. Adding the same key
                         // twice throws.
-                        if (sAttr.Contains('='))
-                            stylabel.Attributes.Add(sAttr.Split('=')[0], sAttr.Split(new[] { '=' }, 2)[1].Replace("\"", String.Empty));
+                        if (attribute.Contains('='))
+                            styledLabel.Attributes.Add(attribute.Split('=')[0], attribute.Split(new[] { '=' }, 2)[1].Replace("\"", String.Empty));
                     }
                 }
                 // A space goes before the control's class only when StyledLabel already has a
                 // class, so an empty default adds no leading space.
-                stylabel.CssClass += (stylabel.CssClass.Length > 0 ? " " : String.Empty) + control.CssClass;
+                styledLabel.CssClass += (styledLabel.CssClass.Length > 0 ? " " : String.Empty) + control.CssClass;
 
-                if (!columnAdded) rowDiv.Controls.Add(stylabel);
-                else columnDiv.Controls.Add(stylabel);
+                if (!columnAdded) rowDiv.Controls.Add(styledLabel);
+                else columnDiv.Controls.Add(styledLabel);
             }
         }
 
@@ -193,7 +193,7 @@ namespace Drarator.FlexibleFormz
             };
 
             // AFD api, presetting the selected country once the list is bound
-            if (!designMode) ((BaseDataBoundControl)afdCountry).DataBound += DropDownCountry_DataBound;
+            if (!designMode) afdCountry.DataBound += DropDownCountry_DataBound;
 
             #region Country data binding
 
@@ -330,7 +330,7 @@ namespace Drarator.FlexibleFormz
 
             //AFD api, adding a wrapper to all the address controls so they can be hidden until
             //address is selected
-            var afdWRapper = new Panel()
+            var afdWrapper = new Panel()
             {
                 ID = "AfdControlsWrapper" + control.ControlId.ToString("N"),
                 CssClass = control.CssClass
@@ -343,37 +343,37 @@ namespace Drarator.FlexibleFormz
 
             if (control.DecryptData && !_afdDisplayControlsAfterAddressSelection)
             {
-                afdWRapper.Visible = false;
+                afdWrapper.Visible = false;
             }
-            else afdWRapper.Visible = true;
+            else afdWrapper.Visible = true;
 
             // The order the controls are added is the order they render. The hidden fields are not
             // displayed, but they post back with the wrapper.
-            afdWRapper.Controls.Add(afdCountry);
-            afdWRapper.Controls.Add(afdAddress1);
-            afdWRapper.Controls.Add(afdAddress2);
-            afdWRapper.Controls.Add(afdCity);
-            afdWRapper.Controls.Add(afdStateProvince);
-            afdWRapper.Controls.Add(afdPostCodeTextBox);
-            afdWRapper.Controls.Add(afdPhone);
-            afdWRapper.Controls.Add(afdFax);
-            afdWRapper.Controls.Add(afdEmail);
-            afdWRapper.Controls.Add(afdMailsortCode);
-            afdWRapper.Controls.Add(afdNHSCode);
-            afdWRapper.Controls.Add(afdNHSName);
-            afdWRapper.Controls.Add(afdNHSRegionCode);
-            afdWRapper.Controls.Add(afdNHSRegionName);
-            afdWRapper.Controls.Add(afdPCTCode);
-            afdWRapper.Controls.Add(afdPCTName);
-            afdWRapper.Controls.Add(afdCensationCode);
-            afdWRapper.Controls.Add(afdCensationLabel);
-            afdWRapper.Controls.Add(afdAffluence);
-            afdWRapper.Controls.Add(afdLifestage);
-            afdWRapper.Controls.Add(afdAdditionalCensusInfo);
-            afdWRapper.Controls.Add(afdGridE);
-            afdWRapper.Controls.Add(afdGridN);
-            afdWRapper.Controls.Add(afdLatitude);
-            afdWRapper.Controls.Add(afdLongitude);
+            afdWrapper.Controls.Add(afdCountry);
+            afdWrapper.Controls.Add(afdAddress1);
+            afdWrapper.Controls.Add(afdAddress2);
+            afdWrapper.Controls.Add(afdCity);
+            afdWrapper.Controls.Add(afdStateProvince);
+            afdWrapper.Controls.Add(afdPostCodeTextBox);
+            afdWrapper.Controls.Add(afdPhone);
+            afdWrapper.Controls.Add(afdFax);
+            afdWrapper.Controls.Add(afdEmail);
+            afdWrapper.Controls.Add(afdMailsortCode);
+            afdWrapper.Controls.Add(afdNHSCode);
+            afdWrapper.Controls.Add(afdNHSName);
+            afdWrapper.Controls.Add(afdNHSRegionCode);
+            afdWrapper.Controls.Add(afdNHSRegionName);
+            afdWrapper.Controls.Add(afdPCTCode);
+            afdWrapper.Controls.Add(afdPCTName);
+            afdWrapper.Controls.Add(afdCensationCode);
+            afdWrapper.Controls.Add(afdCensationLabel);
+            afdWrapper.Controls.Add(afdAffluence);
+            afdWrapper.Controls.Add(afdLifestage);
+            afdWrapper.Controls.Add(afdAdditionalCensusInfo);
+            afdWrapper.Controls.Add(afdGridE);
+            afdWrapper.Controls.Add(afdGridN);
+            afdWrapper.Controls.Add(afdLatitude);
+            afdWrapper.Controls.Add(afdLongitude);
 
             //AFD api
             if (columnAdded)
@@ -381,13 +381,13 @@ namespace Drarator.FlexibleFormz
                 // The key field sits outside the wrapper, so its value still posts back while the
                 // wrapper is hidden.
                 columnDiv.Controls.Add(afdKey);
-                columnDiv.Controls.Add(afdWRapper);
+                columnDiv.Controls.Add(afdWrapper);
 
             }
             else
             {
                 rowDiv.Controls.Add(afdKey);
-                rowDiv.Controls.Add(afdWRapper);
+                rowDiv.Controls.Add(afdWrapper);
             }
         }
 
@@ -403,8 +403,8 @@ namespace Drarator.FlexibleFormz
             // its value is in the list.
             if (countryDropDown.Items.FindByValue("GB") != null)
                 countryDropDown.SelectedValue = "GB";
-            if (!String.IsNullOrEmpty(Request.Params["AfdCountry"]) && countryDropDown.Items.FindByValue(Request.Params["AfdCountry"].ToString()) != null)
-                countryDropDown.SelectedValue = Request.Params["AfdCountry"].ToString();
+            if (!String.IsNullOrEmpty(Request.Params["AfdCountry"]) && countryDropDown.Items.FindByValue(Request.Params["AfdCountry"]) != null)
+                countryDropDown.SelectedValue = Request.Params["AfdCountry"];
 
             var valueFromIqaParameters = currentControl.ValueFromIqa.Split(';');
             if (valueFromIqaParameters.Length == 11)
@@ -445,7 +445,7 @@ namespace Drarator.FlexibleFormz
                 true);
 
             //Find Your Address Text control
-            var afdddrControlTextBox = new BusinessTextBox()
+            var afdFinderTextBox = new BusinessTextBox()
             {
                 ID = "AfdAddressFinder" + control.Values,
                 Caption = control.Label,
@@ -460,14 +460,14 @@ namespace Drarator.FlexibleFormz
             var afdAddressFinderRegularValidator = new AsiRegularExpressionValidator()
             {
                 ID = "AfdAddressFinderValidator" + control.Values,
-                ControlToValidate = afdddrControlTextBox.ID,
+                ControlToValidate = afdFinderTextBox.ID,
                 ValidationExpression = string.Format("^[\\s\\S]{{{0},}}$", control.Length),
                 Display = ValidatorDisplay.Dynamic,
                 ErrorMessage = string.Format("At least {0} characters are required for a search.", control.Length)
             };
 
             //'Find Your Address' Search Button
-            var afdddrControlSearchButton = new StyledButton()
+            var afdFinderSearchButton = new StyledButton()
             {
                 ID = "AfdAddressFinderButton" + control.Values,
                 Caption = "&nbsp;",
@@ -480,36 +480,36 @@ namespace Drarator.FlexibleFormz
             };
 
             //Find Your Address Error Message
-            var afdddrControlSearchErrorMessage = new StyledLabel()
+            var afdFinderErrorLabel = new StyledLabel()
             {
                 ID = "AfdAddressFinderError" + control.Values,
                 RenderPanelField = true
             };
 
             //'Find Your Address' Search Button event handler
-            afdddrControlSearchButton.Click += AddressFinderButton_Click;
+            afdFinderSearchButton.Click += AddressFinderButton_Click;
 
             // In design mode both controls are disabled, but the Click handler is still attached.
             if (designMode)
             {
-                afdddrControlTextBox.Enabled = false;
-                afdddrControlSearchButton.Enabled = false;
+                afdFinderTextBox.Enabled = false;
+                afdFinderSearchButton.Enabled = false;
             }
 
             //Add controls
             if (!columnAdded)
             {
-                rowDiv.Controls.Add(afdddrControlTextBox);
-                rowDiv.Controls.Add(afdddrControlSearchButton);
+                rowDiv.Controls.Add(afdFinderTextBox);
+                rowDiv.Controls.Add(afdFinderSearchButton);
                 rowDiv.Controls.Add(afdAddressFinderRegularValidator);
-                rowDiv.Controls.Add(afdddrControlSearchErrorMessage);
+                rowDiv.Controls.Add(afdFinderErrorLabel);
             }
             else
             {
-                columnDiv.Controls.Add(afdddrControlTextBox);
-                columnDiv.Controls.Add(afdddrControlSearchButton);
+                columnDiv.Controls.Add(afdFinderTextBox);
+                columnDiv.Controls.Add(afdFinderSearchButton);
                 columnDiv.Controls.Add(afdAddressFinderRegularValidator);
-                columnDiv.Controls.Add(afdddrControlSearchErrorMessage);
+                columnDiv.Controls.Add(afdFinderErrorLabel);
             }
         }
 
@@ -517,10 +517,10 @@ namespace Drarator.FlexibleFormz
         {
             // The label is searched for under LicScreen, and First throws if the finder controls
             // were not built there.
-            StyledLabel afdListBoxErrorMessage = ControlUtilities.FindDescendants<StyledLabel>(LicScreen).First(sl =>
+            StyledLabel afdFinderErrorLabel = ControlUtilities.FindDescendants<StyledLabel>(LicScreen).First(sl =>
                     sl.ID == "AfdAddressFinderError" + controlId);
 
-            afdListBoxErrorMessage.Text = "<div class='alert alert-danger'>" + text + "</div>";
+            afdFinderErrorLabel.Text = "<div class='alert alert-danger'>" + text + "</div>";
         }
 
         /// <summary>
@@ -548,7 +548,7 @@ namespace Drarator.FlexibleFormz
             afdAddressListBox.Items.Clear();
 
             //AFD, hiding away address controls after an address has been selected
-            var countryUKKey = ControlUtilities.FindDescendants<BusinessDropDownList>(LicScreen)
+            var selectedCountryCode = ControlUtilities.FindDescendants<BusinessDropDownList>(LicScreen)
                 .First(dd => dd.ID == "AfdCountry" + controlId).SelectedValue;
 
 
@@ -559,13 +559,13 @@ namespace Drarator.FlexibleFormz
 
             // With worldwide search off, only these country codes are searched. Any other code
             // shows an error message and sends no request.
-            if (!_afdWorldWideSearch && !countryUKKey.Equals("UK") && !countryUKKey.Equals("GB") && !countryUKKey.Equals("EN") && !countryUKKey.Equals("NV") && !countryUKKey.Equals("SV"))
+            if (!_afdWorldWideSearch && !selectedCountryCode.Equals("UK") && !selectedCountryCode.Equals("GB") && !selectedCountryCode.Equals("EN") && !selectedCountryCode.Equals("NV") && !selectedCountryCode.Equals("SV"))
             {
                 AfdShowErrorMessage("Only UK search will yield results.", controlId);
             }
             else
             {
-                BusinessTextBox afdddrTextBox = ControlUtilities.FindDescendants<BusinessTextBox>(LicScreen)
+                BusinessTextBox afdFinderTextBox = ControlUtilities.FindDescendants<BusinessTextBox>(LicScreen)
                     .First(dd => dd.ID == "AfdAddressFinder" + controlId);
 
                 afdAddressListBox.Items.Clear();
@@ -579,29 +579,29 @@ namespace Drarator.FlexibleFormz
                 {
                     // The search text is logged before the request is built, so a search that
                     // fails later is still logged.
-                    AfdLog(afdddrTextBox.Text);
+                    AfdLog(afdFinderTextBox.Text);
                     // Construct the AFD query.
-                    var afdQueryBuilder = _afdUrl + "/afddata.pce?";
-                    afdQueryBuilder += "Serial=" + $@"{_afdSerialNo}" + "&";
-                    afdQueryBuilder += "Password=" + $@"{_afdPassword}" + "&";
-                    afdQueryBuilder += "UserID=" + $@"{_afdAccountCode}" + "&";
+                    var afdQueryUrl = _afdUrl + "/afddata.pce?";
+                    afdQueryUrl += "Serial=" + _afdSerialNo + "&";
+                    afdQueryUrl += "Password=" + _afdPassword + "&";
+                    afdQueryUrl += "UserID=" + _afdAccountCode + "&";
                     // "Categories" attribute specifies what data to include - e.g. mailsort fields 
                     // "Fields", "Returned", "Lookup-1" and "Quantity" attributes are used to specify what particular data to return. 
                     // Do not include these attributes unless you want to use them to bypass the user's security pemission settings (i.e. for testing purposes).
-                    afdQueryBuilder += "Data=Address&Task=FastFind&Fields=List";
+                    afdQueryUrl += "Data=Address&Task=FastFind&Fields=List";
                     // The service returns at most 100 items, so a broad lookup can leave out
                     // addresses.
-                    afdQueryBuilder += "&MaxQuantity=100";
+                    afdQueryUrl += "&MaxQuantity=100";
                     // The lookup text is escaped so spaces, '&' and '#' in the user's input cannot
                     // break the query string.
-                    afdQueryBuilder += "&Lookup=" + Uri.EscapeDataString(afdddrTextBox.Text ?? String.Empty);
+                    afdQueryUrl += "&Lookup=" + Uri.EscapeDataString(afdFinderTextBox.Text ?? String.Empty);
 
                     // load the AFD query result into a XML Document 
                     try
                     {
                         // XmlDocument.Load(string) treats the text as a URL and fetches it. A
                         // network, TLS or XML parse failure all end up in the one catch below.
-                        xDoc.Load(afdQueryBuilder);
+                        xDoc.Load(afdQueryUrl);
                     }
                     catch
                     {

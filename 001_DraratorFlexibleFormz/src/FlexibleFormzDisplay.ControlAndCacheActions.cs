@@ -32,7 +32,6 @@ namespace Drarator.FlexibleFormz
             if (control.ClientID.Contains("WebPartManager1") && control is EventDisplayDisplay)
             {
                 var eventDisplay = control as EventDisplayDisplay;
-                var RegistrantId = eventDisplay.RegistrantId;
                 if (!eventDisplay.Title.StartsWith(Request.QueryString["Language"] + "_"))
                 {
                     eventDisplay.HideContent = true;
@@ -78,15 +77,15 @@ namespace Drarator.FlexibleFormz
 
             // Each entry is "id" or "id|bool". A bare id makes the control visible. bool.Parse
             // throws on anything other than true or false.
-            foreach (var cntrl in controlIds.Split(','))
+            foreach (var entry in controlIds.Split(','))
             {
-                string controlId = cntrl;
+                string controlId = entry;
 
                 bool hideControl = false;
                 if (controlId.Contains('|'))
                 {
-                    controlId = cntrl.Split('|')[0];
-                    hideControl = bool.Parse(cntrl.Split('|')[1]);
+                    controlId = entry.Split('|')[0];
+                    hideControl = bool.Parse(entry.Split('|')[1]);
                 }
                 // Every descendant with that ID across the page is affected, not only the first
                 // one found.
@@ -106,14 +105,14 @@ namespace Drarator.FlexibleFormz
         }
         public void FlushCache()
         {
-            var cm = CacheManager.Instance;
+            var cacheManager = CacheManager.Instance;
             // The local cache manager is flushed first, then Redis for the current tenant, so
             // neither layer serves stale entries to the other.
-            cm.Flush();
+            cacheManager.Flush();
             using (ILifetimeScope requestLifetimeScope = IocSupport.GetTenantLifetimeScope().BeginLifetimeScope())
             {
-                var rService = new RedisCacheProvider(requestLifetimeScope.Resolve<Asi.Core.Multitenant.ITenant>());
-                rService.Flush(Asi.Core.Performance.CacheProviderOptions.All);
+                var redisCacheProvider = new RedisCacheProvider(requestLifetimeScope.Resolve<Asi.Core.Multitenant.ITenant>());
+                redisCacheProvider.Flush(Asi.Core.Performance.CacheProviderOptions.All);
             }
         }
 
@@ -127,8 +126,8 @@ namespace Drarator.FlexibleFormz
                 var allKeys = RedisConnection.Server.Keys().Select(k => k.ToString()).ToList();
                 // Matches keys that contain the phrase anywhere, not only as a prefix. An empty
                 // phrase matches and deletes every key.
-                var keysThatStartWithPhrase = allKeys.Where(k => k.Contains(phrase)).ToList();
-                keysThatStartWithPhrase.ForEach(k => RedisConnection.Database.KeyDelete(k));
+                var keysContainingPhrase = allKeys.Where(k => k.Contains(phrase)).ToList();
+                keysContainingPhrase.ForEach(k => RedisConnection.Database.KeyDelete(k));
             }
         }
         private void ReloadValuesFromIqaQueries()
@@ -142,9 +141,9 @@ namespace Drarator.FlexibleFormz
                     // Picks the first configuration whose ControlId occurs in the ID. That may not
                     // be the entry that passed the filter above if several entries match the same
                     // control.
-                    var val = ListControlCollectionDeSerialized.FirstOrDefault(c => control.ID.IndexOf(c.ControlId.ToString("N")) != -1);
-                    if (control is BusinessTextBox) ((BusinessTextBox)control).Text = ValueFromIqaQuery(val.ValueFromIqa, val.DecryptData);
-                    else if (control is StyledLabel && val.Type.Equals("DisplayIqaQueryField")) ((StyledLabel)control).Text = ValueFromIqaQuery(val.ValueFromIqa, val.DecryptData);
+                    var definition = ListControlCollectionDeSerialized.FirstOrDefault(c => control.ID.IndexOf(c.ControlId.ToString("N")) != -1);
+                    if (control is BusinessTextBox) ((BusinessTextBox)control).Text = ValueFromIqaQuery(definition.ValueFromIqa, definition.DecryptData);
+                    else if (control is StyledLabel && definition.Type.Equals("DisplayIqaQueryField")) ((StyledLabel)control).Text = ValueFromIqaQuery(definition.ValueFromIqa, definition.DecryptData);
                     else if (control is Lister2) ((Lister2)control).Refresh();
                 }
             }
@@ -201,23 +200,23 @@ namespace Drarator.FlexibleFormz
                 // Controls already bound in this request are skipped so their items and selection
                 // are not rebuilt twice.
                 if (_alreadyInitialized.Contains(control.ID)) continue;
-                var val = ListControlCollectionDeSerialized.FirstOrDefault(item => item.ControlId.ToString("N").Equals(control.ID));
+                var definition = ListControlCollectionDeSerialized.FirstOrDefault(item => item.ControlId.ToString("N").Equals(control.ID));
                 var selectedIndex = control.SelectedIndex;
                 var selectedValue = control.SelectedValue;
                 // The selection is cleared before rebinding and restored only if the saved value
                 // still exists among the new items.
                 control.SelectedIndex = -1;
                 var values = new List<KeyValuePair<string, string>>();
-                if (val.TypeOfValues == "IQA query")
+                if (definition.TypeOfValues == "IQA query")
                 {
-                    values = DataFromIqaQuery(val.Values);
+                    values = DataFromIqaQuery(definition.Values);
                 }
                 else
                 {
                     // Static values are comma-separated "text;value" pairs, e.g. "Yes;1,No;0"
                     // gives (Yes,1) and (No,0). An entry without a semicolon throws
                     // IndexOutOfRangeException.
-                    foreach (var temp in val.Values.Split(','))
+                    foreach (var temp in definition.Values.Split(','))
                         values.Add(new KeyValuePair<string, string>(temp.Split(';')[0], temp.Split(';')[1]));
                 }
 
@@ -242,12 +241,12 @@ namespace Drarator.FlexibleFormz
             foreach (BusinessComboBox comboBox in ControlUtilities.FindDescendants<BusinessComboBox>(FormToolzUpPanel))
             {
                 if (_alreadyInitialized.Contains(comboBox.ID)) continue;
-                var val = ListControlCollectionDeSerialized.FirstOrDefault(item => item.ControlId.ToString("N").Equals(comboBox.ID));
+                var definition = ListControlCollectionDeSerialized.FirstOrDefault(item => item.ControlId.ToString("N").Equals(comboBox.ID));
                 var values = new Dictionary<string, string>();
                 {
                     // Combo boxes fed by an IQA query are not rebound here, and their selection
                     // stays as it is.
-                    if (val.TypeOfValues != "IQA query")
+                    if (definition.TypeOfValues != "IQA query")
                     {
                         var selectedIndex = comboBox.SelectedIndex;
                         var selectedValue = comboBox.SelectedValue;
@@ -255,7 +254,7 @@ namespace Drarator.FlexibleFormz
                         // Newlines are stripped first so values entered on several lines still
                         // split cleanly. A repeated text raises ArgumentException from
                         // Dictionary.Add.
-                        foreach (var temp in val.Values.Replace(Environment.NewLine, string.Empty)
+                        foreach (var temp in definition.Values.Replace(Environment.NewLine, string.Empty)
                             .Split(','))
                             values.Add(temp.Split(';')[0], temp.Split(';')[1]);
                         comboBox.DataSource = values;
@@ -283,22 +282,22 @@ namespace Drarator.FlexibleFormz
             }
             foreach (MultiselectListbox control in ControlUtilities.FindDescendants<MultiselectListbox>(FormToolzUpPanel))
             {
-                var val = ListControlCollectionDeSerialized.FirstOrDefault(item => item.ControlId.ToString("N").Equals(control.ID));
+                var definition = ListControlCollectionDeSerialized.FirstOrDefault(item => item.ControlId.ToString("N").Equals(control.ID));
                 var values = new List<KeyValuePair<string, string>>();
                 {
-                    if (val.TypeOfValues == "IQA query")
+                    if (definition.TypeOfValues == "IQA query")
                     {
-                        values = DataFromIqaQuery(val.Values);
+                        values = DataFromIqaQuery(definition.Values);
                     }
                     else
                     {
-                        foreach (var temp in val.Values.Split(','))
+                        foreach (var temp in definition.Values.Split(','))
                             values.Add(new KeyValuePair<string, string>(temp.Split(';')[0], temp.Split(';')[1]));
                     }
                 }
 
-                var lic = new ListItemCollection();
-                WebAid.AddItemsToListItemCollection(values, lic, control.DataTextField, control.DataValueField);
+                var listItems = new ListItemCollection();
+                WebAid.AddItemsToListItemCollection(values, listItems, control.DataTextField, control.DataValueField);
                 control.SelectedDataSource = null;
                   // ToDictionary is keyed by Value, which is the configured text. Distinct only
                   // removes identical pairs, so two entries with the same text but different
@@ -313,19 +312,19 @@ namespace Drarator.FlexibleFormz
                 // The control with the literal ID "ListBox" is skipped, as it has no configuration
                 // entry to rebind from.
                 if (control.ID.Equals("ListBox")) continue;
-                var val = ListControlCollectionDeSerialized.FirstOrDefault(item => item.ControlId.ToString("N").Equals(control.ID));
+                var definition = ListControlCollectionDeSerialized.FirstOrDefault(item => item.ControlId.ToString("N").Equals(control.ID));
                 var selectedIndex = control.SelectedIndex;
                 var selectedValue = control.SelectedValue;
                 control.SelectedIndex = -1;
                 var values = new List<KeyValuePair<string, string>>();
 
-                if (val.TypeOfValues == "IQA query")
+                if (definition.TypeOfValues == "IQA query")
                 {
-                    values = DataFromIqaQuery(val.Values);
+                    values = DataFromIqaQuery(definition.Values);
                 }
                 else
                     {
-                    foreach (var temp in val.Values.Split(','))
+                    foreach (var temp in definition.Values.Split(','))
                         values.Add(new KeyValuePair<string, string>(temp.Split(';')[0], temp.Split(';')[1]));
                 }
 
@@ -340,20 +339,20 @@ namespace Drarator.FlexibleFormz
             {
                 // Radio lists carry a "_0" suffix on the Guid ID. First throws if no configuration
                 // entry matches, unlike the FirstOrDefault lookups above.
-                var val = ListControlCollectionDeSerialized.First(item => item.ControlId.Equals(new Guid(control.ID.Replace("_0", string.Empty))));
+                var definition = ListControlCollectionDeSerialized.First(item => item.ControlId.Equals(new Guid(control.ID.Replace("_0", string.Empty))));
                 var selectedIndex = control.SelectedIndex;
                 var selectedValue = control.SelectedValue;
                 control.SelectedIndex = -1;
 
                 var values = new List<KeyValuePair<string, string>>();
 
-                if (val.TypeOfValues == "IQA query")
+                if (definition.TypeOfValues == "IQA query")
                 {
-                    values = DataFromIqaQuery(val.Values);
+                    values = DataFromIqaQuery(definition.Values);
                 }
                 else
                 {
-                    foreach (var temp in val.Values.Split(','))
+                    foreach (var temp in definition.Values.Split(','))
                         values.Add(new KeyValuePair<string, string>(temp.Split(';')[0], temp.Split(';')[1]));
                 }
                 control.DataSource = values;

@@ -63,7 +63,7 @@ namespace Drarator.FlexibleFormz
             {
                 CoDefinition.ControlCollection cc = ListControlCollectionDeSerialized.FirstOrDefault(c => c.ControlId.ToString("N").Equals(btn.ID));
 
-                CanvasSettings cs = new CanvasSettings
+                CanvasSettings samlSettings = new CanvasSettings
                 {
                     Name = cc.Caption,
                     AssertionConsumerServiceUrl = cc.CssClass,
@@ -72,7 +72,7 @@ namespace Drarator.FlexibleFormz
                     LocalCertificateFile = cc.DataAttributes,
                     LocalCertificatePassword = cc.Dll
                 };
-                HttpContext.Current.Session["CanvasSettings" + btn.ID] = cs;
+                HttpContext.Current.Session["CanvasSettings" + btn.ID] = samlSettings;
                 Response.Redirect(WtBaseUrl() + "iParts/Drarator/Flexible%20Formz/SAML/PassThroughLogin.aspx" + "?guid=" + btn.ID, false);
             }
         }
@@ -112,8 +112,8 @@ namespace Drarator.FlexibleFormz
             {
                 if (c.GetType() == typeof(System.Web.UI.HtmlControls.HtmlLink))
                 {
-                    System.Web.UI.HtmlControls.HtmlLink hc = (System.Web.UI.HtmlControls.HtmlLink)c;
-                    if (hc.Attributes["href"].Contains("webtoolzdisplay"))
+                    System.Web.UI.HtmlControls.HtmlLink link = (System.Web.UI.HtmlControls.HtmlLink)c;
+                    if (link.Attributes["href"].Contains("webtoolzdisplay"))
                     {
                         webToolzStyle = true;
                     }
@@ -144,7 +144,7 @@ namespace Drarator.FlexibleFormz
             Dictionary<string, string> cvd = ControlsValueDictionary;
             BusinessComboBox comboBox = (BusinessComboBox)sender;
             {
-                string id = new Guid(comboBox.ID.ToString()).ToString("N");
+                string id = new Guid(comboBox.ID).ToString("N");
                 if (cvd.Any(v => v.Key.Equals(id)))
                 {
                     if (cvd.FirstOrDefault(v => v.Key.Equals(id)).Value.Equals(comboBox.SelectedValue))
@@ -158,7 +158,7 @@ namespace Drarator.FlexibleFormz
                 _alreadyInitialized.Add(comboBox.ID);
                 //Handle cascading controls
                 SelectedIndex_RefreshChildControls();
-                ScriptManager.RegisterStartupScript(FormToolzUpPanel, Page.GetType(), "JsInsert" + comboBox.ID.ToString() + "up", "_globalZenComboBoxTrigger" + ContentItemKey.ToString("N") + " = '" + comboBox.ClientID + "';", true);
+                ScriptManager.RegisterStartupScript(FormToolzUpPanel, Page.GetType(), "JsInsert" + comboBox.ID + "up", "_globalZenComboBoxTrigger" + ContentItemKey.ToString("N") + " = '" + comboBox.ClientID + "';", true);
             }
 
         }
@@ -168,7 +168,7 @@ namespace Drarator.FlexibleFormz
             Dictionary<string, string> cvd = ControlsValueDictionary;
             BusinessDropDownList ddl = (BusinessDropDownList)sender;
             {
-                string id = new Guid(ddl.ID.ToString()).ToString("N");
+                string id = new Guid(ddl.ID).ToString("N");
                 if (cvd.Any(v => v.Key.Equals(id)))
                 {
                     if (cvd.FirstOrDefault(v => v.Key.Equals(id)).Value.Equals(ddl.SelectedValue))
@@ -184,12 +184,12 @@ namespace Drarator.FlexibleFormz
 
                 if (EnableRecaptcha)
                 {
-                    string reKey = string.Empty;
+                    string siteKey = string.Empty;
                     if (!string.IsNullOrEmpty(WebConfigurationManager.AppSettings["RecaptchaPublicKey"]))
-                        reKey = WebConfigurationManager.AppSettings["RecaptchaPublicKey"];
+                        siteKey = WebConfigurationManager.AppSettings["RecaptchaPublicKey"];
                     if (!string.IsNullOrEmpty(WebConfigurationManager.AppSettings["WebToolzRecaptchaSiteKey"]))
-                        reKey = WebConfigurationManager.AppSettings["WebToolzRecaptchaSiteKey"];
-                    ScriptManager.RegisterStartupScript(FormToolzUpPanel, FormToolzUpPanel.GetType(), "CaptchaReload", "grecaptcha.render('recaptcha', {'sitekey': '" + reKey + "' });", true);
+                        siteKey = WebConfigurationManager.AppSettings["WebToolzRecaptchaSiteKey"];
+                    ScriptManager.RegisterStartupScript(FormToolzUpPanel, FormToolzUpPanel.GetType(), "CaptchaReload", "grecaptcha.render('recaptcha', {'sitekey': '" + siteKey + "' });", true);
                 }
                 FormToolzUpPanel.Update();
             }
@@ -199,7 +199,7 @@ namespace Drarator.FlexibleFormz
         {
             Dictionary<string, string> cvd = ControlsValueDictionary;
             ListBox sl = (ListBox)sender;
-            string id = new Guid(sl.ID.ToString()).ToString("N");
+            string id = new Guid(sl.ID).ToString("N");
             if (cvd.Any(v => v.Key.Equals(id)))
             {
                 if (cvd.FirstOrDefault(v => v.Key.Equals(id)).Value.Equals(sl.SelectedValue))
@@ -260,12 +260,12 @@ namespace Drarator.FlexibleFormz
 
             if (EnableRecaptcha)
             {
-                string reKey = string.Empty;
+                string siteKey = string.Empty;
                 if (!string.IsNullOrEmpty(WebConfigurationManager.AppSettings["RecaptchaPublicKey"]))
-                    reKey = WebConfigurationManager.AppSettings["RecaptchaPublicKey"];
+                    siteKey = WebConfigurationManager.AppSettings["RecaptchaPublicKey"];
                 if (!string.IsNullOrEmpty(WebConfigurationManager.AppSettings["WebToolzRecaptchaSiteKey"]))
-                    reKey = WebConfigurationManager.AppSettings["WebToolzRecaptchaSiteKey"];
-                ScriptManager.RegisterStartupScript(FormToolzUpPanel, FormToolzUpPanel.GetType(), "CaptchaReload", "grecaptcha.render('recaptcha', {'sitekey': '" + reKey + "' });", true);
+                    siteKey = WebConfigurationManager.AppSettings["WebToolzRecaptchaSiteKey"];
+                ScriptManager.RegisterStartupScript(FormToolzUpPanel, FormToolzUpPanel.GetType(), "CaptchaReload", "grecaptcha.render('recaptcha', {'sitekey': '" + siteKey + "' });", true);
             }
             FormToolzUpPanel.Update();
         }
@@ -311,7 +311,7 @@ namespace Drarator.FlexibleFormz
                     cmd.Parameters.AddWithValue("@ID", Asi.AppContext.CurrentIdentity.LoginIdentity);
                     cmd.Parameters.AddWithValue("@Lookup", lookupText);
                     cmd.Parameters.AddWithValue("@IpAddress", GetIpAddress());
-                    cmd.Parameters.AddWithValue("@Url", Request.Url.Host.ToLower() + Request.RawUrl.ToString());
+                    cmd.Parameters.AddWithValue("@Url", Request.Url.Host.ToLower() + Request.RawUrl);
                     cmd.Parameters.AddWithValue("@Detail", detailSearch);
                     cmd.ExecuteNonQuery();
                 }

@@ -119,9 +119,9 @@ namespace Drarator.FlexibleFormz
             {
                 // The flag is kept in the current request's items under the content item key, so
                 // it holds for this request only and no other user sees it.
-                var variable = HttpContext.Current.Items["ReCaptchaInvalid" + ContentItemKey.ToString()];
-                if (variable == null) { return false; }
-                else { return (bool)variable; }
+                var storedFlag = HttpContext.Current.Items["ReCaptchaInvalid" + ContentItemKey.ToString()];
+                if (storedFlag == null) { return false; }
+                else { return (bool)storedFlag; }
             }
             set { HttpContext.Current.Items["ReCaptchaInvalid" + ContentItemKey.ToString()] = value; }
         }
@@ -208,7 +208,7 @@ namespace Drarator.FlexibleFormz
                     }
                 }
 
-                //After button click, re-register aptcha script to show
+                //After button click, re-register captcha script to show
                 if (EnableRecaptcha)
                 {
                     var publicKey = string.Empty;
@@ -289,8 +289,8 @@ namespace Drarator.FlexibleFormz
         {
             // Only the first entry of the given type is used; any later entries of the same type
             // are never run.
-            var autoExecuteOnLoadSp = ListControlCollectionDeSerialized.Where(c => c.Type == type).Select(x => x.StoredProcedure).First().ToString();
-            ExecuteStoredProcedure(autoExecuteOnLoadSp);
+            var storedProcedureName = ListControlCollectionDeSerialized.Where(c => c.Type == type).Select(x => x.StoredProcedure).First();
+            ExecuteStoredProcedure(storedProcedureName);
 
             // The Required flag here tells where the procedure runs: entries with Required set run
             // from OnUnload, after rendering, where updating the panel is skipped.

@@ -51,12 +51,12 @@ namespace Drarator.FlexibleFormz
                             }
                             Cache["Zentso.WebToolz.BrainTreeGatway.AccessToken"] = accessToken;
                         }
-                        using (SqlCommand sandbox = new SqlCommand())
+                        using (SqlCommand sandboxCommand = new SqlCommand())
                         {
-                            sandbox.Connection = connection;
-                            sandbox.CommandText = "SELECT ShortValue FROM System_Params WHERE ParameterName = 'Zentso.WebToolz.BrainTreeGatway.Sandbox'";
-                            sandbox.CommandType = CommandType.Text;
-                            isSandbox = (sandbox.ExecuteScalar()?.ToString() == "1" || sandbox.ExecuteScalar()?.ToString() == "true");
+                            sandboxCommand.Connection = connection;
+                            sandboxCommand.CommandText = "SELECT ShortValue FROM System_Params WHERE ParameterName = 'Zentso.WebToolz.BrainTreeGatway.Sandbox'";
+                            sandboxCommand.CommandType = CommandType.Text;
+                            isSandbox = (sandboxCommand.ExecuteScalar()?.ToString() == "1" || sandboxCommand.ExecuteScalar()?.ToString() == "true");
                             Cache["Zentso.WebToolz.BrainTreeGatway.AccessToken.Sandbox"] = isSandbox;
                         }
                     }

@@ -29,7 +29,7 @@ namespace Drarator.FlexibleFormz
         private IRestResponse RestfulApiWrapper(CoDefinition.ControlCollection control, string storedProc)
         {
             #region Get Post Data
-            var postDropData = control.Values.ExtractFromString("[[", "]]");
+            var placeholders = control.Values.ExtractFromString("[[", "]]");
             foreach (var controlData in ListControlCollectionDeSerialized.Where(i => i.Type != CoDefinition.WysiwigEditor))
             {
                 var key = "ctl_" + controlData.ControlId.ToString("N");
@@ -37,35 +37,35 @@ namespace Drarator.FlexibleFormz
                 {
                     if (LicScreen.FindDescendants<BusinessTextBox>().Any())
                     {
-                        var get = LicScreen.FindDescendants<BusinessTextBox>().FirstOrDefault(i => i.ID == controlData.ControlId.ToString("N"));
-                        if (get != null)
-                            control.Values = control.Values.Replace("[[" + key + "]]", ToScriptStringContent(get.Text));
+                        var textBox = LicScreen.FindDescendants<BusinessTextBox>().FirstOrDefault(i => i.ID == controlData.ControlId.ToString("N"));
+                        if (textBox != null)
+                            control.Values = control.Values.Replace("[[" + key + "]]", ToScriptStringContent(textBox.Text));
                     }
 
                     if (LicScreen.FindDescendants<BusinessDropDownList>().Any())
                     {
-                        var get = LicScreen.FindDescendants<BusinessDropDownList>().FirstOrDefault(i => i.ID == controlData.ControlId.ToString("N"));
-                        if (get != null)
-                            control.Values = control.Values.Replace("[[" + key + "]]", ToScriptStringContent(get.SelectedValue));
+                        var dropDown = LicScreen.FindDescendants<BusinessDropDownList>().FirstOrDefault(i => i.ID == controlData.ControlId.ToString("N"));
+                        if (dropDown != null)
+                            control.Values = control.Values.Replace("[[" + key + "]]", ToScriptStringContent(dropDown.SelectedValue));
                     }
 
                 }
 
             }
 
-            if (postDropData.Any(i => i.Contains("sv_")))
+            if (placeholders.Any(i => i.Contains("sv_")))
             {
-                foreach (var item in postDropData.Where(i => i.Contains("sv_")))
+                foreach (var item in placeholders.Where(i => i.Contains("sv_")))
                 {
                     control.Values = control.Values.Replace("[[" + item + "]]",
                             ToScriptStringContent(Session[item.Replace("sv_", String.Empty)]?.ToString() ?? String.Empty));
                 }
             }
 
-            if (postDropData.Any(i => i.Contains("iqa_")))
+            if (placeholders.Any(i => i.Contains("iqa_")))
             {
-                var itemKey = postDropData.Where(i => i.Contains("iqa_")).Select(i => { var str = String.Concat(i.Skip(4)).ToString(); return str; }).ToList();
-                foreach (var item in itemKey)
+                var iqaPlaceholders = placeholders.Where(i => i.Contains("iqa_")).Select(i => String.Concat(i.Skip(4))).ToList();
+                foreach (var item in iqaPlaceholders)
                 {
                     control.Values = control.Values.Replace("[[iqa_" + item + "]]",
                         ToScriptStringContent(ValueFromIqaQuery(item, false, false)));
@@ -142,15 +142,11 @@ namespace Drarator.FlexibleFormz
                 }
             }
 
-            object tempObj = compiledAssembly.CreateInstance("WebToolz.RestApi");
+            object restApi = compiledAssembly.CreateInstance("WebToolz.RestApi");
 
 
-            MethodInfo methodInfo = tempObj.GetType().GetMethod("Execute");
-            IRestResponse csResp = (IRestResponse)methodInfo.Invoke(tempObj, null); //run response  
-
-
-
-            return csResp;
+            MethodInfo methodInfo = restApi.GetType().GetMethod("Execute");
+            return (IRestResponse)methodInfo.Invoke(restApi, null); //run response
         }
 
         private static string ToScriptStringContent(string value)
@@ -191,44 +187,44 @@ namespace Drarator.FlexibleFormz
             {
                 var url = "https://sandbox.opayo.eu.elavon.com/gateway/service/vspdirect-register.vsp";
                 bool live;
-                if (bool.TryParse(xml.Descendants("Live").FirstOrDefault()?.Value.ToString(), out live) && live)
+                if (bool.TryParse(xml.Descendants("Live").FirstOrDefault()?.Value, out live) && live)
                     url = "https://live.opayo.eu.elavon.com/gateway/service/vspdirect-register.vsp";
 
                 var accountType = "E"; //E-commerce mode by default
                 if (xml.Descendants("AccountType").Any())
-                    accountType = xml.Descendants("AccountType").FirstOrDefault().Value.ToString();    
+                    accountType = xml.Descendants("AccountType").FirstOrDefault().Value;    
                 OpayoIntegration integration = new OpayoIntegration();
 
                 var sppDetails = new SagePayPaymentDetails
                 {
-                    Vendor = xml.Descendants("Vendor").FirstOrDefault()?.Value.ToString(),
-                    VendorTxCode = xml.Descendants("VendorTxCode").FirstOrDefault()?.Value.ToString(),
-                    Currency = xml.Descendants("Currency").FirstOrDefault()?.Value.ToString(),
-                    CardNumber = xml.Descendants("CardNumber").FirstOrDefault()?.Value.ToString(),
-                    CV2 = xml.Descendants("CV2").FirstOrDefault()?.Value.ToString(),
-                    ExpiryDate = xml.Descendants("ExpiryDate").FirstOrDefault()?.Value.ToString(),
-                    CardHolder = xml.Descendants("CardHolder").FirstOrDefault()?.Value.ToString(),
-                    Description = xml.Descendants("Description").FirstOrDefault()?.Value.ToString(),
-                    BillingAddress1 = xml.Descendants("BillingAddress1").FirstOrDefault()?.Value.ToString(),
-                    BillingPostCode = xml.Descendants("BillingPostCode").FirstOrDefault()?.Value.ToString(),
-                    BillingCountry = xml.Descendants("BillingCountry").FirstOrDefault()?.Value.ToString(),
-                    BillingFirstnames = xml.Descendants("BillingFirstnames").FirstOrDefault()?.Value.ToString(),
-                    BillingSurname = xml.Descendants("BillingSurname").FirstOrDefault()?.Value.ToString(),
-                    BillingCity = xml.Descendants("BillingCity").FirstOrDefault()?.Value.ToString(),
-                    BillingState = xml.Descendants("BillingState").FirstOrDefault()?.Value.ToString(),
-                    DeliveryAddress1 = xml.Descendants("DeliveryAddress1").FirstOrDefault()?.Value.ToString(),
-                    DeliveryPostCode = xml.Descendants("DeliveryPostCode").FirstOrDefault()?.Value.ToString(),
-                    DeliveryCountry = xml.Descendants("DeliveryCountry").FirstOrDefault()?.Value.ToString(),
-                    DeliveryFirstnames = xml.Descendants("DeliveryFirstnames").FirstOrDefault()?.Value.ToString(),
-                    DeliverySurname = xml.Descendants("DeliverySurname").FirstOrDefault()?.Value.ToString(),
-                    DeliveryCity = xml.Descendants("DeliveryCity").FirstOrDefault()?.Value.ToString(),
-                    DeliveryState = xml.Descendants("DeliveryState").FirstOrDefault()?.Value.ToString()
+                    Vendor = xml.Descendants("Vendor").FirstOrDefault()?.Value,
+                    VendorTxCode = xml.Descendants("VendorTxCode").FirstOrDefault()?.Value,
+                    Currency = xml.Descendants("Currency").FirstOrDefault()?.Value,
+                    CardNumber = xml.Descendants("CardNumber").FirstOrDefault()?.Value,
+                    CV2 = xml.Descendants("CV2").FirstOrDefault()?.Value,
+                    ExpiryDate = xml.Descendants("ExpiryDate").FirstOrDefault()?.Value,
+                    CardHolder = xml.Descendants("CardHolder").FirstOrDefault()?.Value,
+                    Description = xml.Descendants("Description").FirstOrDefault()?.Value,
+                    BillingAddress1 = xml.Descendants("BillingAddress1").FirstOrDefault()?.Value,
+                    BillingPostCode = xml.Descendants("BillingPostCode").FirstOrDefault()?.Value,
+                    BillingCountry = xml.Descendants("BillingCountry").FirstOrDefault()?.Value,
+                    BillingFirstnames = xml.Descendants("BillingFirstnames").FirstOrDefault()?.Value,
+                    BillingSurname = xml.Descendants("BillingSurname").FirstOrDefault()?.Value,
+                    BillingCity = xml.Descendants("BillingCity").FirstOrDefault()?.Value,
+                    BillingState = xml.Descendants("BillingState").FirstOrDefault()?.Value,
+                    DeliveryAddress1 = xml.Descendants("DeliveryAddress1").FirstOrDefault()?.Value,
+                    DeliveryPostCode = xml.Descendants("DeliveryPostCode").FirstOrDefault()?.Value,
+                    DeliveryCountry = xml.Descendants("DeliveryCountry").FirstOrDefault()?.Value,
+                    DeliveryFirstnames = xml.Descendants("DeliveryFirstnames").FirstOrDefault()?.Value,
+                    DeliverySurname = xml.Descendants("DeliverySurname").FirstOrDefault()?.Value,
+                    DeliveryCity = xml.Descendants("DeliveryCity").FirstOrDefault()?.Value,
+                    DeliveryState = xml.Descendants("DeliveryState").FirstOrDefault()?.Value
                 };
 
-                string amount = xml.Descendants("Amount").FirstOrDefault()?.Value.ToString();
+                string amount = xml.Descendants("Amount").FirstOrDefault()?.Value;
                 sppDetails.Amount = decimal.Parse(amount, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture);
 
-                switch (xml.Descendants("CardType").FirstOrDefault()?.Value.ToString())
+                switch (xml.Descendants("CardType").FirstOrDefault()?.Value)
                 {
                     case "VISA":
                         sppDetails.CardType = CardType.VISA; break;
@@ -390,25 +386,25 @@ namespace Drarator.FlexibleFormz
             {
                 var url = "https://sandbox.opayo.eu.elavon.com/gateway/service/void.vsp";
                 bool live;
-                if (bool.TryParse(xml.Descendants("Live").FirstOrDefault()?.Value.ToString(), out live) && live)
+                if (bool.TryParse(xml.Descendants("Live").FirstOrDefault()?.Value, out live) && live)
                     url = "https://live.opayo.eu.elavon.com/gateway/service/void.vsp";                
 
                 SagePayAdminIntegration integration = new Drarator.FlexibleFormz.iPartDisplay.Controls.OnExecution.SagePay.SagePayAdminIntegration();
 
                 IVoidRequest request = integration.VoidRequest();
 
-                request.VendorTxCode = xml.Descendants("VendorTxCode").FirstOrDefault()?.Value.ToString(); 
-                request.SecurityKey = xml.Descendants("SecurityKey").FirstOrDefault()?.Value.ToString();
-                request.TxAuthNo = int.Parse(xml.Descendants("TxAuthNo").FirstOrDefault()?.Value.ToString());
-                request.Vendor = xml.Descendants("Vendor").FirstOrDefault()?.Value.ToString();
-                request.VpsTxId = xml.Descendants("VpsTxId").FirstOrDefault()?.Value.ToString();
+                request.VendorTxCode = xml.Descendants("VendorTxCode").FirstOrDefault()?.Value; 
+                request.SecurityKey = xml.Descendants("SecurityKey").FirstOrDefault()?.Value;
+                request.TxAuthNo = int.Parse(xml.Descendants("TxAuthNo").FirstOrDefault()?.Value);
+                request.Vendor = xml.Descendants("Vendor").FirstOrDefault()?.Value;
+                request.VpsTxId = xml.Descendants("VpsTxId").FirstOrDefault()?.Value;
 
                 IBasicResult response = integration.DoVoid(request, url);
 
                 if (response.Status == Opayo.IntegrationKit.Standard.ResponseStatus.Ok)
                 {
-                    // Charge code to void sage pay transaction in our tables
-                    SagePayVoidTransactionInImis(xml.Descendants("VendorTxCode").FirstOrDefault()?.Value.ToString());
+                    // Mark the SagePay transaction as VOID in our tables
+                    SagePayVoidTransactionInImis(xml.Descendants("VendorTxCode").FirstOrDefault()?.Value);
                 }
                 else
                 {

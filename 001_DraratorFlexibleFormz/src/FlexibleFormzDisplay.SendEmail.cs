@@ -25,14 +25,14 @@ namespace Drarator.FlexibleFormz
     {
         #region Send Email
 
-        private void SendEmail(string to, string from, string replyTo, string cc, string bcc, string attachments, string subject, string body, bool isBodyHtml, bool useAttachments, bool useReplyto, bool separateEmailsForEachTo)
+        private void SendEmail(string to, string from, string replyTo, string cc, string bcc, string attachments, string subject, string body, bool isBodyHtml, bool useAttachments, bool useReplyTo, bool separateEmailsForEachTo)
         {
             // return if no receipients
             if (string.IsNullOrEmpty(to))
                 return;
 
             // update batch counter
-            var batch = GetBatchEmailLog();
+            var batch = GetNextEmailBatchNumber();
 
             // add url to be passed to the background worker
             var baseUrl = BaseUrl;
@@ -49,7 +49,7 @@ namespace Drarator.FlexibleFormz
                             isBodyHtml,
                             cc,
                             bcc,
-                            useReplyto ? replyTo : string.Empty,
+                            useReplyTo ? replyTo : string.Empty,
                             useAttachments ? attachments : string.Empty,
                             separateEmailsForEachTo,
                             baseUrl,
@@ -410,9 +410,7 @@ namespace Drarator.FlexibleFormz
                     l.MessageSentOn = messageSentOn;
                 }
 
-            /// <summary>
-            /// Send email sent success update the tblZen_WT_SendEmail_MessageSentOn_Log
-            /// </summary>
+            // Send email sent success update the tblZen_WT_SendEmail_MessageSentOn_Log
             if (process.Equals("S"))
             {
                 try
@@ -577,7 +575,7 @@ namespace Drarator.FlexibleFormz
         /// Get the counter for the Batch
         /// </summary>
         /// <returns>batch number</returns>
-        private int GetBatchEmailLog()
+        private int GetNextEmailBatchNumber()
         {
             using (var con = new SqlConnection(iboAdmin.ConnectionString))
             {
@@ -655,7 +653,7 @@ namespace Drarator.FlexibleFormz
             }
         }
 
-        private void SpListFiles(string mailChimpXmlString)
+        private void SpListFiles(string sharepointXmlString)
         {
         }
 
@@ -677,7 +675,7 @@ namespace Drarator.FlexibleFormz
             DraratorLicense check = CheckDraratorLicense("Beltalia.WebToolz.AdobeConnect");
             if (!check.Valid) { rowDiv.Controls.Add(new StyledLabel { RenderPanelField = true, Text = check.ErrorMessage }); return; }
                 
-            var myControl = new StyledLabel { 
+            var styledLabel = new StyledLabel { 
                 ID = control.ControlId.ToString("N"),
                 Caption = control.Label,
                 RenderPanelField = control.RenderPanelField,
@@ -687,14 +685,14 @@ namespace Drarator.FlexibleFormz
             if (!string.IsNullOrEmpty(control.DataAttributes)) {
                 foreach (string attribute in control.DataAttributes.Split(';')) {
                     if (attribute.Contains("="))
-                        myControl.Attributes.Add(attribute.Split('=')[0], attribute.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
+                        styledLabel.Attributes.Add(attribute.Split('=')[0], attribute.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                 }
             }
-            myControl.CssClass = myControl.CssClass + (myControl.CssClass.Length > 0 ? " " : string.Empty) + control.CssClass;
+            styledLabel.CssClass = styledLabel.CssClass + (styledLabel.CssClass.Length > 0 ? " " : string.Empty) + control.CssClass;
             if (!columnAdded)
-                rowDiv.Controls.Add(myControl);
+                rowDiv.Controls.Add(styledLabel);
             else
-                columnDiv.Controls.Add(myControl);
+                columnDiv.Controls.Add(styledLabel);
         }
     }
 }
