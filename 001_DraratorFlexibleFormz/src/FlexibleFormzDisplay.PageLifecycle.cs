@@ -289,7 +289,7 @@ namespace Drarator.FlexibleFormz
         {
             // Only the first entry of the given type is used; any later entries of the same type
             // are never run.
-            var storedProcedureName = ListControlCollectionDeSerialized.Where(c => c.Type == type).Select(x => x.StoredProcedure).First();
+            var storedProcedureName = ListControlCollectionDeSerialized.Where(c => c.Type == type).Select(x => x.StoredProcedure).First().ToString();
             ExecuteStoredProcedure(storedProcedureName);
 
             // The Required flag here tells where the procedure runs: entries with Required set run
