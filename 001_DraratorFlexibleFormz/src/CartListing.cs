@@ -36,7 +36,7 @@ namespace Drarator.FlexibleFormz
             var cartListing = new CartListing();
 
             foreach (var orderLineData in lines)
-                cartListing.Cart.AddRange(GetOrderLine(orderLineData).Cart);
+                cartListing.Cart.AddRange(GetLeafListings(orderLineData).Cart);
 
             return cartListing.Cart;
         }
@@ -46,14 +46,14 @@ namespace Drarator.FlexibleFormz
         /// entry adds itself to its own Cart, so callers must read Cart rather than the returned
         /// object's fields.
         /// </summary>
-        private CartListing GetOrderLine(OrderLineData line)
+        private CartListing GetLeafListings(OrderLineData line)
         {
             var cartListing = new CartListing();
 
             if (line.ChildOrderLines != null && line.ChildOrderLines.Any())
             {
                 foreach (var childLine in line.ChildOrderLines)
-                    cartListing.Cart.AddRange(GetOrderLine(childLine).Cart);
+                    cartListing.Cart.AddRange(GetLeafListings(childLine).Cart);
             }
             else
             {

@@ -24,78 +24,78 @@ namespace Drarator.FlexibleFormz
         protected void Page_Load(object sender, EventArgs e)
         {//For canvas
          
-            string quizid = "0";
+            string lastReportId = "0";
             using (SqlConnection connection = new SqlConnection(iboAdmin.ConnectionString))
             {
                 connection.Open();
-                SqlCommand cmdquizid = new SqlCommand();
-                cmdquizid.Connection = connection;
-                cmdquizid.CommandText = "SELECT MAX(ReportId) FROM Zen_Canvas_ReportIssued";
-                using (cmdquizid)
+                SqlCommand reportIdCommand = new SqlCommand();
+                reportIdCommand.Connection = connection;
+                reportIdCommand.CommandText = "SELECT MAX(ReportId) FROM Zen_Canvas_ReportIssued";
+                using (reportIdCommand)
                 {
 
-                    quizid = cmdquizid.ExecuteScalar().ToString();
+                    lastReportId = reportIdCommand.ExecuteScalar().ToString();
                 }
             }
-            string urid = "";
+            string canvasUrl = "";
             using (SqlConnection connection = new SqlConnection(iboAdmin.ConnectionString))
             {
                 connection.Open();
-                SqlCommand cmdurl = new SqlCommand();
-                cmdurl.Connection = connection;
-                cmdurl.CommandText = "SELECT DISTINCT Course_ID, Quiz_ID FROM Zen_Canvas_QuizResults WHERE StartedAt IS NULL AND FinishedAt IS NULL";
-                using (cmdurl)
+                SqlCommand quizCommand = new SqlCommand();
+                quizCommand.Connection = connection;
+                quizCommand.CommandText = "SELECT DISTINCT Course_ID, Quiz_ID FROM Zen_Canvas_QuizResults WHERE StartedAt IS NULL AND FinishedAt IS NULL";
+                using (quizCommand)
                 {
 
-                    urid = cmdurl.ExecuteScalar()?.ToString();
+                    canvasUrl = quizCommand.ExecuteScalar()?.ToString();
                 }
             }
-            Asi.iBO.CCrypto objiBOCrypto = new CCrypto();
-            string thetoken = String.Empty;
+            Asi.iBO.CCrypto crypto = new CCrypto();
+            string accessToken = String.Empty;
             using (SqlConnection connection = new SqlConnection(iboAdmin.ConnectionString))
             {
                 connection.Open();
-                SqlCommand cmdurl = new SqlCommand();
-                cmdurl.Connection = connection;
-                cmdurl.CommandText = "SELECT * FROM Zen_Canvas_Settings";
-                using (cmdurl)
+                SqlCommand settingsCommand = new SqlCommand();
+                settingsCommand.Connection = connection;
+                settingsCommand.CommandText = "SELECT * FROM Zen_Canvas_Settings";
+                using (settingsCommand)
                 {
-                    using (SqlDataReader reader = cmdurl.ExecuteReader())
+                    using (SqlDataReader reader = settingsCommand.ExecuteReader())
                     {
                         while (reader.Read())
                         {
 
-                            urid = reader["url"].ToString();
-                             thetoken = objiBOCrypto.Decrypt(reader["token"].ToString());
+                            canvasUrl = reader["url"].ToString();
+                             accessToken = crypto.Decrypt(reader["token"].ToString());
                         }
                     }
                 }
             }
-            using (SqlConnection connection1 = new SqlConnection(new SqlConnectionStringBuilder(iboAdmin.ConnectionString) { MultipleActiveResultSets = true }.ConnectionString))
+            using (SqlConnection connection = new SqlConnection(new SqlConnectionStringBuilder(iboAdmin.ConnectionString) { MultipleActiveResultSets = true }.ConnectionString))
             {
-                connection1.Open();
-                SqlCommand cmdur = new SqlCommand();
-                cmdur.Connection = connection1;
-                cmdur.CommandText = "SELECT DISTINCT Course_ID,Quiz_ID FROM Zen_Canvas_QuizResults WHERE StartedAt IS NULL AND FinishedAt IS NULL";
-                using (cmdur)
+                connection.Open();
+                SqlCommand quizzesCommand = new SqlCommand();
+                quizzesCommand.Connection = connection;
+                quizzesCommand.CommandText = "SELECT DISTINCT Course_ID,Quiz_ID FROM Zen_Canvas_QuizResults WHERE StartedAt IS NULL AND FinishedAt IS NULL";
+                using (quizzesCommand)
                 {
 
-                    using (SqlDataReader reader = cmdur.ExecuteReader())
+                    using (SqlDataReader reader = quizzesCommand.ExecuteReader())
                     {
                         while(reader.Read())
                         {
 
-                        var url = urid+ "/api/v1/courses/" + reader[0].ToString() + "/quizzes/" + reader[1].ToString() + "/submissions";
+                        var url = canvasUrl+ "/api/v1/courses/" + reader[0].ToString() + "/quizzes/" + reader[1].ToString() + "/submissions";
 
                         var client = new RestClient(url);
-                        var requesttwo = new RestRequest(Method.GET);
-                            requesttwo.AddHeader("authorization", "Bearer " + thetoken); //Get token from database
+                        var request = new RestRequest(Method.GET);
+                            request.AddHeader("authorization", "Bearer " + accessToken); //Get token from database
 
-                            IRestResponse response = client.Execute(requesttwo);
+                            IRestResponse response = client.Execute(request);
                         if (!response.IsSuccessful) continue;
                         SqlCommand cmd = new SqlCommand();
                         //insertion to database
-                        cmd.Connection = connection1;
+                        cmd.Connection = connection;
                         cmd.CommandText = "Zen_Canvas_Quiz_DetailsByCourse";
                         cmd.CommandType = CommandType.StoredProcedure;
 

@@ -13,9 +13,9 @@ namespace Drarator.FlexibleFormz
         {
 
             string filePath = string.Empty;
-            string downloadType = context.Request.QueryString["DownloadType"]?.ToString();
+            string downloadType = context.Request.QueryString["DownloadType"];
 
-            if (string.IsNullOrEmpty(context.Request.QueryString["FileId"]?.ToString())) return;
+            if (string.IsNullOrEmpty(context.Request.QueryString["FileId"])) return;
 
             if (string.IsNullOrWhiteSpace(downloadType) || downloadType.Equals("File", StringComparison.InvariantCultureIgnoreCase))
             {
@@ -28,7 +28,7 @@ namespace Drarator.FlexibleFormz
                     using (cmd)
                     {
                         cmd.CommandText = "SELECT FilePath FROM tblZen_WT_FileDownloadFromFileSystem WHERE ID = @ID";
-                        cmd.Parameters.AddWithValue("@ID", context.Request.QueryString["FileId"]?.ToString());
+                        cmd.Parameters.AddWithValue("@ID", context.Request.QueryString["FileId"]);
                         filePath = (string)cmd.ExecuteScalar();
 
                         cmd.CommandText = "DELETE FROM tblZen_WT_FileDownloadFromFileSystem WHERE ID = @ID";
@@ -62,7 +62,7 @@ namespace Drarator.FlexibleFormz
                                                  ContentType
                                                 ,FileName
                                                 ,ByteArray FROM tblZen_WT_FileDownloadByteArray WHERE ID = @ID";
-                        cmd.Parameters.AddWithValue("@ID", context.Request.QueryString["FileId"]?.ToString());
+                        cmd.Parameters.AddWithValue("@ID", context.Request.QueryString["FileId"]);
                         using (SqlDataReader sdr = cmd.ExecuteReader())
                         {
                             if (sdr.HasRows)

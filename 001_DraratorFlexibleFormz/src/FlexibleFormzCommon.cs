@@ -80,7 +80,7 @@ namespace Drarator.FlexibleFormz
         public bool WholePageRefresh { get; set; }
 
         /// <summary>
-        /// Hide detailed error messages from users
+        /// When set, errors are shown with their full text and stack trace (the editor caption is "Show detailed error log").
         /// </summary>
         [DataMember(Name = "HideErrorMessage")]
         public bool HideErrorMessage { get; set; }

@@ -31,13 +31,13 @@ namespace Drarator.FlexibleFormz.AsyncPages
 
 		private void GroupUpdater_DoWork(object sender, DoWorkEventArgs e)
 		{
-			var _log = AsiLogger.GetLogger("Beltalia.WebToolz");
+			var log = AsiLogger.GetLogger("Beltalia.WebToolz");
 			string definitionList = (string)e.Argument;
 			var definitions = definitionList.Split(',');
 			foreach (var definition in definitions)
 			{
 				Response.Write("IQA Group Updater " + HttpUtility.HtmlEncode(definition) + "</br>");
-				_log.Info("IQA Group Updater " + definition);
+				log.Info("IQA Group Updater " + definition);
 				try
 				{
 					Document doc = DocumentController.Document(definition);
@@ -47,7 +47,7 @@ namespace Drarator.FlexibleFormz.AsyncPages
 				catch (Exception publishEx)
 				{
 					Response.Write(HttpUtility.HtmlEncode(string.Format("{0}, InnerMessage: {1}", publishEx.Message, publishEx.InnerException)));
-					_log.Error("IQA Group Updater " + definition, publishEx);
+					log.Error("IQA Group Updater " + definition, publishEx);
 				}
 			}
 			groupsUpdated.Set();

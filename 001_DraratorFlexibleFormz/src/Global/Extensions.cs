@@ -11,9 +11,7 @@ namespace Drarator.FlexibleFormz.Global
 	public static class Extensions
 	{
 		/// <summary>
-		/// Output a csv from any <T>
-		/// Set the delimiter for the following functions
-		/// Use csv.ToCsv<T>(objectList); within your function
+		/// The public fields of T as CSV: a header line of field names, then one line per object, joined by separator.
 		/// </summary>
 		/// <typeparam name="T"></typeparam>
 		/// <param name="separator"></param>
@@ -36,7 +34,7 @@ namespace Drarator.FlexibleFormz.Global
 		}
 
 		/// <summary>
-		/// Support function to get the return values in the correct format when there is no single List object without variable types
+		/// One CSV line: the given fields of o joined by separator; null values are empty, values holding the separator, a quote or a line break are quoted.
 		/// </summary>
 		/// <param name="separator"></param>
 		/// <param name="fields"></param>
@@ -44,25 +42,25 @@ namespace Drarator.FlexibleFormz.Global
 		/// <returns></returns>
 		public static string ToCsvFields(string separator, FieldInfo[] fields, object o)
 		{
-			StringBuilder linie = new StringBuilder();
+			StringBuilder line = new StringBuilder();
 
 			foreach (var f in fields)
 			{
-				if (linie.Length > 0)
-					linie.Append(separator);
+				if (line.Length > 0)
+					line.Append(separator);
 
-				var x = f.GetValue(o);
+				var fieldValue = f.GetValue(o);
 
-				if (x != null)
+				if (fieldValue != null)
 				{
-					var value = x.ToString();
+					var value = fieldValue.ToString();
 					if (value.Contains(separator) || value.IndexOfAny(new[] { '"', '\r', '\n' }) >= 0)
 						value = "\"" + value.Replace("\"", "\"\"") + "\"";
-					linie.Append(value);
+					line.Append(value);
 				}
 			}
 
-			return linie.ToString();
+			return line.ToString();
 		}
 
 		/// <summary>
@@ -74,12 +72,12 @@ namespace Drarator.FlexibleFormz.Global
 		{
 			var list = new ZenKeyValuePair[nvc.AllKeys.Sum(k => nvc.GetValues(k).Length)];
 			int i = 0;
-			foreach (var k in nvc.AllKeys.SelectMany(nvc.GetValues, (k, v) => new { key = k, value = v }))
+			foreach (var pair in nvc.AllKeys.SelectMany(nvc.GetValues, (k, v) => new { key = k, value = v }))
 			{
 				list[i] = new ZenKeyValuePair()
 				{
-					Key = k.key,
-					Value = k.value
+					Key = pair.key,
+					Value = pair.value
 				};
 				i++;
 			}

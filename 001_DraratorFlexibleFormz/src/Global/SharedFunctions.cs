@@ -20,8 +20,7 @@ namespace Drarator.FlexibleFormz.Global
 			var entityManager = new EntityManager("manager");
 			//Execute the query and get the first result if there are any results
 			var results = entityManager.Find(query).Result;
-			var _currentContact = results.Count > 0 ? results[0] as PartyData : null;
-			return _currentContact;
+			return results.Count > 0 ? results[0] as PartyData : null;
 		}
 
 		/// <summary>

@@ -75,7 +75,7 @@ namespace Drarator.FlexibleFormz.WebServices
                                     Log.Error(ex);
                                 }
 
-                                using (SqlCommand cmdupdateSQL = new SqlCommand(@"UPDATE ZenGc_PayPlan
+                                using (SqlCommand updateCommand = new SqlCommand(@"UPDATE ZenGc_PayPlan
                                                                             SET
 
                                                                                 PPStatus = @status,
@@ -84,9 +84,9 @@ namespace Drarator.FlexibleFormz.WebServices
 
                                                                                 ID = @ID AND SEQN = @SEQN", conn))
                                 {
-                                    cmdupdateSQL.Parameters.AddWithValue("@Reference", payFlowProResult.PnRef ?? "N/A");
-                                    cmdupdateSQL.Parameters.AddWithValue("@ID", dr["ID"].ToString());
-                                    cmdupdateSQL.Parameters.AddWithValue("@SEQN", dr["SEQN"].ToString());
+                                    updateCommand.Parameters.AddWithValue("@Reference", payFlowProResult.PnRef ?? "N/A");
+                                    updateCommand.Parameters.AddWithValue("@ID", dr["ID"].ToString());
+                                    updateCommand.Parameters.AddWithValue("@SEQN", dr["SEQN"].ToString());
                                     string status ="Paid";
 
                                     if(payFlowProResult.Result != 0)
@@ -94,11 +94,11 @@ namespace Drarator.FlexibleFormz.WebServices
                                     if (dueResponse.Error)
                                         status = "iMIS Issue";
 
-                                    cmdupdateSQL.Parameters.AddWithValue("@Status", status);
+                                    updateCommand.Parameters.AddWithValue("@Status", status);
 
                                     try
                                     {
-                                        cmdupdateSQL.ExecuteNonQuery();
+                                        updateCommand.ExecuteNonQuery();
                                     }
                                     catch (Exception ex)
                                     {
@@ -134,20 +134,20 @@ namespace Drarator.FlexibleFormz.WebServices
                 batch.CashAccountCode = cashAccountCode;
                 batch.Description = $"Payments {DateTime.Today.Date.ToShortDateString()}";
                 batch.CreatedBy = "PayFlowPro";
-                CBatch batchSave = batch;
+                CBatch paymentBatch = batch;
                 bool matchFound = false;
                 var batches = CBatch.GetBatches(user, BatchPostingStatus.NotPosted, "PayFlowPro");
                 foreach (var b in batches)
                 {
                     if (b.DateCreated.Date.Equals(DateTime.Today.Date))
                     {
-                        batchSave = b;
+                        paymentBatch = b;
                         matchFound = true;
                     }
 
                 }
                 if (!matchFound)
-                    batchSave.Save();
+                    paymentBatch.Save();
 
 
 
@@ -161,15 +161,15 @@ namespace Drarator.FlexibleFormz.WebServices
                     ReferenceNumber = paymentNumber
                 };
 
-                CContact user1 = new CContact(user, id);
+                CContact contact = new CContact(user, id);
 
                 CSubscription[] dues = new CSubscription[1];
-                CSubscription Due = user1.Subscriptions.Where(s => s.ProductCode.Equals(productCode)).FirstOrDefault();
-                Due.BilledContactId = billToId;
-                Due.AmountPaid = Decimal.Parse(totalAmount.ToString());
-                Due.PaidThruDate = paidThruDate;
-                dues[0] = Due;
-                var errors = CSubscription.PayDues(new DataServer(user), user, dues, ref payment, batchSave);
+                CSubscription subscription = contact.Subscriptions.Where(s => s.ProductCode.Equals(productCode)).FirstOrDefault();
+                subscription.BilledContactId = billToId;
+                subscription.AmountPaid = Decimal.Parse(totalAmount.ToString());
+                subscription.PaidThruDate = paidThruDate;
+                dues[0] = subscription;
+                var errors = CSubscription.PayDues(new DataServer(user), user, dues, ref payment, paymentBatch);
                 foreach (var error in errors)
                 {
                     response.ErrorMessage += error.Message + "\n";
@@ -229,55 +229,55 @@ namespace Drarator.FlexibleFormz.WebServices
                 }
 
                 // Set your transaction variables
-                PayPal.Payments.DataObjects.UserInfo User = new PayPal.Payments.DataObjects.UserInfo(pfpUser, pfpVendor, pfpPartner, pfpPassword);
-                PayPal.Payments.DataObjects.PayflowConnectionData Connection = new PayPal.Payments.DataObjects.PayflowConnectionData(pfpHost, pfpPort, pfpTimeOut);
-                PayPal.Payments.DataObjects.Invoice Invoice = new PayPal.Payments.DataObjects.Invoice();
-                Invoice.Amt = new PayPal.Payments.DataObjects.Currency(new decimal(amount));
+                PayPal.Payments.DataObjects.UserInfo userInfo = new PayPal.Payments.DataObjects.UserInfo(pfpUser, pfpVendor, pfpPartner, pfpPassword);
+                PayPal.Payments.DataObjects.PayflowConnectionData connectionData = new PayPal.Payments.DataObjects.PayflowConnectionData(pfpHost, pfpPort, pfpTimeOut);
+                PayPal.Payments.DataObjects.Invoice invoice = new PayPal.Payments.DataObjects.Invoice();
+                invoice.Amt = new PayPal.Payments.DataObjects.Currency(new decimal(amount));
                 if (!string.IsNullOrEmpty(iMisId))
-                    Invoice.Comment1 = iMisId;//iMis Id
-                PayPal.Payments.DataObjects.BaseTender Tender = new PayPal.Payments.DataObjects.BaseTender("C", null);
+                    invoice.Comment1 = iMisId;//iMis Id
+                PayPal.Payments.DataObjects.BaseTender tender = new PayPal.Payments.DataObjects.BaseTender("C", null);
                 // Create a new Sale Transaction
 
-                PayPal.Payments.Transactions.ReferenceTransaction RefTrans = new PayPal.Payments.Transactions.ReferenceTransaction("S", transactionId, User, Connection, Invoice, Tender, PayPal.Payments.Common.Utility.PayflowUtility.RequestId);
+                PayPal.Payments.Transactions.ReferenceTransaction referenceTransaction = new PayPal.Payments.Transactions.ReferenceTransaction("S", transactionId, userInfo, connectionData, invoice, tender, PayPal.Payments.Common.Utility.PayflowUtility.RequestId);
 
                 // Submit the Transaction
-                PayPal.Payments.DataObjects.Response Resp = RefTrans.SubmitTransaction();
+                PayPal.Payments.DataObjects.Response payflowResponse = referenceTransaction.SubmitTransaction();
 
-                // Display the transaction response parameters
-                if (Resp != null)
+                // Copy the transaction response into the result
+                if (payflowResponse != null)
                 {
                     // Get the Transaction Response parameters
-                    PayPal.Payments.DataObjects.TransactionResponse TrxnResponse = Resp.TransactionResponse;
+                    PayPal.Payments.DataObjects.TransactionResponse transactionResponse = payflowResponse.TransactionResponse;
 
-                    if (TrxnResponse != null)
+                    if (transactionResponse != null)
                     {
-                        response.Result = TrxnResponse.Result;
-                        response.PnRef = TrxnResponse.Pnref;
-                        response.RespMsg = TrxnResponse.RespMsg;
-                        response.AuthCode = TrxnResponse.AuthCode;
-                        response.AvsAddr = TrxnResponse.AVSAddr;
-                        response.AvsZip = TrxnResponse.AVSZip;
-                        response.Iavs = TrxnResponse.IAVS;
+                        response.Result = transactionResponse.Result;
+                        response.PnRef = transactionResponse.Pnref;
+                        response.RespMsg = transactionResponse.RespMsg;
+                        response.AuthCode = transactionResponse.AuthCode;
+                        response.AvsAddr = transactionResponse.AVSAddr;
+                        response.AvsZip = transactionResponse.AVSZip;
+                        response.Iavs = transactionResponse.IAVS;
                     }
 
                     // Get the Fraud Response parameters
-                    PayPal.Payments.DataObjects.FraudResponse FraudResponse = Resp.FraudResponse;
+                    PayPal.Payments.DataObjects.FraudResponse fraudResponse = payflowResponse.FraudResponse;
 
-                    if (FraudResponse != null)
+                    if (fraudResponse != null)
                     {
-                        response.FraudPreFpsMsg = FraudResponse.PreFpsMsg;
-                        response.FraudPostFpsMsg = FraudResponse.PostFpsMsg;
+                        response.FraudPreFpsMsg = fraudResponse.PreFpsMsg;
+                        response.FraudPostFpsMsg = fraudResponse.PostFpsMsg;
                     }
 
                     // display the transaction response parameters
-                    Console.WriteLine(Environment.NewLine + PayPal.Payments.Common.Utility.PayflowUtility.GetStatus(Resp));
-                    Log.Info(PayPal.Payments.Common.Utility.PayflowUtility.GetStatus(Resp));
+                    Console.WriteLine(Environment.NewLine + PayPal.Payments.Common.Utility.PayflowUtility.GetStatus(payflowResponse));
+                    Log.Info(PayPal.Payments.Common.Utility.PayflowUtility.GetStatus(payflowResponse));
                     // Display the response context, including errors
-                    PayPal.Payments.Common.Context TransCtx = Resp.TransactionContext;
+                    PayPal.Payments.Common.Context transactionContext = payflowResponse.TransactionContext;
 
-                    if (TransCtx != null && TransCtx.getErrorCount() > 0)
+                    if (transactionContext != null && transactionContext.getErrorCount() > 0)
                     {
-                        response.Error = TransCtx.ToString();
+                        response.Error = transactionContext.ToString();
                     }
                 }
 

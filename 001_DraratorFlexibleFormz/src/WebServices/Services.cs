@@ -112,13 +112,13 @@ namespace Drarator.FlexibleFormz.WebServices
                             {
                                 if (obo)
                                 {
-                                    var cKey = queryString?.Get("contactkey");
+                                    var contactKey = queryString?.Get("contactkey");
                                     var id = queryString?.Get("id");
-                                    if (string.IsNullOrEmpty(cKey) && string.IsNullOrEmpty(id))
+                                    if (string.IsNullOrEmpty(contactKey) && string.IsNullOrEmpty(id))
                                         queryFilter.Value =
                                             SecurityHelper.GetContactKeyForSelectedImisId(oboUserId).ToString();
-                                    else if (!string.IsNullOrEmpty(cKey))
-                                        queryFilter.Value = cKey;
+                                    else if (!string.IsNullOrEmpty(contactKey))
+                                        queryFilter.Value = contactKey;
                                     else
                                         queryFilter.Value = SecurityHelper.GetContactKeyForSelectedImisId(id).ToString();
                                     if (string.IsNullOrEmpty(queryFilter.Value)) queryFilter.Value = RandomString;
@@ -150,14 +150,14 @@ namespace Drarator.FlexibleFormz.WebServices
                             if (startIndex != -1 && ((startIndex == 6 && queryFilter.Value.Length > 7) ||
                                                      (startIndex == 5 && queryFilter.Value.Length > 5)))
                             {
-                                var v = valueList.FirstOrDefault(v => v.Key.Equals(queryFilter.Value.Substring(startIndex,
+                                var controlValue = valueList.FirstOrDefault(pair => pair.Key.Equals(queryFilter.Value.Substring(startIndex,
                                                                                                                 startIndex ==
                                                                                                                 6
                                                                                                                     ? queryFilter.Value.Length -
                                                                                                                       7
                                                                                                                     : queryFilter.Value.Length -
                                                                                                                       5))).Value;
-                                value = string.IsNullOrEmpty(v) ? "zendummy" : v;
+                                value = string.IsNullOrEmpty(controlValue) ? "zendummy" : controlValue;
                                 var containsText = CheckForSqlInjection(value);
                                 if (!string.IsNullOrEmpty(containsText))
                                 {
@@ -284,14 +284,14 @@ namespace Drarator.FlexibleFormz.WebServices
         {
             if (!WebToolzServiceSecurity.IsValidSharedSecret(Secret))
                 return new SqlStatementResult { ErrorMessage = "Secrets do not match;" };
-            var sqlCommandText = Subs.GetSqlCommandText(IqaQuery, ToNameValueCollection(QueryString), ToDictionary(ControlsValueDictionary), LoggedInUserId, OboUserId, "");
-            if (sqlCommandText.Error)
-                return new SqlStatementResult { ErrorMessage = sqlCommandText.ErrorMessage };
+            var iqaDefinition = Subs.GetSqlCommandText(IqaQuery, ToNameValueCollection(QueryString), ToDictionary(ControlsValueDictionary), LoggedInUserId, OboUserId, "");
+            if (iqaDefinition.Error)
+                return new SqlStatementResult { ErrorMessage = iqaDefinition.ErrorMessage };
 
-            using (var sqlCommand = new SqlCommand(sqlCommandText.Sql))
+            using (var sqlCommand = new SqlCommand(iqaDefinition.Sql))
             {
                 sqlCommand.CommandType = CommandType.Text;
-                GetSqlParameters(sqlCommand, sqlCommandText.SqlParameters);
+                AddSqlParameters(sqlCommand, iqaDefinition.SqlParameters);
                 return new SqlStatementResult { Sql = sqlCommand.CommandAsSql() };
             }
         }
@@ -322,7 +322,7 @@ namespace Drarator.FlexibleFormz.WebServices
                     using (var cmd = new SqlCommand(strSql, conn))
                     {
                         cmd.CommandType = CommandType.Text;
-                        GetSqlParameters(cmd, iqaDefinition.SqlParameters);
+                        AddSqlParameters(cmd, iqaDefinition.SqlParameters);
                         conn.Open();
                         using (var reader = cmd.ExecuteReader())
                         {
@@ -355,17 +355,17 @@ namespace Drarator.FlexibleFormz.WebServices
                 var nTextNo = reader.GetOrdinal("text");
                 //ensure this is only done where only a single group column exists
                 var nGroupNo = iqaDefinition.GroupColumns.Count == 1 ? reader.GetOrdinal(iqaDefinition.GroupColumns[0]) : -1;
-                var bText = iqaDefinition.LinkColumns.TryGetValue("text", out var strText);
+                var hasTextLink = iqaDefinition.LinkColumns.TryGetValue("text", out var textLink);
                 var strColumnName = string.Empty;
                 var nColumnNo = -1;
-                if (bText)
+                if (hasTextLink)
                 {
-                    strText = strText.Replace("~", System.Web.HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority));
-                    var nStart = strText.IndexOf("[", StringComparison.Ordinal);
-                    var nEnd = nStart < 0 ? -1 : strText.IndexOf("]", nStart + 1, StringComparison.Ordinal);
+                    textLink = textLink.Replace("~", System.Web.HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority));
+                    var nStart = textLink.IndexOf("[", StringComparison.Ordinal);
+                    var nEnd = nStart < 0 ? -1 : textLink.IndexOf("]", nStart + 1, StringComparison.Ordinal);
                     if (nStart >= 0 && nEnd > nStart)
                     {
-                        strColumnName = strText.Substring(nStart + 1, nEnd - nStart - 1);
+                        strColumnName = textLink.Substring(nStart + 1, nEnd - nStart - 1);
                         nColumnNo = reader.GetOrdinal(strColumnName);
                     }
                 }
@@ -373,11 +373,11 @@ namespace Drarator.FlexibleFormz.WebServices
                 {
                     var text = reader.GetValue(nTextNo).ToString();
                     var strReturnText = text;
-                    if (bText)
+                    if (hasTextLink)
                     {
-                        var strTemp = nColumnNo < 0 ? strText : strText.Replace("[" + strColumnName + "]", System.Net.WebUtility.HtmlEncode(System.Web.HttpUtility.JavaScriptStringEncode(reader.GetValue(nColumnNo).ToString()).Replace("%", "%25")));
+                        var linkTarget = nColumnNo < 0 ? textLink : textLink.Replace("[" + strColumnName + "]", System.Net.WebUtility.HtmlEncode(System.Web.HttpUtility.JavaScriptStringEncode(reader.GetValue(nColumnNo).ToString()).Replace("%", "%25")));
                         strReturnText = "<a title='" + System.Net.WebUtility.HtmlEncode(text) +
-                                        "' href=\"javascript:ShowDialog_NoReturnValue('" + strTemp + "', null, '90%25', '90%25', '', null, 'E', null, false, false, null, null);\">" +
+                                        "' href=\"javascript:ShowDialog_NoReturnValue('" + linkTarget + "', null, '90%25', '90%25', '', null, 'E', null, false, false, null, null);\">" +
                                         System.Net.WebUtility.HtmlEncode(text) + "</a>";
                     }
                     if (nGroupNo >= 0) strReturnText += "||" + reader.GetValue(nGroupNo).ToString();
@@ -388,26 +388,26 @@ namespace Drarator.FlexibleFormz.WebServices
 
         public string ValueFromIqaQuery(string valuePair, string secret, bool decrypt = false, bool cache = true)
         {
-            var cryto = new CCrypto();
+            var crypto = new CCrypto();
             // valuePair is in the format "[IqdName];[ColumnName]"
-            var strValue = valuePair.Split(new[] { ';' }, 2);
-            if (strValue.Length < 2)
+            var queryAndColumn = valuePair.Split(new[] { ';' }, 2);
+            if (queryAndColumn.Length < 2)
                 return string.Empty;
 
-            var dt = DataTableFromIqaQuery(strValue[0], null, null, WebToolzServiceSecurity.GetRequiredSharedSecret(), "", "", "");
-            if (!string.IsNullOrEmpty(dt.ErrorMessage) || dt.Data == null)
+            var queryResult = DataTableFromIqaQuery(queryAndColumn[0], null, null, WebToolzServiceSecurity.GetRequiredSharedSecret(), "", "", "");
+            if (!string.IsNullOrEmpty(queryResult.ErrorMessage) || queryResult.Data == null)
                 return string.Empty;
 
-            using (var table = dt.Data)
+            using (var table = queryResult.Data)
             {
-                if (table.Rows.Count == 0 || !table.Columns.Contains(strValue[1]))
+                if (table.Rows.Count == 0 || !table.Columns.Contains(queryAndColumn[1]))
                     return string.Empty;
-                var value = table.Rows[0][strValue[1]];
+                var value = table.Rows[0][queryAndColumn[1]];
                 if (value == null || value == DBNull.Value)
                     return string.Empty;
                 var strValueFromQuery = value.ToString();
                 if (decrypt)
-                    strValueFromQuery = cryto.Decrypt(strValueFromQuery);
+                    strValueFromQuery = crypto.Decrypt(strValueFromQuery);
 
                 return strValueFromQuery;
             }
@@ -451,7 +451,7 @@ namespace Drarator.FlexibleFormz.WebServices
                         cmd.CommandType = CommandType.Text;
                         using (var da = new SqlDataAdapter(cmd))
                         {
-                            GetSqlParameters(cmd, iqaDefinition.SqlParameters);
+                            AddSqlParameters(cmd, iqaDefinition.SqlParameters);
                             conn.Open();
                             da.Fill(dt);
                         }
@@ -467,7 +467,7 @@ namespace Drarator.FlexibleFormz.WebServices
             }
         }
 
-        private static void GetSqlParameters(SqlCommand sqlCommand, DataParameter[] sqlParameters)
+        private static void AddSqlParameters(SqlCommand sqlCommand, DataParameter[] sqlParameters)
         {
             if (sqlParameters == null) return;
             foreach (var param in sqlParameters) sqlCommand.Parameters.AddWithValue(param.ParameterName, param.Value);

@@ -19,7 +19,7 @@ namespace Drarator.FlexibleFormz.iPartDisplay.Controls.OnExecution.SagePay
     private const string INVALID = "INVALID";
     private const string ERROR = "ERROR";
 
-    private static readonly IReadOnlyDictionary<string, string> MapColumns = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+    private static readonly IReadOnlyDictionary<string, string> PropertyNameByField = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
     {
       { "3DSecureStatus", "ThreeDSecureStatus" },
       { "VPSTxId", "VpsTxId" },
@@ -65,20 +65,20 @@ namespace Drarator.FlexibleFormz.iPartDisplay.Controls.OnExecution.SagePay
       {
         IServerNotificationRequest data = new Opayo.IntegrationKit.Standard.DataObject();
 
-        NameValueCollection Parameters = HttpContext.Current.Request.Form;
+        NameValueCollection formFields = HttpContext.Current.Request.Form;
 
-        for (int i = 0; i < Parameters.Count; i++)
+        for (int i = 0; i < formFields.Count; i++)
         {
-          string key = Parameters.GetKey(i);
+          string key = formFields.GetKey(i);
           string overrideKey;
-          string columnName = key != null && MapColumns.TryGetValue(key, out overrideKey) ? overrideKey : key;
+          string propertyName = key != null && PropertyNameByField.TryGetValue(key, out overrideKey) ? overrideKey : key;
 
-          if (string.IsNullOrEmpty(columnName))
+          if (string.IsNullOrEmpty(propertyName))
           {
             continue;
           }
 
-          PropertyInfo property = typeof(DataObject).GetProperty(columnName);
+          PropertyInfo property = typeof(DataObject).GetProperty(propertyName);
 
           if (property == null)
           {
@@ -87,20 +87,20 @@ namespace Drarator.FlexibleFormz.iPartDisplay.Controls.OnExecution.SagePay
 
           if (property.PropertyType.IsEnum)
           {
-            if (columnName.Equals("VpsProtocol"))
+            if (propertyName.Equals("VpsProtocol"))
             {
-              var enumValue = Enum.Parse(property.PropertyType, $"V_{Parameters.Get(i).Replace(".", "")}");
+              var enumValue = Enum.Parse(property.PropertyType, $"V_{formFields.Get(i).Replace(".", "")}");
               property.SetValue(data, enumValue, null);
             }
             else
             {
-              var enumValue = Enum.Parse(property.PropertyType, Parameters.Get(i));
+              var enumValue = Enum.Parse(property.PropertyType, formFields.Get(i));
               property.SetValue(data, enumValue, null);
             }
           }
           else
           {
-            property.SetValue(data, Convert.ChangeType(Parameters.Get(i), Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType), null);
+            property.SetValue(data, Convert.ChangeType(formFields.Get(i), Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType), null);
           }
 
         }
