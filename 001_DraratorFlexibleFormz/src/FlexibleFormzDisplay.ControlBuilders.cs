@@ -39,19 +39,19 @@ namespace Drarator.FlexibleFormz
       var addressResponse = new XmlDocument();
 
       //Get Address.
-      var address = _afdUrl + "/afddata.pce?";
+      var url = _afdUrl + "/afddata.pce?";
       //Account details.
-      address += "Serial=" + _afdSerialNo + "&";
-      address += "Password=" + _afdPassword + "&";
-      address += "UserID=" + _afdAccountCode + "&";
-      address += "Data=Address&Task=Retrieve&Fields=Standard";
+      url += "Serial=" + _afdSerialNo + "&";
+      url += "Password=" + _afdPassword + "&";
+      url += "UserID=" + _afdAccountCode + "&";
+      url += "Data=Address&Task=Retrieve&Fields=Standard";
       //Address selected.
-      address += "&Key=" + key;
+      url += "&Key=" + key;
 
       try
       {
         //Make request for the selected address.
-        addressResponse.Load(address);
+        addressResponse.Load(url);
       }
       catch
       {
@@ -86,105 +86,81 @@ namespace Drarator.FlexibleFormz
         // Keeps the address fields shown on later postbacks once an address has been picked.
         _afdDisplayControlsAfterAddressSelection = true;
 
-        // First throws if no matching control exists, so the null check below only guards the
-        // cast; every AFD field for this controlId must have been rendered before a selection can
-        // be handled.
-        var afdZipWrapper =
+        // First throws if no matching control exists, so the null check below never fails; every
+        // AFD field for this controlId must have been rendered before a selection can be handled.
+        var afdControlsWrapper =
           LicScreen.FindDescendants<Panel>()
-            .First(c => c.ID == "AfdControlsWrapper" + controlId)
-            as Panel;
+            .First(c => c.ID == "AfdControlsWrapper" + controlId);
 
-        if (afdZipWrapper != null)
-          afdZipWrapper.Visible = true;
+        if (afdControlsWrapper != null)
+          afdControlsWrapper.Visible = true;
 
         var afdKey =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdKey" + controlId)
-          as HiddenField;
+            c => c.ID == "AfdKey" + controlId);
         var addressLine1 =
           LicScreen.FindDescendants<BusinessTextBox>().First(
-            c => c.ID == "AfdAddress1" + controlId)
-          as BusinessTextBox;
+            c => c.ID == "AfdAddress1" + controlId);
         var addressLine2 =
           LicScreen.FindDescendants<BusinessTextBox>().First(
-            c => c.ID == "AfdAddress2" + controlId)
-          as BusinessTextBox;
+            c => c.ID == "AfdAddress2" + controlId);
         var afdPostCode =
           LicScreen.FindDescendants<BusinessTextBox>().First(
-            c => c.ID == "AfdPostCode" + controlId)
-          as BusinessTextBox;
+            c => c.ID == "AfdPostCode" + controlId);
         var afdCity =
           LicScreen.FindDescendants<BusinessTextBox>().First(
-            c => c.ID == "AfdCity" + controlId)
-          as BusinessTextBox;
+            c => c.ID == "AfdCity" + controlId);
         var afdStateProvince =
           LicScreen.FindDescendants<BusinessTextBox>().First(
-            c => c.ID == "AfdStateProvince" + controlId)
-          as BusinessTextBox;
+            c => c.ID == "AfdStateProvince" + controlId);
         var afdMailsortCode =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdMailsortCode" + controlId)
-          as HiddenField;
+            c => c.ID == "AfdMailsortCode" + controlId);
         var afdNhsCode =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdNHSCode" + controlId)
-          as HiddenField;
+            c => c.ID == "AfdNHSCode" + controlId);
         var afdNhsName =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdNHSName" + controlId)
-          as HiddenField;
+            c => c.ID == "AfdNHSName" + controlId);
         var afdNhsRegionCode =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdNHSRegionCode" + controlId)
-          as HiddenField;
+            c => c.ID == "AfdNHSRegionCode" + controlId);
         var afdNhsRegionName =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdNHSRegionName" + controlId)
-          as HiddenField;
+            c => c.ID == "AfdNHSRegionName" + controlId);
         var afdPctCode =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdPCTCode" + controlId)
-          as HiddenField;
+            c => c.ID == "AfdPCTCode" + controlId);
         var afdPctName =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdPCTName" + controlId)
-          as HiddenField;
+            c => c.ID == "AfdPCTName" + controlId);
         var afdCensationCode =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdCensationCode" + controlId)
-          as HiddenField;
-        var afdCensationlabel =
+            c => c.ID == "AfdCensationCode" + controlId);
+        var afdCensationLabel =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdCensationLabel" + controlId)
-          as HiddenField;
+            c => c.ID == "AfdCensationLabel" + controlId);
         var afdAffluence =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdAffluence" + controlId)
-          as HiddenField;
+            c => c.ID == "AfdAffluence" + controlId);
         var afdLifestage =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdLifestage" + controlId)
-          as HiddenField;
+            c => c.ID == "AfdLifestage" + controlId);
         var afdAdditionalCensusInfo =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdAdditionalCensusInfo" + controlId)
-          as HiddenField;
+            c => c.ID == "AfdAdditionalCensusInfo" + controlId);
         var afdGridE =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdGridE" + controlId)
-          as HiddenField;
+            c => c.ID == "AfdGridE" + controlId);
         var afdGridN =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdGridN" + controlId)
-          as HiddenField;
+            c => c.ID == "AfdGridN" + controlId);
         var afdLatitude =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdLatitude" + controlId)
-          as HiddenField;
+            c => c.ID == "AfdLatitude" + controlId);
         var afdLongitude =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdLongitude" + controlId)
-          as HiddenField;
+            c => c.ID == "AfdLongitude" + controlId);
 
         // Only the first Item is used, as Retrieve with a single Key returns one address.
         resultsNode = items[0].SelectSingleNode("Key");
@@ -233,7 +209,7 @@ namespace Drarator.FlexibleFormz
         resultsNode = items[0].SelectSingleNode("CensationCode");
         if (resultsNode != null) afdCensationCode.Value = resultsNode.InnerText;
         resultsNode = items[0].SelectSingleNode("CensationLabel");
-        if (resultsNode != null) afdCensationlabel.Value = resultsNode.InnerText;
+        if (resultsNode != null) afdCensationLabel.Value = resultsNode.InnerText;
         resultsNode = items[0].SelectSingleNode("Affluence");
         if (resultsNode != null) afdAffluence.Value = resultsNode.InnerText;
         resultsNode = items[0].SelectSingleNode("Lifestage");
@@ -251,8 +227,7 @@ namespace Drarator.FlexibleFormz
 
         var addressListBoxAddressSelected =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AddressListBoxAddressSelected" + controlId)
-          as HiddenField;
+            c => c.ID == "AddressListBoxAddressSelected" + controlId);
         // Marks on the client that an address was chosen from the list rather than typed.
         addressListBoxAddressSelected.Value = true.ToString();
 

@@ -58,13 +58,13 @@ namespace Drarator.FlexibleFormz
                 .First()
                 .ToString();
 
-                using (var _con = new SqlConnection(Asi.iBO.iboAdmin.ConnectionString))
+                using (var connection = new SqlConnection(Asi.iBO.iboAdmin.ConnectionString))
                 {
                     try
                     {
                         var command = new SqlCommand()
                         {
-                            Connection = _con,
+                            Connection = connection,
                             CommandText = storedProc,
                             CommandType = CommandType.StoredProcedure
                         };
@@ -138,9 +138,9 @@ namespace Drarator.FlexibleFormz
 
                                 case "RadioButtonList":
                                     {
-                                        var controls = ControlUtilities.FindDescendants<HiddenField>(LicScreen).Where(x => x.ID == "rblHiddenList" + control.ControlId.ToString("N")).First().Value.ToString().Split('|');
+                                        var groupNames = ControlUtilities.FindDescendants<HiddenField>(LicScreen).Where(x => x.ID == "rblHiddenList" + control.ControlId.ToString("N")).First().Value.ToString().Split('|');
                                         var groupValues = new List<string>();
-                                        foreach (var item in controls)
+                                        foreach (var item in groupNames)
                                         {
                                             BusinessRadioButtonList rblist = ControlUtilities.FindDescendants<BusinessRadioButtonList>(LicScreen).Where(rbl => rbl.ID == control.ControlId.ToString("N") + "_" + groupValues.Count).First();
                                             groupValues.Add(rblist.SelectedValue);
@@ -195,7 +195,7 @@ namespace Drarator.FlexibleFormz
                                     if (string.IsNullOrEmpty(Request.Params["ID"]))
                                         command.Parameters.AddWithValue($"{control.SpParameter}", Asi.Security.Utility.SecurityHelper.GetSelectedImisId());
                                     else
-                                        command.Parameters.AddWithValue($"{control.SpParameter}", Request.Params["ID"].ToString() ?? string.Empty);
+                                        command.Parameters.AddWithValue($"{control.SpParameter}", Request.Params["ID"] ?? string.Empty);
                                     break;
                                 case "GetIpAddress":
                                     command.Parameters.AddWithValue($"{control.SpParameter}", GetIpAddress());
@@ -209,11 +209,11 @@ namespace Drarator.FlexibleFormz
                                         break;
                                     }
                                 case "CreateAccount":
-                                    command.Parameters.Add($"@Username", SqlDbType.NVarChar, -1);
+                                    command.Parameters.Add("@Username", SqlDbType.NVarChar, -1);
                                     command.Parameters["@Username"].Direction = ParameterDirection.Output;
-                                    command.Parameters.Add($"@Password", SqlDbType.NVarChar, -1);
+                                    command.Parameters.Add("@Password", SqlDbType.NVarChar, -1);
                                     command.Parameters["@Password"].Direction = ParameterDirection.Output;
-                                    command.Parameters.Add($"@ID", SqlDbType.NVarChar, -1);
+                                    command.Parameters.Add("@ID", SqlDbType.NVarChar, -1);
                                     command.Parameters["@ID"].Direction = ParameterDirection.Output;
                                     break;
                                 case "Url":
@@ -242,14 +242,14 @@ namespace Drarator.FlexibleFormz
                             }
                         }
 
-                        command.Parameters.Add($"@Bytes", SqlDbType.VarBinary, -1);
+                        command.Parameters.Add("@Bytes", SqlDbType.VarBinary, -1);
                         command.Parameters["@Bytes"].Direction = ParameterDirection.Output;
-                        command.Parameters.Add($"@Name", SqlDbType.NVarChar, -1);
+                        command.Parameters.Add("@Name", SqlDbType.NVarChar, -1);
                         command.Parameters["@Name"].Direction = ParameterDirection.Output;
-                        command.Parameters.Add($"@ContentType", SqlDbType.NVarChar, -1);
+                        command.Parameters.Add("@ContentType", SqlDbType.NVarChar, -1);
                         command.Parameters["@ContentType"].Direction = ParameterDirection.Output;
 
-                        _con.Open();
+                        connection.Open();
                         command.ExecuteNonQuery();
                         Response.Clear();
                         Response.Buffer = true;
@@ -276,7 +276,7 @@ namespace Drarator.FlexibleFormz
             finally
             {
                 if (btn != null)
-                    ((IDisposable)btn).Dispose();
+                    btn.Dispose();
             }
         }
 
@@ -544,13 +544,13 @@ namespace Drarator.FlexibleFormz
             {
                 using (WebResponse response = request.GetResponse())
                 {
-                    using (StreamReader stream = new StreamReader(response.GetResponseStream()))
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                     {
-                        string jsonResponse = stream.ReadToEnd();
+                        string jsonResponse = reader.ReadToEnd();
 
                         System.Web.Script.Serialization.JavaScriptSerializer javaScriptSerializer = new System.Web.Script.Serialization.JavaScriptSerializer();
-                        ReCaptchaResponse ReCaptchaResponse = javaScriptSerializer.Deserialize<ReCaptchaResponse>(jsonResponse);
-                        return isValid = Convert.ToBoolean(ReCaptchaResponse.success);
+                        ReCaptchaResponse reCaptchaResponse = javaScriptSerializer.Deserialize<ReCaptchaResponse>(jsonResponse);
+                        return isValid = Convert.ToBoolean(reCaptchaResponse.success);
                     }
                 }
             }
@@ -589,7 +589,7 @@ namespace Drarator.FlexibleFormz
             object result = null;
             MethodInfo method = null;
             ConstructorInfo ctor = null;
-            object obj = null;
+            object instance = null;
             Type type = null;
             Type[] parameterTypes;
             int i = 0;
@@ -598,23 +598,23 @@ namespace Drarator.FlexibleFormz
             {
                 type = Assembly.Load(AssemblyName).GetType(AssemblyName + "." + className);
                 parameterTypes = new Type[parameterForTheMethod.GetUpperBound(0) + 1];
-                foreach (object obj1 in parameterForTheMethod)
+                foreach (object parameter in parameterForTheMethod)
                 {
-                    if (obj1 != null)
-                        parameterTypes[i] = obj1.GetType();
+                    if (parameter != null)
+                        parameterTypes[i] = parameter.GetType();
 
                     i++;
                 }
                 method = type.GetMethod(methodName, parameterTypes);
                 ctor = type.GetConstructor(Type.EmptyTypes);
-                obj = ctor.Invoke(null);
-                result = method.Invoke(obj, parameterForTheMethod);
+                instance = ctor.Invoke(null);
+                result = method.Invoke(instance, parameterForTheMethod);
             }
             finally
             {
                 method = null;
                 ctor = null;
-                obj = null;
+                instance = null;
                 type = null;
                 parameterTypes = null;
             }

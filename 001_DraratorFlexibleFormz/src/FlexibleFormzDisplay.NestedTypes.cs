@@ -55,10 +55,10 @@ namespace Drarator.FlexibleFormz
             public String Attachments { get; set; }
             public DateTime? MessageCreatedOn { get; set; }
             public DateTime? MessageSentOn { get; set; }
-            public DateTime? MessageReadOn { get; set; }
             /// <summary>
             /// Null means the message has not been read.
             /// </summary>
+            public DateTime? MessageReadOn { get; set; }
             public Boolean Exception { get; set; }
             public String ExceptionMessage { get; set; }
             /// <summary>

@@ -77,18 +77,18 @@ namespace Drarator.FlexibleFormz
                     return;
                 }
 
-                // Despite its name, leftColumn is the "row" div that every control lands in until
-                // createRightColumn turns true.
-                HtmlGenericControl leftColumn = new HtmlGenericControl("div");
-                leftColumn.Attributes.Add("class", "row");
-                ControlWrapper.Controls.Add(leftColumn);
-                HtmlGenericControl rightColumn = new HtmlGenericControl("div");
+                // rowDiv is the "row" div that every control lands in until columnAdded turns
+                // true.
+                HtmlGenericControl rowDiv = new HtmlGenericControl("div");
+                rowDiv.Attributes.Add("class", "row");
+                ControlWrapper.Controls.Add(rowDiv);
+                HtmlGenericControl columnDiv = new HtmlGenericControl("div");
 
                 // Only the helper methods that take it by ref change this flag, for example
-                // Column. From that point on, later entries go to rightColumn.
-                bool createRightColumn = false;
+                // Column. From that point on, later entries go to columnDiv.
+                bool columnAdded = false;
 
-                //Deserializing json string to objsct 
+                // Each entry is one control definition parsed from ListControlCollection
                 foreach (CoDefinition.ControlCollection mapControl in ListControlCollectionDeSerialized)
                 {
                     switch (mapControl.Type)
@@ -104,15 +104,15 @@ namespace Drarator.FlexibleFormz
                             validatorControl.ID = "val" + mapControl.ControlId.ToString("N");
                             validatorControl.ControlToValidate = myValidationTextBox.ID;
                             validatorControl.ServerValidate += Validator_ServerValidate;
-                            if (!createRightColumn)
+                            if (!columnAdded)
                             {
-                                leftColumn.Controls.Add(myValidationTextBox);
-                                leftColumn.Controls.Add(validatorControl);
+                                rowDiv.Controls.Add(myValidationTextBox);
+                                rowDiv.Controls.Add(validatorControl);
                             }
                             else
                             {
-                                rightColumn.Controls.Add(myValidationTextBox);
-                                rightColumn.Controls.Add(validatorControl);
+                                columnDiv.Controls.Add(myValidationTextBox);
+                                columnDiv.Controls.Add(validatorControl);
                             }
                             break;
                         case "BrowserGeoLocation":
@@ -122,10 +122,10 @@ namespace Drarator.FlexibleFormz
 
                                 var browserGeoLocationControl = new HtmlInputHidden();
                                 browserGeoLocationControl.ID = mapControl.ControlId.ToString("N");
-                                if (!createRightColumn)
-                                    leftColumn.Controls.Add(browserGeoLocationControl);
+                                if (!columnAdded)
+                                    rowDiv.Controls.Add(browserGeoLocationControl);
                                 else
-                                    rightColumn.Controls.Add(browserGeoLocationControl);
+                                    columnDiv.Controls.Add(browserGeoLocationControl);
 
                                 // The script key includes the control ID, so each geolocation
                                 // entry registers its own script. The hidden field receives the
@@ -169,10 +169,10 @@ namespace Drarator.FlexibleFormz
                                 var browserFingerPrintControl = new HtmlInputHidden();
 
                                 browserFingerPrintControl.ID = mapControl.ControlId.ToString("N");
-                                if (!createRightColumn)
-                                    leftColumn.Controls.Add(browserFingerPrintControl);
+                                if (!columnAdded)
+                                    rowDiv.Controls.Add(browserFingerPrintControl);
                                 else
-                                    rightColumn.Controls.Add(browserFingerPrintControl);
+                                    columnDiv.Controls.Add(browserFingerPrintControl);
 
 
                                 // The function name carries the control ID so that several
@@ -242,7 +242,7 @@ namespace Drarator.FlexibleFormz
                                 lic = CheckDraratorLicense("Zentso.WebToolz.D2L");
                                 if (!lic.Valid)
                                 {
-                                    leftColumn.Controls.Add(new StyledLabel { RenderPanelField = true, Text = lic.ErrorMessage});
+                                    rowDiv.Controls.Add(new StyledLabel { RenderPanelField = true, Text = lic.ErrorMessage});
                                     _d2lLicenseValid = false;
                                     // A failed D2L licence ends the whole build here. No entry
                                     // after this one is added to the form.
@@ -258,7 +258,7 @@ namespace Drarator.FlexibleFormz
                                 lic = CheckDraratorLicense("Zentso.WebToolz.CanvasLMS");
                                 if (!lic.Valid)
                                 {
-                                    leftColumn.Controls.Add(new StyledLabel { RenderPanelField = true, Text = lic.ErrorMessage });
+                                    rowDiv.Controls.Add(new StyledLabel { RenderPanelField = true, Text = lic.ErrorMessage });
                                     _canvasLicenseValid = false;
                                     // A failed Canvas licence also ends the build at this entry.
                                     return;
@@ -269,15 +269,15 @@ namespace Drarator.FlexibleFormz
                         // PayPalButton adds anything.
                         case "BrainTreePayPalCheckout":
                             _brainTreeEnabled = true;
-                            // Helpers take the column flag and both columns by ref, so they can
-                            // switch later entries to the right column.
-                            PayPalButton(mapControl, ref createRightColumn, ref leftColumn, ref rightColumn, designMode);
+                            // Helpers take the column flag and both divs by ref, so they can
+                            // switch later entries to a column div.
+                            PayPalButton(mapControl, ref columnAdded, ref rowDiv, ref columnDiv, designMode);
                             break;
                         case "AdobeConnectAddUsers":
-                            AdobeConnectAddUsers(mapControl, ref createRightColumn, ref leftColumn, ref rightColumn);
+                            AdobeConnectAddUsers(mapControl, ref columnAdded, ref rowDiv, ref columnDiv);
                             break;
                         case "AdobeConnectAddUsersToSeminar":
-                            AdobeConnectAddUsersToSeminar(mapControl, ref createRightColumn, ref leftColumn, ref rightColumn);
+                            AdobeConnectAddUsersToSeminar(mapControl, ref columnAdded, ref rowDiv, ref columnDiv);
                             break;
                         case "RestfulApiWrapper":
                         case "RestGetHttpMetthod":
@@ -291,7 +291,7 @@ namespace Drarator.FlexibleFormz
                             lic = CheckDraratorLicense("Zentso.WebToolz.Plus");
                             if (!lic.Valid)
                             {
-                                leftColumn.Controls.Add(new StyledLabel { RenderPanelField = true, Text = lic.ErrorMessage });
+                                rowDiv.Controls.Add(new StyledLabel { RenderPanelField = true, Text = lic.ErrorMessage });
                                 _plusLicenseValid = false;
                             }
                             break;
@@ -299,11 +299,11 @@ namespace Drarator.FlexibleFormz
                             lic = CheckDraratorLicense("Zentso.WebToolz.DocuSign");
                             if (!lic.Valid)
                             {
-                                leftColumn.Controls.Add(new StyledLabel { RenderPanelField = true, Text = lic.ErrorMessage });
+                                rowDiv.Controls.Add(new StyledLabel { RenderPanelField = true, Text = lic.ErrorMessage });
                                 _docusignLicenseValid = false;
                             }
                             else
-                                DocuSign(mapControl, ref createRightColumn, ref leftColumn, ref rightColumn);
+                                DocuSign(mapControl, ref columnAdded, ref rowDiv, ref columnDiv);
                             // 'continue' moves to the next definition entry. Nothing follows the
                             // switch inside the loop, so it acts the same as break.
                             continue;
@@ -311,45 +311,45 @@ namespace Drarator.FlexibleFormz
                             lic = CheckDraratorLicense("Zentso.WebToolz.DocuSign");
                             if (!lic.Valid)
                             {
-                                leftColumn.Controls.Add(new StyledLabel { RenderPanelField = true, Text = lic.ErrorMessage });
+                                rowDiv.Controls.Add(new StyledLabel { RenderPanelField = true, Text = lic.ErrorMessage });
                                 _docusignLicenseValid = false;
                             }
                             continue;
                         case "HiddenField":
-                            HiddenField(mapControl, ref createRightColumn, ref leftColumn, ref rightColumn);
+                            HiddenField(mapControl, ref columnAdded, ref rowDiv, ref columnDiv);
                             break;
                         case "IqaQueryResults":
-                            IqaQueryResults(mapControl, ref createRightColumn, ref leftColumn, ref rightColumn);
+                            IqaQueryResults(mapControl, ref columnAdded, ref rowDiv, ref columnDiv);
                             break;
                         case "Column":
-                            Column(mapControl, ref createRightColumn, ref leftColumn, ref rightColumn);
+                            Column(mapControl, ref columnAdded, ref rowDiv, ref columnDiv);
                             break;
                         case "AfdSettings":
-                            AfdSettings(mapControl, ref createRightColumn, ref leftColumn, ref rightColumn);
+                            AfdSettings(mapControl, ref columnAdded, ref rowDiv, ref columnDiv);
                             break;
                         case "AfdFindYourAddress":
-                            AfdFindYourAddress(mapControl, ref createRightColumn, ref leftColumn, ref rightColumn, designMode);
+                            AfdFindYourAddress(mapControl, ref columnAdded, ref rowDiv, ref columnDiv, designMode);
                             break;
                         case "AfdResultsBox":
-                            AfdResultsBox(mapControl, ref createRightColumn, ref leftColumn, ref rightColumn);
+                            AfdResultsBox(mapControl, ref columnAdded, ref rowDiv, ref columnDiv);
                             break;
                         case "HorizontalLine":
                             // The min-width of 100% and float left make the rule span the full
                             // column width.
                             LiteralControl horizontalLine = new LiteralControl("<hr style='min-width:100%;float:left;margin-left:0;margin-right:0'>");
-                            if (!createRightColumn)
-                                leftColumn.Controls.Add(horizontalLine);
+                            if (!columnAdded)
+                                rowDiv.Controls.Add(horizontalLine);
                             else
-                                rightColumn.Controls.Add(horizontalLine);
+                                columnDiv.Controls.Add(horizontalLine);
                             break;
                         case "AfdAddressControl":
-                            AfdAddressControl(mapControl, ref createRightColumn, ref leftColumn, ref rightColumn, designMode);
+                            AfdAddressControl(mapControl, ref columnAdded, ref rowDiv, ref columnDiv, designMode);
                             break;
                         case "Button":
-                            Button(mapControl, ref createRightColumn, ref leftColumn, ref rightColumn, designMode);
+                            Button(mapControl, ref columnAdded, ref rowDiv, ref columnDiv, designMode);
                             break;
                         case "DisplayIqaQueryField":
-                            DisplayIqaQueryField(mapControl, ref createRightColumn, ref leftColumn, ref rightColumn);
+                            DisplayIqaQueryField(mapControl, ref columnAdded, ref rowDiv, ref columnDiv);
                             break;
                         case "Label":
                             // The phrase lookup is keyed by the control ID, and Caption is the
@@ -385,10 +385,10 @@ namespace Drarator.FlexibleFormz
                             // existing class gives just "wide".
                             label.CssClass = label.CssClass + (label.CssClass.Length > 0 ? " " : string.Empty) + mapControl.CssClass;
 
-                            if (!createRightColumn)
-                                leftColumn.Controls.Add(label);
+                            if (!columnAdded)
+                                rowDiv.Controls.Add(label);
                             else
-                                rightColumn.Controls.Add(label);
+                                columnDiv.Controls.Add(label);
 
                             break;
                         case "ReturnMessage":
@@ -417,10 +417,10 @@ namespace Drarator.FlexibleFormz
 
                             returnMessage.CssClass = returnMessage.CssClass + (returnMessage.CssClass.Length > 0 ? " " : string.Empty) + mapControl.CssClass;
 
-                            if (!createRightColumn)
-                                leftColumn.Controls.Add(returnMessage);
+                            if (!columnAdded)
+                                rowDiv.Controls.Add(returnMessage);
                             else
-                                rightColumn.Controls.Add(returnMessage);
+                                columnDiv.Controls.Add(returnMessage);
                             break;
                         case "GoogleMaps":
                             // The GoogleMaps entry reuses generic definition fields. Label holds
@@ -456,10 +456,10 @@ namespace Drarator.FlexibleFormz
                             if (!string.IsNullOrEmpty(mapControl.Class) || !string.IsNullOrEmpty(mapControl.Dll))
                                 map.Attributes.Add("style", (string.IsNullOrEmpty(mapControl.Class) ? string.Empty : "width:" + mapControl.Class + ";") + (string.IsNullOrEmpty(mapControl.Dll) ? string.Empty : "height:" + mapControl.Dll + ";"));
 
-                            if (createRightColumn)
-                                rightColumn.Controls.Add(map);
+                            if (columnAdded)
+                                columnDiv.Controls.Add(map);
                             else
-                                leftColumn.Controls.Add(map);
+                                rowDiv.Controls.Add(map);
                             break;
                         case "DownloadFile":
                             var downloadFileButton = new StyledButton { ID = mapControl.ControlId.ToString("N"), Text = ResourceManager.GetPhrase(mapControl.ControlId.ToString("N"), mapControl.Caption), RenderPanelField = mapControl.RenderPanelField, Visible = ShowControl(mapControl.ShowHide, mapControl.Label) };
@@ -477,10 +477,10 @@ namespace Drarator.FlexibleFormz
 
                             downloadFileButton.CssClass = downloadFileButton.CssClass + (downloadFileButton.CssClass.Length > 0 ? " " : string.Empty) + mapControl.CssClass;
 
-                            if (!createRightColumn)
-                                leftColumn.Controls.Add(downloadFileButton);
+                            if (!columnAdded)
+                                rowDiv.Controls.Add(downloadFileButton);
                             else
-                                rightColumn.Controls.Add(downloadFileButton);
+                                columnDiv.Controls.Add(downloadFileButton);
 
                             // Registering the button as a full postback control lets its click
                             // send a file response instead of an async partial update.
@@ -535,17 +535,17 @@ namespace Drarator.FlexibleFormz
                                 divRenderPanelFieldValue.Controls.Add(uploadControlPdf);
                                 divRenderPanelField.Controls.Add(divRenderPanelFieldValue);
 
-                                if (!createRightColumn)
-                                    leftColumn.Controls.Add(divRenderPanelField);
+                                if (!columnAdded)
+                                    rowDiv.Controls.Add(divRenderPanelField);
                                 else
-                                    rightColumn.Controls.Add(divRenderPanelField);
+                                    columnDiv.Controls.Add(divRenderPanelField);
                             }
                             else
                             {
-                                if (!createRightColumn)
-                                    leftColumn.Controls.Add(uploadControlPdf);
+                                if (!columnAdded)
+                                    rowDiv.Controls.Add(uploadControlPdf);
                                 else
-                                    rightColumn.Controls.Add(uploadControlPdf);
+                                    columnDiv.Controls.Add(uploadControlPdf);
                             }
 
                             // The required-file validator is added only outside design mode.
@@ -574,10 +574,10 @@ namespace Drarator.FlexibleFormz
                                 // The script key includes the control ID, so each required upload
                                 // registers its own check function.
                                 Page.ClientScript.RegisterStartupScript(GetType(), "scriptKey" + mapControl.ControlId.ToString("N"), script, false);
-                                if (!createRightColumn)
-                                    leftColumn.Controls.Add(validator);
+                                if (!columnAdded)
+                                    rowDiv.Controls.Add(validator);
                                 else
-                                    rightColumn.Controls.Add(validator);
+                                    columnDiv.Controls.Add(validator);
                             }
 
                             break;
@@ -587,10 +587,10 @@ namespace Drarator.FlexibleFormz
                             lic = CheckDraratorLicense("Zentso.WebToolz.Plus");
                             if (!lic.Valid)
                             {
-                                if (!createRightColumn)
-                                    leftColumn.Controls.Add(new StyledLabel { RenderPanelField = true, Text = lic.ErrorMessage });
+                                if (!columnAdded)
+                                    rowDiv.Controls.Add(new StyledLabel { RenderPanelField = true, Text = lic.ErrorMessage });
                                 else
-                                    rightColumn.Controls.Add(new StyledLabel { RenderPanelField = true, Text = lic.ErrorMessage });
+                                    columnDiv.Controls.Add(new StyledLabel { RenderPanelField = true, Text = lic.ErrorMessage });
                             }
                             else
                             {
@@ -634,17 +634,17 @@ namespace Drarator.FlexibleFormz
                                     divRenderPanelFieldValue.Controls.Add(uploadControlCertificates);
                                     divRenderPanelField.Controls.Add(divRenderPanelFieldValue);
 
-                                    if (!createRightColumn)
-                                        leftColumn.Controls.Add(divRenderPanelField);
+                                    if (!columnAdded)
+                                        rowDiv.Controls.Add(divRenderPanelField);
                                     else
-                                        rightColumn.Controls.Add(divRenderPanelField);
+                                        columnDiv.Controls.Add(divRenderPanelField);
                                 }
                                 else
                                 {
-                                    if (!createRightColumn)
-                                        leftColumn.Controls.Add(uploadControlCertificates);
+                                    if (!columnAdded)
+                                        rowDiv.Controls.Add(uploadControlCertificates);
                                     else
-                                        rightColumn.Controls.Add(uploadControlCertificates);
+                                        columnDiv.Controls.Add(uploadControlCertificates);
                                 }
 
                                 // Unlike UploadControl, this validator is added in design mode as
@@ -669,10 +669,10 @@ namespace Drarator.FlexibleFormz
                                     script = script + "}";
                                     script = script + "\n\n </script>";
                                     Page.ClientScript.RegisterStartupScript(GetType(), "scriptKey" + mapControl.ControlId.ToString("N"), script, false);
-                                    if (!createRightColumn)
-                                        leftColumn.Controls.Add(validator);
+                                    if (!columnAdded)
+                                        rowDiv.Controls.Add(validator);
                                     else
-                                        rightColumn.Controls.Add(validator);
+                                        columnDiv.Controls.Add(validator);
                                 }
 
                             }
@@ -781,10 +781,10 @@ namespace Drarator.FlexibleFormz
                                 panelField.CssClass = "PanelField";
                                 panelField.Controls.Add(validator);
 
-                                if (!createRightColumn)
-                                    leftColumn.Controls.Add(myBusinessTextBox);
+                                if (!columnAdded)
+                                    rowDiv.Controls.Add(myBusinessTextBox);
                                 else
-                                    rightColumn.Controls.Add(myBusinessTextBox);
+                                    columnDiv.Controls.Add(myBusinessTextBox);
 
                                 FilteredTextBoxExtender fte = null;
                                 // Masking is matched against FilterTypes names by substring, for
@@ -815,10 +815,10 @@ namespace Drarator.FlexibleFormz
                                     if (mapControl.Masking.Contains(FilterTypes.LowercaseLetters.ToString()))
                                         fte.FilterType |= FilterTypes.LowercaseLetters;
 
-                                    if (!createRightColumn)
-                                        leftColumn.Controls.Add(fte);
+                                    if (!columnAdded)
+                                        rowDiv.Controls.Add(fte);
                                     else
-                                        rightColumn.Controls.Add(fte);
+                                        columnDiv.Controls.Add(fte);
                                 }
                                 break;
                             }
@@ -852,10 +852,10 @@ namespace Drarator.FlexibleFormz
                                 myBusinessTextBoxPassword.CssClass = myBusinessTextBoxPassword.CssClass + (myBusinessTextBoxPassword.CssClass.Length > 0 ? " " : string.Empty) + mapControl.CssClass;
                                 myBusinessTextBoxPassword.MaxLength = mapControl.Length;
 
-                                if (!createRightColumn)
-                                    leftColumn.Controls.Add(myBusinessTextBoxPassword);
+                                if (!columnAdded)
+                                    rowDiv.Controls.Add(myBusinessTextBoxPassword);
                                 else
-                                    rightColumn.Controls.Add(myBusinessTextBoxPassword);
+                                    columnDiv.Controls.Add(myBusinessTextBoxPassword);
 
                                 break;
                             }
@@ -905,10 +905,10 @@ namespace Drarator.FlexibleFormz
                             multilinePanelField.CssClass = "PanelField";
                             multilinePanelField.Controls.Add(multilineValidator);
 
-                            if (!createRightColumn)
-                                leftColumn.Controls.Add(multilineTextBox);
+                            if (!columnAdded)
+                                rowDiv.Controls.Add(multilineTextBox);
                             else
-                                rightColumn.Controls.Add(multilineTextBox);
+                                columnDiv.Controls.Add(multilineTextBox);
 
                             if (mapControl.Length > 0)
                             {
@@ -925,10 +925,10 @@ namespace Drarator.FlexibleFormz
                                     ErrorMessage = string.Format("Maximum of {0} characters are allowed", mapControl.Length)
                                 };
 
-                                if (!createRightColumn)
-                                    leftColumn.Controls.Add(maxLengthValidator);
+                                if (!columnAdded)
+                                    rowDiv.Controls.Add(maxLengthValidator);
                                 else
-                                    rightColumn.Controls.Add(maxLengthValidator);
+                                    columnDiv.Controls.Add(maxLengthValidator);
                             }
 
                             break;
@@ -956,10 +956,10 @@ namespace Drarator.FlexibleFormz
 
                             wordCountText.Text = @"<div id='Wc" + mapControl.ControlId.ToString("N") + "' class='wcInner'></div>";
 
-                            if (!createRightColumn)
-                                leftColumn.Controls.Add(wordCountText);
+                            if (!columnAdded)
+                                rowDiv.Controls.Add(wordCountText);
                             else
-                                rightColumn.Controls.Add(wordCountText);
+                                columnDiv.Controls.Add(wordCountText);
 
                             // Each counter line is shown when its flag is false. CausesPostback,
                             // ReadOnly, Required and DecryptData hide the no-spaces, with-spaces,
@@ -1052,10 +1052,10 @@ namespace Drarator.FlexibleFormz
                                 myCalendarDate.Value = date;
                             }
 
-                            if (!createRightColumn)
-                                leftColumn.Controls.Add(myCalendarDate);
+                            if (!columnAdded)
+                                rowDiv.Controls.Add(myCalendarDate);
                             else
-                                rightColumn.Controls.Add(myCalendarDate);
+                                columnDiv.Controls.Add(myCalendarDate);
                             break;
                             
                         case "Time":
@@ -1097,10 +1097,10 @@ namespace Drarator.FlexibleFormz
                                 myBusinessTime.Value = date;
                             }
 
-                            if (!createRightColumn)
-                                leftColumn.Controls.Add(myBusinessTime);
+                            if (!columnAdded)
+                                rowDiv.Controls.Add(myBusinessTime);
                             else
-                                rightColumn.Controls.Add(myBusinessTime);
+                                columnDiv.Controls.Add(myBusinessTime);
                             break;
                         case "NumberBox":
 
@@ -1130,15 +1130,15 @@ namespace Drarator.FlexibleFormz
 
                             myNumberBox.CssClass = myNumberBox.CssClass + (myNumberBox.CssClass.Length > 0 ? " " : string.Empty) + mapControl.CssClass;
 
-                            decimal somedec;
+                            decimal parsedNumber;
                             // Only a decimal point is allowed: no sign, no thousands separator, no
                             // exponent. So "12.50" is accepted, while "-5" and "1,000" are
                             // ignored.
-                            if (Request.Params.Get(!string.IsNullOrEmpty(mapControl.UrlParameter) ? mapControl.UrlParameter : "FormToolzDummy") != null && decimal.TryParse(Request.Params.Get(!string.IsNullOrEmpty(mapControl.UrlParameter) ? mapControl.UrlParameter : "FormToolzDummy"), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out somedec))
-                                myNumberBox.Text = somedec.ToString();
+                            if (Request.Params.Get(!string.IsNullOrEmpty(mapControl.UrlParameter) ? mapControl.UrlParameter : "FormToolzDummy") != null && decimal.TryParse(Request.Params.Get(!string.IsNullOrEmpty(mapControl.UrlParameter) ? mapControl.UrlParameter : "FormToolzDummy"), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out parsedNumber))
+                                myNumberBox.Text = parsedNumber.ToString();
 
-                            if (!string.IsNullOrEmpty(mapControl.ValueFromIqa) && decimal.TryParse(ValueFromIqaQuery(mapControl.ValueFromIqa, mapControl.DecryptData, true), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out somedec))
-                                myNumberBox.Text = somedec.ToString();
+                            if (!string.IsNullOrEmpty(mapControl.ValueFromIqa) && decimal.TryParse(ValueFromIqaQuery(mapControl.ValueFromIqa, mapControl.DecryptData, true), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out parsedNumber))
+                                myNumberBox.Text = parsedNumber.ToString();
 
                             var numberBoxValidator = new AsiRequiredFieldValidator
                             {
@@ -1152,10 +1152,10 @@ namespace Drarator.FlexibleFormz
                             numberBoxPanelField.CssClass = "PanelField";
                             numberBoxPanelField.Controls.Add(numberBoxValidator);
 
-                            if (!createRightColumn)
-                                leftColumn.Controls.Add(myNumberBox);
+                            if (!columnAdded)
+                                rowDiv.Controls.Add(myNumberBox);
                             else
-                                rightColumn.Controls.Add(myNumberBox);
+                                columnDiv.Controls.Add(myNumberBox);
 
                             // The digits-only filter is always attached to number boxes.
                             // AllowedFileExtensions supplies the extra valid characters.
@@ -1164,10 +1164,10 @@ namespace Drarator.FlexibleFormz
                             filterNumber.ValidChars = mapControl.AllowedFileExtensions;
                             filterNumber.FilterType = FilterTypes.Numbers;
 
-                            if (!createRightColumn)
-                                leftColumn.Controls.Add(filterNumber);
+                            if (!columnAdded)
+                                rowDiv.Controls.Add(filterNumber);
                             else
-                                rightColumn.Controls.Add(filterNumber);
+                                columnDiv.Controls.Add(filterNumber);
                             break;
                         case "RadioButtonList":
                             var optionsRadioButtonList = new List<string>();
@@ -1188,18 +1188,18 @@ namespace Drarator.FlexibleFormz
                                 optionsRadioButtonList.Add(SingleItemName);
 
                             // The group names are joined with '|' into a hidden field, which is
-                            // always placed in the left column, so postbacks can find every list.
+                            // always placed in the row div, so postbacks can find every list.
                             // For example, "Colours|Sizes".
                             var hiddenRBList = new HiddenField { ID = "rblHiddenList" + mapControl.ControlId.ToString("N"), Value = string.Join("|", optionsRadioButtonList) };
-                            leftColumn.Controls.Add(hiddenRBList);
+                            rowDiv.Controls.Add(hiddenRBList);
 
-                            int iRBList = 0;
+                            int groupIndex = 0;
                             foreach (string groupValue in optionsRadioButtonList)
                             {
                                 var radioButtonList = new BusinessRadioButtonList
                                 {
-                                    ID = mapControl.ControlId.ToString("N") + "_" + iRBList,
-                                    Caption = groupValue.Equals(SingleItemName) && iRBList == 0 ? ResourceManager.GetPhrase(mapControl.ControlId.ToString("N"), mapControl.Caption) : "<span class='rbListHeader" + mapControl.ControlId.ToString("N") + "'>" + groupValue + "</span>",
+                                    ID = mapControl.ControlId.ToString("N") + "_" + groupIndex,
+                                    Caption = groupValue.Equals(SingleItemName) && groupIndex == 0 ? ResourceManager.GetPhrase(mapControl.ControlId.ToString("N"), mapControl.Caption) : "<span class='rbListHeader" + mapControl.ControlId.ToString("N") + "'>" + groupValue + "</span>",
                                     DisplayCaption = true,
                                     PositionCaption = (ControlPosition)mapControl.PositionCaption,
                                     RenderPanelField = mapControl.RenderPanelField,
@@ -1207,7 +1207,7 @@ namespace Drarator.FlexibleFormz
                                     DataTextField = "Value",
                                     Visible = ShowControl(mapControl.ShowHide, mapControl.Label),
                                     Enabled = !mapControl.ReadOnly,
-                                    CssClass = "webToolzRadioButtonList" + iRBList + (!mapControl.ReadOnly ? string.Empty : " readOnly"),
+                                    CssClass = "webToolzRadioButtonList" + groupIndex + (!mapControl.ReadOnly ? string.Empty : " readOnly"),
                                     RepeatDirection = mapControl.Required ? RepeatDirection.Horizontal : RepeatDirection.Vertical
                                 };
 
@@ -1223,7 +1223,7 @@ namespace Drarator.FlexibleFormz
 
                                     // For IQA data, only the first, ungrouped list gets the
                                     // DataBound handler, and only when the query returned rows.
-                                    if (groupValue.Equals(SingleItemName) && iRBList == 0 && valuesListRadioButtonList.Count > 0 && !designMode)
+                                    if (groupValue.Equals(SingleItemName) && groupIndex == 0 && valuesListRadioButtonList.Count > 0 && !designMode)
                                         radioButtonList.DataBound += radioButtonList_DataBound;
 
                                     var valuesList = new List<KeyValuePair<string, string>>();
@@ -1231,7 +1231,7 @@ namespace Drarator.FlexibleFormz
                                     {
                                         // The "||Group" suffix is stripped from each item's text.
                                         // For example, "Red||Colours" is shown as "Red".
-                                        valuesList = groupValue.Equals(SingleItemName) && iRBList == 0 ? valuesListRadioButtonList : valuesListRadioButtonList.Where(v => v.Value.Contains("||" + groupValue)).Select(v => new KeyValuePair<string, string>(v.Key, v.Value.Substring(0, v.Value.IndexOf("||")))).ToList();
+                                        valuesList = groupValue.Equals(SingleItemName) && groupIndex == 0 ? valuesListRadioButtonList : valuesListRadioButtonList.Where(v => v.Value.Contains("||" + groupValue)).Select(v => new KeyValuePair<string, string>(v.Key, v.Value.Substring(0, v.Value.IndexOf("||")))).ToList();
                                     }
                                     else
                                     {
@@ -1251,10 +1251,10 @@ namespace Drarator.FlexibleFormz
 
                                     radioButtonList.CssClass = radioButtonList.CssClass + (radioButtonList.CssClass.Length > 0 ? " " : string.Empty) + mapControl.CssClass;
 
-                                    if (!createRightColumn)
-                                        leftColumn.Controls.Add(radioButtonList);
+                                    if (!columnAdded)
+                                        rowDiv.Controls.Add(radioButtonList);
                                     else
-                                        rightColumn.Controls.Add(radioButtonList);
+                                        columnDiv.Controls.Add(radioButtonList);
 
                                     // Required only marks the caption with the Required class in
                                     // the browser. No validator is added here.
@@ -1270,7 +1270,7 @@ namespace Drarator.FlexibleFormz
                                     if (radioButtonList != null && radioButtonList.Parent == null)
                                         radioButtonList.Dispose();
                                 }
-                                iRBList += 1;
+                                groupIndex += 1;
                             }
 
                             break;
@@ -1319,10 +1319,10 @@ namespace Drarator.FlexibleFormz
                             myCheckBoxList.DataSource = valuesListCheckBoxList;
                             myCheckBoxList.DataBind();
 
-                            if (!createRightColumn)
-                                leftColumn.Controls.Add(myCheckBoxList);
+                            if (!columnAdded)
+                                rowDiv.Controls.Add(myCheckBoxList);
                             else
-                                rightColumn.Controls.Add(myCheckBoxList);
+                                columnDiv.Controls.Add(myCheckBoxList);
 
                             if (mapControl.Required)
                             {
@@ -1398,10 +1398,10 @@ namespace Drarator.FlexibleFormz
                                 divRenderPanelFieldValue.Controls.Add(mySelectList);
                                 divRenderPanelField.Controls.Add(divRenderPanelFieldValue);
 
-                                if (!createRightColumn)
-                                    leftColumn.Controls.Add(divRenderPanelField);
+                                if (!columnAdded)
+                                    rowDiv.Controls.Add(divRenderPanelField);
                                 else
-                                    rightColumn.Controls.Add(divRenderPanelField);
+                                    columnDiv.Controls.Add(divRenderPanelField);
                             }
                             else
                             {
@@ -1409,10 +1409,10 @@ namespace Drarator.FlexibleFormz
                                 // wrapper. With the wrapper, it goes on the wrapper div instead.
                                 mySelectList.CssClass = mySelectList.CssClass + (mySelectList.CssClass.Length > 0 ? " " : string.Empty) + mapControl.CssClass;
 
-                                if (!createRightColumn)
-                                    leftColumn.Controls.Add(mySelectList);
+                                if (!columnAdded)
+                                    rowDiv.Controls.Add(mySelectList);
                                 else
-                                    rightColumn.Controls.Add(mySelectList);
+                                    columnDiv.Controls.Add(mySelectList);
                             }
 
                             break;
@@ -1434,18 +1434,17 @@ namespace Drarator.FlexibleFormz
                                 }
                             }
 
-                            var valuesListGridViewSearchBox = new List<KeyValuePair<string, string>>();
+                            var valuesListSearchBox = new List<KeyValuePair<string, string>>();
                             if (mapControl.TypeOfValues == "IQA query")
-                                valuesListGridViewSearchBox = DataFromIqaQuery(mapControl.Values, false);
+                                valuesListSearchBox = DataFromIqaQuery(mapControl.Values, false);
                             else
                             {
-                                foreach (var mapValueGridViewSearchBox in mapControl.Values.Replace(Environment.NewLine, string.Empty).Split(','))
-                                    valuesListGridViewSearchBox.Add(new KeyValuePair<string, string>(mapValueGridViewSearchBox.Split(';')[0], mapValueGridViewSearchBox.Split(';')[1]));
+                                foreach (var mapValueSearchBox in mapControl.Values.Replace(Environment.NewLine, string.Empty).Split(','))
+                                    valuesListSearchBox.Add(new KeyValuePair<string, string>(mapValueSearchBox.Split(';')[0], mapValueSearchBox.Split(';')[1]));
                             }
-                            mySearchBox.DataSource = valuesListGridViewSearchBox;
+                            mySearchBox.DataSource = valuesListSearchBox;
                             mySearchBox.DataBind();
 
-                            var btn = mySearchBox;
                             if (mapControl.RenderPanelField)
                             {
                                 var divRenderPanelField = new HtmlGenericControl("div");
@@ -1455,34 +1454,34 @@ namespace Drarator.FlexibleFormz
                                 var divLabel = new HtmlGenericControl("label");
                                 if (mapControl.Required)
                                     divLabel.Attributes.Add("class", @"Required");
-                                divLabel.Attributes.Add("for", btn.ClientID);
+                                divLabel.Attributes.Add("for", mySearchBox.ClientID);
                                 divLabel.InnerHtml = ResourceManager.GetPhrase(mapControl.ControlId.ToString("N"), mapControl.Caption);
                                 divPanelFieldElement.Controls.Add(divLabel);
                                 divRenderPanelField.Controls.Add(divPanelFieldElement);
 
                                 var divRenderPanelFieldValue = new HtmlGenericControl("div");
                                 divRenderPanelFieldValue.Attributes.Add("class", @"PanelFieldValue");
-                                divRenderPanelFieldValue.Controls.Add(btn);
+                                divRenderPanelFieldValue.Controls.Add(mySearchBox);
                                 divRenderPanelField.Controls.Add(divRenderPanelFieldValue);
 
-                                if (!createRightColumn)
-                                    leftColumn.Controls.Add(divRenderPanelField);
+                                if (!columnAdded)
+                                    rowDiv.Controls.Add(divRenderPanelField);
                                 else
-                                    rightColumn.Controls.Add(divRenderPanelField);
+                                    columnDiv.Controls.Add(divRenderPanelField);
                             }
                             else
                             {
-                                btn.CssClass = btn.CssClass + (btn.CssClass.Length > 0 ? " " : string.Empty) + mapControl.CssClass;
+                                mySearchBox.CssClass = mySearchBox.CssClass + (mySearchBox.CssClass.Length > 0 ? " " : string.Empty) + mapControl.CssClass;
 
-                                if (!createRightColumn)
-                                    leftColumn.Controls.Add(btn);
+                                if (!columnAdded)
+                                    rowDiv.Controls.Add(mySearchBox);
                                 else
-                                    rightColumn.Controls.Add(btn);
+                                    columnDiv.Controls.Add(mySearchBox);
                             }
 
                             break;
                         case "ComboBox":
-                            var myGridViewComboBox = new BusinessComboBox
+                            var myComboBox = new BusinessComboBox
                             {
                                 ID = mapControl.ControlId.ToString("N"),
                                 DataValueField = "Key",
@@ -1502,8 +1501,7 @@ namespace Drarator.FlexibleFormz
                             };
                             // On client load the combo box pushes its state into its client-state
                             // field so that the first postback carries it.
-                            myGridViewComboBox.OnClientLoad = "function (sender, args){sender.updateClientState();}";
-                            var myComboBox = myGridViewComboBox;
+                            myComboBox.OnClientLoad = "function (sender, args){sender.updateClientState();}";
                             myComboBox.CssClass += mapControl.CssClass;
 
                             if (!string.IsNullOrEmpty(mapControl.DataAttributes))
@@ -1512,58 +1510,57 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        myGridViewComboBox.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
+                                        myComboBox.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
                             if (designMode)
-                                myGridViewComboBox.Enabled = false;
+                                myComboBox.Enabled = false;
                             else
-                                myGridViewComboBox.DataBound += comboBox_DataBound;
+                                myComboBox.DataBound += comboBox_DataBound;
 
                             switch (mapControl.Masking)
                             {
                                 case "StartsWith":
-                                    myGridViewComboBox.Filter = RadComboBoxFilter.StartsWith;
+                                    myComboBox.Filter = RadComboBoxFilter.StartsWith;
                                     break;
                                 case "Contains":
-                                    myGridViewComboBox.Filter = RadComboBoxFilter.Contains;
+                                    myComboBox.Filter = RadComboBoxFilter.Contains;
                                     break;
                                 default:
-                                    myGridViewComboBox.Filter = RadComboBoxFilter.None;
+                                    myComboBox.Filter = RadComboBoxFilter.None;
                                     break;
                             }
 
                             if (mapControl.CausesPostback)
                             {
-                                myGridViewComboBox.SelectedIndexChanged += ComboBox_SelectedIndexChanged;
-                                myGridViewComboBox.AutoPostBack = true;
-                                if (myGridViewComboBox != null)
-                                    _scriptManager.RegisterAsyncPostBackControl(myGridViewComboBox);
+                                myComboBox.SelectedIndexChanged += ComboBox_SelectedIndexChanged;
+                                myComboBox.AutoPostBack = true;
+                                if (myComboBox != null)
+                                    _scriptManager.RegisterAsyncPostBackControl(myComboBox);
                             }
 
-                            var valuesListGridViewComboBox = new Dictionary<string,string>();
                             if (mapControl.TypeOfValues == "IQA query")
                             {
                                 // IQA-backed combo boxes load items on demand from the web service
                                 // instead of binding them here.
-                                myGridViewComboBox.WebServiceSettings.Method = "BusinessComboBoxResults";
-                                myGridViewComboBox.WebServiceSettings.Path = BaseUrl + "iParts/Drarator/Flexible%20Formz/WebServices/WebToolz.asmx";
-                                myGridViewComboBox.OnClientItemsRequesting = "BussinesComboBoxOnClientRequesting" + base.ContentItem.ContentItemKey.ToString("N") + mapControl.ControlId.ToString("N"); 
-                                myGridViewComboBox.DefaultItem.Text = mapControl.AllowedFileExtensions;
-                                myGridViewComboBox.DefaultItem.Value = "-1";
-                                myGridViewComboBox.OnClientFocus = "BussinesComboBoxOnClientFocus" + base.ContentItem.ContentItemKey.ToString("N") + mapControl.ControlId.ToString("N");
-                                myGridViewComboBox.OnClientBlur = "BussinesComboBoxOnClientBlur" + base.ContentItem.ContentItemKey.ToString("N") + mapControl.ControlId.ToString("N");
-                                myGridViewComboBox.EnableLoadOnDemand = true;
-                                myGridViewComboBox.EnableAutomaticLoadOnDemand = true;
-                                myGridViewComboBox.ShowMoreResultsBox = true;
-                                myGridViewComboBox.ShowWhileLoading = true;
+                                myComboBox.WebServiceSettings.Method = "BusinessComboBoxResults";
+                                myComboBox.WebServiceSettings.Path = BaseUrl + "iParts/Drarator/Flexible%20Formz/WebServices/WebToolz.asmx";
+                                myComboBox.OnClientItemsRequesting = "BussinesComboBoxOnClientRequesting" + base.ContentItem.ContentItemKey.ToString("N") + mapControl.ControlId.ToString("N"); 
+                                myComboBox.DefaultItem.Text = mapControl.AllowedFileExtensions;
+                                myComboBox.DefaultItem.Value = "-1";
+                                myComboBox.OnClientFocus = "BussinesComboBoxOnClientFocus" + base.ContentItem.ContentItemKey.ToString("N") + mapControl.ControlId.ToString("N");
+                                myComboBox.OnClientBlur = "BussinesComboBoxOnClientBlur" + base.ContentItem.ContentItemKey.ToString("N") + mapControl.ControlId.ToString("N");
+                                myComboBox.EnableLoadOnDemand = true;
+                                myComboBox.EnableAutomaticLoadOnDemand = true;
+                                myComboBox.ShowMoreResultsBox = true;
+                                myComboBox.ShowWhileLoading = true;
                                 // MaxFileSize is reused as the page size for each request. A value
                                 // of 0 or less keeps the default.
                                 if (mapControl.MaxFileSize > 0)
-                                    myGridViewComboBox.ItemsPerRequest = mapControl.MaxFileSize;
-                                myGridViewComboBox.EnableVirtualScrolling = true;
-                                myGridViewComboBox.ShowDropDownOnTextboxClick = true;
+                                    myComboBox.ItemsPerRequest = mapControl.MaxFileSize;
+                                myComboBox.EnableVirtualScrolling = true;
+                                myComboBox.ShowDropDownOnTextboxClick = true;
                                 // Each request sends the typed text and the query path joined by
                                 // '|', the page size, the current form values, and whether this is
                                 // the first request of the page. For example, "Smi|$/Query" sends
@@ -1592,18 +1589,17 @@ namespace Drarator.FlexibleFormz
                             }
                             else
                             {
-                                var valuesList = valuesListGridViewComboBox;
                                 // Static values become a dictionary keyed by item key. A repeated
                                 // key throws, which the outer catch logs.
-                                valuesList = mapControl.Values.Replace(Environment.NewLine, string.Empty).Split(',').Select(p => p.Split(';'))
+                                var valuesList = mapControl.Values.Replace(Environment.NewLine, string.Empty).Split(',').Select(p => p.Split(';'))
                                     .ToDictionary(p => p[0], p => p[1]);
-                                myGridViewComboBox.DataSource = valuesList; ;
-                                myGridViewComboBox.DataBind();
+                                myComboBox.DataSource = valuesList;
+                                myComboBox.DataBind();
                             }
-                            if (!createRightColumn)
-                                leftColumn.Controls.Add(myGridViewComboBox);
+                            if (!columnAdded)
+                                rowDiv.Controls.Add(myComboBox);
                             else
-                                rightColumn.Controls.Add(myGridViewComboBox);
+                                columnDiv.Controls.Add(myComboBox);
 
                             var comboBoxValue = Request.Params.Get(!string.IsNullOrEmpty(mapControl.UrlParameter) ? mapControl.UrlParameter : "FormToolzDummy") ?? string.Empty;
                             if (!string.IsNullOrEmpty(mapControl.ValueFromIqa))
@@ -1622,7 +1618,7 @@ namespace Drarator.FlexibleFormz
                                 // The values are JavaScript-encoded so that quotes inside them
                                 // cannot end the string literal.
                                 ScriptManager.RegisterStartupScript(FormToolzUpPanel, Page.GetType(), "JsInsert" + mapControl.ControlId.ToString("N"),
-                                    @"jQuery(window).load(function(){var c" + mapControl.ControlId.ToString("N") + @" = $find('" + myGridViewComboBox.ClientID + @"');c" + mapControl.ControlId.ToString("N") + @".set_text('" + HttpUtility.JavaScriptStringEncode(userText) + @"');c" + mapControl.ControlId.ToString("N") + @".set_value('" + HttpUtility.JavaScriptStringEncode(userTextId) + @"');});", true);
+                                    @"jQuery(window).load(function(){var c" + mapControl.ControlId.ToString("N") + @" = $find('" + myComboBox.ClientID + @"');c" + mapControl.ControlId.ToString("N") + @".set_text('" + HttpUtility.JavaScriptStringEncode(userText) + @"');c" + mapControl.ControlId.ToString("N") + @".set_value('" + HttpUtility.JavaScriptStringEncode(userTextId) + @"');});", true);
                             }
                             // The first focus clicks "More results" to load the first page of
                             // items. The counter is reset on blur, and it is kept at 1 after an
@@ -1638,13 +1634,13 @@ namespace Drarator.FlexibleFormz
                                             icount" + base.ContentItemKey.ToString("N") + mapControl.ControlId.ToString("N") + @"=0;
                                         }
                                         Sys.WebForms.PageRequestManager.getInstance().add_endRequest(function() { 
-                                            if(_globalZenComboBoxTrigger" + base.ContentItemKey.ToString("N") + @" === '" + myGridViewComboBox.ClientID + @"')
+                                            if(_globalZenComboBoxTrigger" + base.ContentItemKey.ToString("N") + @" === '" + myComboBox.ClientID + @"')
                                                 icount" + base.ContentItemKey.ToString("N") + mapControl.ControlId.ToString("N") + @"=1;
                                         });
                                         ", true);
                             break;
                         case "AutoCompleteBox":
-                            var myGridViewAutoCompleteBox = new RadAutoCompleteBox
+                            var myAutoCompleteBox = new RadAutoCompleteBox
                             {
                                 ID = mapControl.ControlId.ToString("N"),
                                 DataValueField = "Key",
@@ -1659,7 +1655,6 @@ namespace Drarator.FlexibleFormz
                                 HighlightFirstMatch = true,
                                 EnableClientFiltering = false
                             };
-                            var myAutoCompleteBox = myGridViewAutoCompleteBox;
                             myAutoCompleteBox.TextSettings.SelectionMode = RadAutoCompleteSelectionMode.Single;
                             // Without CausesPostback, the shared client handlers are used. With
                             // it, handlers carrying the item key and control ID are used instead.
@@ -1680,7 +1675,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        myGridViewAutoCompleteBox.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
+                                        myAutoCompleteBox.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -1689,18 +1684,18 @@ namespace Drarator.FlexibleFormz
                             // each request.
                             if (!mapControl.ReadOnly)
                             {
-                                var valuesListGridViewAutoCompleteBox = new List<KeyValuePair<string, string>>();
+                                var valuesListAutoCompleteBox = new List<KeyValuePair<string, string>>();
 
                                 if (mapControl.TypeOfValues == "IQA query")
-                                    valuesListGridViewAutoCompleteBox = DataFromIqaQuery(mapControl.Values, false);
+                                    valuesListAutoCompleteBox = DataFromIqaQuery(mapControl.Values, false);
                                 else
                                 {
-                                    foreach (var mapValueGridViewAutoCompleteBox in mapControl.Values.Replace(Environment.NewLine, string.Empty).Split(','))
-                                        valuesListGridViewAutoCompleteBox.Add(new KeyValuePair<string, string>(mapValueGridViewAutoCompleteBox.Split(';')[0], mapValueGridViewAutoCompleteBox.Split(';')[1]));
+                                    foreach (var mapValueAutoCompleteBox in mapControl.Values.Replace(Environment.NewLine, string.Empty).Split(','))
+                                        valuesListAutoCompleteBox.Add(new KeyValuePair<string, string>(mapValueAutoCompleteBox.Split(';')[0], mapValueAutoCompleteBox.Split(';')[1]));
                                 }
 
-                                myGridViewAutoCompleteBox.DataSource = valuesListGridViewAutoCompleteBox;
-                                myGridViewAutoCompleteBox.DataBind();
+                                myAutoCompleteBox.DataSource = valuesListAutoCompleteBox;
+                                myAutoCompleteBox.DataBind();
                             }
                             else
                             {
@@ -1747,18 +1742,18 @@ namespace Drarator.FlexibleFormz
                                 divRenderPanelFieldValue.Controls.Add(myAutoCompleteBox);
                                 divRenderPanelField.Controls.Add(divRenderPanelFieldValue);
 
-                                if (!createRightColumn)
-                                    leftColumn.Controls.Add(divRenderPanelField);
+                                if (!columnAdded)
+                                    rowDiv.Controls.Add(divRenderPanelField);
                                 else
-                                    rightColumn.Controls.Add(divRenderPanelField);
+                                    columnDiv.Controls.Add(divRenderPanelField);
                             }
                             else
                             {
-                                myGridViewAutoCompleteBox.CssClass = myGridViewAutoCompleteBox.CssClass + (myGridViewAutoCompleteBox.CssClass.Length > 0 ? " " : string.Empty) + mapControl.CssClass;
-                                if (!createRightColumn)
-                                    leftColumn.Controls.Add(myAutoCompleteBox);
+                                myAutoCompleteBox.CssClass = myAutoCompleteBox.CssClass + (myAutoCompleteBox.CssClass.Length > 0 ? " " : string.Empty) + mapControl.CssClass;
+                                if (!columnAdded)
+                                    rowDiv.Controls.Add(myAutoCompleteBox);
                                 else
-                                    rightColumn.Controls.Add(myAutoCompleteBox);
+                                    columnDiv.Controls.Add(myAutoCompleteBox);
                             }
 
                             // Clicking the token list runs a query for a single space, which opens
@@ -1851,8 +1846,7 @@ namespace Drarator.FlexibleFormz
                             myDropDown.DataBind();
 
 
-                            var dropDownList = myDropDown;
-                            dropDownList.CssClass = dropDownList.CssClass + (dropDownList.CssClass.Length > 0 ? " " : string.Empty) + mapControl.CssClass;
+                            myDropDown.CssClass = myDropDown.CssClass + (myDropDown.CssClass.Length > 0 ? " " : string.Empty) + mapControl.CssClass;
 
                             var dropDownValidator = new AsiRequiredFieldValidator
                             {
@@ -1866,10 +1860,10 @@ namespace Drarator.FlexibleFormz
                             dropDownPanelField.CssClass = "PanelField";
                             dropDownPanelField.Controls.Add(dropDownValidator);
 
-                            if (!createRightColumn)
-                                leftColumn.Controls.Add(myDropDown);
+                            if (!columnAdded)
+                                rowDiv.Controls.Add(myDropDown);
                             else
-                                rightColumn.Controls.Add(myDropDown);
+                                columnDiv.Controls.Add(myDropDown);
 
                             if (mapControl.Required)
                             {
@@ -1905,10 +1899,10 @@ namespace Drarator.FlexibleFormz
                                 }
                             }
 
-                            if (!createRightColumn)
-                                leftColumn.Controls.Add(myMultiSelectListbox);
+                            if (!columnAdded)
+                                rowDiv.Controls.Add(myMultiSelectListbox);
                             else
-                                rightColumn.Controls.Add(myMultiSelectListbox);
+                                columnDiv.Controls.Add(myMultiSelectListbox);
 
                             // Items are loaded after the list box is added to the page.
                             var valuesListMultiSelectListbox = new List<KeyValuePair<string, string>>();
@@ -1920,8 +1914,8 @@ namespace Drarator.FlexibleFormz
                                     valuesListMultiSelectListbox.Add(new KeyValuePair<string, string>(mapValueMultiSelectListbox.Split(';')[0], mapValueMultiSelectListbox.Split(';')[1]));
                             }
 
-                            var lcmsl = new ListItemCollection();
-                            WebAid.AddItemsToListItemCollection(valuesListMultiSelectListbox, lcmsl, myMultiSelectListbox.DataTextField,
+                            var multiSelectListItems = new ListItemCollection();
+                            WebAid.AddItemsToListItemCollection(valuesListMultiSelectListbox, multiSelectListItems, myMultiSelectListbox.DataTextField,
                                 myMultiSelectListbox.DataValueField);
                             myMultiSelectListbox.SelectedDataSource = null;
                             // The data list is keyed by display text, so two items with the same
@@ -1930,7 +1924,7 @@ namespace Drarator.FlexibleFormz
                             myMultiSelectListbox.DataBind();
                             break;
                         case "CheckBox":
-                            var myGridViewCheckBox = new BusinessCheckBox
+                            var myCheckBox = new BusinessCheckBox
                             {
                                 ID = mapControl.ControlId.ToString("N"),
                                 Caption = mapControl.Label,
@@ -1949,7 +1943,7 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        myGridViewCheckBox.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
+                                        myCheckBox.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
@@ -1960,19 +1954,19 @@ namespace Drarator.FlexibleFormz
                                 bool.TryParse(checkBoxIqaValue, out checkBoxIqaParsed);
                                 // Accepts "true" in any letter case, "1", or anything
                                 // bool.TryParse accepts. Anything else leaves the box unchecked.
-                                myGridViewCheckBox.Checked = checkBoxIqaValue.Equals("true", StringComparison.InvariantCultureIgnoreCase) || checkBoxIqaValue == "1" || checkBoxIqaParsed;
+                                myCheckBox.Checked = checkBoxIqaValue.Equals("true", StringComparison.InvariantCultureIgnoreCase) || checkBoxIqaValue == "1" || checkBoxIqaParsed;
                             }
 
-                            myGridViewCheckBox.CssClass = myGridViewCheckBox.CssClass + (myGridViewCheckBox.CssClass.Length > 0 ? " " : string.Empty) + mapControl.CssClass;
+                            myCheckBox.CssClass = myCheckBox.CssClass + (myCheckBox.CssClass.Length > 0 ? " " : string.Empty) + mapControl.CssClass;
 
-                            if (!createRightColumn)
-                                leftColumn.Controls.Add(myGridViewCheckBox);
+                            if (!columnAdded)
+                                rowDiv.Controls.Add(myCheckBox);
                             else
-                                rightColumn.Controls.Add(myGridViewCheckBox);
+                                columnDiv.Controls.Add(myCheckBox);
 
                             break;
                         case "CheckBoxReadOnly":
-                            var myGridViewCheckBoxReadOnly = new BusinessCheckBox
+                            var myCheckBoxReadOnly = new BusinessCheckBox
                             {
                                 ID = mapControl.ControlId.ToString("N"),
                                 Caption = mapControl.Label,
@@ -1987,15 +1981,15 @@ namespace Drarator.FlexibleFormz
 
                             if (!string.IsNullOrEmpty(mapControl.ValueFromIqa))
                             {
-                                var myBool = ValueFromIqaQuery(mapControl.ValueFromIqa, mapControl.DecryptData, true);
-                                bool result;
-                                bool.TryParse(myBool, out result);
+                                var checkBoxIqaValue = ValueFromIqaQuery(mapControl.ValueFromIqa, mapControl.DecryptData, true);
+                                bool checkBoxIqaParsed;
+                                bool.TryParse(checkBoxIqaValue, out checkBoxIqaParsed);
                                 // A true IQA value checks and locks the box. A false value keeps
                                 // whatever the request value set.
-                                if (myBool == "true" || myBool == "1" || result)
+                                if (checkBoxIqaValue == "true" || checkBoxIqaValue == "1" || checkBoxIqaParsed)
                                 {
-                                    myGridViewCheckBoxReadOnly.Checked = true;
-                                    myGridViewCheckBoxReadOnly.Enabled = false;
+                                    myCheckBoxReadOnly.Checked = true;
+                                    myCheckBoxReadOnly.Enabled = false;
                                 }
                             }
 
@@ -2005,20 +1999,17 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        myGridViewCheckBoxReadOnly.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
+                                        myCheckBoxReadOnly.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
-                            // The earlier check box variable is reused to set the class on the
-                            // read-only box.
-                            myGridViewCheckBox = myGridViewCheckBoxReadOnly;
-                            myGridViewCheckBox.RenderPanelField = mapControl.RenderPanelField;
-                            myGridViewCheckBox.CssClass = myGridViewCheckBox.CssClass + (myGridViewCheckBox.CssClass.Length > 0 ? " " : string.Empty) + mapControl.CssClass;
+                            myCheckBoxReadOnly.RenderPanelField = mapControl.RenderPanelField;
+                            myCheckBoxReadOnly.CssClass = myCheckBoxReadOnly.CssClass + (myCheckBoxReadOnly.CssClass.Length > 0 ? " " : string.Empty) + mapControl.CssClass;
 
-                            if (!createRightColumn)
-                                leftColumn.Controls.Add(myGridViewCheckBoxReadOnly);
+                            if (!columnAdded)
+                                rowDiv.Controls.Add(myCheckBoxReadOnly);
                             else
-                                rightColumn.Controls.Add(myGridViewCheckBoxReadOnly);
+                                columnDiv.Controls.Add(myCheckBoxReadOnly);
 
                             break;
                         case "WysiwigEditor":
@@ -2040,11 +2031,10 @@ namespace Drarator.FlexibleFormz
                             // editor's iframe.
                             wysiwygEditor.CssClass = "wysiwig" + mapControl.ControlId.ToString("N");
 
-                            var myHtmlEditor = wysiwygEditor;
                             if (!string.IsNullOrEmpty(mapControl.Masking))
                             {
                                 // Masking is reused as the path to the editor's tools file.
-                                myHtmlEditor.ToolsFile = mapControl.Masking;
+                                wysiwygEditor.ToolsFile = mapControl.Masking;
                             }
 
                             if (!string.IsNullOrEmpty(mapControl.DataAttributes))
@@ -2083,18 +2073,18 @@ namespace Drarator.FlexibleFormz
                             if (!string.IsNullOrEmpty(mapControl.ValueFromIqa))
                                 wysiwygEditor.Content = ValueFromIqaQuery(mapControl.ValueFromIqa, mapControl.DecryptData, true);
 
-                            myHtmlEditor.CssClass = myHtmlEditor.CssClass + (myHtmlEditor.CssClass.Length > 0 ? " " : string.Empty) + mapControl.CssClass;
+                            wysiwygEditor.CssClass = wysiwygEditor.CssClass + (wysiwygEditor.CssClass.Length > 0 ? " " : string.Empty) + mapControl.CssClass;
 
-                            if (!createRightColumn)
-                                leftColumn.Controls.Add(wysiwygEditor);
+                            if (!columnAdded)
+                                rowDiv.Controls.Add(wysiwygEditor);
                             else
-                                rightColumn.Controls.Add(wysiwygEditor);
+                                columnDiv.Controls.Add(wysiwygEditor);
 
                             break;
                         case "IqaQuery":
                             // A MaxFileSize of 0 gives 20 rows per page. ReadOnly chooses between
                             // opening links in the same window and in a new one.
-                            var iqaQuery = new Lister2 { ID = mapControl.ControlId.ToString("N"), Title = !mapControl.RenderPanelField ? string.Empty : ResourceManager.GetPhrase(mapControl.ControlId.ToString("N"), mapControl.Caption), PageSize = mapControl.MaxFileSize == 0 ? 20 : mapControl.MaxFileSize, SelectColumnButtonType = ButtonType.Link, AllowRowSelecting = true, SelectColumnLocation = ListerColumnLocation.AfterDataColumns, PagingEnabled = true, Visible = ShowControl(mapControl.ShowHide, mapControl.Label), TrackItemSelectionAcrossPostbacks = true, DataSourceDocumentPath = mapControl.Values, SelectMode = true, SelectMultipleEnabled = true, EnableViewState = true, ViewStateMode = ViewStateMode.Enabled, ReloadOnRefresh = false, LinkTargetBehavior = !mapControl.ReadOnly ? LinkTargetType.Blank : LinkTargetType.Self };
+                            var iqaLister = new Lister2 { ID = mapControl.ControlId.ToString("N"), Title = !mapControl.RenderPanelField ? string.Empty : ResourceManager.GetPhrase(mapControl.ControlId.ToString("N"), mapControl.Caption), PageSize = mapControl.MaxFileSize == 0 ? 20 : mapControl.MaxFileSize, SelectColumnButtonType = ButtonType.Link, AllowRowSelecting = true, SelectColumnLocation = ListerColumnLocation.AfterDataColumns, PagingEnabled = true, Visible = ShowControl(mapControl.ShowHide, mapControl.Label), TrackItemSelectionAcrossPostbacks = true, DataSourceDocumentPath = mapControl.Values, SelectMode = true, SelectMultipleEnabled = true, EnableViewState = true, ViewStateMode = ViewStateMode.Enabled, ReloadOnRefresh = false, LinkTargetBehavior = !mapControl.ReadOnly ? LinkTargetType.Blank : LinkTargetType.Self };
 
                             if (!string.IsNullOrEmpty(mapControl.DataAttributes))
                             {
@@ -2102,38 +2092,38 @@ namespace Drarator.FlexibleFormz
                                 foreach (var attr in attributes)
                                 {
                                     if (attr.Contains("="))
-                                        iqaQuery.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
+                                        iqaLister.Attributes.Add(attr.Split('=')[0], attr.Split(new[] { '=' }, 2)[1].Replace("\"", string.Empty));
                                 }
                             }
 
-                            StyledButton customSelectAllButoon = new StyledButton
+                            StyledButton customSelectAllButton = new StyledButton
                             {
                                 ID = "Lister2SelectAll" + mapControl.ControlId.ToString("N"),
                                 Text = "Select all records by default",
                                 RenderPanelField = true,
                                 AutoPostBack = true
                             };
-                            if (customSelectAllButoon != null)
-                                _scriptManager.RegisterAsyncPostBackControl(customSelectAllButoon);
-                            customSelectAllButoon.Click += DataGrid2SelectAll_Click;
+                            if (customSelectAllButton != null)
+                                _scriptManager.RegisterAsyncPostBackControl(customSelectAllButton);
+                            customSelectAllButton.Click += DataGrid2SelectAll_Click;
 
 
                             if (!string.IsNullOrEmpty(mapControl.AllowedFileExtensions))
-                                iqaQuery.NoRecordsText = mapControl.AllowedFileExtensions;
+                                iqaLister.NoRecordsText = mapControl.AllowedFileExtensions;
 
-                            if (!createRightColumn)
+                            if (!columnAdded)
                             {
                                 // Required is reused to show the "select all" button above the
                                 // list.
                                 if (mapControl.Required)
-                                    leftColumn.Controls.Add(customSelectAllButoon);
-                                leftColumn.Controls.Add(iqaQuery);
+                                    rowDiv.Controls.Add(customSelectAllButton);
+                                rowDiv.Controls.Add(iqaLister);
                             }
                             else
                             {
                                 if (mapControl.Required)
-                                    rightColumn.Controls.Add(customSelectAllButoon);
-                                rightColumn.Controls.Add(iqaQuery);
+                                    columnDiv.Controls.Add(customSelectAllButton);
+                                columnDiv.Controls.Add(iqaLister);
                             }
 
                             break;
@@ -2164,28 +2154,28 @@ namespace Drarator.FlexibleFormz
                             if (!string.IsNullOrEmpty(mapControl.UrlParameter) && (mapControl.UrlParameter.Contains("px") || mapControl.UrlParameter.Contains("%")))
                                 myImage.Width = !mapControl.UrlParameter.Contains("px") ? Unit.Percentage(Int32.Parse(mapControl.UrlParameter.Replace("%", string.Empty).Replace(" ", string.Empty))) : Unit.Pixel(Int32.Parse(mapControl.UrlParameter.Replace("px", string.Empty).Replace(" ", string.Empty)));
 
-                            if (!createRightColumn)
-                                leftColumn.Controls.Add(myImage);
+                            if (!columnAdded)
+                                rowDiv.Controls.Add(myImage);
                             else
-                                rightColumn.Controls.Add(myImage);
+                                columnDiv.Controls.Add(myImage);
                             break;
                         case "ReCaptchaV2":
                             ReCaptchaPanel.Visible = true;
 
                             // The site key is inserted into the markup as it stands.
-                            var recaptchaReciveControl = @"<div class='g-recaptcha' data-sitekey='" + _recaptchaPublicKey + @"'></div>";
+                            var recaptchaMarkup = @"<div class='g-recaptcha' data-sitekey='" + _recaptchaPublicKey + @"'></div>";
 
-                            if (!createRightColumn)
+                            if (!columnAdded)
                             {
-                                leftColumn.Controls.Add(new LiteralControl(recaptchaReciveControl));
+                                rowDiv.Controls.Add(new LiteralControl(recaptchaMarkup));
                                 // Every reCAPTCHA entry renders an element with the id
                                 // "recaptcha", which the load callback renders into.
-                                leftColumn.Controls.Add(new LiteralControl(@"<div id='recaptcha' class='recaptcha" + (!mapControl.RenderPanelField ? string.Empty : " PanelField") + @"'></div>"));
+                                rowDiv.Controls.Add(new LiteralControl(@"<div id='recaptcha' class='recaptcha" + (!mapControl.RenderPanelField ? string.Empty : " PanelField") + @"'></div>"));
                             }
                             else
                             {
-                                rightColumn.Controls.Add(new LiteralControl(recaptchaReciveControl));
-                                rightColumn.Controls.Add(new LiteralControl(@"<div id='recaptcha' class='recaptcha" + (!mapControl.RenderPanelField ? string.Empty : " PanelField") + @"'></div>"));
+                                columnDiv.Controls.Add(new LiteralControl(recaptchaMarkup));
+                                columnDiv.Controls.Add(new LiteralControl(@"<div id='recaptcha' class='recaptcha" + (!mapControl.RenderPanelField ? string.Empty : " PanelField") + @"'></div>"));
                             }
 
                             // The fixed key "CaptchaReload" means the callback is registered only
@@ -2202,9 +2192,9 @@ namespace Drarator.FlexibleFormz
             }
             catch (Exception ex)
             {
-                var customerId = string.Empty;
+                var storedProcedure = string.Empty;
 
-                var eventID = string.Empty;
+                var parameters = string.Empty;
 
                 var exceptionText = ex.Message;
 
@@ -2213,11 +2203,11 @@ namespace Drarator.FlexibleFormz
                 // Each collected error output is wrapped in an Error element under one Errors
                 // root. With no outputs, null is logged.
                 var xelError = _errorOutputs.Any() ? new XElement("Errors",
-                    from isbn in _errorOutputs
-                    select new XElement("Error", isbn)).ToString() : null;
+                    from errorOutput in _errorOutputs
+                    select new XElement("Error", errorOutput)).ToString() : null;
 
                 // The returned log ID is the reference code shown to the user.
-                var errorLogId = WebToolzErrorLog(customerId, eventID, exceptionText, stackTrace, xelError);
+                var errorLogId = WebToolzErrorLog(storedProcedure, parameters, exceptionText, stackTrace, xelError);
                 // With HideErrorMessage set, the raw message and stack trace are shown. Otherwise
                 // only the reference code is shown.
                 if (HideErrorMessage)

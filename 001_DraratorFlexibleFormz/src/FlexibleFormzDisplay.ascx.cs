@@ -47,16 +47,16 @@ namespace Drarator.FlexibleFormz
 
         bool ShowControl(string iqaQuery, string controlCaption = "", bool useCache = true)
         {
-            var resultBool = true;
+            var isVisible = true;
             // return true if the iqaQuery handle is empty, because we cant evaluate the empty handle and yet we want it shown
             if (string.IsNullOrEmpty(iqaQuery) || iqaQuery.Equals("false"))
             {
-                return resultBool;
+                return isVisible;
             }
 
             if (useCache && _showHideControlIqaQueries.Any(sh => sh.Key == iqaQuery))
             {
-                resultBool = _showHideControlIqaQueries.FirstOrDefault(val => val.Key == iqaQuery).Value;
+                isVisible = _showHideControlIqaQueries.FirstOrDefault(val => val.Key == iqaQuery).Value;
             }
             else
             {
@@ -64,23 +64,23 @@ namespace Drarator.FlexibleFormz
                 var errorCount = _errorOutputs.Count;
                 using (var iqaQueryDataTable = DataTableFromIqaQuery(iqaQuery))
                 {
-                    resultBool = false;
+                    isVisible = false;
                     // cant continue with an error of this query, return false
                     if (_errorOutputs.Count > errorCount)
                     {
-                        return resultBool;
+                        return isVisible;
                     }
 
                     // shown when the query returns any rows
-                    resultBool = iqaQueryDataTable.Rows.Count > 0;
+                    isVisible = iqaQueryDataTable.Rows.Count > 0;
                     // Safe to Add only because the Remove above runs first on this path; without
                     // it, a call with useCache set to false for an already cached query would
                     // throw on the duplicate key.
-                    _showHideControlIqaQueries.Add(iqaQuery, resultBool);
+                    _showHideControlIqaQueries.Add(iqaQuery, isVisible);
                 }
             }
 
-            return resultBool;
+            return isVisible;
         }
 
         string ValueFromIqaQuery(string valuePair, bool decrypt = false, bool cache = true)
@@ -173,7 +173,7 @@ namespace Drarator.FlexibleFormz
                         break;
 
                     case "String":
-                        iqaValue = _valuesFromIqaQuery.FirstOrDefault(v => v.Key == iqaQuery).Value.AsEnumerable().FirstOrDefault().Field<string>(field).ToString();
+                        iqaValue = _valuesFromIqaQuery.FirstOrDefault(v => v.Key == iqaQuery).Value.AsEnumerable().FirstOrDefault().Field<string>(field);
                         break;
 
                     case "TimeSpan":
@@ -323,9 +323,9 @@ namespace Drarator.FlexibleFormz
                 // Splitting on "},{" strips the braces only at inner boundaries, so the first and
                 // last items keep their outer brace. An empty collection string still yields one
                 // item built from an empty string.
-                foreach (var singleItemName in Regex.Split(ListControlCollection, "},{"))
+                foreach (var serializedControl in Regex.Split(ListControlCollection, "},{"))
                 {
-                    controlCollection.Add(new CoDefinition.ControlCollection(singleItemName));
+                    controlCollection.Add(new CoDefinition.ControlCollection(serializedControl));
                 }
                 // The list is rebuilt from ListControlCollection on every read, so a value
                 // assigned through the setter is overwritten on the next get.

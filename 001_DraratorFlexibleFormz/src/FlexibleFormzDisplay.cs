@@ -38,11 +38,11 @@ namespace Drarator.FlexibleFormz {
         /// aborted." or when any step of the logging fails.
         /// </summary>
         private int WebToolzErrorLog(string storedProcedure, string parameters, string exception, string innerException, string otherErrors) {
-            int errorOnID = 0;
+            int errorLogId = 0;
             // Messages that contain "Thread was being aborted." are dropped here, so they never
             // reach the table and the caller gets 0.
             if (!string.IsNullOrEmpty(exception) && exception.Contains("Thread was being aborted."))
-                return errorOnID;
+                return errorLogId;
 
             // A failure anywhere in logging, whether connecting, creating the table or inserting
             // the row, is caught below and only written to the AsiLogger log, so the caller's own
@@ -51,11 +51,7 @@ namespace Drarator.FlexibleFormz {
                 // This may throw an exception so it is embedded within a try catch
                 using (SqlConnection conn = new SqlConnection(iboAdmin.ConnectionString)) {
                     conn.Open();
-                    SqlCommand command = new SqlCommand();
-                    command.Connection = conn;
-                    command.CommandType = CommandType.Text;
-
-                    using (SqlCommand cmd = command) {
+                    using (SqlCommand cmd = new SqlCommand { Connection = conn, CommandType = CommandType.Text }) {
                         // Creates the log table the first time it is needed. Both statements run
                         // on the same command object, so this CREATE must run before the INSERT
                         // text replaces it.
@@ -148,7 +144,7 @@ namespace Drarator.FlexibleFormz {
 
                         // The OUTPUT clause returns the identity as int, so this cast matches the
                         // ID column type.
-                        errorOnID = (int)cmd.ExecuteScalar();
+                        errorLogId = (int)cmd.ExecuteScalar();
                     }
                 }
             } catch (Exception ex) {
@@ -158,7 +154,7 @@ namespace Drarator.FlexibleFormz {
                 logger.Error("WebToolz Error logging: " + ex.Message);
             }
 
-            return errorOnID;
+            return errorLogId;
         }
 
         #endregion
@@ -177,12 +173,12 @@ namespace Drarator.FlexibleFormz {
             command.Parameters.AddWithValue("@AfdAddress1", txtAddress1.Text);
             BusinessTextBox txtAddress2 = ControlUtilities.FindDescendants<BusinessTextBox>(LicScreen).First(dd => dd.ID == "AfdAddress2" + control.ControlId.ToString("N"));
             command.Parameters.AddWithValue("@AfdAddress2", txtAddress2.Text);
-            BusinessTextBox txtAddress5 = ControlUtilities.FindDescendants<BusinessTextBox>(LicScreen).First(dd => dd.ID == "AfdPostCode" + control.ControlId.ToString("N"));
-            command.Parameters.AddWithValue("@AfdPostCode", txtAddress5.Text);
-            BusinessTextBox txtAddress4 = ControlUtilities.FindDescendants<BusinessTextBox>(LicScreen).First(dd => dd.ID == "AfdCity" + control.ControlId.ToString("N"));
-            command.Parameters.AddWithValue("@AfdCity", txtAddress4.Text);
-            BusinessTextBox txtAddress3 = ControlUtilities.FindDescendants<BusinessTextBox>(LicScreen).First(dd => dd.ID == "AfdStateProvince" + control.ControlId.ToString("N"));
-            command.Parameters.AddWithValue("@AfdStateProvince", txtAddress3.Text);
+            BusinessTextBox txtPostCode = ControlUtilities.FindDescendants<BusinessTextBox>(LicScreen).First(dd => dd.ID == "AfdPostCode" + control.ControlId.ToString("N"));
+            command.Parameters.AddWithValue("@AfdPostCode", txtPostCode.Text);
+            BusinessTextBox txtCity = ControlUtilities.FindDescendants<BusinessTextBox>(LicScreen).First(dd => dd.ID == "AfdCity" + control.ControlId.ToString("N"));
+            command.Parameters.AddWithValue("@AfdCity", txtCity.Text);
+            BusinessTextBox txtStateProvince = ControlUtilities.FindDescendants<BusinessTextBox>(LicScreen).First(dd => dd.ID == "AfdStateProvince" + control.ControlId.ToString("N"));
+            command.Parameters.AddWithValue("@AfdStateProvince", txtStateProvince.Text);
             BusinessTextBox txtEmail = ControlUtilities.FindDescendants<BusinessTextBox>(LicScreen).First(dd => dd.ID == "AfdEmail" + control.ControlId.ToString("N"));
             command.Parameters.AddWithValue("@AfdEmail", txtEmail.Text);
             BusinessTextBox txtPhone = ControlUtilities.FindDescendants<BusinessTextBox>(LicScreen).First(dd => dd.ID == "AfdPhone" + control.ControlId.ToString("N"));
@@ -231,9 +227,9 @@ namespace Drarator.FlexibleFormz {
             {
                 txtAddress1.Text,
                 txtAddress2.Text,
-                txtAddress5.Text,
-                txtAddress4.Text,
-                txtAddress3.Text
+                txtPostCode.Text,
+                txtCity.Text,
+                txtStateProvince.Text
             };
 
             BusinessListBox lstAddress = ControlUtilities.FindDescendants<BusinessListBox>(LicScreen).First(dd => dd.ID == "AfdAddressListBox" + control.ControlId.ToString("N"));
@@ -247,7 +243,7 @@ namespace Drarator.FlexibleFormz {
             {
                 // The service is only queried once line 1, postcode and city all have text.
                 // Validation still fails below even when the search is skipped.
-                if (!string.IsNullOrEmpty(txtAddress1.Text) && !string.IsNullOrEmpty(txtAddress5.Text) && !string.IsNullOrEmpty(txtAddress4.Text))
+                if (!string.IsNullOrEmpty(txtAddress1.Text) && !string.IsNullOrEmpty(txtPostCode.Text) && !string.IsNullOrEmpty(txtCity.Text))
                 {
                     lstAddress.Visible = true;
                     populateAddressListBox(lstAddress, String.Join(",", afdAddress), ddlCountry.SelectedValue);
@@ -282,9 +278,9 @@ namespace Drarator.FlexibleFormz {
             hidKey.Dispose();
             txtAddress1.Dispose();
             txtAddress2.Dispose();
-            txtAddress5.Dispose();
-            txtAddress4.Dispose();
-            txtAddress3.Dispose();
+            txtPostCode.Dispose();
+            txtCity.Dispose();
+            txtStateProvince.Dispose();
             txtEmail.Dispose();
             txtPhone.Dispose();
             txtFax.Dispose();
@@ -354,11 +350,11 @@ namespace Drarator.FlexibleFormz {
             XmlNode node = xml.DocumentElement;
 
             XmlNode nodeResult = node.SelectSingleNode("Result");
-            XmlNodeList nodeItem = node.SelectNodes("Item");
+            XmlNodeList nodeItems = node.SelectNodes("Item");
 
             // Uses the non-short-circuit | operator, so both null checks are always evaluated.
             // This is safe here because neither side dereferences anything.
-            if (nodeResult == null | nodeItem == null) {
+            if (nodeResult == null | nodeItems == null) {
                 AfdShowErrorMessage("Invalid PCE XML Document", controlId);
             } else if (int.Parse(nodeResult.InnerText) < 1) {
                 nodeResult = node.SelectSingleNode("ErrorText");
@@ -368,7 +364,7 @@ namespace Drarator.FlexibleFormz {
                     AfdShowErrorMessage(nodeResult.InnerText, controlId);
                 }
             } else {
-                foreach (XmlNode eachNodeItem in nodeItem) {
+                foreach (XmlNode eachNodeItem in nodeItems) {
                     XmlNode list = eachNodeItem.SelectSingleNode("List");
                     XmlNode key = eachNodeItem.SelectSingleNode("Key");
 
@@ -402,14 +398,14 @@ namespace Drarator.FlexibleFormz {
                 string usernamePassword = encoding.GetString(Convert.FromBase64String(encodedUsernamePassword));
 
                 // Split username and password
-                int seperatorIndex = usernamePassword.IndexOf(':');
+                int separatorIndex = usernamePassword.IndexOf(':');
+
+                MembershipProvider provider = new MembershipProvider(BaseUrl + "AsiCommon/services/membership/MembershipWebService.asmx");
 
                 // Splits the credentials at the first colon, so the password itself may contain
                 // colons. If there is no colon, the index is -1 and Substring throws.
-                MembershipProvider provider = new MembershipProvider(BaseUrl + "AsiCommon/services/membership/MembershipWebService.asmx");
-
-                MembershipService.LogonResultCodes result = provider.LoginUser(usernamePassword.Substring(0, seperatorIndex),
-                    usernamePassword.Substring(seperatorIndex + 1), false);
+                MembershipService.LogonResultCodes result = provider.LoginUser(usernamePassword.Substring(0, separatorIndex),
+                    usernamePassword.Substring(separatorIndex + 1), false);
 
                 if (result == MembershipService.LogonResultCodes.Success) return true;
             }
@@ -426,7 +422,7 @@ namespace Drarator.FlexibleFormz {
             if (!_canvasLicenseValid) return;
             if (string.IsNullOrEmpty(canvasString)) return;
 
-            Init canvasInt = new Init();
+            Init canvasInit = new Init();
 
             try {
                 // Add to Canvas
@@ -435,11 +431,11 @@ namespace Drarator.FlexibleFormz {
                     // A User element without iMisId, Username or FullName throws here. The catch
                     // below then abandons all remaining users.
                     var imisid = canvasUser.Element("iMisId").Value;
-                    var user = canvasUser.Element("Username").Value;
+                    var username = canvasUser.Element("Username").Value;
                     string password = string.Empty;
                     if (canvasUser.Element("Password") != null)
                         password = canvasUser.Element("Password").Value;
-                    var client = new RestClient(canvasInt.BaseUrl + "/api/v1/accounts/1/users");
+                    var client = new RestClient(canvasInit.BaseUrl + "/api/v1/accounts/1/users");
                     var request = new RestRequest(Method.POST);
 
                     request.AddHeader("cache-control", "no-cache");
@@ -447,9 +443,9 @@ namespace Drarator.FlexibleFormz {
                     // The form body is built by hand, and the bracket characters in the field
                     // names are already percent-encoded as %5B and %5D. Only the values go through
                     // UrlEncode.
-                    request.AddHeader("authorization", "Bearer " + canvasInt.Token);
+                    request.AddHeader("authorization", "Bearer " + canvasInit.Token);
                     request.AddParameter("application/x-www-form-urlencoded", "pseudonym%5Bunique_id%5D="
-                                                                              + HttpUtility.UrlEncode(user)
+                                                                              + HttpUtility.UrlEncode(username)
                                                                               + "&user%5Bname%5D="
                                                                               + HttpUtility.UrlEncode(canvasUser.Element("FullName").Value)
                                                                               + "&pseudonym%5Bsis_user_id%5D="
@@ -464,7 +460,7 @@ namespace Drarator.FlexibleFormz {
                         CreateUserResponse canvasUserResp = JsonConvert.DeserializeObject<CreateUserResponse>(response.Content.ToString());
                         var partyData = SharedFunctions.ContactByImisId(imisid);
                         SharedFunctions.ContactAddAlternateId(ref partyData, "CanvasId", canvasUserResp.id, true, true);
-                        SharedFunctions.ContactAddAlternateId(ref partyData, "CanvasUniqueId", user, false, true);
+                        SharedFunctions.ContactAddAlternateId(ref partyData, "CanvasUniqueId", username, false, true);
                     }
 
                 }
