@@ -187,44 +187,44 @@ namespace Drarator.FlexibleFormz
             {
                 var url = "https://sandbox.opayo.eu.elavon.com/gateway/service/vspdirect-register.vsp";
                 bool live;
-                if (bool.TryParse(xml.Descendants("Live").FirstOrDefault()?.Value, out live) && live)
+                if (bool.TryParse(xml.Descendants("Live").FirstOrDefault()?.Value.ToString(), out live) && live)
                     url = "https://live.opayo.eu.elavon.com/gateway/service/vspdirect-register.vsp";
 
                 var accountType = "E"; //E-commerce mode by default
                 if (xml.Descendants("AccountType").Any())
-                    accountType = xml.Descendants("AccountType").FirstOrDefault().Value;    
+                    accountType = xml.Descendants("AccountType").FirstOrDefault().Value.ToString();    
                 OpayoIntegration integration = new OpayoIntegration();
 
                 var sppDetails = new SagePayPaymentDetails
                 {
-                    Vendor = xml.Descendants("Vendor").FirstOrDefault()?.Value,
-                    VendorTxCode = xml.Descendants("VendorTxCode").FirstOrDefault()?.Value,
-                    Currency = xml.Descendants("Currency").FirstOrDefault()?.Value,
-                    CardNumber = xml.Descendants("CardNumber").FirstOrDefault()?.Value,
-                    CV2 = xml.Descendants("CV2").FirstOrDefault()?.Value,
-                    ExpiryDate = xml.Descendants("ExpiryDate").FirstOrDefault()?.Value,
-                    CardHolder = xml.Descendants("CardHolder").FirstOrDefault()?.Value,
-                    Description = xml.Descendants("Description").FirstOrDefault()?.Value,
-                    BillingAddress1 = xml.Descendants("BillingAddress1").FirstOrDefault()?.Value,
-                    BillingPostCode = xml.Descendants("BillingPostCode").FirstOrDefault()?.Value,
-                    BillingCountry = xml.Descendants("BillingCountry").FirstOrDefault()?.Value,
-                    BillingFirstnames = xml.Descendants("BillingFirstnames").FirstOrDefault()?.Value,
-                    BillingSurname = xml.Descendants("BillingSurname").FirstOrDefault()?.Value,
-                    BillingCity = xml.Descendants("BillingCity").FirstOrDefault()?.Value,
-                    BillingState = xml.Descendants("BillingState").FirstOrDefault()?.Value,
-                    DeliveryAddress1 = xml.Descendants("DeliveryAddress1").FirstOrDefault()?.Value,
-                    DeliveryPostCode = xml.Descendants("DeliveryPostCode").FirstOrDefault()?.Value,
-                    DeliveryCountry = xml.Descendants("DeliveryCountry").FirstOrDefault()?.Value,
-                    DeliveryFirstnames = xml.Descendants("DeliveryFirstnames").FirstOrDefault()?.Value,
-                    DeliverySurname = xml.Descendants("DeliverySurname").FirstOrDefault()?.Value,
-                    DeliveryCity = xml.Descendants("DeliveryCity").FirstOrDefault()?.Value,
-                    DeliveryState = xml.Descendants("DeliveryState").FirstOrDefault()?.Value
+                    Vendor = xml.Descendants("Vendor").FirstOrDefault()?.Value.ToString(),
+                    VendorTxCode = xml.Descendants("VendorTxCode").FirstOrDefault()?.Value.ToString(),
+                    Currency = xml.Descendants("Currency").FirstOrDefault()?.Value.ToString(),
+                    CardNumber = xml.Descendants("CardNumber").FirstOrDefault()?.Value.ToString(),
+                    CV2 = xml.Descendants("CV2").FirstOrDefault()?.Value.ToString(),
+                    ExpiryDate = xml.Descendants("ExpiryDate").FirstOrDefault()?.Value.ToString(),
+                    CardHolder = xml.Descendants("CardHolder").FirstOrDefault()?.Value.ToString(),
+                    Description = xml.Descendants("Description").FirstOrDefault()?.Value.ToString(),
+                    BillingAddress1 = xml.Descendants("BillingAddress1").FirstOrDefault()?.Value.ToString(),
+                    BillingPostCode = xml.Descendants("BillingPostCode").FirstOrDefault()?.Value.ToString(),
+                    BillingCountry = xml.Descendants("BillingCountry").FirstOrDefault()?.Value.ToString(),
+                    BillingFirstnames = xml.Descendants("BillingFirstnames").FirstOrDefault()?.Value.ToString(),
+                    BillingSurname = xml.Descendants("BillingSurname").FirstOrDefault()?.Value.ToString(),
+                    BillingCity = xml.Descendants("BillingCity").FirstOrDefault()?.Value.ToString(),
+                    BillingState = xml.Descendants("BillingState").FirstOrDefault()?.Value.ToString(),
+                    DeliveryAddress1 = xml.Descendants("DeliveryAddress1").FirstOrDefault()?.Value.ToString(),
+                    DeliveryPostCode = xml.Descendants("DeliveryPostCode").FirstOrDefault()?.Value.ToString(),
+                    DeliveryCountry = xml.Descendants("DeliveryCountry").FirstOrDefault()?.Value.ToString(),
+                    DeliveryFirstnames = xml.Descendants("DeliveryFirstnames").FirstOrDefault()?.Value.ToString(),
+                    DeliverySurname = xml.Descendants("DeliverySurname").FirstOrDefault()?.Value.ToString(),
+                    DeliveryCity = xml.Descendants("DeliveryCity").FirstOrDefault()?.Value.ToString(),
+                    DeliveryState = xml.Descendants("DeliveryState").FirstOrDefault()?.Value.ToString()
                 };
 
-                string amount = xml.Descendants("Amount").FirstOrDefault()?.Value;
+                string amount = xml.Descendants("Amount").FirstOrDefault()?.Value.ToString();
                 sppDetails.Amount = decimal.Parse(amount, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture);
 
-                switch (xml.Descendants("CardType").FirstOrDefault()?.Value)
+                switch (xml.Descendants("CardType").FirstOrDefault()?.Value.ToString())
                 {
                     case "VISA":
                         sppDetails.CardType = CardType.VISA; break;
@@ -386,25 +386,25 @@ namespace Drarator.FlexibleFormz
             {
                 var url = "https://sandbox.opayo.eu.elavon.com/gateway/service/void.vsp";
                 bool live;
-                if (bool.TryParse(xml.Descendants("Live").FirstOrDefault()?.Value, out live) && live)
+                if (bool.TryParse(xml.Descendants("Live").FirstOrDefault()?.Value.ToString(), out live) && live)
                     url = "https://live.opayo.eu.elavon.com/gateway/service/void.vsp";                
 
                 SagePayAdminIntegration integration = new Drarator.FlexibleFormz.iPartDisplay.Controls.OnExecution.SagePay.SagePayAdminIntegration();
 
                 IVoidRequest request = integration.VoidRequest();
 
-                request.VendorTxCode = xml.Descendants("VendorTxCode").FirstOrDefault()?.Value; 
-                request.SecurityKey = xml.Descendants("SecurityKey").FirstOrDefault()?.Value;
-                request.TxAuthNo = int.Parse(xml.Descendants("TxAuthNo").FirstOrDefault()?.Value);
-                request.Vendor = xml.Descendants("Vendor").FirstOrDefault()?.Value;
-                request.VpsTxId = xml.Descendants("VpsTxId").FirstOrDefault()?.Value;
+                request.VendorTxCode = xml.Descendants("VendorTxCode").FirstOrDefault()?.Value.ToString(); 
+                request.SecurityKey = xml.Descendants("SecurityKey").FirstOrDefault()?.Value.ToString();
+                request.TxAuthNo = int.Parse(xml.Descendants("TxAuthNo").FirstOrDefault()?.Value.ToString());
+                request.Vendor = xml.Descendants("Vendor").FirstOrDefault()?.Value.ToString();
+                request.VpsTxId = xml.Descendants("VpsTxId").FirstOrDefault()?.Value.ToString();
 
                 IBasicResult response = integration.DoVoid(request, url);
 
                 if (response.Status == Opayo.IntegrationKit.Standard.ResponseStatus.Ok)
                 {
                     // Mark the SagePay transaction as VOID in our tables
-                    SagePayVoidTransactionInImis(xml.Descendants("VendorTxCode").FirstOrDefault()?.Value);
+                    SagePayVoidTransactionInImis(xml.Descendants("VendorTxCode").FirstOrDefault()?.Value.ToString());
                 }
                 else
                 {

@@ -377,27 +377,27 @@ namespace Drarator.FlexibleFormz.Integrations.GoCardlessZ
                 var jsonResult = JsonConvert.DeserializeObject<PaymentResponseJson.Rootobject>(resultContent.Result);
                 GoCardlessPayment gcPayment = jsonResult.payments;
 
-                XmlElement paymentIdElement = xmlDoc.CreateElement(string.Empty, "PaymentId", string.Empty);
-                XmlText paymentIdText = xmlDoc.CreateTextNode(gcPayment.id);
-                paymentIdElement.AppendChild(paymentIdText);
-                gcXmlResult.AppendChild(paymentIdElement);
+                XmlElement _paymentId = xmlDoc.CreateElement(string.Empty, "PaymentId", string.Empty);
+                XmlText _paymentIdText = xmlDoc.CreateTextNode(gcPayment.id);
+                _paymentId.AppendChild(_paymentIdText);
+                gcXmlResult.AppendChild(_paymentId);
 
-                XmlElement statusElement = xmlDoc.CreateElement(string.Empty, "Status", string.Empty);
-                XmlText statusText = xmlDoc.CreateTextNode(gcPayment.status);
-                statusElement.AppendChild(statusText);
-                gcXmlResult.AppendChild(statusElement);
+                XmlElement _status = xmlDoc.CreateElement(string.Empty, "Status", string.Empty);
+                XmlText _statusText = xmlDoc.CreateTextNode(gcPayment.status);
+                _status.AppendChild(_statusText);
+                gcXmlResult.AppendChild(_status);
             }
             else
             {
-                XmlElement paymentIdElement = xmlDoc.CreateElement(string.Empty, "PaymentId", string.Empty);
-                XmlText paymentIdText = xmlDoc.CreateTextNode(paymentId);
-                paymentIdElement.AppendChild(paymentIdText);
-                gcXmlResult.AppendChild(paymentIdElement);
+                XmlElement _paymentId = xmlDoc.CreateElement(string.Empty, "PaymentId", string.Empty);
+                XmlText _paymentIdText = xmlDoc.CreateTextNode(paymentId);
+                _paymentId.AppendChild(_paymentIdText);
+                gcXmlResult.AppendChild(_paymentId);
 
-                XmlElement statusElement = xmlDoc.CreateElement(string.Empty, "Status", string.Empty);
-                XmlText statusText = xmlDoc.CreateTextNode("Error");
-                statusElement.AppendChild(statusText);
-                gcXmlResult.AppendChild(statusElement);
+                XmlElement _status = xmlDoc.CreateElement(string.Empty, "Status", string.Empty);
+                XmlText _statusText = xmlDoc.CreateTextNode("Error");
+                _status.AppendChild(_statusText);
+                gcXmlResult.AppendChild(_status);
 
 
                 ErrorReporting(resultContent.Result + "\n<br>Cancellation of mandate in GoCardless failed for Mandate Ref " + paymentId);
@@ -437,27 +437,27 @@ namespace Drarator.FlexibleFormz.Integrations.GoCardlessZ
                 var jsonResult = JsonConvert.DeserializeObject<MandateJson.Rootobject>(resultContent.Result);
                 GoCardlessMandate gcMandate = jsonResult.mandates;
 
-                XmlElement mandateIdElement = xmlDoc.CreateElement(string.Empty, "MandateId", string.Empty);
-                XmlText mandateIdText = xmlDoc.CreateTextNode(gcMandate.id);
-                mandateIdElement.AppendChild(mandateIdText);
-                gcXmlResult.AppendChild(mandateIdElement);
+                XmlElement _mandateId = xmlDoc.CreateElement(string.Empty, "MandateId", string.Empty);
+                XmlText _mandateIdText = xmlDoc.CreateTextNode(gcMandate.id);
+                _mandateId.AppendChild(_mandateIdText);
+                gcXmlResult.AppendChild(_mandateId);
 
-                XmlElement statusElement = xmlDoc.CreateElement(string.Empty, "Status", string.Empty);
-                XmlText statusText = xmlDoc.CreateTextNode(gcMandate.status);
-                statusElement.AppendChild(statusText);
-                gcXmlResult.AppendChild(statusElement);
+                XmlElement _status = xmlDoc.CreateElement(string.Empty, "Status", string.Empty);
+                XmlText _statusText = xmlDoc.CreateTextNode(gcMandate.status);
+                _status.AppendChild(_statusText);
+                gcXmlResult.AppendChild(_status);
             }
             else
             {
-                XmlElement mandateIdElement = xmlDoc.CreateElement(string.Empty, "MandateId", string.Empty);
-                XmlText mandateIdText = xmlDoc.CreateTextNode(mandateId);
-                mandateIdElement.AppendChild(mandateIdText);
-                gcXmlResult.AppendChild(mandateIdElement);
+                XmlElement _mandateId = xmlDoc.CreateElement(string.Empty, "MandateId", string.Empty);
+                XmlText _mandateIdText = xmlDoc.CreateTextNode(mandateId);
+                _mandateId.AppendChild(_mandateIdText);
+                gcXmlResult.AppendChild(_mandateId);
 
-                XmlElement statusElement = xmlDoc.CreateElement(string.Empty, "Status", string.Empty);
-                XmlText statusText = xmlDoc.CreateTextNode("Error");
-                statusElement.AppendChild(statusText);
-                gcXmlResult.AppendChild(statusElement);
+                XmlElement _status = xmlDoc.CreateElement(string.Empty, "Status", string.Empty);
+                XmlText _statusText = xmlDoc.CreateTextNode("Error");
+                _status.AppendChild(_statusText);
+                gcXmlResult.AppendChild(_status);
 
 
                 ErrorReporting(resultContent.Result + "\n<br>Cancellation of mandate in GoCardless failed for Mandate Ref " + mandateId);
@@ -778,57 +778,57 @@ namespace Drarator.FlexibleFormz.Integrations.GoCardlessZ
             if (responseMessage.Result.IsSuccessStatusCode)
             {
                 var jsonResult = JsonConvert.DeserializeObject<SubscriptionResponseJson.Rootobject>(resultContent.Result);
-                GoCardlessSubscription gcSubscription = jsonResult.subscriptions;
+                GoCardlessSubscription gcSubscriptions = jsonResult.subscriptions;
 
-                XmlElement statusElement = xmlDoc.CreateElement(string.Empty, "Status", string.Empty);
-                XmlText statusText = xmlDoc.CreateTextNode(gcSubscription.status);
-                statusElement.AppendChild(statusText);
-                gcXmlResult.AppendChild(statusElement);
+                XmlElement _status = xmlDoc.CreateElement(string.Empty, "Status", string.Empty);
+                XmlText _statusText = xmlDoc.CreateTextNode(gcSubscriptions.status);
+                _status.AppendChild(_statusText);
+                gcXmlResult.AppendChild(_status);
 
-                XmlElement subscriptionsIdElement = xmlDoc.CreateElement(string.Empty, "SubscriptionsId", string.Empty);
-                XmlText subscriptionsIdText = xmlDoc.CreateTextNode(gcSubscription.id);
-                subscriptionsIdElement.AppendChild(subscriptionsIdText);
-                gcXmlResult.AppendChild(subscriptionsIdElement);
+                XmlElement _subscriptionsId = xmlDoc.CreateElement(string.Empty, "SubscriptionsId", string.Empty);
+                XmlText _subscriptionsIdText = xmlDoc.CreateTextNode(gcSubscriptions.id);
+                _subscriptionsId.AppendChild(_subscriptionsIdText);
+                gcXmlResult.AppendChild(_subscriptionsId);
 
-                XmlElement amountElement = xmlDoc.CreateElement(string.Empty, "Amount", string.Empty);
+                XmlElement _amount = xmlDoc.CreateElement(string.Empty, "Amount", string.Empty);
                 // Integer division back to whole units, so 2550 becomes 25 and the pence are
                 // dropped.
-                XmlText amountText = xmlDoc.CreateTextNode((gcSubscription.amount / 100).ToString());
-                amountElement.AppendChild(amountText);
-                gcXmlResult.AppendChild(amountElement);
+                XmlText _amountText = xmlDoc.CreateTextNode((gcSubscriptions.amount / 100).ToString());
+                _amount.AppendChild(_amountText);
+                gcXmlResult.AppendChild(_amount);
 
-                XmlElement startDateElement = xmlDoc.CreateElement(string.Empty, "StartDate", string.Empty);
-                XmlText startDateText = xmlDoc.CreateTextNode(gcSubscription.start_date);
-                startDateElement.AppendChild(startDateText);
-                gcXmlResult.AppendChild(startDateElement);
+                XmlElement _startDate = xmlDoc.CreateElement(string.Empty, "StartDate", string.Empty);
+                XmlText _startDateText = xmlDoc.CreateTextNode(gcSubscriptions.start_date);
+                _startDate.AppendChild(_startDateText);
+                gcXmlResult.AppendChild(_startDate);
 
-                XmlElement nameElement = xmlDoc.CreateElement(string.Empty, "Name", string.Empty);
-                XmlText nameText = xmlDoc.CreateTextNode(gcSubscription.name ?? string.Empty);
-                nameElement.AppendChild(nameText);
-                gcXmlResult.AppendChild(nameElement);
+                XmlElement _name = xmlDoc.CreateElement(string.Empty, "Name", string.Empty);
+                XmlText _nameText = xmlDoc.CreateTextNode(gcSubscriptions.name ?? string.Empty);
+                _name.AppendChild(_nameText);
+                gcXmlResult.AppendChild(_name);
 
-                XmlElement intervalUnitElement = xmlDoc.CreateElement(string.Empty, "IntervalUnit", string.Empty);
-                XmlText intervalUnitText = xmlDoc.CreateTextNode(gcSubscription.interval_unit);
-                intervalUnitElement.AppendChild(intervalUnitText);
-                gcXmlResult.AppendChild(intervalUnitElement);
+                XmlElement _intervalUnit = xmlDoc.CreateElement(string.Empty, "IntervalUnit", string.Empty);
+                XmlText _intervalUnitText = xmlDoc.CreateTextNode(gcSubscriptions.interval_unit);
+                _intervalUnit.AppendChild(_intervalUnitText);
+                gcXmlResult.AppendChild(_intervalUnit);
 
-                XmlElement dayOfMonthElement = xmlDoc.CreateElement(string.Empty, "DayOfMonth", string.Empty);
+                XmlElement _dayOfMonth = xmlDoc.CreateElement(string.Empty, "DayOfMonth", string.Empty);
                 // day_of_month can be absent, in which case an empty element is written.
-                XmlText dayOfMonthText = xmlDoc.CreateTextNode(gcSubscription.day_of_month?.ToString() ?? string.Empty);
-                dayOfMonthElement.AppendChild(dayOfMonthText);
-                gcXmlResult.AppendChild(dayOfMonthElement);
+                XmlText _dayOfMonthText = xmlDoc.CreateTextNode(gcSubscriptions.day_of_month?.ToString() ?? string.Empty);
+                _dayOfMonth.AppendChild(_dayOfMonthText);
+                gcXmlResult.AppendChild(_dayOfMonth);
 
-                XmlElement productCodeElement = xmlDoc.CreateElement(string.Empty, "ProductCode", string.Empty);
-                XmlText productCodeText = xmlDoc.CreateTextNode(subscriptionProductCode);
-                productCodeElement.AppendChild(productCodeText);
-                gcXmlResult.AppendChild(productCodeElement);
+                XmlElement _productCode = xmlDoc.CreateElement(string.Empty, "ProductCode", string.Empty);
+                XmlText _productCodeText = xmlDoc.CreateTextNode(subscriptionProductCode);
+                _productCode.AppendChild(_productCodeText);
+                gcXmlResult.AppendChild(_productCode);
             }
             else
             {
-                XmlElement statusElement = xmlDoc.CreateElement(string.Empty, "Status", string.Empty);
-                XmlText statusText = xmlDoc.CreateTextNode("Error");
-                statusElement.AppendChild(statusText);
-                gcXmlResult.AppendChild(statusElement);
+                XmlElement _status = xmlDoc.CreateElement(string.Empty, "Status", string.Empty);
+                XmlText _statusText = xmlDoc.CreateTextNode("Error");
+                _status.AppendChild(_statusText);
+                gcXmlResult.AppendChild(_status);
 
                 ErrorReporting(resultContent.Result + "\n<br>Creation of subscription in GoCardless failed for Mandate Ref " + _mandateId);
             }
