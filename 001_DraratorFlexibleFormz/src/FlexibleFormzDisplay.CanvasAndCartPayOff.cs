@@ -162,13 +162,13 @@ namespace Drarator.FlexibleFormz
 
                         if (response.StatusCode == System.Net.HttpStatusCode.OK)
                         {
-                            Drarator.FlexibleFormz.Integrations.Canvas.JsonClasses.QuizJsonClasses.Quiz[] quiz =
+                            Drarator.FlexibleFormz.Integrations.Canvas.JsonClasses.QuizJsonClasses.Quiz[] quizzes =
                                 Drarator.FlexibleFormz.Integrations.Canvas.JsonClasses.QuizJsonClasses.Quiz.Quizzes(
                                     response.Content.ToString());
 
                             foreach (
                                 var q in
-                                quiz)
+                                quizzes)
                             {
                                 using (var cmd = new SqlCommand())
                                 {
@@ -415,11 +415,11 @@ namespace Drarator.FlexibleFormz
                         CriteriaData.Equal("UpdatedBy", xDoc.Descendants("UpdatedById").FirstOrDefault().Value)
                     }
                 };
-                var cart = entityManager.Find(query);
-                if (cart.Result != null && cart.Result.Count > 0) cartResult = (CartData)cart.Result[0];
+                var cartResults = entityManager.Find(query);
+                if (cartResults.Result != null && cartResults.Result.Count > 0) cartResult = (CartData)cartResults.Result[0];
                 if (cartResult != null)
                 {
-                    var Remittance = new Asi.Soa.Commerce.DataContracts.RemittanceData
+                    var remittance = new Asi.Soa.Commerce.DataContracts.RemittanceData
                     {
                         Amount = new MonetaryAmountData(amount, cartResult.ComboOrder.Order.Currency),
                         PaymentMethod = new Asi.Soa.Commerce.DataContracts.PaymentMethodData
@@ -430,7 +430,7 @@ namespace Drarator.FlexibleFormz
                     };
                     cartResult.ComboOrder.Payments = new Asi.Soa.Commerce.DataContracts.RemittanceDataCollection
                     {
-                        Remittance
+                        remittance
                     };
 
                     var results = (ValidateResultsData)entityManager.Execute(new Asi.Soa.Commerce.DataContracts.CartSubmissionRequest
@@ -460,7 +460,7 @@ namespace Drarator.FlexibleFormz
             {
                 var cm = new CartManager(base.EntityManager, Asi.Security.Utility.SecurityHelper.GetSelectedImisId());
                 var comboOrder = cm.Cart.ComboOrder;
-                var Remittance = new Asi.Soa.Commerce.DataContracts.RemittanceData
+                var remittance = new Asi.Soa.Commerce.DataContracts.RemittanceData
                 {
                     Amount = new MonetaryAmountData(amount, comboOrder.Order.Currency),
                     PaymentMethod = new Asi.Soa.Commerce.DataContracts.PaymentMethodData
@@ -471,7 +471,7 @@ namespace Drarator.FlexibleFormz
                 };
                 cm.Cart.ComboOrder.Payments = new Asi.Soa.Commerce.DataContracts.RemittanceDataCollection
                 {
-                    Remittance
+                    remittance
                 };
 
                 var results = cm.SubmitCart();

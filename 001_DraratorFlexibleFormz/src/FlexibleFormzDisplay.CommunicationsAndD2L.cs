@@ -46,11 +46,9 @@ namespace Drarator.FlexibleFormz
         /// </summary>
         public string GetCommunicationsTemplateDefinition(CoDefinition.ControlCollection control)
         {
-            string response = string.Empty;
-
             try
             {
-                CommunicationManager _communicationManager = new CommunicationManager(new EntityManager("Manager"));
+                CommunicationManager communicationManager = new CommunicationManager(new EntityManager("Manager"));
 
                 Guid id;
                 
@@ -58,20 +56,20 @@ namespace Drarator.FlexibleFormz
                 // that.
                 Guid.TryParse(control.AllowedFileExtensions, out id);
                 
-                CommunicationData _communication = _communicationManager.FindByDocumentVersionKey(id);
+                CommunicationData communicationData = communicationManager.FindByDocumentVersionKey(id);
 
                 // Only the first output step is read, and a communication with no steps throws
                 // into the catch below.
-                CommunicationOutputStepData step = _communication.OutputSteps[0];
+                CommunicationOutputStepData step = communicationData.OutputSteps[0];
 
                 #region Deal with email type output method.
 
-                if (step.OutputMethod is CommunicationOutputMethodEmailData communication)
+                if (step.OutputMethod is CommunicationOutputMethodEmailData emailOutput)
                 {
-                    string from = communication.From?.Address;
-                    string bcc = string.Join(",", communication.BlindCopyTo.Select(address => address.Address));
-                    string to = string.Join(",", communication.To.Select(address => address.Address));
-                    string subject = communication.Subject ?? string.Empty;
+                    string from = emailOutput.From?.Address;
+                    string bcc = string.Join(",", emailOutput.BlindCopyTo.Select(address => address.Address));
+                    string to = string.Join(",", emailOutput.To.Select(address => address.Address));
+                    string subject = emailOutput.Subject ?? string.Empty;
 
                     string templateText = string.Empty;
 
@@ -109,8 +107,8 @@ namespace Drarator.FlexibleFormz
                     XmlElement toNode = doc.CreateElement(string.Empty,
                         "To", string.Empty);
 
-                    XmlText tonode = doc.CreateTextNode(to);
-                    toNode.AppendChild(tonode);
+                    XmlText toText = doc.CreateTextNode(to);
+                    toNode.AppendChild(toText);
                     communicationTemplate.AppendChild(toNode);
 
                     // Bcc
@@ -129,7 +127,7 @@ namespace Drarator.FlexibleFormz
                     subjectNode.AppendChild(xmlsubject);
                     communicationTemplate.AppendChild(subjectNode);
 
-                    // TemplateTwxt
+                    // TemplateText
                     XmlElement templateTextNode = doc.CreateElement(string.Empty,
                         "TemplateText", string.Empty);
 
@@ -146,8 +144,7 @@ namespace Drarator.FlexibleFormz
                     doc.WriteTo(xw);
                     xw.Flush();
 
-                    response = sw.GetStringBuilder().ToString();
-                    return response;
+                    return sw.GetStringBuilder().ToString();
                 }
 
                 #endregion
@@ -182,25 +179,21 @@ namespace Drarator.FlexibleFormz
 
                 foreach (var grade in grades.Grades)
                 {
-                    SqlCommand objCommand = new SqlCommand();
-                    objCommand.Connection = objConnection;
-                    using (SqlCommand cSQL = objCommand)
+                    using (SqlCommand existsCommand = new SqlCommand { Connection = objConnection })
                     {
                         //Check if the grade already exists
-                        cSQL.CommandText = "SELECT 1 FROM [tblZen_D2L_Grades] WHERE UserId = @UserId AND CourseId = @CourseId And GradeObjectIdentifier = @GradeObjectIdentifier";
-                        cSQL.Parameters.AddWithValue("@UserId", userId);
-                        cSQL.Parameters.AddWithValue("@CourseId", courseId);
-                        cSQL.Parameters.AddWithValue("@GradeObjectIdentifier",grade.GradeObjectIdentifier ?? string.Empty);
+                        existsCommand.CommandText = "SELECT 1 FROM [tblZen_D2L_Grades] WHERE UserId = @UserId AND CourseId = @CourseId And GradeObjectIdentifier = @GradeObjectIdentifier";
+                        existsCommand.Parameters.AddWithValue("@UserId", userId);
+                        existsCommand.Parameters.AddWithValue("@CourseId", courseId);
+                        existsCommand.Parameters.AddWithValue("@GradeObjectIdentifier",grade.GradeObjectIdentifier ?? string.Empty);
 
-                        string tHRow = cSQL.ExecuteScalar()?.ToString() ?? string.Empty;
+                        string existingRow = existsCommand.ExecuteScalar()?.ToString() ?? string.Empty;
 
-                        if (string.IsNullOrEmpty(tHRow)) //First time
+                        if (string.IsNullOrEmpty(existingRow)) //First time
                         {
-                            SqlCommand oSQLtHighR = new SqlCommand();
-                            oSQLtHighR.Connection = objConnection;
-                            using (SqlCommand cSQLhig = oSQLtHighR)
+                            using (SqlCommand insertCommand = new SqlCommand { Connection = objConnection })
                             {
-                                string cSQLtHighR =
+                                string insertSql =
                                     @"INSERT INTO [dbo].[tblZen_D2L_Grades]
                                                             (   [UserID]
                                                                ,[CourseId]
@@ -226,38 +219,36 @@ namespace Drarator.FlexibleFormz
                                                                 @GradeObjectTypeName,
                                                                 @LastModified)";
 
-                                cSQLhig.CommandText = cSQLtHighR;
-                                cSQLhig.Parameters.AddWithValue("@CourseId", courseId);
-                                cSQLhig.Parameters.AddWithValue("@UserId", userId);
+                                insertCommand.CommandText = insertSql;
+                                insertCommand.Parameters.AddWithValue("@CourseId", courseId);
+                                insertCommand.Parameters.AddWithValue("@UserId", userId);
                                 // Missing points are stored as the numeric default (zero), not
                                 // NULL. A grade with no score is therefore indistinguishable from
                                 // a real zero in the table.
-                                cSQLhig.Parameters.AddWithValue("@PointsNumerator", grade.PointsNumerator.GetValueOrDefault());
-                                cSQLhig.Parameters.AddWithValue("@PointsDenominator", grade.PointsDenominator.GetValueOrDefault());
-                                cSQLhig.Parameters.AddWithValue("@DisplayedGrade", grade.DisplayedGrade ?? string.Empty);
-                                cSQLhig.Parameters.AddWithValue("@Comments", String.Empty);
-                                cSQLhig.Parameters.AddWithValue("@PrivateComments", String.Empty);
+                                insertCommand.Parameters.AddWithValue("@PointsNumerator", grade.PointsNumerator.GetValueOrDefault());
+                                insertCommand.Parameters.AddWithValue("@PointsDenominator", grade.PointsDenominator.GetValueOrDefault());
+                                insertCommand.Parameters.AddWithValue("@DisplayedGrade", grade.DisplayedGrade ?? string.Empty);
+                                insertCommand.Parameters.AddWithValue("@Comments", String.Empty);
+                                insertCommand.Parameters.AddWithValue("@PrivateComments", String.Empty);
                                 // The existence check above and this insert both bind an empty
                                 // string in place of null. A grade without an identifier is stored
                                 // under "" and is matched again by the check.
-                                cSQLhig.Parameters.AddWithValue("@GradeObjectIdentifier", grade.GradeObjectIdentifier ?? string.Empty);
-                                cSQLhig.Parameters.AddWithValue("@GradeObjectName", grade.GradeObjectName ?? string.Empty);
-                                cSQLhig.Parameters.AddWithValue("@GradeObjectTypeName", grade.GradeObjectTypeName ?? string.Empty);
+                                insertCommand.Parameters.AddWithValue("@GradeObjectIdentifier", grade.GradeObjectIdentifier ?? string.Empty);
+                                insertCommand.Parameters.AddWithValue("@GradeObjectName", grade.GradeObjectName ?? string.Empty);
+                                insertCommand.Parameters.AddWithValue("@GradeObjectTypeName", grade.GradeObjectTypeName ?? string.Empty);
                                 // A LastModified in year 1 is the default DateTime, meaning the
                                 // response gave no date. It is stored as NULL, because year 1 lies
                                 // outside the SQL datetime range and would make the insert fail.
-                                cSQLhig.Parameters.AddWithValue("@LastModified", (grade.LastModified.Year == 1) ? (object)DBNull.Value: grade.LastModified);
-                                cSQLhig.ExecuteNonQuery();
+                                insertCommand.Parameters.AddWithValue("@LastModified", (grade.LastModified.Year == 1) ? (object)DBNull.Value: grade.LastModified);
+                                insertCommand.ExecuteNonQuery();
                             }
                         }
                         else
                         {
                             //Update Exist
-                            SqlCommand objCommandMaTrans = new SqlCommand();
-                            objCommandMaTrans.Connection = objConnection;
-                            using (SqlCommand cSQL1 = objCommandMaTrans)
+                            using (SqlCommand updateCommand = new SqlCommand { Connection = objConnection })
                             {
-                                cSQL1.CommandText = @"UPDATE [dbo].[tblZen_D2L_Grades]
+                                updateCommand.CommandText = @"UPDATE [dbo].[tblZen_D2L_Grades]
                                                                SET 
                                                                   [PointsNumerator] = @PointsNumerator
                                                                   ,[PointsDenominator] = @PointsDenominator
@@ -269,16 +260,16 @@ namespace Drarator.FlexibleFormz
                                                                    UserId = @UserId AND
                                                                    CourseId = @CourseId AND
                                                                    GradeObjectIdentifier = @GradeObjectIdentifier";
-                                cSQL1.Parameters.AddWithValue("@CourseId", courseId);
-                                cSQL1.Parameters.AddWithValue("@UserId", userId);
-                                cSQL1.Parameters.AddWithValue("@PointsNumerator", grade.PointsNumerator.GetValueOrDefault());
-                                cSQL1.Parameters.AddWithValue("@PointsDenominator", grade.PointsDenominator.GetValueOrDefault());
-                                cSQL1.Parameters.AddWithValue("@DisplayedGrade", grade.DisplayedGrade ?? string.Empty);
-                                cSQL1.Parameters.AddWithValue("@Comments", String.Empty);
-                                cSQL1.Parameters.AddWithValue("@PrivateComments", String.Empty);
-                                cSQL1.Parameters.AddWithValue("@GradeObjectIdentifier", grade.GradeObjectIdentifier ?? string.Empty);
-                                cSQL1.Parameters.AddWithValue("@LastModified", (grade.LastModified.Year == 1) ? (object)DBNull.Value : grade.LastModified);
-                                cSQL1.ExecuteNonQuery();
+                                updateCommand.Parameters.AddWithValue("@CourseId", courseId);
+                                updateCommand.Parameters.AddWithValue("@UserId", userId);
+                                updateCommand.Parameters.AddWithValue("@PointsNumerator", grade.PointsNumerator.GetValueOrDefault());
+                                updateCommand.Parameters.AddWithValue("@PointsDenominator", grade.PointsDenominator.GetValueOrDefault());
+                                updateCommand.Parameters.AddWithValue("@DisplayedGrade", grade.DisplayedGrade ?? string.Empty);
+                                updateCommand.Parameters.AddWithValue("@Comments", String.Empty);
+                                updateCommand.Parameters.AddWithValue("@PrivateComments", String.Empty);
+                                updateCommand.Parameters.AddWithValue("@GradeObjectIdentifier", grade.GradeObjectIdentifier ?? string.Empty);
+                                updateCommand.Parameters.AddWithValue("@LastModified", (grade.LastModified.Year == 1) ? (object)DBNull.Value : grade.LastModified);
+                                updateCommand.ExecuteNonQuery();
                             }
                         }
                     }
@@ -301,29 +292,25 @@ namespace Drarator.FlexibleFormz
 
                 foreach (var award in awards)
                 {
-                    SqlCommand objCommand = new SqlCommand();
-                    objCommand.Connection = objConnection;
-                    using (SqlCommand cSQL = objCommand)
+                    using (SqlCommand existsCommand = new SqlCommand { Connection = objConnection })
                     {
                         //Check if the award already exists
-                        cSQL.CommandText =
+                        existsCommand.CommandText =
                             "SELECT 1 FROM [tblZen_D2L_Awards] WHERE AwardId = @AwardId AND CourseId = @CourseId And IssuedId = @IssuedId";
-                        cSQL.Parameters.AddWithValue("@AwardId", award.AwardId);
+                        existsCommand.Parameters.AddWithValue("@AwardId", award.AwardId);
                         // The award's OrgUnitId is what the CourseId column holds. The existence
                         // check and the insert must keep binding the same field or they stop
                         // matching each other.
-                        cSQL.Parameters.AddWithValue("@CourseId", award.OrgUnitId);
-                        cSQL.Parameters.AddWithValue("@IssuedId", award.IssuedId);
+                        existsCommand.Parameters.AddWithValue("@CourseId", award.OrgUnitId);
+                        existsCommand.Parameters.AddWithValue("@IssuedId", award.IssuedId);
 
-                        string tHRow = cSQL.ExecuteScalar()?.ToString() ?? string.Empty;
+                        string existingRow = existsCommand.ExecuteScalar()?.ToString() ?? string.Empty;
 
-                        if (string.IsNullOrEmpty(tHRow)) //First time
+                        if (string.IsNullOrEmpty(existingRow)) //First time
                         {
-                            SqlCommand oSQLtHighR = new SqlCommand();
-                            oSQLtHighR.Connection = objConnection;
-                            using (SqlCommand cSQLhig = oSQLtHighR)
+                            using (SqlCommand insertCommand = new SqlCommand { Connection = objConnection })
                             {
-                                string cSQLtHighR =
+                                string insertSql =
                                     @"INSERT INTO [dbo].[tblZen_D2L_Awards]
                                                                        ([AwardId]
                                                                        ,[CourseId]
@@ -346,20 +333,20 @@ namespace Drarator.FlexibleFormz
                                                                        ,@IsRevoked
                                                                        ,@IssuedId
                                                                        ,@ExpiredOn)";
-                                cSQLhig.CommandText = cSQLtHighR;
-                                cSQLhig.Parameters.AddWithValue("@AwardId", award.AwardId);
-                                cSQLhig.Parameters.AddWithValue("@CourseId", award.OrgUnitId);
-                                cSQLhig.Parameters.AddWithValue("@UserId", award.UserId);
+                                insertCommand.CommandText = insertSql;
+                                insertCommand.Parameters.AddWithValue("@AwardId", award.AwardId);
+                                insertCommand.Parameters.AddWithValue("@CourseId", award.OrgUnitId);
+                                insertCommand.Parameters.AddWithValue("@UserId", award.UserId);
                                 // Name falls back to AwardName, so awards that carry either field
                                 // still get a name.
-                                cSQLhig.Parameters.AddWithValue("@Name", award.Name ?? award.AwardName ?? string.Empty);
-                                cSQLhig.Parameters.AddWithValue("@Type", award.Type);
-                                cSQLhig.Parameters.AddWithValue("@IssuedByUserId", award.IssuedBy);
-                                cSQLhig.Parameters.AddWithValue("@IssuedOn", award.IssueDate);
-                                cSQLhig.Parameters.AddWithValue("@IsRevoked", award.IsRevoked);
-                                cSQLhig.Parameters.AddWithValue("@IssuedId", award.IssuedId);
-                                cSQLhig.Parameters.AddWithValue("@ExpiredOn", award.ExpiryDate ?? (object)DBNull.Value);
-                                cSQLhig.ExecuteNonQuery();
+                                insertCommand.Parameters.AddWithValue("@Name", award.Name ?? award.AwardName ?? string.Empty);
+                                insertCommand.Parameters.AddWithValue("@Type", award.Type);
+                                insertCommand.Parameters.AddWithValue("@IssuedByUserId", award.IssuedBy);
+                                insertCommand.Parameters.AddWithValue("@IssuedOn", award.IssueDate);
+                                insertCommand.Parameters.AddWithValue("@IsRevoked", award.IsRevoked);
+                                insertCommand.Parameters.AddWithValue("@IssuedId", award.IssuedId);
+                                insertCommand.Parameters.AddWithValue("@ExpiredOn", award.ExpiryDate ?? (object)DBNull.Value);
+                                insertCommand.ExecuteNonQuery();
                             }
                         }
                     }
@@ -400,7 +387,7 @@ namespace Drarator.FlexibleFormz
                 _errorOutputs.Add("D2L Enrollment XML: Definition is not correct. Important tags are missing.");
             }
             else if (backgroundTask)
-                HostingEnvironment.QueueBackgroundWorkItem(clt => D2lEnrolments(d2lXml, storedProcedure));
+                HostingEnvironment.QueueBackgroundWorkItem(cancellationToken => D2lEnrolments(d2lXml, storedProcedure));
             else D2lEnrolments(d2lXml, storedProcedure);
         }
 
@@ -418,7 +405,7 @@ namespace Drarator.FlexibleFormz
                 // and then Base64 encoded. For example, "api:pw" becomes "YXBpOnB3". The caller
                 // already checked that Username and Password exist, so FirstOrDefault here always
                 // finds a node.
-                string usernamepassword =
+                string basicCredentials =
                     Convert.ToBase64String(
                         Encoding.GetEncoding("ISO-8859-1")
                             .GetBytes(d2lXml.Descendants("Username").FirstOrDefault().Value + ":" +
@@ -455,7 +442,7 @@ namespace Drarator.FlexibleFormz
                         var request = new RestSharp.RestRequest(RestSharp.Method.POST);
                         request.AddHeader("cache-control", "no-cache");
                         request.AddHeader("content-type", "application/json");
-                        request.AddHeader("authorization", "Basic " + usernamepassword);
+                        request.AddHeader("authorization", "Basic " + basicCredentials);
                         request.AddParameter("application/json", json, RestSharp.ParameterType.RequestBody);
 
                         RestSharp.IRestResponse response = client.Execute(request);
@@ -475,17 +462,16 @@ namespace Drarator.FlexibleFormz
                                 registrantResponse.UserId.ToString());
 
                             //Move Enrollment to Log Table so it's not queued up next time.
-                            SqlCommand oSQLTrans = new SqlCommand();
-
-                            oSQLTrans.CommandText = "spZen_D2L_UpdateEnrolmentsLog";
-                            oSQLTrans.CommandType = CommandType.StoredProcedure;
-                            oSQLTrans.Connection = objConnection;
-
-                            using (SqlCommand cSQL = oSQLTrans)
+                            using (SqlCommand logCommand = new SqlCommand
                             {
-                                cSQL.Parameters.AddWithValue("@ID", enrollment.Element("ID").Value);
-                                cSQL.Parameters.AddWithValue("@CourseID", enrollment.Element("CourseId").Value);
-                                cSQL.ExecuteNonQuery();
+                                CommandText = "spZen_D2L_UpdateEnrolmentsLog",
+                                CommandType = CommandType.StoredProcedure,
+                                Connection = objConnection
+                            })
+                            {
+                                logCommand.Parameters.AddWithValue("@ID", enrollment.Element("ID").Value);
+                                logCommand.Parameters.AddWithValue("@CourseID", enrollment.Element("CourseId").Value);
+                                logCommand.ExecuteNonQuery();
                             }
 
                         }
@@ -561,7 +547,7 @@ namespace Drarator.FlexibleFormz
             }
             else
             {
-                string usernamepassword =
+                string basicCredentials =
                     Convert.ToBase64String(
                         Encoding.GetEncoding("ISO-8859-1")
                             .GetBytes(d2lXml.Descendants("Username").FirstOrDefault().Value + ":" +
@@ -573,7 +559,7 @@ namespace Drarator.FlexibleFormz
 
                 var request = new RestSharp.RestRequest(RestSharp.Method.GET);
                 request.AddHeader("cache-control", "no-cache");
-                request.AddHeader("authorization", "Basic " + usernamepassword);
+                request.AddHeader("authorization", "Basic " + basicCredentials);
 
                 RestSharp.IRestResponse response = client.Execute(request);
 
@@ -610,7 +596,7 @@ namespace Drarator.FlexibleFormz
             }
             else
             {
-                string usernamepassword =
+                string basicCredentials =
                     Convert.ToBase64String(
                         Encoding.GetEncoding("ISO-8859-1")
                             .GetBytes(d2lXml.Descendants("Username").FirstOrDefault().Value + ":" +
@@ -627,7 +613,7 @@ namespace Drarator.FlexibleFormz
 
                 var request = new RestSharp.RestRequest(RestSharp.Method.GET);
                 request.AddHeader("cache-control", "no-cache");
-                request.AddHeader("authorization", "Basic " + usernamepassword);
+                request.AddHeader("authorization", "Basic " + basicCredentials);
 
                 RestSharp.IRestResponse response = client.Execute(request);
 

@@ -234,8 +234,8 @@ namespace Drarator.FlexibleFormz
             // Now parse out relevant data and add roles
             foreach (var role in rolesToParty.Descendants("RoleToParty"))
             {
-                AddContactKeyToRole(Guid.Parse(role.Element("ContactKey").Value.ToString()),
-                    Guid.Parse(role.Element("RoleKey").Value.ToString()));
+                AddContactKeyToRole(Guid.Parse(role.Element("ContactKey").Value),
+                    Guid.Parse(role.Element("RoleKey").Value));
             }
         }
 
@@ -324,12 +324,12 @@ namespace Drarator.FlexibleFormz
             deleteManager.Delete(person);
         }
 
-        private void DeleteUserAccountsInBulk(string usernames, CoDefinition.ControlCollection control)
+        private void DeleteUserAccountsInBulk(string usersXmlString, CoDefinition.ControlCollection control)
         {
-            if (string.IsNullOrEmpty(usernames)) return;
+            if (string.IsNullOrEmpty(usersXmlString)) return;
             try
             {
-                XDocument users = XDocument.Parse(usernames);
+                XDocument users = XDocument.Parse(usersXmlString);
                 foreach (var user in users.Descendants("User"))
                 {
                     DeleteUserAccount(user.Element("Username").Value, control);
@@ -343,12 +343,12 @@ namespace Drarator.FlexibleFormz
 
         private bool DeleteUserAccount(string username, CoDefinition.ControlCollection control = null)
         {
-            var useridentityController = new Asi.Membership.MembershipProvider(System.Configuration.ConfigurationManager.AppSettings["ImisWebServerUrl"] + "/AsiCommon/Services/Membership/MembershipWebService.asmx");
+            var membershipProvider = new Asi.Membership.MembershipProvider(System.Configuration.ConfigurationManager.AppSettings["ImisWebServerUrl"] + "/AsiCommon/Services/Membership/MembershipWebService.asmx");
             if (control != null && control.ReadOnly)
                 CContactUser.LoginByWebLogin(control.UrlParameter);
             string principal = Asi.Security.AppPrincipal.SerializeAppPrincipal();
-            useridentityController.LoginWithSerializedAppPrincipal(principal);
-            bool success = useridentityController.DeleteImisUser(false, true, username);
+            membershipProvider.LoginWithSerializedAppPrincipal(principal);
+            bool success = membershipProvider.DeleteImisUser(false, true, username);
             if (!success)
                 this._errorOutputs.Add("Delete UserName: Deletion of username " + username + " failed.");
 
@@ -377,8 +377,8 @@ namespace Drarator.FlexibleFormz
             // Now parse out relevant data and remove roles
             foreach (var role in rolesToParty.Descendants("RemoveRoleFromParty"))
             {
-                RemoveContactKeyFromRole(Guid.Parse(role.Element("ContactKey").Value.ToString()),
-                    Guid.Parse(role.Element("RoleKey").Value.ToString()));
+                RemoveContactKeyFromRole(Guid.Parse(role.Element("ContactKey").Value),
+                    Guid.Parse(role.Element("RoleKey").Value));
             }
         }
 
@@ -389,12 +389,12 @@ namespace Drarator.FlexibleFormz
                 var role = RoleController.Role(roleKey, new BusinessContainer());                 
                 if (role != null && role.IsRoleMember(userKey))
                 {
-                    var roleMembers = UserRoleController.NewUserRoleController(new BusinessContainer());
-                    var userRole = roleMembers[userKey, role.RoleKey];
+                    var userRoleController = UserRoleController.NewUserRoleController(new BusinessContainer());
+                    var userRole = userRoleController[userKey, role.RoleKey];
                     if (userRole != null)
                     {
                         userRole.Delete();
-                        roleMembers.Commit();
+                        userRoleController.Commit();
                         userRole.Commit();                                
                     }
                 }

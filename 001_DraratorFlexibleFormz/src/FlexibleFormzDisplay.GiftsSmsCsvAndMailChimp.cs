@@ -58,26 +58,26 @@ namespace Drarator.FlexibleFormz
 
                 CContactUser user = CContactUser.LoginByWebLogin("Manager");
 
-                foreach (XElement design in iboCreateGiftTransactionSettings.Descendants("Gift"))
+                foreach (XElement giftElement in iboCreateGiftTransactionSettings.Descendants("Gift"))
                 {
                     //Check if all mandatory valid fields data is available
-                    if (string.IsNullOrEmpty(design.Element("CashAccountCode")?.Value) ||
-                        string.IsNullOrEmpty(design.Element("Amount")?.Value) ||
-                        string.IsNullOrEmpty(design.Element("DonorContactId")?.Value) ||
-                        string.IsNullOrEmpty(design.Element("DonationReceivedOn")?.Value) ||
-                        string.IsNullOrEmpty(design.Element("DistributionCode")?.Value))
+                    if (string.IsNullOrEmpty(giftElement.Element("CashAccountCode")?.Value) ||
+                        string.IsNullOrEmpty(giftElement.Element("Amount")?.Value) ||
+                        string.IsNullOrEmpty(giftElement.Element("DonorContactId")?.Value) ||
+                        string.IsNullOrEmpty(giftElement.Element("DonationReceivedOn")?.Value) ||
+                        string.IsNullOrEmpty(giftElement.Element("DistributionCode")?.Value))
                     {
-                        _errorOutputs.Add(string.Concat("Payment Ref: ", design.Element("PaymentReference")?.Value,
-                            ", CashAccountCode: ", design.Element("CashAccountCode")?.Value, ", ", "Amount: ",
-                            design.Element("Amount")?.Value, ", iMIS ID: ", design.Element("DonorContactId")?.Value,
-                            ", DistributionCode: ", design.Element("DistributionCode")?.Value, ", "));
+                        _errorOutputs.Add(string.Concat("Payment Ref: ", giftElement.Element("PaymentReference")?.Value,
+                            ", CashAccountCode: ", giftElement.Element("CashAccountCode")?.Value, ", ", "Amount: ",
+                            giftElement.Element("Amount")?.Value, ", iMIS ID: ", giftElement.Element("DonorContactId")?.Value,
+                            ", DistributionCode: ", giftElement.Element("DistributionCode")?.Value, ", "));
                         continue;
                     }
 
-                    string cashAccountCode = design.Element("CashAccountCode").Value;
+                    string cashAccountCode = giftElement.Element("CashAccountCode").Value;
                     //Batch description and creator may be given once for the whole document
-                    string batchDescription = (design.Element("BatchDescription") ?? iboCreateGiftTransactionSettings.Descendants("BatchDescription").First()).Value;
-                    string batchCreatedBy = (design.Element("BatchCreatedBy") ?? iboCreateGiftTransactionSettings.Descendants("BatchCreatedBy").First()).Value;
+                    string batchDescription = (giftElement.Element("BatchDescription") ?? iboCreateGiftTransactionSettings.Descendants("BatchDescription").First()).Value;
+                    string batchCreatedBy = (giftElement.Element("BatchCreatedBy") ?? iboCreateGiftTransactionSettings.Descendants("BatchCreatedBy").First()).Value;
 
                     CBatch batch = new CBatch(user)
                     {
@@ -86,27 +86,27 @@ namespace Drarator.FlexibleFormz
                         CreatedBy = batchCreatedBy
                     };
 
-                    bool batchExit = false;
-                    foreach (CBatch batch1 in CBatch.GetBatches(user, BatchPostingStatus.Unposted, batchCreatedBy))
+                    bool batchExists = false;
+                    foreach (CBatch existingBatch in CBatch.GetBatches(user, BatchPostingStatus.Unposted, batchCreatedBy))
                     {
-                        if (batch1.DateCreated.Date.Equals(DateTime.Today.Date) &&
-                            batch1.Description.Equals(batchDescription))
+                        if (existingBatch.DateCreated.Date.Equals(DateTime.Today.Date) &&
+                            existingBatch.Description.Equals(batchDescription))
                         {
-                            batch = batch1;
-                            batchExit = true;
+                            batch = existingBatch;
+                            batchExists = true;
                         }
                     }
 
-                    if (!batchExit)
+                    if (!batchExists)
                     {
                         batch.Save();
                     }
 
-                    decimal amount = decimal.Parse(design.Element("Amount").Value, NumberStyles.AllowDecimalPoint,
+                    decimal amount = decimal.Parse(giftElement.Element("Amount").Value, NumberStyles.AllowDecimalPoint,
                         CultureInfo.InvariantCulture);
 
 
-                    string paymentType = design.Element("PaymentType")?.Value;
+                    string paymentType = giftElement.Element("PaymentType")?.Value;
 
 
                     CPayment payment = new CPayment(user) { Amount = amount, CashAccountCode = cashAccountCode };
@@ -131,25 +131,25 @@ namespace Drarator.FlexibleFormz
                         Amount = amount,
                         Payment = payment,
                         Batch = batch,
-                        DonorContactId = design.Element("DonorContactId").Value,
-                        ReceivedOn = DateTime.Parse(design.Element("DonationReceivedOn").Value),
-                        DistributionCode = design.Element("DistributionCode").Value,
+                        DonorContactId = giftElement.Element("DonorContactId").Value,
+                        ReceivedOn = DateTime.Parse(giftElement.Element("DonationReceivedOn").Value),
+                        DistributionCode = giftElement.Element("DistributionCode").Value,
                         
                     };
 
-                    gift.Note = design.Element("PaymentReference")?.Value;
+                    gift.Note = giftElement.Element("PaymentReference")?.Value;
 
                     //Check memorial contact and query or create contact.
-                    string memorialContactId = design.Element("MemorialContactId")?.Value;
+                    string memorialContactId = giftElement.Element("MemorialContactId")?.Value;
 
-                    if (design.Descendants("MemorialContactFirstName").Any() &&
-                        design.Descendants("MemorialContactLastName").Any())
+                    if (giftElement.Descendants("MemorialContactFirstName").Any() &&
+                        giftElement.Descendants("MemorialContactLastName").Any())
                     {
-                        string firstName = design.Element("MemorialContactFirstName").Value;
-                        string lastName = design.Element("MemorialContactLastName").Value;
+                        string firstName = giftElement.Element("MemorialContactFirstName").Value;
+                        string lastName = giftElement.Element("MemorialContactLastName").Value;
 
                         //create query data object, this object will query the Party entity.
-                        // The query looks for lede first name and last name
+                        // The query looks for the first name and last name
 
                         FindResultsData findResults = entityManager.Find(new QueryData("Party") { Criteria = new CriteriaDataCollection { CriteriaData.Equal("LastName", lastName), CriteriaData.Equal("FirstName", firstName) }, SortFields = new SortFieldDataCollection { new SortFieldData() { PropertyName = "Id", SortOrder = SortOrderData.Ascending } } });
                         if (findResults.Result.Count > 0)
@@ -161,17 +161,17 @@ namespace Drarator.FlexibleFormz
                         {
                             //There is no memorial contact match, a new contact is created for the new memorial contact
                             PersonData person = new PersonData { PersonName = { FirstName = firstName, LastName = lastName } };
-                            var relationshipValidationResult = entityManager.Add(person);
-                            if (relationshipValidationResult.IsValid)
+                            var addPersonResult = entityManager.Add(person);
+                            if (addPersonResult.IsValid)
                             {
-                                memorialContactId = relationshipValidationResult.Entity.Id;
+                                memorialContactId = addPersonResult.Entity.Id;
                             }
                         }
                     }
 
-                    if (design.Descendants("MemorialContactName").Any())
+                    if (giftElement.Descendants("MemorialContactName").Any())
                     {
-                        gift.MemorialNameMessage = design.Element("MemorialContactName").Value;
+                        gift.MemorialNameMessage = giftElement.Element("MemorialContactName").Value;
                     }
 
                     if (!string.IsNullOrEmpty(memorialContactId))
@@ -179,15 +179,15 @@ namespace Drarator.FlexibleFormz
                         gift.MemorialContactId = memorialContactId;
                     }
 
-                    if (design.Descendants("SoftCreditContactId").Any())
+                    if (giftElement.Descendants("SoftCreditContactId").Any())
                     {
-                        gift.SoftCreditContactId = design.Element("SoftCreditContactId").Value;
+                        gift.SoftCreditContactId = giftElement.Element("SoftCreditContactId").Value;
                     }
 
                     gift.Save();
 
                     if (gift.ErrorsCount > 0)
-                        _errorOutputs.Add(string.Concat(design.Element("PaymentReference")?.Value, "||",
+                        _errorOutputs.Add(string.Concat(giftElement.Element("PaymentReference")?.Value, "||",
                             string.Join(
                                 ". ", gift.Errors.Select(e => e.Message))));
                 }
@@ -201,11 +201,11 @@ namespace Drarator.FlexibleFormz
                 return;
             }
 
-            XDocument addNewAddressSettings = new XDocument();
+            XDocument headSettings = new XDocument();
 
             try
             {
-                addNewAddressSettings = XDocument.Parse(headXmlString);
+                headSettings = XDocument.Parse(headXmlString);
             }
             catch (Exception e)
             {
@@ -213,22 +213,22 @@ namespace Drarator.FlexibleFormz
                 return;
             }
 
-            if (!addNewAddressSettings.Descendants("TagsAndContent").Any())
+            if (!headSettings.Descendants("TagsAndContent").Any())
             {
                 _errorOutputs.Add("Add new address XML not valid.");
             }
             else
             {
-                if (addNewAddressSettings.Descendants("Position").Any())
+                if (headSettings.Descendants("Position").Any())
                     this.Page.Header.Controls.AddAt(
-                        int.Parse(addNewAddressSettings.Descendants("Position").FirstOrDefault().Value),
+                        int.Parse(headSettings.Descendants("Position").FirstOrDefault().Value),
                         new System.Web.UI.LiteralControl
                         {
-                            Text = addNewAddressSettings.Descendants("TagsAndContent").FirstOrDefault().Value
+                            Text = headSettings.Descendants("TagsAndContent").FirstOrDefault().Value
                         });
                 else
                     this.Page.Header.Controls.Add(new System.Web.UI.LiteralControl
-                    { Text = addNewAddressSettings.Descendants("TagsAndContent").FirstOrDefault().Value });
+                    { Text = headSettings.Descendants("TagsAndContent").FirstOrDefault().Value });
             }
         }
 
@@ -257,15 +257,15 @@ namespace Drarator.FlexibleFormz
             int xmlNodeCount = 0;
             bool errorExist = false;
 
-            foreach (XElement design in intellisoftwareSmsSettings.Descendants("Sms"))
+            foreach (XElement smsElement in intellisoftwareSmsSettings.Descendants("Sms"))
             {
-                if (design.Element("To") == null)
+                if (smsElement.Element("To") == null)
                 {
                     _errorOutputs.Add(string.Format("Intellisoftware SMS XML Node {0}: To Element missing.",
                         xmlNodeCount));
                     errorExist = true;
                 }
-                else if (string.IsNullOrEmpty(design.Element("To").Value))
+                else if (string.IsNullOrEmpty(smsElement.Element("To").Value))
                 {
                     _errorOutputs.Add(string.Format(
                         "Intellisoftware SMS XML Node {0}: To Element in place but mobile number is missing.",
@@ -273,14 +273,14 @@ namespace Drarator.FlexibleFormz
                     errorExist = true;
                 }
 
-                if (design.Element("From") == null)
+                if (smsElement.Element("From") == null)
                 {
                     _errorOutputs.Add(string.Format("Intellisoftware SMS XML Node {0}: From Element missing.",
                         xmlNodeCount));
                     errorExist = true;
                 }
 
-                if (design.Element("Text") == null)
+                if (smsElement.Element("Text") == null)
                 {
                     _errorOutputs.Add(string.Format("Intellisoftware SMS XML Node {0}: Text Element missing.",
                         xmlNodeCount));
@@ -322,11 +322,11 @@ namespace Drarator.FlexibleFormz
             }
 
             //Message processing
-            foreach (XElement design in intellisoftwareSmsSettings.Descendants("Sms"))
+            foreach (XElement smsElement in intellisoftwareSmsSettings.Descendants("Sms"))
             {
                 StringCollection recipients = new StringCollection();
 
-                foreach (string recipient in design.Element("To").Value.Split(','))
+                foreach (string recipient in smsElement.Element("To").Value.Split(','))
                 {
                     if (!string.IsNullOrEmpty(recipient))
                         recipients.Add(recipient);
@@ -334,10 +334,10 @@ namespace Drarator.FlexibleFormz
 
                 try
                 {
-                    IntelliSMS implIntelliSms = new IntelliSMS { Username = platformSmsUserName, Password = platformSmsPassword };
-                    string smsMessage = design.Element("Text").Value;
-                    string smsFrom = design.Element("From").Value;
-                    SendStatusCollection recipientSendStatus = implIntelliSms.SendMsgToMultipleRecipients (recipients, smsMessage, smsFrom);
+                    IntelliSMS intelliSms = new IntelliSMS { Username = platformSmsUserName, Password = platformSmsPassword };
+                    string smsMessage = smsElement.Element("Text").Value;
+                    string smsFrom = smsElement.Element("From").Value;
+                    SendStatusCollection recipientSendStatus = intelliSms.SendMsgToMultipleRecipients (recipients, smsMessage, smsFrom);
 
                     foreach (SendStatus recipientStatus in recipientSendStatus)
                     {
@@ -345,14 +345,14 @@ namespace Drarator.FlexibleFormz
                             DateTime.Now, recipientStatus.ResultCode.ToString());
                     }
                 }
-                catch (IntelliSMSException implException)
+                catch (IntelliSMSException smsException)
                 {
                     _errorOutputs.Add(string.Format("Intellisoftware Send Exception: {0}<br>{1}",
-                        implException.ResultCode, implException.InnerException?.Message));
+                        smsException.ResultCode, smsException.InnerException?.Message));
 
-                    IntelliSoftwareSmsLog(string.Empty, design.Element("To").Value, design.Element("From").Value,
-                        design.Element("Text").Value, null,
-                        implException.ResultCode.ToString(), true, implException.InnerException?.Message, DateTime.Now);
+                    IntelliSoftwareSmsLog(string.Empty, smsElement.Element("To").Value, smsElement.Element("From").Value,
+                        smsElement.Element("Text").Value, null,
+                        smsException.ResultCode.ToString(), true, smsException.InnerException?.Message, DateTime.Now);
                 }
             }
         }
@@ -364,14 +364,14 @@ namespace Drarator.FlexibleFormz
             {
                 smsLogAccess.Open();
 
-                using (SqlCommand implFlexiFormzDefinition = new SqlCommand
+                using (SqlCommand command = new SqlCommand
                 {
                     Connection = smsLogAccess,
                     CommandType = CommandType.Text
                 })
                 {
                     //Check table existence and create if not existing
-                    implFlexiFormzDefinition.CommandText = @"
+                    command.CommandText = @"
                             IF (NOT EXISTS (SELECT 1 
                                                 FROM INFORMATION_SCHEMA.TABLES 
                                                 WHERE TABLE_SCHEMA = 'dbo' 
@@ -395,10 +395,10 @@ namespace Drarator.FlexibleFormz
                                 ) ON [PRIMARY] TEXTIMAGE_ON [PRIMARY]
                             END
                         ";
-                    implFlexiFormzDefinition.ExecuteNonQuery();
+                    command.ExecuteNonQuery();
 
                     //Insert Log
-                    implFlexiFormzDefinition.CommandText = @"
+                    command.CommandText = @"
                         INSERT INTO [dbo].[tblZen_WT_IntelliSms_Log]
                                 ([MessageId]
                                 ,[To]
@@ -420,16 +420,16 @@ namespace Drarator.FlexibleFormz
                                 ,@ExceptionMessage
                                 ,@ExceptionOn)
                     ";
-                    implFlexiFormzDefinition.Parameters.AddWithValue("@MessageId", (object)messageId ?? DBNull.Value);
-                    implFlexiFormzDefinition.Parameters.AddWithValue("@To", to);
-                    implFlexiFormzDefinition.Parameters.AddWithValue("@From", from);
-                    implFlexiFormzDefinition.Parameters.AddWithValue("@Text", message);
-                    implFlexiFormzDefinition.Parameters.AddWithValue("@MessageSentOn", (object)messageSentOn ?? DBNull.Value);
-                    implFlexiFormzDefinition.Parameters.AddWithValue("@ResultCode", resultCode);
-                    implFlexiFormzDefinition.Parameters.AddWithValue("@Exception", (object)exception ?? DBNull.Value);
-                    implFlexiFormzDefinition.Parameters.AddWithValue("@ExceptionMessage", (object)exceptionMessage ?? DBNull.Value);
-                    implFlexiFormzDefinition.Parameters.AddWithValue("@ExceptionOn", (object)exceptionOn ?? DBNull.Value);
-                    implFlexiFormzDefinition.ExecuteNonQuery();
+                    command.Parameters.AddWithValue("@MessageId", (object)messageId ?? DBNull.Value);
+                    command.Parameters.AddWithValue("@To", to);
+                    command.Parameters.AddWithValue("@From", from);
+                    command.Parameters.AddWithValue("@Text", message);
+                    command.Parameters.AddWithValue("@MessageSentOn", (object)messageSentOn ?? DBNull.Value);
+                    command.Parameters.AddWithValue("@ResultCode", resultCode);
+                    command.Parameters.AddWithValue("@Exception", (object)exception ?? DBNull.Value);
+                    command.Parameters.AddWithValue("@ExceptionMessage", (object)exceptionMessage ?? DBNull.Value);
+                    command.Parameters.AddWithValue("@ExceptionOn", (object)exceptionOn ?? DBNull.Value);
+                    command.ExecuteNonQuery();
                 }
             }
         }
@@ -505,26 +505,26 @@ namespace Drarator.FlexibleFormz
                 string mailChimpApiUsername = string.Empty;
                 string mailChimpApiPassword = string.Empty;
 
-                using (SqlConnection iqaQueryAccess = new SqlConnection(iboAdmin.ConnectionString))
+                using (SqlConnection connection = new SqlConnection(iboAdmin.ConnectionString))
                 {
                     try
                     {
-                        iqaQueryAccess.Open();
+                        connection.Open();
 
 
                         mailChimpApiUrl = new SqlCommand(
                                 "SELECT LongValue FROM System_Params WHERE ParameterName LIKE 'Beltalia.WebToolz.MailChimp.Settings.Url'",
-                                iqaQueryAccess)
+                                connection)
                             .ExecuteScalar().ToString();
 
                         mailChimpApiUsername = new SqlCommand(
                                 "SELECT ShortValue FROM System_Params WHERE ParameterName LIKE 'Beltalia.WebToolz.MailChimp.Settings.Username'",
-                                iqaQueryAccess)
+                                connection)
                             .ExecuteScalar().ToString();
 
                         mailChimpApiPassword = new SqlCommand(
                                 "SELECT LongValue FROM System_Params WHERE ParameterName LIKE 'Beltalia.WebToolz.MailChimp.Settings.Password'",
-                                iqaQueryAccess)
+                                connection)
                             .ExecuteScalar().ToString();
                     }
                     catch (Exception e)
@@ -542,16 +542,16 @@ namespace Drarator.FlexibleFormz
                 int i = 0;
                 foreach (XElement operation in mailChimpBatchProcessingData.Descendants("Operation"))
                 {
-                    Operation implOperation = new Operation
+                    Operation batchOperation = new Operation
                     {
-                        method = operation.Descendants("Method").First().Value.ToString(),
-                        path = operation.Descendants("Path").First().Value.ToString(),
-                        operation_id = operation.Descendants("OperationId").First().Value.ToString(),
+                        method = operation.Descendants("Method").First().Value,
+                        path = operation.Descendants("Path").First().Value,
+                        operation_id = operation.Descendants("OperationId").First().Value,
                         //We are removing Tab and New line character
-                        body = System.Text.RegularExpressions.Regex.Replace(operation.Descendants("Body").First().Value.ToString(), @"\t|\n|\r",string.Empty)
+                        body = System.Text.RegularExpressions.Regex.Replace(operation.Descendants("Body").First().Value, @"\t|\n|\r",string.Empty)
                     };
 
-                    batchProcessingRequest.operations[i] = implOperation;
+                    batchProcessingRequest.operations[i] = batchOperation;
                     i++;
                 }
 
@@ -573,16 +573,16 @@ namespace Drarator.FlexibleFormz
                     BatchProcessingResponse statusResponse =
                         JsonConvert.DeserializeObject<BatchProcessingResponse>(response.Content.ToString());
 
-                    using (SqlConnection iqaQueryAccess = new SqlConnection(iboAdmin.ConnectionString))
+                    using (SqlConnection connection = new SqlConnection(iboAdmin.ConnectionString))
                     {
-                        iqaQueryAccess.Open();
+                        connection.Open();
 
-                        using (SqlCommand implFlexiFormzDefinition = new SqlCommand
+                        using (SqlCommand command = new SqlCommand
                         {
-                            Connection = iqaQueryAccess
+                            Connection = connection
                         })
                         {
-                            implFlexiFormzDefinition.CommandText =
+                            command.CommandText =
                                 @"INSERT INTO [dbo].[tblZen_MailChimp_Batch]
                                                                                ( [BatchId]
                                                                                 ,[Status]
@@ -599,18 +599,18 @@ namespace Drarator.FlexibleFormz
                                                                                ,@ErroredOperations
                                                                                ,@SubmittedAt
                                                                                ,@CompletedAt)";
-                            implFlexiFormzDefinition.Parameters.AddWithValue("@BatchId", statusResponse.id);
-                            implFlexiFormzDefinition.Parameters.AddWithValue("@Status", statusResponse.status);
-                            implFlexiFormzDefinition.Parameters.AddWithValue("@TotalOperations",
+                            command.Parameters.AddWithValue("@BatchId", statusResponse.id);
+                            command.Parameters.AddWithValue("@Status", statusResponse.status);
+                            command.Parameters.AddWithValue("@TotalOperations",
                                 statusResponse.total_operations);
-                            implFlexiFormzDefinition.Parameters.AddWithValue("@FinishedOperations",
+                            command.Parameters.AddWithValue("@FinishedOperations",
                                 statusResponse.finished_operations);
-                            implFlexiFormzDefinition.Parameters.AddWithValue("@ErroredOperations",
+                            command.Parameters.AddWithValue("@ErroredOperations",
                                 statusResponse.errored_operations);
-                            implFlexiFormzDefinition.Parameters.AddWithValue("@SubmittedAt", statusResponse.submitted_at);
-                            implFlexiFormzDefinition.Parameters.AddWithValue("@CompletedAt",
+                            command.Parameters.AddWithValue("@SubmittedAt", statusResponse.submitted_at);
+                            command.Parameters.AddWithValue("@CompletedAt",
                                 (statusResponse.completed_at == null ? DateTime.Parse("1900-01-01"): statusResponse.completed_at));
-                            implFlexiFormzDefinition.ExecuteNonQuery();
+                            command.ExecuteNonQuery();
                         }
                     }
                 }

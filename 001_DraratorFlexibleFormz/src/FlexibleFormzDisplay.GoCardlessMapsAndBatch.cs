@@ -288,18 +288,18 @@ namespace Drarator.FlexibleFormz
                         if (response.IsSuccessStatusCode)
                         {
                             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-                            var email = Newtonsoft.Json.JsonConvert.DeserializeObject<GoCardlessZ.JsonClasses.RedirectFlow.CreateResponse.Rootobject>(body);
+                            var redirectFlowResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<GoCardlessZ.JsonClasses.RedirectFlow.CreateResponse.Rootobject>(body);
 
                             if (party.AlternateIds.Any(aid => aid.IdType.Equals("GoCardlessRE", StringComparison.OrdinalIgnoreCase)))
                             {
                                 foreach (var ai in party.AlternateIds.Where(ai => ai.IdType.Equals("GoCardlessRE", StringComparison.OrdinalIgnoreCase)))
                                 {
-                                    ai.Id = email.redirect_flows.id;
+                                    ai.Id = redirectFlowResponse.redirect_flows.id;
                                 }
                             }
                             else
                             {
-                                party.AlternateIds.Add(new AlternateIdData("GoCardlessRE", email.redirect_flows.id));
+                                party.AlternateIds.Add(new AlternateIdData("GoCardlessRE", redirectFlowResponse.redirect_flows.id));
                             }
 
                             var validateResult = entityManager.Update(party);
@@ -309,7 +309,7 @@ namespace Drarator.FlexibleFormz
                                 return;
                             }
 
-                            Response.Redirect(email.redirect_flows.redirect_url, false);
+                            Response.Redirect(redirectFlowResponse.redirect_flows.redirect_url, false);
                         }
                         else
                         {
@@ -386,11 +386,10 @@ namespace Drarator.FlexibleFormz
             var batchExists = false;
             var batches = Asi.iBO.Financials.CBatch.GetBatches(userContact,
                 Asi.iBO.Financials.BatchPostingStatus.Pending,
-                $"{iboCreateBatchXmlChecked.Descendants("CreatedBy").FirstOrDefault().Value}");
+                iboCreateBatchXmlChecked.Descendants("CreatedBy").FirstOrDefault().Value);
             foreach (var b in batches)
             {
-                var date = b.DateCreated;
-                if (date.Date.Equals(DateTime.Today.Date))
+                if (b.DateCreated.Date.Equals(DateTime.Today.Date))
                 {
                     batch = b;
                     batchExists = true;

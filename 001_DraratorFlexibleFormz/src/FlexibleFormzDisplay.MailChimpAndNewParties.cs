@@ -166,7 +166,7 @@ namespace Drarator.FlexibleFormz
                             // The Descendants check also matches a nested Type, but Element reads
                             // only a direct child. If a Campaign has only a nested Type, Element
                             // returns null here and the call throws.
-                            switch (node.Element("Type").Value.ToString())
+                            switch (node.Element("Type").Value)
                             {
                                 case "plaintext":
                                     type = MailChimp.Net.Core.CampaignType.Plaintext;
@@ -209,7 +209,7 @@ namespace Drarator.FlexibleFormz
                         {
                             // An empty @ID is passed when the Campaign has no ID element, so the
                             // stored procedure must accept an empty value.
-                            cmd.Parameters.AddWithValue("@ID", node.Descendants("ID").Any() ? node.Element("ID").Value.ToString() : string.Empty);
+                            cmd.Parameters.AddWithValue("@ID", node.Descendants("ID").Any() ? node.Element("ID").Value : string.Empty);
                             cmd.Parameters.AddWithValue("@CampaignId", campaignResponse.Id);                           
                             cmd.Parameters.AddWithValue("@CreationDate", campaignResponse.CreateTime);                                                      
                             cmd.Parameters.AddWithValue("@Status", campaignResponse.Status);
@@ -267,11 +267,11 @@ namespace Drarator.FlexibleFormz
                     {
                         var contentRequest = new MailChimp.Net.Core.ContentRequest
                         {
-                            Html = node.Element("Html").Value.ToString()
+                            Html = node.Element("Html").Value
                         };
                         // The response is assigned but never read. Any failure propagates from
                         // .Result as an AggregateException.
-                        var contentResponse = manager.Content.AddOrUpdateAsync(node.Element("CampaignId").Value.ToString(), contentRequest).Result;
+                        var contentResponse = manager.Content.AddOrUpdateAsync(node.Element("CampaignId").Value, contentRequest).Result;
                     }
                 }
             }
@@ -284,10 +284,10 @@ namespace Drarator.FlexibleFormz
         private void AddAddress(string addressXmlString)
         {
             if (string.IsNullOrEmpty(addressXmlString)) return;
-            var personXml = new XDocument();
+            var addressXml = new XDocument();
             try
             {
-                personXml = XDocument.Parse(addressXmlString);
+                addressXml = XDocument.Parse(addressXmlString);
             }
             catch (Exception exception)
             {
@@ -295,7 +295,7 @@ namespace Drarator.FlexibleFormz
                 return;
             }
 
-            if (!personXml.Descendants("AddressId").Any() || !personXml.Descendants("MemberType").Any() || !personXml.Descendants("WebToolzOrgId").Any())
+            if (!addressXml.Descendants("AddressId").Any() || !addressXml.Descendants("MemberType").Any() || !addressXml.Descendants("WebToolzOrgId").Any())
             {
                 _errorOutputs.Add("Add new address XML not valid.");
                 return;
@@ -311,11 +311,11 @@ namespace Drarator.FlexibleFormz
         public void AddNewOrganisation(string orgXml)
         {
             
-            var personXml = new XDocument();
+            var orgDocument = new XDocument();
             try
             {
                 // A null orgXml makes Parse throw, so it is reported here as an XML error.
-                personXml = XDocument.Parse(orgXml);
+                orgDocument = XDocument.Parse(orgXml);
             }
             catch (Exception exception)
             {
@@ -323,7 +323,7 @@ namespace Drarator.FlexibleFormz
                 return;
             }
 
-            if (!personXml.Descendants("OrganizationName").Any() || !personXml.Descendants("MemberType").Any() || !personXml.Descendants("WebToolzOrgId").Any())
+            if (!orgDocument.Descendants("OrganizationName").Any() || !orgDocument.Descendants("MemberType").Any() || !orgDocument.Descendants("WebToolzOrgId").Any())
             {
                 _errorOutputs.Add("Add new org XML not valid.");
                 return;
@@ -334,11 +334,11 @@ namespace Drarator.FlexibleFormz
                 var service = new Asi.Soa.ClientServices.EntityManager("manager");
                 var org = new OrganizationData
                 {
-                    OrganizationName = personXml.Descendants("OrganizationName").FirstOrDefault().Value,
+                    OrganizationName = orgDocument.Descendants("OrganizationName").FirstOrDefault().Value,
                     AdditionalAttributes =
                         new GenericPropertyDataCollection
                         {
-                            new GenericPropertyData("CustomerTypeCode", personXml.Descendants("MemberType").FirstOrDefault().Value)
+                            new GenericPropertyData("CustomerTypeCode", orgDocument.Descendants("MemberType").FirstOrDefault().Value)
                         }
                 };
                 // Any exception from the entity manager is caught at the end of the method and
@@ -353,7 +353,7 @@ namespace Drarator.FlexibleFormz
                 org = result.Entity;
                 // The validation check above guarantees that a WebToolzOrgId element exists, so
                 // the empty-string fallback never applies.
-                org.AlternateIds.Add(new AlternateIdData("WebToolzOrgId", (personXml.Descendants("WebToolzOrgId").FirstOrDefault())?.Value ?? string.Empty));
+                org.AlternateIds.Add(new AlternateIdData("WebToolzOrgId", (orgDocument.Descendants("WebToolzOrgId").FirstOrDefault())?.Value ?? string.Empty));
                 result = service.Update(org);
                 if (!result.IsValid) _errorOutputs.Add("Add new org SOA: " + result.ValidationResults.Summary);
                 else Session["Beltalia.WebToolz.OrganizationPartyId"] = org.PartyId;

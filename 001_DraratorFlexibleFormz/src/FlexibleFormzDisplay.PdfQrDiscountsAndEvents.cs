@@ -34,29 +34,29 @@ namespace Drarator.FlexibleFormz
             FindResultsData results = entityManager.Find(query);
             if (results.Result.Count == 1)
             {
-                PersonData personSummaryData = results.Result[0] as PersonData;
+                PersonData personData = results.Result[0] as PersonData;
                 PartySummaryData partySummaryData = results.Result[0] as PartySummaryData;
-                if (person.Descendants("FirstName").Any()) personSummaryData.PersonName.FirstName = person.Element("FirstName").Value;
-                if (person.Descendants("LastName").Any()) personSummaryData.PersonName.LastName = person.Element("LastName").Value;
-                if (person.Descendants("Prefix").Any()) personSummaryData.PersonName.NamePrefix = person.Element("Prefix").Value;
-                if (person.Descendants("Suffix").Any()) personSummaryData.PersonName.NameSuffix = person.Element("Suffix").Value;
-                if (person.Descendants("InformalName").Any()) personSummaryData.PersonName.InformalName = person.Element("InformalName").Value;
-                if (person.Descendants("MiddleName").Any()) personSummaryData.PersonName.MiddleName = person.Element("MiddleName").Value;
-                if (person.Descendants("Designation").Any()) personSummaryData.PersonName.Designation = person.Element("Designation").Value;
-                if (person.Descendants("BirthDate").Any()) personSummaryData.BirthDate = DateTime.Parse(person.Element("BirthDate").Value);
-                if (person.Descendants("Email").Any()) personSummaryData.Emails.Where(e => e.EmailType == "_Primary").ToList().ForEach(e => e.Address = person.Element("Email").Value);
-                if (person.Descendants("FunctionalTitle").Any()) personSummaryData.FunctionalTitle = person.Element("FunctionalTitle").Value;
-                if (person.Descendants("Gender").Any()) personSummaryData.Gender = person.Element("Gender").Value.Equals("F", StringComparison.CurrentCultureIgnoreCase) ? GenderData.Female : GenderData.Male;
-                if (person.Descendants("WebsiteUrl").Any()) personSummaryData.WebsiteUrl = person.Element("WebsiteUrl").Value;
-                if (person.Descendants("OrgId").Any()) (personSummaryData.PrimaryOrganization ??= new PrimaryOrganizationInformationData()).OrganizationPartyId = person.Element("OrgId").Value;
-                if (person.Descendants("OrgName").Any()) (personSummaryData.PrimaryOrganization ??= new PrimaryOrganizationInformationData()).Name = person.Element("OrgName").Value;
+                if (person.Descendants("FirstName").Any()) personData.PersonName.FirstName = person.Element("FirstName").Value;
+                if (person.Descendants("LastName").Any()) personData.PersonName.LastName = person.Element("LastName").Value;
+                if (person.Descendants("Prefix").Any()) personData.PersonName.NamePrefix = person.Element("Prefix").Value;
+                if (person.Descendants("Suffix").Any()) personData.PersonName.NameSuffix = person.Element("Suffix").Value;
+                if (person.Descendants("InformalName").Any()) personData.PersonName.InformalName = person.Element("InformalName").Value;
+                if (person.Descendants("MiddleName").Any()) personData.PersonName.MiddleName = person.Element("MiddleName").Value;
+                if (person.Descendants("Designation").Any()) personData.PersonName.Designation = person.Element("Designation").Value;
+                if (person.Descendants("BirthDate").Any()) personData.BirthDate = DateTime.Parse(person.Element("BirthDate").Value);
+                if (person.Descendants("Email").Any()) personData.Emails.Where(e => e.EmailType == "_Primary").ToList().ForEach(e => e.Address = person.Element("Email").Value);
+                if (person.Descendants("FunctionalTitle").Any()) personData.FunctionalTitle = person.Element("FunctionalTitle").Value;
+                if (person.Descendants("Gender").Any()) personData.Gender = person.Element("Gender").Value.Equals("F", StringComparison.CurrentCultureIgnoreCase) ? GenderData.Female : GenderData.Male;
+                if (person.Descendants("WebsiteUrl").Any()) personData.WebsiteUrl = person.Element("WebsiteUrl").Value;
+                if (person.Descendants("OrgId").Any()) (personData.PrimaryOrganization ??= new PrimaryOrganizationInformationData()).OrganizationPartyId = person.Element("OrgId").Value;
+                if (person.Descendants("OrgName").Any()) (personData.PrimaryOrganization ??= new PrimaryOrganizationInformationData()).Name = person.Element("OrgName").Value;
                 string customerType = person.Descendants("CustomerTypeCode")?.FirstOrDefault()?.Value;
-                if (!string.IsNullOrEmpty(customerType)) personSummaryData.AdditionalAttributes =
+                if (!string.IsNullOrEmpty(customerType)) personData.AdditionalAttributes =
                     new GenericPropertyDataCollection() {
                         { "CustomerTypeCode", person.Descendants("CustomerTypeCode").FirstOrDefault().Value } 
                     };
                 EntityManager entityManager = new EntityManager("manager");
-                ValidateResultsData<PersonData> updateResult = entityManager.Update<PersonData>(personSummaryData);
+                ValidateResultsData<PersonData> updateResult = entityManager.Update<PersonData>(personData);
                 if (!updateResult.IsValid)
                 {
                     _errorOutputs.Add("Update person SOA: " + updateResult.ValidationResults.Summary);
@@ -178,7 +178,7 @@ namespace Drarator.FlexibleFormz
             {
                 foreach (var discountCodeItem in discountCodeXml.Descendants("DiscountCode"))
                 {
-                    SpecialPriceRuleData promotionP = new SpecialPriceRuleData
+                    SpecialPriceRuleData orderPromotionRule = new SpecialPriceRuleData
                     {
                         Percent = int.Parse(discountCodeItem.Descendants("Percent").FirstOrDefault().Value)
                         ,
@@ -190,7 +190,7 @@ namespace Drarator.FlexibleFormz
                     };
                     PromotionData promotion = new PromotionData
                     {
-                        OrderPromotionDetails = promotionP,
+                        OrderPromotionDetails = orderPromotionRule,
                         ItemClassPromotionDetails = new ItemClassPromotionDetailDataCollection(),
                         ItemPromotionDetails = new ItemPromotionDetailDataCollection(),
                         PromotionCode = discountCodeItem.Descendants("Code").FirstOrDefault().Value,
@@ -228,7 +228,7 @@ namespace Drarator.FlexibleFormz
             {
                 foreach (var discountCodeItem in discountCodeXml.Descendants("DiscountCode"))
                 {
-                    FindResultsData promotionsToDelete = (FindResultsData)entityManager.Find(new QueryData("Promotion")
+                    FindResultsData promotionsToDelete = entityManager.Find(new QueryData("Promotion")
                     {
                         Criteria = new CriteriaDataCollection()
                             {
@@ -257,12 +257,12 @@ namespace Drarator.FlexibleFormz
                     _errorOutputs.Add(string.Format("QrCoder XML: {0}<br>{1}", ex.Message, ex.InnerException));
                     return;
                 }
-                int QrLine = 0;
+                int qrLine = 0;
                 using (QRCodeGenerator qrGenerator = new QRCodeGenerator())
                 {
                     foreach (var qrCodeItem in xml.Descendants("QrCode"))
                     {
-                        QrLine++;
+                        qrLine++;
                         if (qrCodeItem.Element("Content") != null)
                         {
                             QRCodeGenerator.ECCLevel eccLevel = QRCodeGenerator.ECCLevel.Q;
@@ -296,10 +296,10 @@ namespace Drarator.FlexibleFormz
                                         case "tiff": fileType = ImageFormat.Tiff; break;
                                     }
                                 if (qrCodeItem.Element("FilePath") != null) qrCodeImage.Save(qrCodeItem.Element("FilePath").Value, fileType);
-                                else _errorOutputs.Add("QrCoder Line " + QrLine.ToString() + " XML: FilePath not defined");
+                                else _errorOutputs.Add("QrCoder Line " + qrLine.ToString() + " XML: FilePath not defined");
                             }
                         }
-                        else _errorOutputs.Add("QrCoder Line " + QrLine.ToString() + " XML: Content not defined");
+                        else _errorOutputs.Add("QrCoder Line " + qrLine.ToString() + " XML: Content not defined");
                     }
                 }
             }
@@ -334,13 +334,13 @@ namespace Drarator.FlexibleFormz
                 _errorOutputs.Add("Event Registrations XML: Definition is not correct. Important tags are missing.");
                 return;
             }
-            int testCount = 0;
+            int registrationCount = 0;
             foreach (var eventXml in eventsXml.Descendants("EventRegistration"))
             {
                 EventRegistration(eventXml);
-                testCount++;
+                registrationCount++;
             }
-            if (testCount == 0)
+            if (registrationCount == 0)
                 _errorOutputs.Add(string.Format("{0} did not process.", eventsXml));
         }
 
@@ -353,7 +353,7 @@ namespace Drarator.FlexibleFormz
             string eventKey = eventXml.Descendants("EventKey").FirstOrDefault().Value;
             EntityManager entityManager = new EntityManager("manager");
             string payorPartyId = eventXml.Descendants("PayorPartyId").FirstOrDefault().Value;
-            string registrationPartyId = eventXml.Descendants("RegistrantPartyId").FirstOrDefault().Value;
+            string registrantPartyId = eventXml.Descendants("RegistrantPartyId").FirstOrDefault().Value;
             string registrationOption = eventXml.Descendants("RegistrationOption").FirstOrDefault().Value;
             decimal registrationOptionPrice = decimal.Parse(eventXml.Descendants("RegistrationOptionPrice").FirstOrDefault().Value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture) / 100;
             string[] programItems = eventXml.Descendants("ProgramItems").FirstOrDefault().Value.Split(';');
@@ -369,16 +369,16 @@ namespace Drarator.FlexibleFormz
                     return;
                 }
                 registrationOption = em.Event.RegistrationOptions.FirstOrDefault(ro => (ro).EventFunctionId.Equals(registrationOption, StringComparison.CurrentCultureIgnoreCase)).EventFunctionId;
-                em.Register(payorPartyId, registrationPartyId);
-                em.RegisterRegistrationOption(payorPartyId, registrationPartyId, registrationOption);
-                em.OverrideFunctionPriceInCart(registrationOption, payorPartyId, registrationPartyId, new MonetaryAmountData(registrationOptionPrice, cm.Cart.ComboOrder.Order.Currency));
+                em.Register(payorPartyId, registrantPartyId);
+                em.RegisterRegistrationOption(payorPartyId, registrantPartyId, registrationOption);
+                em.OverrideFunctionPriceInCart(registrationOption, payorPartyId, registrantPartyId, new MonetaryAmountData(registrationOptionPrice, cm.Cart.ComboOrder.Order.Currency));
                 if (!programItems.Any(pi => string.IsNullOrEmpty(pi)))
                 {
                     foreach (string programItem in programItems)
                     {
-                        em.RegisterFunction(payorPartyId, registrationPartyId, programItem.Split(',')[0]);
+                        em.RegisterFunction(payorPartyId, registrantPartyId, programItem.Split(',')[0]);
                         em.OverrideFunctionPriceInCart(programItem.Split(',')[0]
-                            , payorPartyId, registrationPartyId
+                            , payorPartyId, registrantPartyId
                             , new MonetaryAmountData(decimal.Parse(programItem.Split(',')[1], NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture) / 100, cm.Cart.ComboOrder.Order.Currency));
                     }
                 }
