@@ -46,30 +46,30 @@ namespace Drarator.FlexibleFormz
             bool readOnly = false;
             if (displaySettingsIn != null)
                 readOnly = displaySettingsIn.ReadOnly;
-            string ParameterList = String.Empty;
+            string parameterList = String.Empty;
             bool procedureError = false;
-            bool FilePresent = false;
-            using (SqlConnection Connection = new SqlConnection(Asi.iBO.iboAdmin.ConnectionString))
+            bool afdValidationFailed = false;
+            using (SqlConnection connection = new SqlConnection(Asi.iBO.iboAdmin.ConnectionString))
             {
                 try
                 {
                     SqlCommand command = new SqlCommand();
-                        command.Connection = Connection;
+                        command.Connection = connection;
                         command.CommandText = storedProc;
                         command.CommandType = CommandType.StoredProcedure;
 
                         if (displaySettingsIn != null && displaySettingsIn.MaxFileSize != 0)
                             command.CommandTimeout = displaySettingsIn.MaxFileSize;
 
-                        int UploadFileSequence = 0;
+                        int sendEmailSequence = 0;
 
                         DraratorLicense cs = CheckDraratorLicense("Zentso.WebToolz.Plus");
                         CCrypto crypto = new CCrypto();
-                        using (var enumer = ListControlCollectionDeSerialized.AsEnumerable().GetEnumerator())
+                        using (var controlEnumerator = ListControlCollectionDeSerialized.AsEnumerable().GetEnumerator())
                         {
-                            while (enumer.MoveNext())
+                            while (controlEnumerator.MoveNext())
                             {
-                                var control = enumer.Current;
+                                var control = controlEnumerator.Current;
                                 switch (control.Type)
                                 {
                                     case "DundasLogOn":
@@ -96,31 +96,31 @@ namespace Drarator.FlexibleFormz
                                         command.Parameters.AddWithValue(control.SpParameter, DllWrapper(control));
                                         break;
                                     case "CookieGet":
-                                        System.Web.HttpCookie WebToolzCookie = Request.Cookies[control.Label];
-                                        if (WebToolzCookie != null)
+                                        System.Web.HttpCookie webToolzCookie = Request.Cookies[control.Label];
+                                        if (webToolzCookie != null)
                                         {
                                             List<string> wtCookies = new List<string>();
-                                            foreach (string key in WebToolzCookie.Values)
+                                            foreach (string key in webToolzCookie.Values)
                                             {
-                                                wtCookies.Add(key + ";" + WebToolzCookie.Values[key]);
+                                                wtCookies.Add(key + ";" + webToolzCookie.Values[key]);
                                             }
-                                            command.Parameters.AddWithValue(control.SpParameter, string.Join(",", wtCookies.ToList()) ?? "");
+                                            command.Parameters.AddWithValue(control.SpParameter, string.Join(",", wtCookies) ?? "");
                                         }
                                         break;
                                     case "BrowserGeoLocation":
-                                            HtmlInputHidden BrowserGeoLocation = LicScreen.FindDescendants<HtmlInputHidden>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                            command.Parameters.AddWithValue(control.SpParameter, BrowserGeoLocation.Value);
-                                            BrowserGeoLocation.Dispose();
+                                            HtmlInputHidden geoLocationInput = LicScreen.FindDescendants<HtmlInputHidden>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                            command.Parameters.AddWithValue(control.SpParameter, geoLocationInput.Value);
+                                            geoLocationInput.Dispose();
                                         break;
                                     case "BrowserFingerPrint":
-                                        HtmlInputHidden BrowserFingerPrint = LicScreen.FindDescendants<HtmlInputHidden>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        command.Parameters.AddWithValue(control.SpParameter, BrowserFingerPrint.Value);
-                                        BrowserFingerPrint.Dispose();
+                                        HtmlInputHidden fingerPrintInput = LicScreen.FindDescendants<HtmlInputHidden>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        command.Parameters.AddWithValue(control.SpParameter, fingerPrintInput.Value);
+                                        fingerPrintInput.Dispose();
                                         break;
                                     case "MultiSelectListBox":
-                                        MultiselectListbox cb = LicScreen.FindDescendants<MultiselectListbox>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(string.Join(",", cb.GetSelectedValues())) : string.Join(",", cb.GetSelectedValues())));
-                                        cb.Dispose();
+                                        MultiselectListbox multiSelectListBox = LicScreen.FindDescendants<MultiselectListbox>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(string.Join(",", multiSelectListBox.GetSelectedValues())) : string.Join(",", multiSelectListBox.GetSelectedValues())));
+                                        multiSelectListBox.Dispose();
                                         break;
                                     case "NewPartyId":
                                         command.Parameters.AddWithValue(control.SpParameter, AddNewPerson("<Person>"
@@ -378,13 +378,13 @@ namespace Drarator.FlexibleFormz
                                         hField.Dispose();
                                         break;
                                     case "IqaQueryResults":
-                                        HtmlInputHidden Iqa = LicScreen.FindDescendants<HtmlInputHidden>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        HtmlInputHidden iqaInput = LicScreen.FindDescendants<HtmlInputHidden>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
                                         command.Parameters.Add(control.SpParameter, SqlDbType.NVarChar, -1);
                                         if (control.ReadOnly)
                                         {
                                             using (StringWriter o = new StringWriter())
                                             {
-                                                DataTable results = DataTableFromIqaQuery(Iqa.Value, "");
+                                                DataTable results = DataTableFromIqaQuery(iqaInput.Value, "");
                                                 results.TableName = control.Label;
                                                 results.WriteXml(o);
                                                 command.Parameters[control.SpParameter].Value = o.ToString();
@@ -392,9 +392,9 @@ namespace Drarator.FlexibleFormz
                                         }
                                         else
                                         {
-                                            command.Parameters[control.SpParameter].Value = DataTableFromIqaQuery(Iqa.Value, "").ToCSV(",", true);
+                                            command.Parameters[control.SpParameter].Value = DataTableFromIqaQuery(iqaInput.Value, "").ToCSV(",", true);
                                         }
-                                        Iqa.Dispose();
+                                        iqaInput.Dispose();
                                         break;
                                     case "AutoDownloadFile":
                                         command.Parameters.Add("@Bytes", SqlDbType.VarBinary, -1);
@@ -405,9 +405,9 @@ namespace Drarator.FlexibleFormz
                                         command.Parameters["@ContentType"].Direction = ParameterDirection.Output;
                                         break;
                                     case "IqaQuery":
-                                        Lister2 Lister = LicScreen.FindDescendants<Lister2>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        List<String> list = Lister.SelectAllItemsByDefault ? Lister.GetSelectedItemKeys() : Lister.ItemSelectionDeltas;
-                                        command.Parameters.AddWithValue(control.SpParameter, string.Join(",", list.Select(s => s).ToList()));
+                                        Lister2 lister = LicScreen.FindDescendants<Lister2>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        List<String> list = lister.SelectAllItemsByDefault ? lister.GetSelectedItemKeys() : lister.ItemSelectionDeltas;
+                                        command.Parameters.AddWithValue(control.SpParameter, string.Join(",", list));
                                         break;
                                     case "UploadControl":
                                         RadAsyncUpload upload = LicScreen.FindDescendants<RadAsyncUpload>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
@@ -417,8 +417,8 @@ namespace Drarator.FlexibleFormz
                                             MemoryStream target = new MemoryStream();
                                             bytes = new Byte[radFile.ContentLength];
                                             radFile.InputStream.Read(bytes, 0, Convert.ToInt32(radFile.ContentLength));
-                                            double? Longitude = 0.0;
-                                            double? Latitude = 0.0;
+                                            double? longitude = 0.0;
+                                            double? latitude = 0.0;
                                             try
                                             {
                                                 if (radFile.InputStream.CanSeek == true)
@@ -430,12 +430,12 @@ namespace Drarator.FlexibleFormz
                                                 if (gpsDirectory != null && gpsDirectory.Errors.Count() == 0)
                                                 {
                                                     var loc = gpsDirectory.GetGeoLocation();
-                                                    Longitude = loc?.Longitude;
-                                                    Latitude = loc?.Latitude;
+                                                    longitude = loc?.Longitude;
+                                                    latitude = loc?.Latitude;
                                                 }
 
                                             }
-                                            catch (Exception eString)
+                                            catch (Exception exifError)
                                             {
                                                 //EXAMPLE: No Exif header exists in this file.
                                             }
@@ -444,8 +444,8 @@ namespace Drarator.FlexibleFormz
                                             command.Parameters.AddWithValue("@Size", bytes.Length);
                                             command.Parameters.AddWithValue("@Name", radFile.GetName());
                                             command.Parameters.AddWithValue("@ContentType", radFile.ContentType ?? FormzFunctions.GetMimeType((radFile.GetExtension() ?? String.Empty)));
-                                            command.Parameters.AddWithValue("@Longitude", Longitude ?? 0.0);
-                                            command.Parameters.AddWithValue("@Latitude", Latitude ?? 0.0);
+                                            command.Parameters.AddWithValue("@Longitude", longitude ?? 0.0);
+                                            command.Parameters.AddWithValue("@Latitude", latitude ?? 0.0);
                                         }
                                         upload.Dispose();
                                         break;
@@ -465,7 +465,7 @@ namespace Drarator.FlexibleFormz
                                                 command.Parameters.AddWithValue("@Name", radFile.GetName());
                                                 command.Parameters.AddWithValue("@ContentType", radFile.ContentType ?? FormzFunctions.GetMimeType((radFile.GetExtension() ?? String.Empty)));
                                                 if (certificate.Subject.Any())
-                                                    command.Parameters.AddWithValue("@Subject", certificate.Subject.ToString());
+                                                    command.Parameters.AddWithValue("@Subject", certificate.Subject);
                                                 else
                                                     command.Parameters.AddWithValue("@Subject", string.Empty);
                                             }
@@ -477,32 +477,32 @@ namespace Drarator.FlexibleFormz
                                         certUpload.Dispose();
                                         break;
                                     case "SendEmail":
-                                        command.Parameters.Add("@Sender" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString()), SqlDbType.NVarChar, -1);
-                                        command.Parameters["@Sender" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString())].Direction = ParameterDirection.Output;
-                                        command.Parameters.Add("@To" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString()), SqlDbType.NVarChar, -1);
-                                        command.Parameters["@To" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString())].Direction = ParameterDirection.Output;
-                                        command.Parameters.Add("@CC" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString()), SqlDbType.NVarChar, -1);
-                                        command.Parameters["@CC" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString())].Direction = ParameterDirection.Output;
-                                        command.Parameters.Add("@BCC" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString()), SqlDbType.NVarChar, -1);
-                                        command.Parameters["@BCC" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString())].Direction = ParameterDirection.Output;
-                                        command.Parameters.Add("@Subject" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString()), SqlDbType.NVarChar, -1);
-                                        command.Parameters["@Subject" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString())].Direction = ParameterDirection.Output;
-                                        command.Parameters.Add("@Message" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString()), SqlDbType.NVarChar, -1);
-                                        command.Parameters["@Message" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString())].Direction = ParameterDirection.Output;
+                                        command.Parameters.Add("@Sender" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString()), SqlDbType.NVarChar, -1);
+                                        command.Parameters["@Sender" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString())].Direction = ParameterDirection.Output;
+                                        command.Parameters.Add("@To" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString()), SqlDbType.NVarChar, -1);
+                                        command.Parameters["@To" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString())].Direction = ParameterDirection.Output;
+                                        command.Parameters.Add("@CC" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString()), SqlDbType.NVarChar, -1);
+                                        command.Parameters["@CC" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString())].Direction = ParameterDirection.Output;
+                                        command.Parameters.Add("@BCC" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString()), SqlDbType.NVarChar, -1);
+                                        command.Parameters["@BCC" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString())].Direction = ParameterDirection.Output;
+                                        command.Parameters.Add("@Subject" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString()), SqlDbType.NVarChar, -1);
+                                        command.Parameters["@Subject" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString())].Direction = ParameterDirection.Output;
+                                        command.Parameters.Add("@Message" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString()), SqlDbType.NVarChar, -1);
+                                        command.Parameters["@Message" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString())].Direction = ParameterDirection.Output;
 
                                         if (control.ReadOnly)
                                         {
-                                            command.Parameters.Add("@ReplyTo" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString()), SqlDbType.NVarChar, -1);
-                                            command.Parameters["@ReplyTo" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString())].Direction = ParameterDirection.Output;
+                                            command.Parameters.Add("@ReplyTo" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString()), SqlDbType.NVarChar, -1);
+                                            command.Parameters["@ReplyTo" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString())].Direction = ParameterDirection.Output;
                                         }
 
                                         if (control.Required)
                                         {
-                                            command.Parameters.Add("@Attachments" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString()), SqlDbType.NVarChar, -1);
-                                            command.Parameters["@Attachments" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString())].Direction = ParameterDirection.Output;
+                                            command.Parameters.Add("@Attachments" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString()), SqlDbType.NVarChar, -1);
+                                            command.Parameters["@Attachments" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString())].Direction = ParameterDirection.Output;
                                         }
 
-                                        UploadFileSequence++;
+                                        sendEmailSequence++;
                                         break;
                                     case "RestartWindowsService":
                                     case "DynamicGroupUpdate":
@@ -530,7 +530,7 @@ namespace Drarator.FlexibleFormz
                                         command.Parameters.AddWithValue(control.SpParameter, Request.Url.Scheme + "://" + Request.Url.Authority + Request.ApplicationPath.TrimEnd('/') + "/");
                                         break;
                                     case "RawUrl":
-                                        command.Parameters.AddWithValue(control.SpParameter, Request.RawUrl.ToString());
+                                        command.Parameters.AddWithValue(control.SpParameter, Request.RawUrl);
                                         break;
                                     case "BrowserName":
                                         command.Parameters.AddWithValue(control.SpParameter, Request.Browser.Browser ?? String.Empty);
@@ -554,9 +554,9 @@ namespace Drarator.FlexibleFormz
                                         command.Parameters.AddWithValue(control.SpParameter, Request.UserAgent ?? String.Empty);
                                         break;
                                     case "TextBox":
-                                        BusinessTextBox TextBox = LicScreen.FindDescendants<BusinessTextBox>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(TextBox.Text) : TextBox.Text));
-                                        TextBox.Dispose();
+                                        BusinessTextBox textBox = LicScreen.FindDescendants<BusinessTextBox>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(textBox.Text) : textBox.Text));
+                                        textBox.Dispose();
                                         break;
                                     case "EncryptionTextBox":
                                         BusinessTextBox encText = LicScreen.FindDescendants<BusinessTextBox>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
@@ -564,44 +564,44 @@ namespace Drarator.FlexibleFormz
                                         encText.Dispose();
                                         break;
                                     case "TextBoxPassword":
-                                        BusinessTextBox TextBoxPassword = LicScreen.FindDescendants<BusinessTextBox>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(TextBoxPassword.Text) : TextBoxPassword.Text));
-                                        TextBoxPassword.Dispose();
+                                        BusinessTextBox passwordTextBox = LicScreen.FindDescendants<BusinessTextBox>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(passwordTextBox.Text) : passwordTextBox.Text));
+                                        passwordTextBox.Dispose();
                                         break;
                                     case "MultilineTextBox":
-                                        BusinessTextBox MultilineTextBox = LicScreen.FindDescendants<BusinessTextBox>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(MultilineTextBox.Text) : MultilineTextBox.Text));
-                                        MultilineTextBox.Dispose();
+                                        BusinessTextBox multilineTextBox = LicScreen.FindDescendants<BusinessTextBox>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(multilineTextBox.Text) : multilineTextBox.Text));
+                                        multilineTextBox.Dispose();
                                         break;
                                     case "Date":
-                                        BusinessCalendar2 Date = LicScreen.FindDescendants<BusinessCalendar2>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(Date.Text) : Date.Text));
-                                        Date.Dispose();
+                                        BusinessCalendar2 datePicker = LicScreen.FindDescendants<BusinessCalendar2>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(datePicker.Text) : datePicker.Text));
+                                        datePicker.Dispose();
                                         break;
                                     case "Time":
-                                        BusinessCalendar2 Time = LicScreen.FindDescendants<BusinessCalendar2>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(Time.Text) : Time.Text));
-                                        Time.Dispose();
+                                        BusinessCalendar2 timePicker = LicScreen.FindDescendants<BusinessCalendar2>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(timePicker.Text) : timePicker.Text));
+                                        timePicker.Dispose();
                                         break;
                                     case "NumberBox":
-                                        NumberBox Number = LicScreen.FindDescendants<NumberBox>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(Number.Text) : Number.Text));
-                                        Number.Dispose();
+                                        NumberBox numberBox = LicScreen.FindDescendants<NumberBox>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(numberBox.Text) : numberBox.Text));
+                                        numberBox.Dispose();
                                         break;
                                     case "WysiwigEditor":
-                                        BusinessHtmlEditor ModernEditor = LicScreen.FindDescendants<BusinessHtmlEditor>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(ModernEditor.Content) : ModernEditor.Content));
-                                        ModernEditor.Dispose();
+                                        BusinessHtmlEditor htmlEditor = LicScreen.FindDescendants<BusinessHtmlEditor>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(htmlEditor.Content) : htmlEditor.Content));
+                                        htmlEditor.Dispose();
                                         break;
                                     case "RadioButtonList":
-                                        string[] rbCount = LicScreen.FindDescendants<HiddenField>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N"))).Value.ToString().Split('|');
-                                        List<String> rbYeses = new List<string>();
-                                        for (var iCount = 0; iCount < rbCount.Count(); iCount++)
+                                        string[] radioListEntries = LicScreen.FindDescendants<HiddenField>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N"))).Value.Split('|');
+                                        List<String> selectedValues = new List<string>();
+                                        for (var iCount = 0; iCount < radioListEntries.Count(); iCount++)
                                         {
                                             BusinessRadioButtonList rb = LicScreen.FindDescendants<BusinessRadioButtonList>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N") + "_" + iCount));
-                                            rbYeses.Add(control.EncryptData ? crypto.Encrypt(rb.SelectedValue) : rb.SelectedValue);
+                                            selectedValues.Add(control.EncryptData ? crypto.Encrypt(rb.SelectedValue) : rb.SelectedValue);
                                         }
-                                        command.Parameters.AddWithValue(control.SpParameter, string.Join(",", rbYeses.ToList()));
+                                        command.Parameters.AddWithValue(control.SpParameter, string.Join(",", selectedValues));
                                         break;
                                     case "CheckBoxList":
                                         BusinessCheckBoxList cbl = LicScreen.FindDescendants<BusinessCheckBoxList>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
@@ -644,17 +644,17 @@ namespace Drarator.FlexibleFormz
                                         command.Parameters.AddWithValue(control.SpParameter, HttpContext.Current.Session.SessionID);
                                         break;
                                     case "GetValueofControl":
-                                        Control getId = Page.FindControlRecursiveById(control.ShowHide);
-                                        if (getId is BusinessDropDownList)
-                                            command.Parameters.AddWithValue(control.SpParameter, ((BusinessDropDownList)getId).Value);
-                                        if (getId is RadioButtonList)
-                                            command.Parameters.AddWithValue(control.SpParameter, ((RadioButtonList)getId).SelectedValue);
-                                        if (getId is StyledLabel)
-                                            command.Parameters.AddWithValue(control.SpParameter, ((StyledLabel)getId).Text);
-                                        if (getId is BusinessTextBox)
-                                            command.Parameters.AddWithValue(control.SpParameter, ((BusinessTextBox)getId).Text);
-                                        if (getId is StyledHyperlink)
-                                            command.Parameters.AddWithValue(control.SpParameter, ((StyledHyperlink)getId).NavigateUrl);
+                                        Control targetControl = Page.FindControlRecursiveById(control.ShowHide);
+                                        if (targetControl is BusinessDropDownList)
+                                            command.Parameters.AddWithValue(control.SpParameter, ((BusinessDropDownList)targetControl).Value);
+                                        if (targetControl is RadioButtonList)
+                                            command.Parameters.AddWithValue(control.SpParameter, ((RadioButtonList)targetControl).SelectedValue);
+                                        if (targetControl is StyledLabel)
+                                            command.Parameters.AddWithValue(control.SpParameter, ((StyledLabel)targetControl).Text);
+                                        if (targetControl is BusinessTextBox)
+                                            command.Parameters.AddWithValue(control.SpParameter, ((BusinessTextBox)targetControl).Text);
+                                        if (targetControl is StyledHyperlink)
+                                            command.Parameters.AddWithValue(control.SpParameter, ((StyledHyperlink)targetControl).NavigateUrl);
                                         break;
                                     case "EventTarget":
                                         command.Parameters.AddWithValue(control.SpParameter, Page.GetPostBackControlId());
@@ -736,7 +736,7 @@ namespace Drarator.FlexibleFormz
                                         command.Parameters.AddWithValue(control.SpParameter, control.UrlParameter);
                                         break;
                                     case "AfdAddressControl":
-                                        AfdParamtersSetup(control, ref FilePresent, ref command);
+                                        AfdParamtersSetup(control, ref afdValidationFailed, ref command);
                                         break;
                                     case "ShareFileUploadFile":
                                         command.Parameters.Add("@SfFolderId", SqlDbType.NVarChar, -1);
@@ -791,19 +791,19 @@ namespace Drarator.FlexibleFormz
                                         command.Parameters["@RoleKey"].Direction = ParameterDirection.Output;
                                         break;
                                     case "CartDeliveryAddressId":
-                                        CartManager costCartAddressId = new CartManager(new EntityManager(), Asi.Security.Utility.SecurityHelper.GetSelectedImisId());
-                                        command.Parameters.AddWithValue(control.SpParameter, costCartAddressId.Cart?.ComboOrder?.Order?.Delivery?[0].AddressId);
+                                        CartManager deliveryAddressCartManager = new CartManager(new EntityManager(), Asi.Security.Utility.SecurityHelper.GetSelectedImisId());
+                                        command.Parameters.AddWithValue(control.SpParameter, deliveryAddressCartManager.Cart?.ComboOrder?.Order?.Delivery?[0].AddressId);
                                         break;
                                     case "CartId":
-                                        CartManager getCartId = new CartManager(new EntityManager(), Asi.Security.Utility.SecurityHelper.GetSelectedImisId());
-                                        command.Parameters.AddWithValue(control.SpParameter, getCartId.Cart.CartId);
+                                        CartManager cartIdCartManager = new CartManager(new EntityManager(), Asi.Security.Utility.SecurityHelper.GetSelectedImisId());
+                                        command.Parameters.AddWithValue(control.SpParameter, cartIdCartManager.Cart.CartId);
                                         break;
                                     case "CartValidation":
-                                        CartManager validateCart = new CartManager(new EntityManager(), Asi.Security.Utility.SecurityHelper.GetSelectedImisId());
+                                        CartManager validationCartManager = new CartManager(new EntityManager(), Asi.Security.Utility.SecurityHelper.GetSelectedImisId());
                                         string cartValidationXml = "<CartValidation></CartValidation>";
-                                        if (validateCart != null)
+                                        if (validationCartManager != null)
                                         {
-                                            ValidateResultsData<CartData> validateResults = validateCart.ValidateCart();
+                                            ValidateResultsData<CartData> validateResults = validationCartManager.ValidateCart();
                                             cartValidationXml = "<CartValidation>";
                                             cartValidationXml += string.Format("<HasErrors>{0}</HasErrors>", validateResults.ValidationResults.HasErrors);
                                             cartValidationXml += string.Format("<HasWarnings>{0}</HasWarnings>", validateResults.ValidationResults.HasWarnings);
@@ -818,10 +818,9 @@ namespace Drarator.FlexibleFormz
                                         command.Parameters.AddWithValue(control.SpParameter, cartValidationXml);
                                         break;
                                     case "CartListing":
-                                        CartManager cartCartListing = new CartManager(new EntityManager(), Asi.Security.Utility.SecurityHelper.GetSelectedImisId());
-                                        DataTable cartListingDt = new DataTable();
-                                        cartListingDt.TableName = "CartListing";
-                                        DataTable cartDataTable = cartListingDt; 
+                                        CartManager listingCartManager = new CartManager(new EntityManager(), Asi.Security.Utility.SecurityHelper.GetSelectedImisId());
+                                        DataTable cartDataTable = new DataTable();
+                                        cartDataTable.TableName = "CartListing";
                                         cartDataTable.Columns.Add("Type");
                                         cartDataTable.Columns.Add("InvoiceNumber");
                                         cartDataTable.Columns.Add("Code");
@@ -832,7 +831,7 @@ namespace Drarator.FlexibleFormz
                                         if (control.ReadOnly)
                                         {
                                             CartListing cl = new CartListing();
-                                            List<CartListing> clList = cl.GetCartListings(cartCartListing.Cart.ComboOrder.Order.Lines);
+                                            List<CartListing> clList = cl.GetCartListings(listingCartManager.Cart.ComboOrder.Order.Lines);
 
                                             foreach (CartListing cartListing in clList)
                                             {
@@ -848,29 +847,28 @@ namespace Drarator.FlexibleFormz
                                         }
                                         else
                                         {
-                                            foreach (OrderLineData orderLIne in cartCartListing.Cart.ComboOrder.Order.Lines)
+                                            foreach (OrderLineData orderLine in listingCartManager.Cart.ComboOrder.Order.Lines)
                                             {
                                                 DataRow dr = cartDataTable.NewRow();
                                                 bool processed = false;
-                                                if (orderLIne is EventOrderLineData)
+                                                if (orderLine is EventOrderLineData)
                                                 {
-                                                    var orderLineEvent = orderLIne as EventOrderLineData;
                                                     dr["Type"] = "Event";
-                                                    dr["Code"] = (orderLIne as EventOrderLineData).Event.EventId;
+                                                    dr["Code"] = (orderLine as EventOrderLineData).Event.EventId;
                                                 }
                                                 else
                                                 {
-                                                    dr["Code"] = orderLIne.Item.ItemCode;
+                                                    dr["Code"] = orderLine.Item.ItemCode;
                                                     dr["Type"] = "Order";
                                                 }
-                                                dr["Amount"] = orderLIne.UnitPrice.Value.Amount;
-                                                dr["Currency"] = orderLIne.UnitPrice.Value.Currency;
+                                                dr["Amount"] = orderLine.UnitPrice.Value.Amount;
+                                                dr["Currency"] = orderLine.UnitPrice.Value.Currency;
                                                 if (!processed)
                                                     cartDataTable.Rows.Add(dr);
                                             }
                                         }
 
-                                        foreach (InvoiceSummaryData invoice in cartCartListing.Cart.ComboOrder.Invoices)
+                                        foreach (InvoiceSummaryData invoice in listingCartManager.Cart.ComboOrder.Invoices)
                                         {
                                             DataRow dr = cartDataTable.NewRow();
                                             dr["Type"] = "Invoice";
@@ -881,13 +879,13 @@ namespace Drarator.FlexibleFormz
                                             cartDataTable.Rows.Add(dr);
                                         }
 
-                                        if (cartCartListing.Cart.ComboOrder.Order?.Pricing?.Promotions?.Any() == true)
+                                        if (listingCartManager.Cart.ComboOrder.Order?.Pricing?.Promotions?.Any() == true)
                                         {
                                             DataRow dr = cartDataTable.NewRow();
                                             dr["Type"] = "Discount";
-                                            dr["Code"] = cartCartListing.Cart.ComboOrder.Order.Pricing.Promotions.FirstOrDefault().PromotionCode;
-                                            dr["Amount"] = cartCartListing.Cart.ComboOrder.Order.OrderDiscount.Value.Amount;
-                                            dr["Currency"] = cartCartListing.Cart.ComboOrder.Order.OrderDiscount.Value.Currency;
+                                            dr["Code"] = listingCartManager.Cart.ComboOrder.Order.Pricing.Promotions.FirstOrDefault().PromotionCode;
+                                            dr["Amount"] = listingCartManager.Cart.ComboOrder.Order.OrderDiscount.Value.Amount;
+                                            dr["Currency"] = listingCartManager.Cart.ComboOrder.Order.OrderDiscount.Value.Currency;
                                             cartDataTable.Rows.Add(dr);
                                         }
 
@@ -898,29 +896,29 @@ namespace Drarator.FlexibleFormz
                                         }
                                         break;
                                     case "CartCount":
-                                        CartManager cartCartCount = new CartManager(new EntityManager(), Asi.Security.Utility.SecurityHelper.GetSelectedImisId());
-                                        command.Parameters.AddWithValue(control.SpParameter, cartCartCount.Cart.ComboOrder.Order.Lines.Count);
+                                        CartManager countCartManager = new CartManager(new EntityManager(), Asi.Security.Utility.SecurityHelper.GetSelectedImisId());
+                                        command.Parameters.AddWithValue(control.SpParameter, countCartManager.Cart.ComboOrder.Order.Lines.Count);
                                         break;
                                     case "CartCurrency":
-                                        CartManager getCarTCurrency = new CartManager(new EntityManager(), Asi.Security.Utility.SecurityHelper.GetSelectedImisId());
-                                        command.Parameters.AddWithValue(control.SpParameter, getCarTCurrency.ItemCount > 0 ? getCarTCurrency.Cart.ComboOrder.Order.OrderTotal.Value.Currency.CurrencyCode : string.Empty);
+                                        CartManager currencyCartManager = new CartManager(new EntityManager(), Asi.Security.Utility.SecurityHelper.GetSelectedImisId());
+                                        command.Parameters.AddWithValue(control.SpParameter, currencyCartManager.ItemCount > 0 ? currencyCartManager.Cart.ComboOrder.Order.OrderTotal.Value.Currency.CurrencyCode : string.Empty);
                                         break;
                                     case "CartOrderTotal":
-                                        CartManager getTotalCart = new CartManager(new EntityManager(), Asi.Security.Utility.SecurityHelper.GetSelectedImisId());
-                                        command.Parameters.AddWithValue(control.SpParameter, getTotalCart.ItemCount > 0 ? getTotalCart.Cart.ComboOrder.Order.OrderTotal.Value.Amount : Decimal.Zero);
+                                        CartManager orderTotalCartManager = new CartManager(new EntityManager(), Asi.Security.Utility.SecurityHelper.GetSelectedImisId());
+                                        command.Parameters.AddWithValue(control.SpParameter, orderTotalCartManager.ItemCount > 0 ? orderTotalCartManager.Cart.ComboOrder.Order.OrderTotal.Value.Amount : Decimal.Zero);
                                         break;
                                     case "CartTotal":
-                                        CartManager getTotalCartTotal = new CartManager(new EntityManager(), Asi.Security.Utility.SecurityHelper.GetSelectedImisId());
-                                        decimal? totalValue = getTotalCartTotal.Cart?.ComboOrder?.Order?.OrderTotal.Value.Amount;
+                                        CartManager cartTotalCartManager = new CartManager(new EntityManager(), Asi.Security.Utility.SecurityHelper.GetSelectedImisId());
+                                        decimal? totalValue = cartTotalCartManager.Cart?.ComboOrder?.Order?.OrderTotal.Value.Amount;
                                         if (!totalValue.HasValue)
                                             totalValue = 0.0m;
-                                        if (getTotalCartTotal != null && getTotalCartTotal.Cart != null && getTotalCartTotal.Cart.ComboOrder != null && getTotalCartTotal.Cart.ComboOrder.Invoices != null)
-                                            getTotalCartTotal.Cart.ComboOrder.Invoices.ToList().ForEach(p => { if (!((p.CanBePaidByPaymentMethodCode && p.AllowPartialPayments) || p.AllowFullPayment)) totalValue -= p.Balance.Amount; });
+                                        if (cartTotalCartManager != null && cartTotalCartManager.Cart != null && cartTotalCartManager.Cart.ComboOrder != null && cartTotalCartManager.Cart.ComboOrder.Invoices != null)
+                                            cartTotalCartManager.Cart.ComboOrder.Invoices.ToList().ForEach(p => { if (!((p.CanBePaidByPaymentMethodCode && p.AllowPartialPayments) || p.AllowFullPayment)) totalValue -= p.Balance.Amount; });
                                         command.Parameters.AddWithValue(control.SpParameter, totalValue);
                                         break;
                                     case "CartGetDiscountValue":
-                                        CartManager getCartDiscountValue = new CartManager(new EntityManager(), Asi.Security.Utility.SecurityHelper.GetSelectedImisId());
-                                        command.Parameters.AddWithValue(control.SpParameter, (getCartDiscountValue == null || getCartDiscountValue.Cart == null || getCartDiscountValue.Cart.ComboOrder == null || getCartDiscountValue.Cart.ComboOrder.Order == null || !getCartDiscountValue.Cart.ComboOrder.Order.OrderDiscount.HasValue ? 0.00m : getCartDiscountValue.Cart.ComboOrder.Order.OrderDiscount.Value.Amount));
+                                        CartManager discountCartManager = new CartManager(new EntityManager(), Asi.Security.Utility.SecurityHelper.GetSelectedImisId());
+                                        command.Parameters.AddWithValue(control.SpParameter, (discountCartManager == null || discountCartManager.Cart == null || discountCartManager.Cart.ComboOrder == null || discountCartManager.Cart.ComboOrder.Order == null || !discountCartManager.Cart.ComboOrder.Order.OrderDiscount.HasValue ? 0.00m : discountCartManager.Cart.ComboOrder.Order.OrderDiscount.Value.Amount));
                                         break;
                                     case "CartGetOrderId":
                                         var orderConfirmation = Session["Asi.Web.iParts.Commerce.OrderConfirmationDisplay.ComboOrder"]?.ToString();
@@ -958,21 +956,21 @@ namespace Drarator.FlexibleFormz
 
                         foreach (SqlParameter param in command.Parameters)
                         {
-                            ParameterList += String.Format("Parameter: {0} Value: {1} DataType: {2} Direction: {3}<br>", HttpUtility.HtmlEncode(param.ParameterName), (param.ParameterName.IndexOf("Password", StringComparison.OrdinalIgnoreCase) >= 0 ? "*****" : HttpUtility.HtmlEncode(param.Value)), param.DbType.ToString(), param.Direction);
+                            parameterList += String.Format("Parameter: {0} Value: {1} DataType: {2} Direction: {3}<br>", HttpUtility.HtmlEncode(param.ParameterName), (param.ParameterName.IndexOf("Password", StringComparison.OrdinalIgnoreCase) >= 0 ? "*****" : HttpUtility.HtmlEncode(param.Value)), param.DbType.ToString(), param.Direction);
                         }
 
-                        if (FilePresent)
+                        if (afdValidationFailed)
                             return false;
 
-                        Connection.Open();
+                        connection.Open();
                         command.ExecuteNonQuery();
 
-                        UploadFileSequence = 0;
-                        using (var enumer = ListControlCollectionDeSerialized.AsEnumerable().GetEnumerator())
+                        sendEmailSequence = 0;
+                        using (var controlEnumerator = ListControlCollectionDeSerialized.AsEnumerable().GetEnumerator())
                         {
-                            while (enumer.MoveNext())
+                            while (controlEnumerator.MoveNext())
                             {
-                                var control = enumer.Current;
+                                var control = controlEnumerator.Current;
                                 switch (control.Type)
                                 {
                                     case "BoltGetStatusOfPersonalTrainingItems":
@@ -1070,29 +1068,29 @@ namespace Drarator.FlexibleFormz
                                             _errorOutputs.Add(cs.ErrorMessage);
                                         break;
                                     case "CookieSet":
-                                        System.Web.HttpCookie WebToolzCookie = new System.Web.HttpCookie(control.Label);
-                                        WebToolzCookie.HttpOnly = control.Required;
+                                        System.Web.HttpCookie webToolzCookie = new System.Web.HttpCookie(control.Label);
+                                        webToolzCookie.HttpOnly = control.Required;
                                         string[] cookieSettings = command.Parameters[control.SpParameter].Value.ToString().Split('|');
                                         if (cookieSettings.Length > 1)
                                         {
                                             DateTime expireDate;
                                             if (DateTime.TryParse(cookieSettings[1], out expireDate))
-                                                WebToolzCookie.Expires = expireDate;
+                                                webToolzCookie.Expires = expireDate;
                                         }
 
-                                        var postbackCols = cookieSettings[0].Split(',');
-                                        for (int iPostbackColIdx = 0; iPostbackColIdx < postbackCols.Length; iPostbackColIdx++)
+                                        var cookieEntries = cookieSettings[0].Split(',');
+                                        for (int entryIndex = 0; entryIndex < cookieEntries.Length; entryIndex++)
                                         {
-                                            var postbackCol = postbackCols[iPostbackColIdx];
+                                            var cookieEntry = cookieEntries[entryIndex];
 
-                                            if(postbackCol.Length > 1)
+                                            if(cookieEntry.Length > 1)
                                             {
-                                                var kv = postbackCol.Split(';');
-                                                WebToolzCookie.Values.Add(kv[0], kv[1]);
+                                                var keyValue = cookieEntry.Split(';');
+                                                webToolzCookie.Values.Add(keyValue[0], keyValue[1]);
                                             }
                                         }
 
-                                        Response.Cookies.Add(WebToolzCookie);
+                                        Response.Cookies.Add(webToolzCookie);
                                         break;
                                     case "EventRegistration":
                                         RegisterForAnEvent(control, command.Parameters[control.SpParameter].Value.ToString());
@@ -1360,7 +1358,7 @@ namespace Drarator.FlexibleFormz
                                         }
                                         using (Asi.Data.DataServer dataServer = new Asi.Data.DataServer())
                                         {
-                                            foreach (XElement pageXml in (IEnumerable)doc.Descendants("ContentPage"))
+                                            foreach (XElement pageXml in doc.Descendants("ContentPage"))
                                             {
                                                 string publishName = pageXml.Descendants("publishname").FirstOrDefault().Value;
                                                 string publishurl = pageXml.Descendants("template").FirstOrDefault().Value;
@@ -1378,19 +1376,19 @@ namespace Drarator.FlexibleFormz
                                                     break;
                                                 }
                                                 Asi.Business.Common.Document publishDocCopy = publishDoc.GetCopy();
-                                                Asi.Business.ContentManagement.Content siteContent2 = Asi.Business.ContentManagement.Content.GetFromDocument(publishDocCopy);
+                                                Asi.Business.ContentManagement.Content siteContent = Asi.Business.ContentManagement.Content.GetFromDocument(publishDocCopy);
                                                 publishDocCopy.Name = publishName;
-                                                siteContent2.Title = pageXml.Descendants("title").FirstOrDefault().Value;
-                                                ContentItemCollection items = siteContent2.Items;
+                                                siteContent.Title = pageXml.Descendants("title").FirstOrDefault().Value;
+                                                ContentItemCollection items = siteContent.Items;
                                                 foreach (ContentHtml ci in items)
                                                 {
-                                                    string ciElement = pageXml.Descendants("contentitem").Where(p => p.Attribute("containername").Value.ToString() == ci.ContainerName)?.FirstOrDefault()?.Attribute("content")?.Value;
+                                                    string ciElement = pageXml.Descendants("contentitem").Where(p => p.Attribute("containername").Value == ci.ContainerName)?.FirstOrDefault()?.Attribute("content")?.Value;
                                                     ci.Body = ciElement ?? String.Empty;
                                                     ci.Execute();
                                                     ci.Save();
                                                 }
-                                                siteContent2.Items = items;
-                                                siteContent2.UpdateDocument();
+                                                siteContent.Items = items;
+                                                siteContent.UpdateDocument();
                                                 publishDocCopy.IsSystem = false;
                                                 publishDocCopy.DocumentCode = string.Empty;
                                                 publishDocCopy.Commit(true);
@@ -1417,28 +1415,27 @@ namespace Drarator.FlexibleFormz
                                         }
                                         break;
                                     case "PostBatch":
-                                        CContactUser apiUser2 = CContactUser.LoginByWebLogin("Manager");
-                                        CBatch[] batches = CBatch.GetBatches(apiUser2, BatchPostingStatus.Open);
-                                        CBatch[] array = batches;
-                                        for (int i = 0; i < array.Length; i++)
+                                        CContactUser managerUser = CContactUser.LoginByWebLogin("Manager");
+                                        CBatch[] batches = CBatch.GetBatches(managerUser, BatchPostingStatus.Open);
+                                        for (int i = 0; i < batches.Length; i++)
                                         {
-                                            CBatch apiUser = array[i];
-                                            if (apiUser.BatchNumber.Equals(command.Parameters[control.SpParameter].Value.ToString()))
+                                            CBatch batch = batches[i];
+                                            if (batch.BatchNumber.Equals(command.Parameters[control.SpParameter].Value.ToString()))
                                             {
-                                                apiUser.PostingStatus = BatchPostingStatus.Closed;
-                                                apiUser.Save();
+                                                batch.PostingStatus = BatchPostingStatus.Closed;
+                                                batch.Save();
                                             }
                                         }
                                         break;
                                     case "EmptyCart":
-                                        string cMgrEmpty = command.Parameters[control.SpParameter].Value.ToString();
+                                        string cartOwnerId = command.Parameters[control.SpParameter].Value.ToString();
 
-                                        if (String.IsNullOrEmpty(cMgrEmpty))
+                                        if (String.IsNullOrEmpty(cartOwnerId))
                                         {
                                             continue;
                                         }
 
-                                        CartManager cmc = new CartManager(new EntityManager(), cMgrEmpty);
+                                        CartManager cmc = new CartManager(new EntityManager(), cartOwnerId);
                                         if (cmc != null && !cmc.CartIsEmpty)
                                             cmc.DeleteCart();
                                         break;
@@ -1458,13 +1455,13 @@ namespace Drarator.FlexibleFormz
                                         CanvasGetSubmissionsByCourseSisIdAndQuizzes(command.Parameters[control.SpParameter].Value.ToString());
                                         break;
                                     case "AdobeConnectAddUsers":
-                                        string addUsersAdobeConnectToUsers = command.Parameters["@UsersAsXml"].Value.ToString();
+                                        string addUsersAdobeConnectUsersXml = command.Parameters["@UsersAsXml"].Value.ToString();
                                         string addUsersAdobeConnectUrl = command.Parameters["@AdobeConnectUrl"].Value.ToString();
                                         string addUsersAdobeConnectUser = command.Parameters["@AdobeConnectUser"].Value.ToString();
                                         string addUsersAdobeConnectPassword = command.Parameters["@AdobeConnectPassword"].Value.ToString();
 
-                                        StyledLabel addUsersAdobeConnectLogicaltryoutput = LicScreen.FindDescendants<StyledLabel>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        addUsersAdobeConnectLogicaltryoutput.Text = "<table class=\"Zen\"><tr><th>iMIS ID</th><th>User Id in Adobe Connect</th><th>Status</th></tr>";
+                                        StyledLabel addUsersAdobeConnectOutput = LicScreen.FindDescendants<StyledLabel>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        addUsersAdobeConnectOutput.Text = "<table class=\"Zen\"><tr><th>iMIS ID</th><th>User Id in Adobe Connect</th><th>Status</th></tr>";
 
                                         System.Net.CookieContainer adobeConnectAddUsersHttpCookies = new System.Net.CookieContainer();
 
@@ -1473,18 +1470,18 @@ namespace Drarator.FlexibleFormz
                                         adobeConnectAddUsersClient.CookieContainer = adobeConnectAddUsersHttpCookies;
                                         var adobeConnectAddUsersRequest = new RestRequest(Method.GET);
                                         adobeConnectAddUsersRequest.AddHeader("cache-control", "no-cache");
-                                        IRestResponse adobeConnectLoginResponse = adobeConnectAddUsersClient.Execute(adobeConnectAddUsersRequest);
+                                        IRestResponse adobeConnectResponse = adobeConnectAddUsersClient.Execute(adobeConnectAddUsersRequest);
 
-                                        if (!string.IsNullOrEmpty(addUsersAdobeConnectToUsers))
+                                        if (!string.IsNullOrEmpty(addUsersAdobeConnectUsersXml))
                                         {
                                             XDocument adobeConnectUsers = new XDocument();
                                             try
                                             {
-                                                adobeConnectUsers = XDocument.Parse(addUsersAdobeConnectToUsers);
+                                                adobeConnectUsers = XDocument.Parse(addUsersAdobeConnectUsersXml);
                                             }
                                             catch (Exception adobeUsersError)
                                             {
-                                                addUsersAdobeConnectLogicaltryoutput.Text += "<tr><td>Error (Users XML)</td><td>" + HttpUtility.HtmlEncode(addUsersAdobeConnectToUsers.ToString()) + "</td><td>" + HttpUtility.HtmlEncode(adobeUsersError.Message) + "</td></tr>";
+                                                addUsersAdobeConnectOutput.Text += "<tr><td>Error (Users XML)</td><td>" + HttpUtility.HtmlEncode(addUsersAdobeConnectUsersXml) + "</td><td>" + HttpUtility.HtmlEncode(adobeUsersError.Message) + "</td></tr>";
                                             }
                                             
                                             foreach (XElement adobeUser in adobeConnectUsers.Descendants("User"))
@@ -1494,58 +1491,58 @@ namespace Drarator.FlexibleFormz
                                                 adobeConnectAddUsersClient.CookieContainer = adobeConnectAddUsersHttpCookies;
                                                 adobeConnectAddUsersRequest = new RestRequest(Method.GET);
                                                 adobeConnectAddUsersRequest.AddHeader("cache-control", "no-cache");
-                                                adobeConnectLoginResponse = adobeConnectAddUsersClient.Execute(adobeConnectAddUsersRequest);
+                                                adobeConnectResponse = adobeConnectAddUsersClient.Execute(adobeConnectAddUsersRequest);
                                                 string adobeConnectUserId = string.Empty;
 
-                                                XDocument adobeConnecAddUseryResponse = new XDocument();
+                                                XDocument addUserResponseXml = new XDocument();
                                                 try
                                                 {
-                                                    adobeConnecAddUseryResponse = XDocument.Parse(adobeConnectLoginResponse.Content);
-                                                    string status = adobeConnecAddUseryResponse.Descendants("status").FirstOrDefault().Attribute("code").Value;
+                                                    addUserResponseXml = XDocument.Parse(adobeConnectResponse.Content);
+                                                    string status = addUserResponseXml.Descendants("status").FirstOrDefault().Attribute("code").Value;
 
                                                     if (status.Equals("ok"))
                                                     {
-                                                        adobeConnectUserId = adobeConnecAddUseryResponse.Descendants("principal").FirstOrDefault().Attribute("principal-id").Value;
+                                                        adobeConnectUserId = addUserResponseXml.Descendants("principal").FirstOrDefault().Attribute("principal-id").Value;
                                                         //can execute the following even if it exists to updated new data
                                                         SqlCommand adobeUserCommand = new SqlCommand();
-                                                        adobeUserCommand.Connection = Connection;
+                                                        adobeUserCommand.Connection = connection;
                                                         adobeUserCommand.CommandText = @"INSERT INTO Adobe_Connect_Users ( ID, UserName, Email, UserId, Password ) VALUES ( @ID, @UserName, @Email, @UserID, @Password )";
                                                         adobeUserCommand.CommandType = CommandType.Text;
 
-                                                        using (SqlCommand adobeConnectLogicalTry = adobeUserCommand)
+                                                        using (SqlCommand userInsert = adobeUserCommand)
                                                         {
-                                                            adobeConnectLogicalTry.Parameters.AddWithValue("@ID", adobeUser.Element("ID").Value);
-                                                            adobeConnectLogicalTry.Parameters.AddWithValue("@UserName", adobeUser.Element("Login").Value);
-                                                            adobeConnectLogicalTry.Parameters.AddWithValue("@UserID", adobeConnectUserId);
-                                                            adobeConnectLogicalTry.Parameters.AddWithValue("@Email", adobeUser.Element("Email").Value);
-                                                            adobeConnectLogicalTry.Parameters.AddWithValue("@Password", adobeUser.Element("Password").Value);
-                                                            adobeConnectLogicalTry.ExecuteNonQuery();
+                                                            userInsert.Parameters.AddWithValue("@ID", adobeUser.Element("ID").Value);
+                                                            userInsert.Parameters.AddWithValue("@UserName", adobeUser.Element("Login").Value);
+                                                            userInsert.Parameters.AddWithValue("@UserID", adobeConnectUserId);
+                                                            userInsert.Parameters.AddWithValue("@Email", adobeUser.Element("Email").Value);
+                                                            userInsert.Parameters.AddWithValue("@Password", adobeUser.Element("Password").Value);
+                                                            userInsert.ExecuteNonQuery();
                                                         }
                                                     }
 
-                                                    addUsersAdobeConnectLogicaltryoutput.Text += "<tr><td>" + HttpUtility.HtmlEncode(adobeUser.Element("ID").Value) + "</td><td>" + HttpUtility.HtmlEncode(adobeConnectUserId) + "</td><td>" + HttpUtility.HtmlEncode(status) + "</td></tr>";
+                                                    addUsersAdobeConnectOutput.Text += "<tr><td>" + HttpUtility.HtmlEncode(adobeUser.Element("ID").Value) + "</td><td>" + HttpUtility.HtmlEncode(adobeConnectUserId) + "</td><td>" + HttpUtility.HtmlEncode(status) + "</td></tr>";
                                                 }
                                                 catch (Exception adobeUserCreateError)
                                                 {
-                                                    addUsersAdobeConnectLogicaltryoutput.Text += "<tr><td>" + HttpUtility.HtmlEncode(adobeUser.Element("ID").Value) + "</td><td>" + HttpUtility.HtmlEncode(adobeConnectUserId) + "</td><td>undefined</td></tr>";
-                                                    addUsersAdobeConnectLogicaltryoutput.Text += string.Format("<tr><td>Error (Adobe Response)</td><td>{0}</td><td>{1}</td></tr>", adobeConnectLoginResponse.StatusCode, HttpUtility.HtmlEncode(adobeUserCreateError.Message));
+                                                    addUsersAdobeConnectOutput.Text += "<tr><td>" + HttpUtility.HtmlEncode(adobeUser.Element("ID").Value) + "</td><td>" + HttpUtility.HtmlEncode(adobeConnectUserId) + "</td><td>undefined</td></tr>";
+                                                    addUsersAdobeConnectOutput.Text += string.Format("<tr><td>Error (Adobe Response)</td><td>{0}</td><td>{1}</td></tr>", adobeConnectResponse.StatusCode, HttpUtility.HtmlEncode(adobeUserCreateError.Message));
                                                 }
                                             }
 
-                                            addUsersAdobeConnectLogicaltryoutput.Text += "</table>";
+                                            addUsersAdobeConnectOutput.Text += "</table>";
                                         }
                                         else
-                                            addUsersAdobeConnectLogicaltryoutput.Text = "No users to create selected.";
+                                            addUsersAdobeConnectOutput.Text = "No users to create selected.";
                                         break;
                                     case "AdobeConnectAddUsersToSeminar":
-                                        string addUsersSeminerAdobeConnectToUsers = command.Parameters["@UsersAsXml"].Value.ToString();
+                                        string addUsersSeminarAdobeConnectUsersXml = command.Parameters["@UsersAsXml"].Value.ToString();
                                         string addUsersSeminarAdobeConnectUrl = command.Parameters["@AdobeConnectUrl"].Value.ToString();
                                         string addUsersSeminarAdobeConnectUser = command.Parameters["@AdobeConnectUser"].Value.ToString();
                                         string addUsersSeminarAdobeConnectPassword = command.Parameters["@AdobeConnectPassword"].Value.ToString();
                                         string addUsersSeminarEventCode = command.Parameters["@EventCode"].Value.ToString();
 
-                                        StyledLabel addUsersSeminarAdobeConnectLogicaltryoutput = LicScreen.FindDescendants<StyledLabel>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        addUsersSeminarAdobeConnectLogicaltryoutput.Text = "<table class=\"Zen\"><tr><th>iMIS ID</th><th>Webinar</th><th>Status</th></tr>";
+                                        StyledLabel addUsersSeminarAdobeConnectOutput = LicScreen.FindDescendants<StyledLabel>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        addUsersSeminarAdobeConnectOutput.Text = "<table class=\"Zen\"><tr><th>iMIS ID</th><th>Webinar</th><th>Status</th></tr>";
 
                                         System.Net.CookieContainer adobeConnectAddUsersSeminarHttpCookies = new System.Net.CookieContainer();
 
@@ -1563,16 +1560,16 @@ namespace Drarator.FlexibleFormz
                                         request.AddHeader("cache-control", "no-cache");
                                         IRestResponse adobeConnectAddUsersSeminarGetCourseResponse = client.Execute(request);
 
-                                        XDocument adobeConnectAddUsersSeminarLoginResponseXml = XDocument.Parse(adobeConnectAddUsersSeminarGetCourseResponse.Content);
-                                        string adobeConnectSeminarLoginStatus = adobeConnectAddUsersSeminarLoginResponseXml.Descendants("status").FirstOrDefault().Attribute("code").Value;
+                                        XDocument webinarLookupResponseXml = XDocument.Parse(adobeConnectAddUsersSeminarGetCourseResponse.Content);
+                                        string webinarLookupStatus = webinarLookupResponseXml.Descendants("status").FirstOrDefault().Attribute("code").Value;
 
-                                        if (adobeConnectSeminarLoginStatus.Equals("ok"))
+                                        if (webinarLookupStatus.Equals("ok"))
                                         {
-                                            string webinarSco = adobeConnectAddUsersSeminarLoginResponseXml.Descendants("sco").FirstOrDefault().Attribute("sco-id").Value;
+                                            string webinarSco = webinarLookupResponseXml.Descendants("sco").FirstOrDefault().Attribute("sco-id").Value;
 
-                                            if (!string.IsNullOrEmpty(addUsersSeminerAdobeConnectToUsers))
+                                            if (!string.IsNullOrEmpty(addUsersSeminarAdobeConnectUsersXml))
                                             {
-                                                XDocument adobeConnectUsers = XDocument.Parse(addUsersSeminerAdobeConnectToUsers);
+                                                XDocument adobeConnectUsers = XDocument.Parse(addUsersSeminarAdobeConnectUsersXml);
 
                                                 foreach (XElement adobeUser in adobeConnectUsers.Descendants("User"))
                                                 {
@@ -1584,8 +1581,8 @@ namespace Drarator.FlexibleFormz
                                                     IRestResponse permissionResponse = client.Execute(request);
                                                     string adobeConnectUserId = string.Empty;
 
-                                                    XDocument adobeConnecAddUseryResponse = XDocument.Parse(permissionResponse.Content);
-                                                    string status = adobeConnecAddUseryResponse.Descendants("status").FirstOrDefault().Attribute("code").Value;
+                                                    XDocument permissionResponseXml = XDocument.Parse(permissionResponse.Content);
+                                                    string status = permissionResponseXml.Descendants("status").FirstOrDefault().Attribute("code").Value;
 
                                                     if (status.Equals("ok"))
                                                     {
@@ -1593,51 +1590,51 @@ namespace Drarator.FlexibleFormz
                                                         int webinarRegistration = 0;
 
                                                         SqlCommand counterCommand = new SqlCommand();
-                                                        counterCommand.Connection = Connection;
+                                                        counterCommand.Connection = connection;
                                                         counterCommand.CommandType = CommandType.StoredProcedure;
                                                         counterCommand.CommandText = @"sp_asi_GetCounter2";
 
-                                                        using (SqlCommand getResponseSequenceNumber = counterCommand)
+                                                        using (SqlCommand counterQuery = counterCommand)
                                                         {
-                                                            getResponseSequenceNumber.Parameters.AddWithValue("@CounterName", "Adobe_Connect_Registration");
-                                                            getResponseSequenceNumber.Parameters.Add("@CounterValue", SqlDbType.Int);
-                                                            getResponseSequenceNumber.Parameters["@CounterValue"].Direction = ParameterDirection.Output;
-                                                            getResponseSequenceNumber.ExecuteNonQuery();
+                                                            counterQuery.Parameters.AddWithValue("@CounterName", "Adobe_Connect_Registration");
+                                                            counterQuery.Parameters.Add("@CounterValue", SqlDbType.Int);
+                                                            counterQuery.Parameters["@CounterValue"].Direction = ParameterDirection.Output;
+                                                            counterQuery.ExecuteNonQuery();
 
-                                                            webinarRegistration = int.Parse(getResponseSequenceNumber.Parameters["@CounterValue"].Value.ToString());
+                                                            webinarRegistration = int.Parse(counterQuery.Parameters["@CounterValue"].Value.ToString());
                                                         }
 
                                                         //can execute the following even if it exists to updated new data
                                                         SqlCommand registrationCommand = new SqlCommand();
-                                                        registrationCommand.Connection = Connection;
+                                                        registrationCommand.Connection = connection;
                                                         registrationCommand.CommandText = @"INSERT INTO Adobe_Connect_Registration ( ID, SEQN, Webinar ) VALUES ( @ID, @SEQN, @Webinar )";
                                                         registrationCommand.CommandType = CommandType.Text;
 
-                                                        using (SqlCommand adobeConnectRegistrationTry = registrationCommand)
+                                                        using (SqlCommand registrationInsert = registrationCommand)
                                                         {
-                                                            adobeConnectRegistrationTry.Parameters.AddWithValue("@ID", adobeUser.Element("ID").Value);
-                                                            adobeConnectRegistrationTry.Parameters.AddWithValue("@SEQN", webinarRegistration);
-                                                            adobeConnectRegistrationTry.Parameters.AddWithValue("@Webinar", addUsersSeminarEventCode);
-                                                            adobeConnectRegistrationTry.ExecuteNonQuery();
+                                                            registrationInsert.Parameters.AddWithValue("@ID", adobeUser.Element("ID").Value);
+                                                            registrationInsert.Parameters.AddWithValue("@SEQN", webinarRegistration);
+                                                            registrationInsert.Parameters.AddWithValue("@Webinar", addUsersSeminarEventCode);
+                                                            registrationInsert.ExecuteNonQuery();
                                                         }
                                                     }
 
-                                                    addUsersSeminarAdobeConnectLogicaltryoutput.Text += "<tr><td>" + HttpUtility.HtmlEncode(adobeUser.Element("ID").Value) + "</td><td>" + HttpUtility.HtmlEncode(addUsersSeminarEventCode) + "</td><td>" + HttpUtility.HtmlEncode(status) + "</td></tr>";
+                                                    addUsersSeminarAdobeConnectOutput.Text += "<tr><td>" + HttpUtility.HtmlEncode(adobeUser.Element("ID").Value) + "</td><td>" + HttpUtility.HtmlEncode(addUsersSeminarEventCode) + "</td><td>" + HttpUtility.HtmlEncode(status) + "</td></tr>";
                                                 }
 
-                                                addUsersSeminarAdobeConnectLogicaltryoutput.Text += "</table>";
+                                                addUsersSeminarAdobeConnectOutput.Text += "</table>";
                                             }
                                             else
-                                                addUsersSeminarAdobeConnectLogicaltryoutput.Text = "No users selected.";
+                                                addUsersSeminarAdobeConnectOutput.Text = "No users selected.";
                                         }
                                         else
-                                            addUsersSeminarAdobeConnectLogicaltryoutput.Text = "Webinar not found.";
+                                            addUsersSeminarAdobeConnectOutput.Text = "Webinar not found.";
                                         break;
                                     case "AutoDownloadFile":
                                         try
                                         {
                                             SqlCommand downloadCommand = new SqlCommand();
-                                            downloadCommand.Connection = Connection;
+                                            downloadCommand.Connection = connection;
                                             downloadCommand.CommandType = CommandType.Text;
                                             using (SqlCommand download = downloadCommand)
                                             {
@@ -1690,9 +1687,9 @@ namespace Drarator.FlexibleFormz
                                         }
                                         break;
                                     case "ReturnMessage":
-                                        CCrypto crypto3 = new CCrypto();
+                                        CCrypto returnMessageCrypto = new CCrypto();
                                         StyledLabel rMessage = LicScreen.FindDescendants<StyledLabel>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        string rValue = (control.DecryptData ? crypto3.Decrypt(command.Parameters[control.SpParameter].Value.ToString()) : command.Parameters[control.SpParameter].Value.ToString());
+                                        string rValue = (control.DecryptData ? returnMessageCrypto.Decrypt(command.Parameters[control.SpParameter].Value.ToString()) : command.Parameters[control.SpParameter].Value.ToString());
                                         rMessage.Text = rValue.Replace("{SagePayStatus}", Session["Beltalia.WebToolz.SagePay.DirectMethod.Status"]?.ToString()).Replace("{SagePayStatusDetail}", Session["Beltalia.WebToolz.SagePay.DirectMethod.StatusDetail"]?.ToString());
                                         break;
                                     case "JsInsert":
@@ -1701,20 +1698,20 @@ namespace Drarator.FlexibleFormz
                                             ScriptManager.RegisterStartupScript(FormToolzUpPanel, Page.GetType(), "JsInsert" + control.ControlId.ToString("N"), jsValue, true);
                                         break;
                                     case "SendEmail":
-                                        bool sendRequired = control.Required;
-                                        bool sendType = control.ReadOnly;
-                                        string toList = command.Parameters["@To" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString())].Value.ToString();
-                                        string senderList = command.Parameters["@Sender" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString())].Value.ToString();
-                                        string replyToList = sendType ? command.Parameters["@ReplyTo" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString())].Value.ToString() : String.Empty;
-                                        string carboncopyList = command.Parameters["@CC" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString())].Value.ToString();
-                                        string blindcarboncopyList = command.Parameters["@BCC" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString())].Value.ToString();
-                                        string attachmentList = sendRequired ? command.Parameters["@Attachments" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString())].Value.ToString() : String.Empty;
-                                        string subject = command.Parameters["@Subject" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString())].Value.ToString();
-                                        string body = command.Parameters["@Message" + (UploadFileSequence == 0 ? String.Empty : UploadFileSequence.ToString())].Value.ToString();
-                                        bool renderPanelField = control.RenderPanelField;
-                                        bool causesPostback = control.CausesPostback;
-                                        SendEmail(toList, senderList, replyToList, carboncopyList, blindcarboncopyList, attachmentList, subject, body, renderPanelField, sendRequired, sendType, causesPostback);
-                                        UploadFileSequence++;
+                                        bool useAttachments = control.Required;
+                                        bool useReplyTo = control.ReadOnly;
+                                        string toList = command.Parameters["@To" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString())].Value.ToString();
+                                        string senderList = command.Parameters["@Sender" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString())].Value.ToString();
+                                        string replyToList = useReplyTo ? command.Parameters["@ReplyTo" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString())].Value.ToString() : String.Empty;
+                                        string carboncopyList = command.Parameters["@CC" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString())].Value.ToString();
+                                        string blindcarboncopyList = command.Parameters["@BCC" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString())].Value.ToString();
+                                        string attachmentList = useAttachments ? command.Parameters["@Attachments" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString())].Value.ToString() : String.Empty;
+                                        string subject = command.Parameters["@Subject" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString())].Value.ToString();
+                                        string body = command.Parameters["@Message" + (sendEmailSequence == 0 ? String.Empty : sendEmailSequence.ToString())].Value.ToString();
+                                        bool isBodyHtml = control.RenderPanelField;
+                                        bool separateEmailsForEachTo = control.CausesPostback;
+                                        SendEmail(toList, senderList, replyToList, carboncopyList, blindcarboncopyList, attachmentList, subject, body, isBodyHtml, useAttachments, useReplyTo, separateEmailsForEachTo);
+                                        sendEmailSequence++;
                                         break;
                                     case "BulkSendEmails":
                                         SendEmailInBulk(command.Parameters[control.SpParameter].Value.ToString());
@@ -1783,13 +1780,13 @@ namespace Drarator.FlexibleFormz
                                     case "DownloadFileFromFileSystem":
                                         string fileName = command.Parameters["@FileNameOut"].Value.ToString();
                                         string filePath = control.UrlParameter + @"\" + fileName;
-                                        FileInfo videoManagerUploadedFile = new FileInfo(filePath);
-                                        if (videoManagerUploadedFile.Exists)
+                                        FileInfo fileToDownload = new FileInfo(filePath);
+                                        if (fileToDownload.Exists)
                                         {
                                             try
                                             {
                                                 SqlCommand downloadCommand = new SqlCommand();
-                                                downloadCommand.Connection = Connection;
+                                                downloadCommand.Connection = connection;
                                                 downloadCommand.CommandType = CommandType.Text;
                                                 using (SqlCommand download = downloadCommand)
                                                 {
@@ -1968,16 +1965,16 @@ namespace Drarator.FlexibleFormz
 
                         command.Dispose();
                 }
-                catch (Exception exceptionString)
+                catch (Exception exception)
                 {
                     _exception = true;
-                    int errorCode = WebToolzErrorLog(storedProc, ParameterList, String.Concat(exceptionString.Message, " Stack Trace: ", string.Join(",", exceptionString.StackTrace)), exceptionString.InnerException?.Message, (_errorOutputs.Any() ? new XElement("Errors", _errorOutputs.Select(ss => new XElement("Message", ss))).ToString() : null));
+                    int errorCode = WebToolzErrorLog(storedProc, parameterList, String.Concat(exception.Message, " Stack Trace: ", string.Join(",", exception.StackTrace)), exception.InnerException?.Message, (_errorOutputs.Any() ? new XElement("Errors", _errorOutputs.Select(ss => new XElement("Message", ss))).ToString() : null));
                     if (HideErrorMessage)
                     {
                         Output.Visible = true;
-                        Output.Text = String.Concat(HttpUtility.HtmlEncode(exceptionString.Message), " Stack Trace: ", string.Join("<br>", HttpUtility.HtmlEncode(exceptionString.StackTrace)));
-                        if (!String.IsNullOrEmpty(ParameterList))
-                            Output.Text += "<br>" + ParameterList;
+                        Output.Text = String.Concat(HttpUtility.HtmlEncode(exception.Message), " Stack Trace: ", string.Join("<br>", HttpUtility.HtmlEncode(exception.StackTrace)));
+                        if (!String.IsNullOrEmpty(parameterList))
+                            Output.Text += "<br>" + parameterList;
                         Output.Text = "<div class='alert alert-danger'>" + Output.Text + "</div><br>";
                         if (_errorOutputs.Count > 0)
                             Output.Text += @"<div class='alert alert-warning'><h2>Warnings</h2><ol><li>" + (String.Join("</li><li>", _errorOutputs)) + "</li></ol></div>";
@@ -1993,7 +1990,7 @@ namespace Drarator.FlexibleFormz
 
             if (_errorOutputs.Count > 0 && !_exception)
             {
-                int errorCode = WebToolzErrorLog(storedProc, ParameterList, null, null, new XElement("Errors", _errorOutputs.Select(ss => new XElement("Message", ss))).ToString());
+                int errorCode = WebToolzErrorLog(storedProc, parameterList, null, null, new XElement("Errors", _errorOutputs.Select(ss => new XElement("Message", ss))).ToString());
                 if (HideErrorMessage)
                 {
                     Output.Visible = true;
