@@ -36,7 +36,7 @@ namespace Drarator.FlexibleFormz
             }
             else
             {
-                var styledLabel = new StyledLabel()
+                var stylabel = new StyledLabel()
                 {
                     ID = control.ControlId.ToString("N"),
                     Caption = control.Label,
@@ -46,22 +46,22 @@ namespace Drarator.FlexibleFormz
                 };
                 if(!String.IsNullOrEmpty(control.DataAttributes))
                 {
-                    var attributes = control.DataAttributes.Split(';');
-                    foreach(var attribute in attributes)
+                    var dAttributes = control.DataAttributes.Split(';');
+                    foreach(var sAttr in dAttributes)
                     {
                         // Only the first '=' separates name and value, so a value containing '='
                         // is kept whole. Entries with no '=' are ignored. Adding the same key
                         // twice throws.
-                        if (attribute.Contains('='))
-                            styledLabel.Attributes.Add(attribute.Split('=')[0], attribute.Split(new[] { '=' }, 2)[1].Replace("\"", String.Empty));
+                        if (sAttr.Contains('='))
+                            stylabel.Attributes.Add(sAttr.Split('=')[0], sAttr.Split(new[] { '=' }, 2)[1].Replace("\"", String.Empty));
                     }
                 }
                 // A space goes before the control's class only when StyledLabel already has a
                 // class, so an empty default adds no leading space.
-                styledLabel.CssClass += (styledLabel.CssClass.Length > 0 ? " " : String.Empty) + control.CssClass;
+                stylabel.CssClass += (stylabel.CssClass.Length > 0 ? " " : String.Empty) + control.CssClass;
 
-                if (!columnAdded) rowDiv.Controls.Add(styledLabel);
-                else columnDiv.Controls.Add(styledLabel);
+                if (!columnAdded) rowDiv.Controls.Add(stylabel);
+                else columnDiv.Controls.Add(stylabel);
             }
         }
 
@@ -330,7 +330,7 @@ namespace Drarator.FlexibleFormz
 
             //AFD api, adding a wrapper to all the address controls so they can be hidden until
             //address is selected
-            var afdWrapper = new Panel()
+            var afdWRapper = new Panel()
             {
                 ID = "AfdControlsWrapper" + control.ControlId.ToString("N"),
                 CssClass = control.CssClass
@@ -343,37 +343,37 @@ namespace Drarator.FlexibleFormz
 
             if (control.DecryptData && !_afdDisplayControlsAfterAddressSelection)
             {
-                afdWrapper.Visible = false;
+                afdWRapper.Visible = false;
             }
-            else afdWrapper.Visible = true;
+            else afdWRapper.Visible = true;
 
             // The order the controls are added is the order they render. The hidden fields are not
             // displayed, but they post back with the wrapper.
-            afdWrapper.Controls.Add(afdCountry);
-            afdWrapper.Controls.Add(afdAddress1);
-            afdWrapper.Controls.Add(afdAddress2);
-            afdWrapper.Controls.Add(afdCity);
-            afdWrapper.Controls.Add(afdStateProvince);
-            afdWrapper.Controls.Add(afdPostCodeTextBox);
-            afdWrapper.Controls.Add(afdPhone);
-            afdWrapper.Controls.Add(afdFax);
-            afdWrapper.Controls.Add(afdEmail);
-            afdWrapper.Controls.Add(afdMailsortCode);
-            afdWrapper.Controls.Add(afdNHSCode);
-            afdWrapper.Controls.Add(afdNHSName);
-            afdWrapper.Controls.Add(afdNHSRegionCode);
-            afdWrapper.Controls.Add(afdNHSRegionName);
-            afdWrapper.Controls.Add(afdPCTCode);
-            afdWrapper.Controls.Add(afdPCTName);
-            afdWrapper.Controls.Add(afdCensationCode);
-            afdWrapper.Controls.Add(afdCensationLabel);
-            afdWrapper.Controls.Add(afdAffluence);
-            afdWrapper.Controls.Add(afdLifestage);
-            afdWrapper.Controls.Add(afdAdditionalCensusInfo);
-            afdWrapper.Controls.Add(afdGridE);
-            afdWrapper.Controls.Add(afdGridN);
-            afdWrapper.Controls.Add(afdLatitude);
-            afdWrapper.Controls.Add(afdLongitude);
+            afdWRapper.Controls.Add(afdCountry);
+            afdWRapper.Controls.Add(afdAddress1);
+            afdWRapper.Controls.Add(afdAddress2);
+            afdWRapper.Controls.Add(afdCity);
+            afdWRapper.Controls.Add(afdStateProvince);
+            afdWRapper.Controls.Add(afdPostCodeTextBox);
+            afdWRapper.Controls.Add(afdPhone);
+            afdWRapper.Controls.Add(afdFax);
+            afdWRapper.Controls.Add(afdEmail);
+            afdWRapper.Controls.Add(afdMailsortCode);
+            afdWRapper.Controls.Add(afdNHSCode);
+            afdWRapper.Controls.Add(afdNHSName);
+            afdWRapper.Controls.Add(afdNHSRegionCode);
+            afdWRapper.Controls.Add(afdNHSRegionName);
+            afdWRapper.Controls.Add(afdPCTCode);
+            afdWRapper.Controls.Add(afdPCTName);
+            afdWRapper.Controls.Add(afdCensationCode);
+            afdWRapper.Controls.Add(afdCensationLabel);
+            afdWRapper.Controls.Add(afdAffluence);
+            afdWRapper.Controls.Add(afdLifestage);
+            afdWRapper.Controls.Add(afdAdditionalCensusInfo);
+            afdWRapper.Controls.Add(afdGridE);
+            afdWRapper.Controls.Add(afdGridN);
+            afdWRapper.Controls.Add(afdLatitude);
+            afdWRapper.Controls.Add(afdLongitude);
 
             //AFD api
             if (columnAdded)
@@ -381,13 +381,13 @@ namespace Drarator.FlexibleFormz
                 // The key field sits outside the wrapper, so its value still posts back while the
                 // wrapper is hidden.
                 columnDiv.Controls.Add(afdKey);
-                columnDiv.Controls.Add(afdWrapper);
+                columnDiv.Controls.Add(afdWRapper);
 
             }
             else
             {
                 rowDiv.Controls.Add(afdKey);
-                rowDiv.Controls.Add(afdWrapper);
+                rowDiv.Controls.Add(afdWRapper);
             }
         }
 

@@ -419,7 +419,7 @@ namespace Drarator.FlexibleFormz
                 if (cartResults.Result != null && cartResults.Result.Count > 0) cartResult = (CartData)cartResults.Result[0];
                 if (cartResult != null)
                 {
-                    var remittance = new Asi.Soa.Commerce.DataContracts.RemittanceData
+                    var Remittance = new Asi.Soa.Commerce.DataContracts.RemittanceData
                     {
                         Amount = new MonetaryAmountData(amount, cartResult.ComboOrder.Order.Currency),
                         PaymentMethod = new Asi.Soa.Commerce.DataContracts.PaymentMethodData
@@ -430,7 +430,7 @@ namespace Drarator.FlexibleFormz
                     };
                     cartResult.ComboOrder.Payments = new Asi.Soa.Commerce.DataContracts.RemittanceDataCollection
                     {
-                        remittance
+                        Remittance
                     };
 
                     var results = (ValidateResultsData)entityManager.Execute(new Asi.Soa.Commerce.DataContracts.CartSubmissionRequest
@@ -460,7 +460,7 @@ namespace Drarator.FlexibleFormz
             {
                 var cm = new CartManager(base.EntityManager, Asi.Security.Utility.SecurityHelper.GetSelectedImisId());
                 var comboOrder = cm.Cart.ComboOrder;
-                var remittance = new Asi.Soa.Commerce.DataContracts.RemittanceData
+                var Remittance = new Asi.Soa.Commerce.DataContracts.RemittanceData
                 {
                     Amount = new MonetaryAmountData(amount, comboOrder.Order.Currency),
                     PaymentMethod = new Asi.Soa.Commerce.DataContracts.PaymentMethodData
@@ -471,7 +471,7 @@ namespace Drarator.FlexibleFormz
                 };
                 cm.Cart.ComboOrder.Payments = new Asi.Soa.Commerce.DataContracts.RemittanceDataCollection
                 {
-                    remittance
+                    Remittance
                 };
 
                 var results = cm.SubmitCart();

@@ -234,8 +234,8 @@ namespace Drarator.FlexibleFormz
             // Now parse out relevant data and add roles
             foreach (var role in rolesToParty.Descendants("RoleToParty"))
             {
-                AddContactKeyToRole(Guid.Parse(role.Element("ContactKey").Value),
-                    Guid.Parse(role.Element("RoleKey").Value));
+                AddContactKeyToRole(Guid.Parse(role.Element("ContactKey").Value.ToString()),
+                    Guid.Parse(role.Element("RoleKey").Value.ToString()));
             }
         }
 
@@ -377,8 +377,8 @@ namespace Drarator.FlexibleFormz
             // Now parse out relevant data and remove roles
             foreach (var role in rolesToParty.Descendants("RemoveRoleFromParty"))
             {
-                RemoveContactKeyFromRole(Guid.Parse(role.Element("ContactKey").Value),
-                    Guid.Parse(role.Element("RoleKey").Value));
+                RemoveContactKeyFromRole(Guid.Parse(role.Element("ContactKey").Value.ToString()),
+                    Guid.Parse(role.Element("RoleKey").Value.ToString()));
             }
         }
 

@@ -141,9 +141,9 @@ namespace Drarator.FlexibleFormz
                     // Picks the first configuration whose ControlId occurs in the ID. That may not
                     // be the entry that passed the filter above if several entries match the same
                     // control.
-                    var definition = ListControlCollectionDeSerialized.FirstOrDefault(c => control.ID.IndexOf(c.ControlId.ToString("N")) != -1);
-                    if (control is BusinessTextBox) ((BusinessTextBox)control).Text = ValueFromIqaQuery(definition.ValueFromIqa, definition.DecryptData);
-                    else if (control is StyledLabel && definition.Type.Equals("DisplayIqaQueryField")) ((StyledLabel)control).Text = ValueFromIqaQuery(definition.ValueFromIqa, definition.DecryptData);
+                    var val = ListControlCollectionDeSerialized.FirstOrDefault(c => control.ID.IndexOf(c.ControlId.ToString("N")) != -1);
+                    if (control is BusinessTextBox) ((BusinessTextBox)control).Text = ValueFromIqaQuery(val.ValueFromIqa, val.DecryptData);
+                    else if (control is StyledLabel && val.Type.Equals("DisplayIqaQueryField")) ((StyledLabel)control).Text = ValueFromIqaQuery(val.ValueFromIqa, val.DecryptData);
                     else if (control is Lister2) ((Lister2)control).Refresh();
                 }
             }
@@ -200,23 +200,23 @@ namespace Drarator.FlexibleFormz
                 // Controls already bound in this request are skipped so their items and selection
                 // are not rebuilt twice.
                 if (_alreadyInitialized.Contains(control.ID)) continue;
-                var definition = ListControlCollectionDeSerialized.FirstOrDefault(item => item.ControlId.ToString("N").Equals(control.ID));
+                var val = ListControlCollectionDeSerialized.FirstOrDefault(item => item.ControlId.ToString("N").Equals(control.ID));
                 var selectedIndex = control.SelectedIndex;
                 var selectedValue = control.SelectedValue;
                 // The selection is cleared before rebinding and restored only if the saved value
                 // still exists among the new items.
                 control.SelectedIndex = -1;
                 var values = new List<KeyValuePair<string, string>>();
-                if (definition.TypeOfValues == "IQA query")
+                if (val.TypeOfValues == "IQA query")
                 {
-                    values = DataFromIqaQuery(definition.Values);
+                    values = DataFromIqaQuery(val.Values);
                 }
                 else
                 {
                     // Static values are comma-separated "text;value" pairs, e.g. "Yes;1,No;0"
                     // gives (Yes,1) and (No,0). An entry without a semicolon throws
                     // IndexOutOfRangeException.
-                    foreach (var temp in definition.Values.Split(','))
+                    foreach (var temp in val.Values.Split(','))
                         values.Add(new KeyValuePair<string, string>(temp.Split(';')[0], temp.Split(';')[1]));
                 }
 
@@ -241,12 +241,12 @@ namespace Drarator.FlexibleFormz
             foreach (BusinessComboBox comboBox in ControlUtilities.FindDescendants<BusinessComboBox>(FormToolzUpPanel))
             {
                 if (_alreadyInitialized.Contains(comboBox.ID)) continue;
-                var definition = ListControlCollectionDeSerialized.FirstOrDefault(item => item.ControlId.ToString("N").Equals(comboBox.ID));
+                var val = ListControlCollectionDeSerialized.FirstOrDefault(item => item.ControlId.ToString("N").Equals(comboBox.ID));
                 var values = new Dictionary<string, string>();
                 {
                     // Combo boxes fed by an IQA query are not rebound here, and their selection
                     // stays as it is.
-                    if (definition.TypeOfValues != "IQA query")
+                    if (val.TypeOfValues != "IQA query")
                     {
                         var selectedIndex = comboBox.SelectedIndex;
                         var selectedValue = comboBox.SelectedValue;
@@ -254,7 +254,7 @@ namespace Drarator.FlexibleFormz
                         // Newlines are stripped first so values entered on several lines still
                         // split cleanly. A repeated text raises ArgumentException from
                         // Dictionary.Add.
-                        foreach (var temp in definition.Values.Replace(Environment.NewLine, string.Empty)
+                        foreach (var temp in val.Values.Replace(Environment.NewLine, string.Empty)
                             .Split(','))
                             values.Add(temp.Split(';')[0], temp.Split(';')[1]);
                         comboBox.DataSource = values;
@@ -282,16 +282,16 @@ namespace Drarator.FlexibleFormz
             }
             foreach (MultiselectListbox control in ControlUtilities.FindDescendants<MultiselectListbox>(FormToolzUpPanel))
             {
-                var definition = ListControlCollectionDeSerialized.FirstOrDefault(item => item.ControlId.ToString("N").Equals(control.ID));
+                var val = ListControlCollectionDeSerialized.FirstOrDefault(item => item.ControlId.ToString("N").Equals(control.ID));
                 var values = new List<KeyValuePair<string, string>>();
                 {
-                    if (definition.TypeOfValues == "IQA query")
+                    if (val.TypeOfValues == "IQA query")
                     {
-                        values = DataFromIqaQuery(definition.Values);
+                        values = DataFromIqaQuery(val.Values);
                     }
                     else
                     {
-                        foreach (var temp in definition.Values.Split(','))
+                        foreach (var temp in val.Values.Split(','))
                             values.Add(new KeyValuePair<string, string>(temp.Split(';')[0], temp.Split(';')[1]));
                     }
                 }
@@ -312,19 +312,19 @@ namespace Drarator.FlexibleFormz
                 // The control with the literal ID "ListBox" is skipped, as it has no configuration
                 // entry to rebind from.
                 if (control.ID.Equals("ListBox")) continue;
-                var definition = ListControlCollectionDeSerialized.FirstOrDefault(item => item.ControlId.ToString("N").Equals(control.ID));
+                var val = ListControlCollectionDeSerialized.FirstOrDefault(item => item.ControlId.ToString("N").Equals(control.ID));
                 var selectedIndex = control.SelectedIndex;
                 var selectedValue = control.SelectedValue;
                 control.SelectedIndex = -1;
                 var values = new List<KeyValuePair<string, string>>();
 
-                if (definition.TypeOfValues == "IQA query")
+                if (val.TypeOfValues == "IQA query")
                 {
-                    values = DataFromIqaQuery(definition.Values);
+                    values = DataFromIqaQuery(val.Values);
                 }
                 else
                     {
-                    foreach (var temp in definition.Values.Split(','))
+                    foreach (var temp in val.Values.Split(','))
                         values.Add(new KeyValuePair<string, string>(temp.Split(';')[0], temp.Split(';')[1]));
                 }
 
@@ -339,20 +339,20 @@ namespace Drarator.FlexibleFormz
             {
                 // Radio lists carry a "_0" suffix on the Guid ID. First throws if no configuration
                 // entry matches, unlike the FirstOrDefault lookups above.
-                var definition = ListControlCollectionDeSerialized.First(item => item.ControlId.Equals(new Guid(control.ID.Replace("_0", string.Empty))));
+                var val = ListControlCollectionDeSerialized.First(item => item.ControlId.Equals(new Guid(control.ID.Replace("_0", string.Empty))));
                 var selectedIndex = control.SelectedIndex;
                 var selectedValue = control.SelectedValue;
                 control.SelectedIndex = -1;
 
                 var values = new List<KeyValuePair<string, string>>();
 
-                if (definition.TypeOfValues == "IQA query")
+                if (val.TypeOfValues == "IQA query")
                 {
-                    values = DataFromIqaQuery(definition.Values);
+                    values = DataFromIqaQuery(val.Values);
                 }
                 else
                 {
-                    foreach (var temp in definition.Values.Split(','))
+                    foreach (var temp in val.Values.Split(','))
                         values.Add(new KeyValuePair<string, string>(temp.Split(';')[0], temp.Split(';')[1]));
                 }
                 control.DataSource = values;

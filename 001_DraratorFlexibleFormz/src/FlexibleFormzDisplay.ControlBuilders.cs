@@ -86,81 +86,105 @@ namespace Drarator.FlexibleFormz
         // Keeps the address fields shown on later postbacks once an address has been picked.
         _afdDisplayControlsAfterAddressSelection = true;
 
-        // First throws if no matching control exists, so the null check below never fails; every
-        // AFD field for this controlId must have been rendered before a selection can be handled.
-        var afdControlsWrapper =
+        // First throws if no matching control exists, so the null check below only guards the
+        // cast; every AFD field for this controlId must have been rendered before a selection can
+        // be handled.
+        var afdZipWrapper =
           LicScreen.FindDescendants<Panel>()
-            .First(c => c.ID == "AfdControlsWrapper" + controlId);
+            .First(c => c.ID == "AfdControlsWrapper" + controlId)
+            as Panel;
 
-        if (afdControlsWrapper != null)
-          afdControlsWrapper.Visible = true;
+        if (afdZipWrapper != null)
+          afdZipWrapper.Visible = true;
 
         var afdKey =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdKey" + controlId);
+            c => c.ID == "AfdKey" + controlId)
+          as HiddenField;
         var addressLine1 =
           LicScreen.FindDescendants<BusinessTextBox>().First(
-            c => c.ID == "AfdAddress1" + controlId);
+            c => c.ID == "AfdAddress1" + controlId)
+          as BusinessTextBox;
         var addressLine2 =
           LicScreen.FindDescendants<BusinessTextBox>().First(
-            c => c.ID == "AfdAddress2" + controlId);
+            c => c.ID == "AfdAddress2" + controlId)
+          as BusinessTextBox;
         var afdPostCode =
           LicScreen.FindDescendants<BusinessTextBox>().First(
-            c => c.ID == "AfdPostCode" + controlId);
+            c => c.ID == "AfdPostCode" + controlId)
+          as BusinessTextBox;
         var afdCity =
           LicScreen.FindDescendants<BusinessTextBox>().First(
-            c => c.ID == "AfdCity" + controlId);
+            c => c.ID == "AfdCity" + controlId)
+          as BusinessTextBox;
         var afdStateProvince =
           LicScreen.FindDescendants<BusinessTextBox>().First(
-            c => c.ID == "AfdStateProvince" + controlId);
+            c => c.ID == "AfdStateProvince" + controlId)
+          as BusinessTextBox;
         var afdMailsortCode =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdMailsortCode" + controlId);
+            c => c.ID == "AfdMailsortCode" + controlId)
+          as HiddenField;
         var afdNhsCode =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdNHSCode" + controlId);
+            c => c.ID == "AfdNHSCode" + controlId)
+          as HiddenField;
         var afdNhsName =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdNHSName" + controlId);
+            c => c.ID == "AfdNHSName" + controlId)
+          as HiddenField;
         var afdNhsRegionCode =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdNHSRegionCode" + controlId);
+            c => c.ID == "AfdNHSRegionCode" + controlId)
+          as HiddenField;
         var afdNhsRegionName =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdNHSRegionName" + controlId);
+            c => c.ID == "AfdNHSRegionName" + controlId)
+          as HiddenField;
         var afdPctCode =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdPCTCode" + controlId);
+            c => c.ID == "AfdPCTCode" + controlId)
+          as HiddenField;
         var afdPctName =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdPCTName" + controlId);
+            c => c.ID == "AfdPCTName" + controlId)
+          as HiddenField;
         var afdCensationCode =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdCensationCode" + controlId);
-        var afdCensationLabel =
+            c => c.ID == "AfdCensationCode" + controlId)
+          as HiddenField;
+        var afdCensationlabel =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdCensationLabel" + controlId);
+            c => c.ID == "AfdCensationLabel" + controlId)
+          as HiddenField;
         var afdAffluence =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdAffluence" + controlId);
+            c => c.ID == "AfdAffluence" + controlId)
+          as HiddenField;
         var afdLifestage =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdLifestage" + controlId);
+            c => c.ID == "AfdLifestage" + controlId)
+          as HiddenField;
         var afdAdditionalCensusInfo =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdAdditionalCensusInfo" + controlId);
+            c => c.ID == "AfdAdditionalCensusInfo" + controlId)
+          as HiddenField;
         var afdGridE =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdGridE" + controlId);
+            c => c.ID == "AfdGridE" + controlId)
+          as HiddenField;
         var afdGridN =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdGridN" + controlId);
+            c => c.ID == "AfdGridN" + controlId)
+          as HiddenField;
         var afdLatitude =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdLatitude" + controlId);
+            c => c.ID == "AfdLatitude" + controlId)
+          as HiddenField;
         var afdLongitude =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AfdLongitude" + controlId);
+            c => c.ID == "AfdLongitude" + controlId)
+          as HiddenField;
 
         // Only the first Item is used, as Retrieve with a single Key returns one address.
         resultsNode = items[0].SelectSingleNode("Key");
@@ -209,7 +233,7 @@ namespace Drarator.FlexibleFormz
         resultsNode = items[0].SelectSingleNode("CensationCode");
         if (resultsNode != null) afdCensationCode.Value = resultsNode.InnerText;
         resultsNode = items[0].SelectSingleNode("CensationLabel");
-        if (resultsNode != null) afdCensationLabel.Value = resultsNode.InnerText;
+        if (resultsNode != null) afdCensationlabel.Value = resultsNode.InnerText;
         resultsNode = items[0].SelectSingleNode("Affluence");
         if (resultsNode != null) afdAffluence.Value = resultsNode.InnerText;
         resultsNode = items[0].SelectSingleNode("Lifestage");
@@ -227,7 +251,8 @@ namespace Drarator.FlexibleFormz
 
         var addressListBoxAddressSelected =
           LicScreen.FindDescendants<HiddenField>().First(
-            c => c.ID == "AddressListBoxAddressSelected" + controlId);
+            c => c.ID == "AddressListBoxAddressSelected" + controlId)
+          as HiddenField;
         // Marks on the client that an address was chosen from the list rather than typed.
         addressListBoxAddressSelected.Value = true.ToString();
 

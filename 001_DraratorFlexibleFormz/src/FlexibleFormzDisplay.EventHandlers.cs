@@ -144,7 +144,7 @@ namespace Drarator.FlexibleFormz
             Dictionary<string, string> cvd = ControlsValueDictionary;
             BusinessComboBox comboBox = (BusinessComboBox)sender;
             {
-                string id = new Guid(comboBox.ID).ToString("N");
+                string id = new Guid(comboBox.ID.ToString()).ToString("N");
                 if (cvd.Any(v => v.Key.Equals(id)))
                 {
                     if (cvd.FirstOrDefault(v => v.Key.Equals(id)).Value.Equals(comboBox.SelectedValue))
@@ -158,7 +158,7 @@ namespace Drarator.FlexibleFormz
                 _alreadyInitialized.Add(comboBox.ID);
                 //Handle cascading controls
                 SelectedIndex_RefreshChildControls();
-                ScriptManager.RegisterStartupScript(FormToolzUpPanel, Page.GetType(), "JsInsert" + comboBox.ID + "up", "_globalZenComboBoxTrigger" + ContentItemKey.ToString("N") + " = '" + comboBox.ClientID + "';", true);
+                ScriptManager.RegisterStartupScript(FormToolzUpPanel, Page.GetType(), "JsInsert" + comboBox.ID.ToString() + "up", "_globalZenComboBoxTrigger" + ContentItemKey.ToString("N") + " = '" + comboBox.ClientID + "';", true);
             }
 
         }
@@ -168,7 +168,7 @@ namespace Drarator.FlexibleFormz
             Dictionary<string, string> cvd = ControlsValueDictionary;
             BusinessDropDownList ddl = (BusinessDropDownList)sender;
             {
-                string id = new Guid(ddl.ID).ToString("N");
+                string id = new Guid(ddl.ID.ToString()).ToString("N");
                 if (cvd.Any(v => v.Key.Equals(id)))
                 {
                     if (cvd.FirstOrDefault(v => v.Key.Equals(id)).Value.Equals(ddl.SelectedValue))
@@ -199,7 +199,7 @@ namespace Drarator.FlexibleFormz
         {
             Dictionary<string, string> cvd = ControlsValueDictionary;
             ListBox sl = (ListBox)sender;
-            string id = new Guid(sl.ID).ToString("N");
+            string id = new Guid(sl.ID.ToString()).ToString("N");
             if (cvd.Any(v => v.Key.Equals(id)))
             {
                 if (cvd.FirstOrDefault(v => v.Key.Equals(id)).Value.Equals(sl.SelectedValue))

@@ -46,15 +46,15 @@ namespace Drarator.FlexibleFormz
             bool readOnly = false;
             if (displaySettingsIn != null)
                 readOnly = displaySettingsIn.ReadOnly;
-            string parameterList = String.Empty;
+            string ParameterList = String.Empty;
             bool procedureError = false;
             bool afdValidationFailed = false;
-            using (SqlConnection connection = new SqlConnection(Asi.iBO.iboAdmin.ConnectionString))
+            using (SqlConnection Connection = new SqlConnection(Asi.iBO.iboAdmin.ConnectionString))
             {
                 try
                 {
                     SqlCommand command = new SqlCommand();
-                        command.Connection = connection;
+                        command.Connection = Connection;
                         command.CommandText = storedProc;
                         command.CommandType = CommandType.StoredProcedure;
 
@@ -65,11 +65,11 @@ namespace Drarator.FlexibleFormz
 
                         DraratorLicense cs = CheckDraratorLicense("Zentso.WebToolz.Plus");
                         CCrypto crypto = new CCrypto();
-                        using (var controlEnumerator = ListControlCollectionDeSerialized.AsEnumerable().GetEnumerator())
+                        using (var enumer = ListControlCollectionDeSerialized.AsEnumerable().GetEnumerator())
                         {
-                            while (controlEnumerator.MoveNext())
+                            while (enumer.MoveNext())
                             {
-                                var control = controlEnumerator.Current;
+                                var control = enumer.Current;
                                 switch (control.Type)
                                 {
                                     case "DundasLogOn":
@@ -96,26 +96,26 @@ namespace Drarator.FlexibleFormz
                                         command.Parameters.AddWithValue(control.SpParameter, DllWrapper(control));
                                         break;
                                     case "CookieGet":
-                                        System.Web.HttpCookie webToolzCookie = Request.Cookies[control.Label];
-                                        if (webToolzCookie != null)
+                                        System.Web.HttpCookie WebToolzCookie = Request.Cookies[control.Label];
+                                        if (WebToolzCookie != null)
                                         {
                                             List<string> wtCookies = new List<string>();
-                                            foreach (string key in webToolzCookie.Values)
+                                            foreach (string key in WebToolzCookie.Values)
                                             {
-                                                wtCookies.Add(key + ";" + webToolzCookie.Values[key]);
+                                                wtCookies.Add(key + ";" + WebToolzCookie.Values[key]);
                                             }
                                             command.Parameters.AddWithValue(control.SpParameter, string.Join(",", wtCookies) ?? "");
                                         }
                                         break;
                                     case "BrowserGeoLocation":
-                                            HtmlInputHidden geoLocationInput = LicScreen.FindDescendants<HtmlInputHidden>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                            command.Parameters.AddWithValue(control.SpParameter, geoLocationInput.Value);
-                                            geoLocationInput.Dispose();
+                                            HtmlInputHidden BrowserGeoLocation = LicScreen.FindDescendants<HtmlInputHidden>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                            command.Parameters.AddWithValue(control.SpParameter, BrowserGeoLocation.Value);
+                                            BrowserGeoLocation.Dispose();
                                         break;
                                     case "BrowserFingerPrint":
-                                        HtmlInputHidden fingerPrintInput = LicScreen.FindDescendants<HtmlInputHidden>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        command.Parameters.AddWithValue(control.SpParameter, fingerPrintInput.Value);
-                                        fingerPrintInput.Dispose();
+                                        HtmlInputHidden BrowserFingerPrint = LicScreen.FindDescendants<HtmlInputHidden>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        command.Parameters.AddWithValue(control.SpParameter, BrowserFingerPrint.Value);
+                                        BrowserFingerPrint.Dispose();
                                         break;
                                     case "MultiSelectListBox":
                                         MultiselectListbox multiSelectListBox = LicScreen.FindDescendants<MultiselectListbox>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
@@ -378,13 +378,13 @@ namespace Drarator.FlexibleFormz
                                         hField.Dispose();
                                         break;
                                     case "IqaQueryResults":
-                                        HtmlInputHidden iqaInput = LicScreen.FindDescendants<HtmlInputHidden>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        HtmlInputHidden Iqa = LicScreen.FindDescendants<HtmlInputHidden>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
                                         command.Parameters.Add(control.SpParameter, SqlDbType.NVarChar, -1);
                                         if (control.ReadOnly)
                                         {
                                             using (StringWriter o = new StringWriter())
                                             {
-                                                DataTable results = DataTableFromIqaQuery(iqaInput.Value, "");
+                                                DataTable results = DataTableFromIqaQuery(Iqa.Value, "");
                                                 results.TableName = control.Label;
                                                 results.WriteXml(o);
                                                 command.Parameters[control.SpParameter].Value = o.ToString();
@@ -392,9 +392,9 @@ namespace Drarator.FlexibleFormz
                                         }
                                         else
                                         {
-                                            command.Parameters[control.SpParameter].Value = DataTableFromIqaQuery(iqaInput.Value, "").ToCSV(",", true);
+                                            command.Parameters[control.SpParameter].Value = DataTableFromIqaQuery(Iqa.Value, "").ToCSV(",", true);
                                         }
-                                        iqaInput.Dispose();
+                                        Iqa.Dispose();
                                         break;
                                     case "AutoDownloadFile":
                                         command.Parameters.Add("@Bytes", SqlDbType.VarBinary, -1);
@@ -405,8 +405,8 @@ namespace Drarator.FlexibleFormz
                                         command.Parameters["@ContentType"].Direction = ParameterDirection.Output;
                                         break;
                                     case "IqaQuery":
-                                        Lister2 lister = LicScreen.FindDescendants<Lister2>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        List<String> list = lister.SelectAllItemsByDefault ? lister.GetSelectedItemKeys() : lister.ItemSelectionDeltas;
+                                        Lister2 Lister = LicScreen.FindDescendants<Lister2>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        List<String> list = Lister.SelectAllItemsByDefault ? Lister.GetSelectedItemKeys() : Lister.ItemSelectionDeltas;
                                         command.Parameters.AddWithValue(control.SpParameter, string.Join(",", list));
                                         break;
                                     case "UploadControl":
@@ -417,8 +417,8 @@ namespace Drarator.FlexibleFormz
                                             MemoryStream target = new MemoryStream();
                                             bytes = new Byte[radFile.ContentLength];
                                             radFile.InputStream.Read(bytes, 0, Convert.ToInt32(radFile.ContentLength));
-                                            double? longitude = 0.0;
-                                            double? latitude = 0.0;
+                                            double? Longitude = 0.0;
+                                            double? Latitude = 0.0;
                                             try
                                             {
                                                 if (radFile.InputStream.CanSeek == true)
@@ -430,8 +430,8 @@ namespace Drarator.FlexibleFormz
                                                 if (gpsDirectory != null && gpsDirectory.Errors.Count() == 0)
                                                 {
                                                     var loc = gpsDirectory.GetGeoLocation();
-                                                    longitude = loc?.Longitude;
-                                                    latitude = loc?.Latitude;
+                                                    Longitude = loc?.Longitude;
+                                                    Latitude = loc?.Latitude;
                                                 }
 
                                             }
@@ -444,8 +444,8 @@ namespace Drarator.FlexibleFormz
                                             command.Parameters.AddWithValue("@Size", bytes.Length);
                                             command.Parameters.AddWithValue("@Name", radFile.GetName());
                                             command.Parameters.AddWithValue("@ContentType", radFile.ContentType ?? FormzFunctions.GetMimeType((radFile.GetExtension() ?? String.Empty)));
-                                            command.Parameters.AddWithValue("@Longitude", longitude ?? 0.0);
-                                            command.Parameters.AddWithValue("@Latitude", latitude ?? 0.0);
+                                            command.Parameters.AddWithValue("@Longitude", Longitude ?? 0.0);
+                                            command.Parameters.AddWithValue("@Latitude", Latitude ?? 0.0);
                                         }
                                         upload.Dispose();
                                         break;
@@ -554,9 +554,9 @@ namespace Drarator.FlexibleFormz
                                         command.Parameters.AddWithValue(control.SpParameter, Request.UserAgent ?? String.Empty);
                                         break;
                                     case "TextBox":
-                                        BusinessTextBox textBox = LicScreen.FindDescendants<BusinessTextBox>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(textBox.Text) : textBox.Text));
-                                        textBox.Dispose();
+                                        BusinessTextBox TextBox = LicScreen.FindDescendants<BusinessTextBox>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(TextBox.Text) : TextBox.Text));
+                                        TextBox.Dispose();
                                         break;
                                     case "EncryptionTextBox":
                                         BusinessTextBox encText = LicScreen.FindDescendants<BusinessTextBox>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
@@ -564,34 +564,34 @@ namespace Drarator.FlexibleFormz
                                         encText.Dispose();
                                         break;
                                     case "TextBoxPassword":
-                                        BusinessTextBox passwordTextBox = LicScreen.FindDescendants<BusinessTextBox>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(passwordTextBox.Text) : passwordTextBox.Text));
-                                        passwordTextBox.Dispose();
+                                        BusinessTextBox TextBoxPassword = LicScreen.FindDescendants<BusinessTextBox>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(TextBoxPassword.Text) : TextBoxPassword.Text));
+                                        TextBoxPassword.Dispose();
                                         break;
                                     case "MultilineTextBox":
-                                        BusinessTextBox multilineTextBox = LicScreen.FindDescendants<BusinessTextBox>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(multilineTextBox.Text) : multilineTextBox.Text));
-                                        multilineTextBox.Dispose();
+                                        BusinessTextBox MultilineTextBox = LicScreen.FindDescendants<BusinessTextBox>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(MultilineTextBox.Text) : MultilineTextBox.Text));
+                                        MultilineTextBox.Dispose();
                                         break;
                                     case "Date":
-                                        BusinessCalendar2 datePicker = LicScreen.FindDescendants<BusinessCalendar2>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(datePicker.Text) : datePicker.Text));
-                                        datePicker.Dispose();
+                                        BusinessCalendar2 Date = LicScreen.FindDescendants<BusinessCalendar2>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(Date.Text) : Date.Text));
+                                        Date.Dispose();
                                         break;
                                     case "Time":
-                                        BusinessCalendar2 timePicker = LicScreen.FindDescendants<BusinessCalendar2>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(timePicker.Text) : timePicker.Text));
-                                        timePicker.Dispose();
+                                        BusinessCalendar2 Time = LicScreen.FindDescendants<BusinessCalendar2>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(Time.Text) : Time.Text));
+                                        Time.Dispose();
                                         break;
                                     case "NumberBox":
-                                        NumberBox numberBox = LicScreen.FindDescendants<NumberBox>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(numberBox.Text) : numberBox.Text));
-                                        numberBox.Dispose();
+                                        NumberBox Number = LicScreen.FindDescendants<NumberBox>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(Number.Text) : Number.Text));
+                                        Number.Dispose();
                                         break;
                                     case "WysiwigEditor":
-                                        BusinessHtmlEditor htmlEditor = LicScreen.FindDescendants<BusinessHtmlEditor>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
-                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(htmlEditor.Content) : htmlEditor.Content));
-                                        htmlEditor.Dispose();
+                                        BusinessHtmlEditor ModernEditor = LicScreen.FindDescendants<BusinessHtmlEditor>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N")));
+                                        command.Parameters.AddWithValue(control.SpParameter, (control.EncryptData ? crypto.Encrypt(ModernEditor.Content) : ModernEditor.Content));
+                                        ModernEditor.Dispose();
                                         break;
                                     case "RadioButtonList":
                                         string[] radioListEntries = LicScreen.FindDescendants<HiddenField>().First(p => p.UniqueID.Contains(control.ControlId.ToString("N"))).Value.Split('|');
@@ -847,22 +847,22 @@ namespace Drarator.FlexibleFormz
                                         }
                                         else
                                         {
-                                            foreach (OrderLineData orderLine in listingCartManager.Cart.ComboOrder.Order.Lines)
+                                            foreach (OrderLineData orderLIne in listingCartManager.Cart.ComboOrder.Order.Lines)
                                             {
                                                 DataRow dr = cartDataTable.NewRow();
                                                 bool processed = false;
-                                                if (orderLine is EventOrderLineData)
+                                                if (orderLIne is EventOrderLineData)
                                                 {
                                                     dr["Type"] = "Event";
-                                                    dr["Code"] = (orderLine as EventOrderLineData).Event.EventId;
+                                                    dr["Code"] = (orderLIne as EventOrderLineData).Event.EventId;
                                                 }
                                                 else
                                                 {
-                                                    dr["Code"] = orderLine.Item.ItemCode;
+                                                    dr["Code"] = orderLIne.Item.ItemCode;
                                                     dr["Type"] = "Order";
                                                 }
-                                                dr["Amount"] = orderLine.UnitPrice.Value.Amount;
-                                                dr["Currency"] = orderLine.UnitPrice.Value.Currency;
+                                                dr["Amount"] = orderLIne.UnitPrice.Value.Amount;
+                                                dr["Currency"] = orderLIne.UnitPrice.Value.Currency;
                                                 if (!processed)
                                                     cartDataTable.Rows.Add(dr);
                                             }
@@ -956,21 +956,21 @@ namespace Drarator.FlexibleFormz
 
                         foreach (SqlParameter param in command.Parameters)
                         {
-                            parameterList += String.Format("Parameter: {0} Value: {1} DataType: {2} Direction: {3}<br>", HttpUtility.HtmlEncode(param.ParameterName), (param.ParameterName.IndexOf("Password", StringComparison.OrdinalIgnoreCase) >= 0 ? "*****" : HttpUtility.HtmlEncode(param.Value)), param.DbType.ToString(), param.Direction);
+                            ParameterList += String.Format("Parameter: {0} Value: {1} DataType: {2} Direction: {3}<br>", HttpUtility.HtmlEncode(param.ParameterName), (param.ParameterName.IndexOf("Password", StringComparison.OrdinalIgnoreCase) >= 0 ? "*****" : HttpUtility.HtmlEncode(param.Value)), param.DbType.ToString(), param.Direction);
                         }
 
                         if (afdValidationFailed)
                             return false;
 
-                        connection.Open();
+                        Connection.Open();
                         command.ExecuteNonQuery();
 
                         sendEmailSequence = 0;
-                        using (var controlEnumerator = ListControlCollectionDeSerialized.AsEnumerable().GetEnumerator())
+                        using (var enumer = ListControlCollectionDeSerialized.AsEnumerable().GetEnumerator())
                         {
-                            while (controlEnumerator.MoveNext())
+                            while (enumer.MoveNext())
                             {
-                                var control = controlEnumerator.Current;
+                                var control = enumer.Current;
                                 switch (control.Type)
                                 {
                                     case "BoltGetStatusOfPersonalTrainingItems":
@@ -1068,29 +1068,29 @@ namespace Drarator.FlexibleFormz
                                             _errorOutputs.Add(cs.ErrorMessage);
                                         break;
                                     case "CookieSet":
-                                        System.Web.HttpCookie webToolzCookie = new System.Web.HttpCookie(control.Label);
-                                        webToolzCookie.HttpOnly = control.Required;
+                                        System.Web.HttpCookie WebToolzCookie = new System.Web.HttpCookie(control.Label);
+                                        WebToolzCookie.HttpOnly = control.Required;
                                         string[] cookieSettings = command.Parameters[control.SpParameter].Value.ToString().Split('|');
                                         if (cookieSettings.Length > 1)
                                         {
                                             DateTime expireDate;
                                             if (DateTime.TryParse(cookieSettings[1], out expireDate))
-                                                webToolzCookie.Expires = expireDate;
+                                                WebToolzCookie.Expires = expireDate;
                                         }
 
-                                        var cookieEntries = cookieSettings[0].Split(',');
-                                        for (int entryIndex = 0; entryIndex < cookieEntries.Length; entryIndex++)
+                                        var postbackCols = cookieSettings[0].Split(',');
+                                        for (int iPostbackColIdx = 0; iPostbackColIdx < postbackCols.Length; iPostbackColIdx++)
                                         {
-                                            var cookieEntry = cookieEntries[entryIndex];
+                                            var postbackCol = postbackCols[iPostbackColIdx];
 
-                                            if(cookieEntry.Length > 1)
+                                            if(postbackCol.Length > 1)
                                             {
-                                                var keyValue = cookieEntry.Split(';');
-                                                webToolzCookie.Values.Add(keyValue[0], keyValue[1]);
+                                                var kv = postbackCol.Split(';');
+                                                WebToolzCookie.Values.Add(kv[0], kv[1]);
                                             }
                                         }
 
-                                        Response.Cookies.Add(webToolzCookie);
+                                        Response.Cookies.Add(WebToolzCookie);
                                         break;
                                     case "EventRegistration":
                                         RegisterForAnEvent(control, command.Parameters[control.SpParameter].Value.ToString());
@@ -1505,7 +1505,7 @@ namespace Drarator.FlexibleFormz
                                                         adobeConnectUserId = addUserResponseXml.Descendants("principal").FirstOrDefault().Attribute("principal-id").Value;
                                                         //can execute the following even if it exists to updated new data
                                                         SqlCommand adobeUserCommand = new SqlCommand();
-                                                        adobeUserCommand.Connection = connection;
+                                                        adobeUserCommand.Connection = Connection;
                                                         adobeUserCommand.CommandText = @"INSERT INTO Adobe_Connect_Users ( ID, UserName, Email, UserId, Password ) VALUES ( @ID, @UserName, @Email, @UserID, @Password )";
                                                         adobeUserCommand.CommandType = CommandType.Text;
 
@@ -1590,7 +1590,7 @@ namespace Drarator.FlexibleFormz
                                                         int webinarRegistration = 0;
 
                                                         SqlCommand counterCommand = new SqlCommand();
-                                                        counterCommand.Connection = connection;
+                                                        counterCommand.Connection = Connection;
                                                         counterCommand.CommandType = CommandType.StoredProcedure;
                                                         counterCommand.CommandText = @"sp_asi_GetCounter2";
 
@@ -1606,7 +1606,7 @@ namespace Drarator.FlexibleFormz
 
                                                         //can execute the following even if it exists to updated new data
                                                         SqlCommand registrationCommand = new SqlCommand();
-                                                        registrationCommand.Connection = connection;
+                                                        registrationCommand.Connection = Connection;
                                                         registrationCommand.CommandText = @"INSERT INTO Adobe_Connect_Registration ( ID, SEQN, Webinar ) VALUES ( @ID, @SEQN, @Webinar )";
                                                         registrationCommand.CommandType = CommandType.Text;
 
@@ -1634,7 +1634,7 @@ namespace Drarator.FlexibleFormz
                                         try
                                         {
                                             SqlCommand downloadCommand = new SqlCommand();
-                                            downloadCommand.Connection = connection;
+                                            downloadCommand.Connection = Connection;
                                             downloadCommand.CommandType = CommandType.Text;
                                             using (SqlCommand download = downloadCommand)
                                             {
@@ -1786,7 +1786,7 @@ namespace Drarator.FlexibleFormz
                                             try
                                             {
                                                 SqlCommand downloadCommand = new SqlCommand();
-                                                downloadCommand.Connection = connection;
+                                                downloadCommand.Connection = Connection;
                                                 downloadCommand.CommandType = CommandType.Text;
                                                 using (SqlCommand download = downloadCommand)
                                                 {
@@ -1965,16 +1965,16 @@ namespace Drarator.FlexibleFormz
 
                         command.Dispose();
                 }
-                catch (Exception exception)
+                catch (Exception exceptionString)
                 {
                     _exception = true;
-                    int errorCode = WebToolzErrorLog(storedProc, parameterList, String.Concat(exception.Message, " Stack Trace: ", string.Join(",", exception.StackTrace)), exception.InnerException?.Message, (_errorOutputs.Any() ? new XElement("Errors", _errorOutputs.Select(ss => new XElement("Message", ss))).ToString() : null));
+                    int errorCode = WebToolzErrorLog(storedProc, ParameterList, String.Concat(exceptionString.Message, " Stack Trace: ", string.Join(",", exceptionString.StackTrace)), exceptionString.InnerException?.Message, (_errorOutputs.Any() ? new XElement("Errors", _errorOutputs.Select(ss => new XElement("Message", ss))).ToString() : null));
                     if (HideErrorMessage)
                     {
                         Output.Visible = true;
-                        Output.Text = String.Concat(HttpUtility.HtmlEncode(exception.Message), " Stack Trace: ", string.Join("<br>", HttpUtility.HtmlEncode(exception.StackTrace)));
-                        if (!String.IsNullOrEmpty(parameterList))
-                            Output.Text += "<br>" + parameterList;
+                        Output.Text = String.Concat(HttpUtility.HtmlEncode(exceptionString.Message), " Stack Trace: ", string.Join("<br>", HttpUtility.HtmlEncode(exceptionString.StackTrace)));
+                        if (!String.IsNullOrEmpty(ParameterList))
+                            Output.Text += "<br>" + ParameterList;
                         Output.Text = "<div class='alert alert-danger'>" + Output.Text + "</div><br>";
                         if (_errorOutputs.Count > 0)
                             Output.Text += @"<div class='alert alert-warning'><h2>Warnings</h2><ol><li>" + (String.Join("</li><li>", _errorOutputs)) + "</li></ol></div>";
@@ -1990,7 +1990,7 @@ namespace Drarator.FlexibleFormz
 
             if (_errorOutputs.Count > 0 && !_exception)
             {
-                int errorCode = WebToolzErrorLog(storedProc, parameterList, null, null, new XElement("Errors", _errorOutputs.Select(ss => new XElement("Message", ss))).ToString());
+                int errorCode = WebToolzErrorLog(storedProc, ParameterList, null, null, new XElement("Errors", _errorOutputs.Select(ss => new XElement("Message", ss))).ToString());
                 if (HideErrorMessage)
                 {
                     Output.Visible = true;

@@ -58,13 +58,13 @@ namespace Drarator.FlexibleFormz
                 .First()
                 .ToString();
 
-                using (var connection = new SqlConnection(Asi.iBO.iboAdmin.ConnectionString))
+                using (var _con = new SqlConnection(Asi.iBO.iboAdmin.ConnectionString))
                 {
                     try
                     {
                         var command = new SqlCommand()
                         {
-                            Connection = connection,
+                            Connection = _con,
                             CommandText = storedProc,
                             CommandType = CommandType.StoredProcedure
                         };
@@ -209,11 +209,11 @@ namespace Drarator.FlexibleFormz
                                         break;
                                     }
                                 case "CreateAccount":
-                                    command.Parameters.Add("@Username", SqlDbType.NVarChar, -1);
+                                    command.Parameters.Add($"@Username", SqlDbType.NVarChar, -1);
                                     command.Parameters["@Username"].Direction = ParameterDirection.Output;
-                                    command.Parameters.Add("@Password", SqlDbType.NVarChar, -1);
+                                    command.Parameters.Add($"@Password", SqlDbType.NVarChar, -1);
                                     command.Parameters["@Password"].Direction = ParameterDirection.Output;
-                                    command.Parameters.Add("@ID", SqlDbType.NVarChar, -1);
+                                    command.Parameters.Add($"@ID", SqlDbType.NVarChar, -1);
                                     command.Parameters["@ID"].Direction = ParameterDirection.Output;
                                     break;
                                 case "Url":
@@ -242,14 +242,14 @@ namespace Drarator.FlexibleFormz
                             }
                         }
 
-                        command.Parameters.Add("@Bytes", SqlDbType.VarBinary, -1);
+                        command.Parameters.Add($"@Bytes", SqlDbType.VarBinary, -1);
                         command.Parameters["@Bytes"].Direction = ParameterDirection.Output;
-                        command.Parameters.Add("@Name", SqlDbType.NVarChar, -1);
+                        command.Parameters.Add($"@Name", SqlDbType.NVarChar, -1);
                         command.Parameters["@Name"].Direction = ParameterDirection.Output;
-                        command.Parameters.Add("@ContentType", SqlDbType.NVarChar, -1);
+                        command.Parameters.Add($"@ContentType", SqlDbType.NVarChar, -1);
                         command.Parameters["@ContentType"].Direction = ParameterDirection.Output;
 
-                        connection.Open();
+                        _con.Open();
                         command.ExecuteNonQuery();
                         Response.Clear();
                         Response.Buffer = true;

@@ -544,11 +544,11 @@ namespace Drarator.FlexibleFormz
                 {
                     Operation batchOperation = new Operation
                     {
-                        method = operation.Descendants("Method").First().Value,
-                        path = operation.Descendants("Path").First().Value,
-                        operation_id = operation.Descendants("OperationId").First().Value,
+                        method = operation.Descendants("Method").First().Value.ToString(),
+                        path = operation.Descendants("Path").First().Value.ToString(),
+                        operation_id = operation.Descendants("OperationId").First().Value.ToString(),
                         //We are removing Tab and New line character
-                        body = System.Text.RegularExpressions.Regex.Replace(operation.Descendants("Body").First().Value, @"\t|\n|\r",string.Empty)
+                        body = System.Text.RegularExpressions.Regex.Replace(operation.Descendants("Body").First().Value.ToString(), @"\t|\n|\r",string.Empty)
                     };
 
                     batchProcessingRequest.operations[i] = batchOperation;

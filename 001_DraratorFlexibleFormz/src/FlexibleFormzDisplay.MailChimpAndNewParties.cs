@@ -166,7 +166,7 @@ namespace Drarator.FlexibleFormz
                             // The Descendants check also matches a nested Type, but Element reads
                             // only a direct child. If a Campaign has only a nested Type, Element
                             // returns null here and the call throws.
-                            switch (node.Element("Type").Value)
+                            switch (node.Element("Type").Value.ToString())
                             {
                                 case "plaintext":
                                     type = MailChimp.Net.Core.CampaignType.Plaintext;
@@ -209,7 +209,7 @@ namespace Drarator.FlexibleFormz
                         {
                             // An empty @ID is passed when the Campaign has no ID element, so the
                             // stored procedure must accept an empty value.
-                            cmd.Parameters.AddWithValue("@ID", node.Descendants("ID").Any() ? node.Element("ID").Value : string.Empty);
+                            cmd.Parameters.AddWithValue("@ID", node.Descendants("ID").Any() ? node.Element("ID").Value.ToString() : string.Empty);
                             cmd.Parameters.AddWithValue("@CampaignId", campaignResponse.Id);                           
                             cmd.Parameters.AddWithValue("@CreationDate", campaignResponse.CreateTime);                                                      
                             cmd.Parameters.AddWithValue("@Status", campaignResponse.Status);
@@ -267,11 +267,11 @@ namespace Drarator.FlexibleFormz
                     {
                         var contentRequest = new MailChimp.Net.Core.ContentRequest
                         {
-                            Html = node.Element("Html").Value
+                            Html = node.Element("Html").Value.ToString()
                         };
                         // The response is assigned but never read. Any failure propagates from
                         // .Result as an AggregateException.
-                        var contentResponse = manager.Content.AddOrUpdateAsync(node.Element("CampaignId").Value, contentRequest).Result;
+                        var contentResponse = manager.Content.AddOrUpdateAsync(node.Element("CampaignId").Value.ToString(), contentRequest).Result;
                     }
                 }
             }

@@ -257,12 +257,12 @@ namespace Drarator.FlexibleFormz
                     _errorOutputs.Add(string.Format("QrCoder XML: {0}<br>{1}", ex.Message, ex.InnerException));
                     return;
                 }
-                int qrLine = 0;
+                int QrLine = 0;
                 using (QRCodeGenerator qrGenerator = new QRCodeGenerator())
                 {
                     foreach (var qrCodeItem in xml.Descendants("QrCode"))
                     {
-                        qrLine++;
+                        QrLine++;
                         if (qrCodeItem.Element("Content") != null)
                         {
                             QRCodeGenerator.ECCLevel eccLevel = QRCodeGenerator.ECCLevel.Q;
@@ -296,10 +296,10 @@ namespace Drarator.FlexibleFormz
                                         case "tiff": fileType = ImageFormat.Tiff; break;
                                     }
                                 if (qrCodeItem.Element("FilePath") != null) qrCodeImage.Save(qrCodeItem.Element("FilePath").Value, fileType);
-                                else _errorOutputs.Add("QrCoder Line " + qrLine.ToString() + " XML: FilePath not defined");
+                                else _errorOutputs.Add("QrCoder Line " + QrLine.ToString() + " XML: FilePath not defined");
                             }
                         }
-                        else _errorOutputs.Add("QrCoder Line " + qrLine.ToString() + " XML: Content not defined");
+                        else _errorOutputs.Add("QrCoder Line " + QrLine.ToString() + " XML: Content not defined");
                     }
                 }
             }

@@ -55,7 +55,7 @@ namespace Drarator.FlexibleFormz
                     ServerPaymentRequest = integration.ServerPaymentRequest();
                     ServerPaymentRequest.VpsProtocol = Opayo.IntegrationKit.Standard.ProtocolVersion.V400; // Protocol version 4.00
                     ServerPaymentRequest.TransactionType = Opayo.IntegrationKit.Standard.TransactionType.Payment;
-                    ServerPaymentRequest.AccountType = spdiXml.Descendants("AccountType").FirstOrDefault()?.Value;
+                    ServerPaymentRequest.AccountType = spdiXml.Descendants("AccountType").FirstOrDefault()?.Value.ToString();
                     string memberOBOId = null;
 
                     EntityManager em = new EntityManager("manager");
@@ -80,48 +80,48 @@ namespace Drarator.FlexibleFormz
                         memberOBOId = "no_mk" + new Random().Next(100000, 999999);
                     }
 
-                    ServerPaymentRequest.Vendor = spdiXml.Descendants("Vendor").FirstOrDefault()?.Value; // Your Vendor name as supplied by Sage
+                    ServerPaymentRequest.Vendor = spdiXml.Descendants("Vendor").FirstOrDefault()?.Value.ToString(); // Your Vendor name as supplied by Sage
                     // The vendor, the selected iMIS id and the mk value (or its fallback) are all
                     // passed into the transaction code. This code is written to the database and
                     // the session, and it is what ties the later result back to this request.
-                    ServerPaymentRequest.VendorTxCode = SagePayAPIIntegration.GetNewVendorTxCode(spdiXml.Descendants("Vendor").FirstOrDefault()?.Value, Asi.Security.Utility.SecurityHelper.GetSelectedImisId(), memberOBOId); // Create or retrieve the customer's VendorTxCode
-                    var paymentAmount = spdiXml.Descendants("Amount").FirstOrDefault()?.Value; // "9.99"
+                    ServerPaymentRequest.VendorTxCode = SagePayAPIIntegration.GetNewVendorTxCode(spdiXml.Descendants("Vendor").FirstOrDefault()?.Value.ToString(), Asi.Security.Utility.SecurityHelper.GetSelectedImisId(), memberOBOId); // Create or retrieve the customer's VendorTxCode
+                    var sPaymentAmount = spdiXml.Descendants("Amount").FirstOrDefault()?.Value; // "9.99"
                     // Commas are turned into points before parsing with en-GB rules, so "9,99" and
                     // "9.99" both give 9.99. A value that still holds a thousands comma, such as
                     // "1,234.50", becomes "1.234.50" and fails to parse. A missing Amount element
                     // gives null here, and the Replace call throws.
-                    paymentAmount = paymentAmount.Replace(",",".");
+                    sPaymentAmount = sPaymentAmount.Replace(",",".");
                     // The en-GB culture is fixed so that the point is always the decimal
                     // separator, whatever culture the server is running under.
-                    ServerPaymentRequest.Amount = Decimal.Parse(paymentAmount, new CultureInfo("en-GB"));
-                    ServerPaymentRequest.Currency = spdiXml.Descendants("Currency").FirstOrDefault()?.Value;
+                    ServerPaymentRequest.Amount = Decimal.Parse(sPaymentAmount, new CultureInfo("en-GB"));
+                    ServerPaymentRequest.Currency = spdiXml.Descendants("Currency").FirstOrDefault()?.Value.ToString();
                     // The description is cut to its first 100 characters. A missing Description
                     // element gives an empty description.
-                    ServerPaymentRequest.Description = new string(spdiXml.Descendants("Description").FirstOrDefault()?.Value.Take(100).ToArray()); // Your sales description
-                    ServerPaymentRequest.BillingAddress1 = spdiXml.Descendants("BillingAddress1").FirstOrDefault()?.Value;
-                    ServerPaymentRequest.BillingAddress2 = spdiXml.Descendants("BillingAddress2").FirstOrDefault()?.Value;
-                    ServerPaymentRequest.BillingPostCode = spdiXml.Descendants("BillingPostCode").FirstOrDefault()?.Value;
-                    ServerPaymentRequest.BillingCountry = spdiXml.Descendants("BillingCountry").FirstOrDefault()?.Value;
-                    ServerPaymentRequest.BillingFirstnames = spdiXml.Descendants("BillingFirstnames").FirstOrDefault()?.Value;
-                    ServerPaymentRequest.BillingSurname = spdiXml.Descendants("BillingSurname").FirstOrDefault()?.Value;
-                    ServerPaymentRequest.BillingCity = spdiXml.Descendants("BillingCity").FirstOrDefault()?.Value;
-                    ServerPaymentRequest.BillingState = spdiXml.Descendants("BillingState").FirstOrDefault()?.Value;
-                    ServerPaymentRequest.CustomerEmail = spdiXml.Descendants("Email").FirstOrDefault()?.Value;
-                    ServerPaymentRequest.DeliveryAddress1 = spdiXml.Descendants("DeliveryAddress1").FirstOrDefault()?.Value;
-                    ServerPaymentRequest.DeliveryAddress2 = spdiXml.Descendants("DeliveryAddress2").FirstOrDefault()?.Value;
-                    ServerPaymentRequest.DeliveryPostCode = spdiXml.Descendants("DeliveryPostCode").FirstOrDefault()?.Value;
-                    ServerPaymentRequest.DeliveryCountry = spdiXml.Descendants("DeliveryCountry").FirstOrDefault()?.Value;
-                    ServerPaymentRequest.DeliveryFirstnames = spdiXml.Descendants("DeliveryFirstnames").FirstOrDefault()?.Value;
-                    ServerPaymentRequest.DeliverySurname = spdiXml.Descendants("DeliverySurname").FirstOrDefault()?.Value;
-                    ServerPaymentRequest.DeliveryCity = spdiXml.Descendants("DeliveryCity").FirstOrDefault()?.Value;
-                    ServerPaymentRequest.DeliveryState = spdiXml.Descendants("DeliveryState").FirstOrDefault()?.Value;
+                    ServerPaymentRequest.Description = new string(spdiXml.Descendants("Description").FirstOrDefault()?.Value.ToString().Take(100).ToArray()); // Your sales description
+                    ServerPaymentRequest.BillingAddress1 = spdiXml.Descendants("BillingAddress1").FirstOrDefault()?.Value.ToString();
+                    ServerPaymentRequest.BillingAddress2 = spdiXml.Descendants("BillingAddress2").FirstOrDefault()?.Value.ToString();
+                    ServerPaymentRequest.BillingPostCode = spdiXml.Descendants("BillingPostCode").FirstOrDefault()?.Value.ToString();
+                    ServerPaymentRequest.BillingCountry = spdiXml.Descendants("BillingCountry").FirstOrDefault()?.Value.ToString();
+                    ServerPaymentRequest.BillingFirstnames = spdiXml.Descendants("BillingFirstnames").FirstOrDefault()?.Value.ToString();
+                    ServerPaymentRequest.BillingSurname = spdiXml.Descendants("BillingSurname").FirstOrDefault()?.Value.ToString();
+                    ServerPaymentRequest.BillingCity = spdiXml.Descendants("BillingCity").FirstOrDefault()?.Value.ToString();
+                    ServerPaymentRequest.BillingState = spdiXml.Descendants("BillingState").FirstOrDefault()?.Value.ToString();
+                    ServerPaymentRequest.CustomerEmail = spdiXml.Descendants("Email").FirstOrDefault()?.Value.ToString();
+                    ServerPaymentRequest.DeliveryAddress1 = spdiXml.Descendants("DeliveryAddress1").FirstOrDefault()?.Value.ToString();
+                    ServerPaymentRequest.DeliveryAddress2 = spdiXml.Descendants("DeliveryAddress2").FirstOrDefault()?.Value.ToString();
+                    ServerPaymentRequest.DeliveryPostCode = spdiXml.Descendants("DeliveryPostCode").FirstOrDefault()?.Value.ToString();
+                    ServerPaymentRequest.DeliveryCountry = spdiXml.Descendants("DeliveryCountry").FirstOrDefault()?.Value.ToString();
+                    ServerPaymentRequest.DeliveryFirstnames = spdiXml.Descendants("DeliveryFirstnames").FirstOrDefault()?.Value.ToString();
+                    ServerPaymentRequest.DeliverySurname = spdiXml.Descendants("DeliverySurname").FirstOrDefault()?.Value.ToString();
+                    ServerPaymentRequest.DeliveryCity = spdiXml.Descendants("DeliveryCity").FirstOrDefault()?.Value.ToString();
+                    ServerPaymentRequest.DeliveryState = spdiXml.Descendants("DeliveryState").FirstOrDefault()?.Value.ToString();
                     // A missing AllowGiftAid, ApplyAvsCv2 or Apply3dSecure element, or a
                     // non-numeric one, makes int.Parse throw. That aborts the whole registration
                     // through the outer catch. The ranges in the trailing comments are not checked
                     // here.
-                    ServerPaymentRequest.AllowGiftAid = int.Parse(spdiXml.Descendants("AllowGiftAid").FirstOrDefault()?.Value); // 0 to 2
-                    ServerPaymentRequest.ApplyAvsCv2 = int.Parse(spdiXml.Descendants("ApplyAvsCv2").FirstOrDefault()?.Value); // 0 to 3
-                    ServerPaymentRequest.Apply3dSecure = int.Parse(spdiXml.Descendants("Apply3dSecure").FirstOrDefault()?.Value); // 0 to 3
+                    ServerPaymentRequest.AllowGiftAid = int.Parse(spdiXml.Descendants("AllowGiftAid").FirstOrDefault()?.Value.ToString()); // 0 to 2
+                    ServerPaymentRequest.ApplyAvsCv2 = int.Parse(spdiXml.Descendants("ApplyAvsCv2").FirstOrDefault()?.Value.ToString()); // 0 to 3
+                    ServerPaymentRequest.Apply3dSecure = int.Parse(spdiXml.Descendants("Apply3dSecure").FirstOrDefault()?.Value.ToString()); // 0 to 3
                     // BaseUrl is simply joined to the relative path, so it needs a trailing slash
                     // for the notification address to be valid.
                     ServerPaymentRequest.NotificationUrl = BaseUrl + "iParts/Drarator/WebServices/SagePayNotification.aspx"; // Send a status of OK or INVALID regarding this transaction
@@ -265,7 +265,7 @@ namespace Drarator.FlexibleFormz
                                 // This value comes straight from the configuration XML and is not
                                 // part of the gateway request. An absent element is stored as an
                                 // empty string.
-                                command.Parameters.AddWithValue("@RedirectUrl", spdiXml.Descendants("RedirectUrl").FirstOrDefault()?.Value ?? string.Empty);
+                                command.Parameters.AddWithValue("@RedirectUrl", spdiXml.Descendants("RedirectUrl").FirstOrDefault()?.Value.ToString() ?? string.Empty);
 
                                 command.ExecuteNonQuery();
                             }

@@ -229,55 +229,55 @@ namespace Drarator.FlexibleFormz.WebServices
                 }
 
                 // Set your transaction variables
-                PayPal.Payments.DataObjects.UserInfo userInfo = new PayPal.Payments.DataObjects.UserInfo(pfpUser, pfpVendor, pfpPartner, pfpPassword);
-                PayPal.Payments.DataObjects.PayflowConnectionData connectionData = new PayPal.Payments.DataObjects.PayflowConnectionData(pfpHost, pfpPort, pfpTimeOut);
-                PayPal.Payments.DataObjects.Invoice invoice = new PayPal.Payments.DataObjects.Invoice();
-                invoice.Amt = new PayPal.Payments.DataObjects.Currency(new decimal(amount));
+                PayPal.Payments.DataObjects.UserInfo User = new PayPal.Payments.DataObjects.UserInfo(pfpUser, pfpVendor, pfpPartner, pfpPassword);
+                PayPal.Payments.DataObjects.PayflowConnectionData Connection = new PayPal.Payments.DataObjects.PayflowConnectionData(pfpHost, pfpPort, pfpTimeOut);
+                PayPal.Payments.DataObjects.Invoice Invoice = new PayPal.Payments.DataObjects.Invoice();
+                Invoice.Amt = new PayPal.Payments.DataObjects.Currency(new decimal(amount));
                 if (!string.IsNullOrEmpty(iMisId))
-                    invoice.Comment1 = iMisId;//iMis Id
-                PayPal.Payments.DataObjects.BaseTender tender = new PayPal.Payments.DataObjects.BaseTender("C", null);
+                    Invoice.Comment1 = iMisId;//iMis Id
+                PayPal.Payments.DataObjects.BaseTender Tender = new PayPal.Payments.DataObjects.BaseTender("C", null);
                 // Create a new Sale Transaction
 
-                PayPal.Payments.Transactions.ReferenceTransaction referenceTransaction = new PayPal.Payments.Transactions.ReferenceTransaction("S", transactionId, userInfo, connectionData, invoice, tender, PayPal.Payments.Common.Utility.PayflowUtility.RequestId);
+                PayPal.Payments.Transactions.ReferenceTransaction RefTrans = new PayPal.Payments.Transactions.ReferenceTransaction("S", transactionId, User, Connection, Invoice, Tender, PayPal.Payments.Common.Utility.PayflowUtility.RequestId);
 
                 // Submit the Transaction
-                PayPal.Payments.DataObjects.Response payflowResponse = referenceTransaction.SubmitTransaction();
+                PayPal.Payments.DataObjects.Response Resp = RefTrans.SubmitTransaction();
 
                 // Copy the transaction response into the result
-                if (payflowResponse != null)
+                if (Resp != null)
                 {
                     // Get the Transaction Response parameters
-                    PayPal.Payments.DataObjects.TransactionResponse transactionResponse = payflowResponse.TransactionResponse;
+                    PayPal.Payments.DataObjects.TransactionResponse TrxnResponse = Resp.TransactionResponse;
 
-                    if (transactionResponse != null)
+                    if (TrxnResponse != null)
                     {
-                        response.Result = transactionResponse.Result;
-                        response.PnRef = transactionResponse.Pnref;
-                        response.RespMsg = transactionResponse.RespMsg;
-                        response.AuthCode = transactionResponse.AuthCode;
-                        response.AvsAddr = transactionResponse.AVSAddr;
-                        response.AvsZip = transactionResponse.AVSZip;
-                        response.Iavs = transactionResponse.IAVS;
+                        response.Result = TrxnResponse.Result;
+                        response.PnRef = TrxnResponse.Pnref;
+                        response.RespMsg = TrxnResponse.RespMsg;
+                        response.AuthCode = TrxnResponse.AuthCode;
+                        response.AvsAddr = TrxnResponse.AVSAddr;
+                        response.AvsZip = TrxnResponse.AVSZip;
+                        response.Iavs = TrxnResponse.IAVS;
                     }
 
                     // Get the Fraud Response parameters
-                    PayPal.Payments.DataObjects.FraudResponse fraudResponse = payflowResponse.FraudResponse;
+                    PayPal.Payments.DataObjects.FraudResponse FraudResponse = Resp.FraudResponse;
 
-                    if (fraudResponse != null)
+                    if (FraudResponse != null)
                     {
-                        response.FraudPreFpsMsg = fraudResponse.PreFpsMsg;
-                        response.FraudPostFpsMsg = fraudResponse.PostFpsMsg;
+                        response.FraudPreFpsMsg = FraudResponse.PreFpsMsg;
+                        response.FraudPostFpsMsg = FraudResponse.PostFpsMsg;
                     }
 
                     // display the transaction response parameters
-                    Console.WriteLine(Environment.NewLine + PayPal.Payments.Common.Utility.PayflowUtility.GetStatus(payflowResponse));
-                    Log.Info(PayPal.Payments.Common.Utility.PayflowUtility.GetStatus(payflowResponse));
+                    Console.WriteLine(Environment.NewLine + PayPal.Payments.Common.Utility.PayflowUtility.GetStatus(Resp));
+                    Log.Info(PayPal.Payments.Common.Utility.PayflowUtility.GetStatus(Resp));
                     // Display the response context, including errors
-                    PayPal.Payments.Common.Context transactionContext = payflowResponse.TransactionContext;
+                    PayPal.Payments.Common.Context TransCtx = Resp.TransactionContext;
 
-                    if (transactionContext != null && transactionContext.getErrorCount() > 0)
+                    if (TransCtx != null && TransCtx.getErrorCount() > 0)
                     {
-                        response.Error = transactionContext.ToString();
+                        response.Error = TransCtx.ToString();
                     }
                 }
 
