@@ -31,7 +31,7 @@ namespace Drarator.FlexibleFormz
                 args.IsValid = false;
         }
 
-        private void DataGrid2SelectAll_Click(object sender, EventArgs e)
+        private void Lister2SelectAll_Click(object sender, EventArgs e)
         {
             Button btn = sender as Button;
             {

@@ -1024,7 +1024,7 @@ namespace Drarator.FlexibleFormz
                                         RemoveRolesFromParties(command.Parameters[control.SpParameter].Value.ToString());
                                         break;
                                     case "HeaderAddContent":
-                                        InsertSomethingIntoHead(command.Parameters[control.SpParameter].Value.ToString());
+                                        AddContentToHead(command.Parameters[control.SpParameter].Value.ToString());
                                         break;
                                     case "iBoGiftTransaction":
                                         IboCreateGiftTransaction(command.Parameters[control.SpParameter].Value.ToString());

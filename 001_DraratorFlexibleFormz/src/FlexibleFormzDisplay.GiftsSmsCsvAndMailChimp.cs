@@ -194,7 +194,7 @@ namespace Drarator.FlexibleFormz
             }
         }
 
-        private void InsertSomethingIntoHead(string headXmlString)
+        private void AddContentToHead(string headXmlString)
         {
             if (string.IsNullOrEmpty(headXmlString))
             {

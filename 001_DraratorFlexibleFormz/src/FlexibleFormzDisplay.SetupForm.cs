@@ -2105,7 +2105,7 @@ namespace Drarator.FlexibleFormz
                             };
                             if (customSelectAllButton != null)
                                 _scriptManager.RegisterAsyncPostBackControl(customSelectAllButton);
-                            customSelectAllButton.Click += DataGrid2SelectAll_Click;
+                            customSelectAllButton.Click += Lister2SelectAll_Click;
 
 
                             if (!string.IsNullOrEmpty(mapControl.AllowedFileExtensions))

@@ -21,9 +21,9 @@ namespace Drarator.Tests
                 new CoDefinition.ControlCollection("Map", CoDefinition.GoogleMaps) { Length = 7, Values = "51.5", DataAttributes = "-0.12" } }, code, args);
 
         [Fact]
-        public void InsertSomethingIntoHeadPutsTheTagsIntoThePagesHead()
+        public void AddContentToHeadPutsTheTagsIntoThePagesHead()
         {
-            var output = (string)OnPart((part, args) => TestHost.Call(part, "InsertSomethingIntoHead", args[0]),
+            var output = (string)OnPart((part, args) => TestHost.Call(part, "AddContentToHead", args[0]),
                 "<Head><TagsAndContent>&lt;meta name=\"from-procedure\" content=\"1\" /&gt;</TagsAndContent></Head>")[1];
 
             Assert.Matches("<head>.*<meta name=\"from-procedure\" content=\"1\" />.*</head>", output.Replace("\n", " "));
