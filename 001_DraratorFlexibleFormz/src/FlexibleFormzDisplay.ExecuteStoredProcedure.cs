@@ -1509,14 +1509,14 @@ namespace Drarator.FlexibleFormz
                                                         adobeUserCommand.CommandText = @"INSERT INTO Adobe_Connect_Users ( ID, UserName, Email, UserId, Password ) VALUES ( @ID, @UserName, @Email, @UserID, @Password )";
                                                         adobeUserCommand.CommandType = CommandType.Text;
 
-                                                        using (SqlCommand userInsert = adobeUserCommand)
+                                                        using (adobeUserCommand)
                                                         {
-                                                            userInsert.Parameters.AddWithValue("@ID", adobeUser.Element("ID").Value);
-                                                            userInsert.Parameters.AddWithValue("@UserName", adobeUser.Element("Login").Value);
-                                                            userInsert.Parameters.AddWithValue("@UserID", adobeConnectUserId);
-                                                            userInsert.Parameters.AddWithValue("@Email", adobeUser.Element("Email").Value);
-                                                            userInsert.Parameters.AddWithValue("@Password", adobeUser.Element("Password").Value);
-                                                            userInsert.ExecuteNonQuery();
+                                                            adobeUserCommand.Parameters.AddWithValue("@ID", adobeUser.Element("ID").Value);
+                                                            adobeUserCommand.Parameters.AddWithValue("@UserName", adobeUser.Element("Login").Value);
+                                                            adobeUserCommand.Parameters.AddWithValue("@UserID", adobeConnectUserId);
+                                                            adobeUserCommand.Parameters.AddWithValue("@Email", adobeUser.Element("Email").Value);
+                                                            adobeUserCommand.Parameters.AddWithValue("@Password", adobeUser.Element("Password").Value);
+                                                            adobeUserCommand.ExecuteNonQuery();
                                                         }
                                                     }
 
@@ -1594,14 +1594,14 @@ namespace Drarator.FlexibleFormz
                                                         counterCommand.CommandType = CommandType.StoredProcedure;
                                                         counterCommand.CommandText = @"sp_asi_GetCounter2";
 
-                                                        using (SqlCommand counterQuery = counterCommand)
+                                                        using (counterCommand)
                                                         {
-                                                            counterQuery.Parameters.AddWithValue("@CounterName", "Adobe_Connect_Registration");
-                                                            counterQuery.Parameters.Add("@CounterValue", SqlDbType.Int);
-                                                            counterQuery.Parameters["@CounterValue"].Direction = ParameterDirection.Output;
-                                                            counterQuery.ExecuteNonQuery();
+                                                            counterCommand.Parameters.AddWithValue("@CounterName", "Adobe_Connect_Registration");
+                                                            counterCommand.Parameters.Add("@CounterValue", SqlDbType.Int);
+                                                            counterCommand.Parameters["@CounterValue"].Direction = ParameterDirection.Output;
+                                                            counterCommand.ExecuteNonQuery();
 
-                                                            webinarRegistration = int.Parse(counterQuery.Parameters["@CounterValue"].Value.ToString());
+                                                            webinarRegistration = int.Parse(counterCommand.Parameters["@CounterValue"].Value.ToString());
                                                         }
 
                                                         //can execute the following even if it exists to updated new data
@@ -1610,12 +1610,12 @@ namespace Drarator.FlexibleFormz
                                                         registrationCommand.CommandText = @"INSERT INTO Adobe_Connect_Registration ( ID, SEQN, Webinar ) VALUES ( @ID, @SEQN, @Webinar )";
                                                         registrationCommand.CommandType = CommandType.Text;
 
-                                                        using (SqlCommand registrationInsert = registrationCommand)
+                                                        using (registrationCommand)
                                                         {
-                                                            registrationInsert.Parameters.AddWithValue("@ID", adobeUser.Element("ID").Value);
-                                                            registrationInsert.Parameters.AddWithValue("@SEQN", webinarRegistration);
-                                                            registrationInsert.Parameters.AddWithValue("@Webinar", addUsersSeminarEventCode);
-                                                            registrationInsert.ExecuteNonQuery();
+                                                            registrationCommand.Parameters.AddWithValue("@ID", adobeUser.Element("ID").Value);
+                                                            registrationCommand.Parameters.AddWithValue("@SEQN", webinarRegistration);
+                                                            registrationCommand.Parameters.AddWithValue("@Webinar", addUsersSeminarEventCode);
+                                                            registrationCommand.ExecuteNonQuery();
                                                         }
                                                     }
 
